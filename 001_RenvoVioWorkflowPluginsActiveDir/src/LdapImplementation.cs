@@ -1,0 +1,11 @@
+namespace RenvoVio.Workflow.Plugins.ActiveDirectoryPlugin
+{
+    /// <summary>
+    /// Selects which LDAP client implementation is used.
+    /// </summary>
+    public enum LdapImplementation
+    {
+        DirectoryServices,
+        NovellLdap
+    }
+}

@@ -1,0 +1,11 @@
+namespace RenvoVio.Workflow.Plugins.FilesPlugin.ListFilesProvider
+{
+    /// <summary>
+    /// FilesListRead is the only async action for file lists.
+    /// </summary>
+    public enum ActionsAsyncListFilesProvider
+    {
+        NotCorrect,
+        FilesListRead
+    }
+}

@@ -1,0 +1,14 @@
+namespace RenvoVio.Workflow.Core.Model
+{
+    /// <summary>
+    /// NotCorrect is 0, the value of an unassigned field or default().
+    /// </summary>
+    public enum ActivityExceptionsHandlerType
+    {
+        NotCorrect,
+        SetActivity,
+        SetState,
+        Retry,
+        Ignore
+    }
+}

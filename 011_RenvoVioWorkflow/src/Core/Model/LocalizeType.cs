@@ -1,0 +1,16 @@
+namespace RenvoVio.Workflow.Core.Model
+{
+    /// <summary>
+    /// Command is 0, so an unassigned field reads as Command.
+    /// </summary>
+    public enum LocalizeType
+    {
+        Command,
+        State,
+        Parameter,
+        Action,
+        Condition,
+        Scheme,
+        Comment
+    }
+}

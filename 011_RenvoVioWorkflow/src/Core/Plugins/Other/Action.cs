@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+using RenvoVio.Workflow.Core.Model;
+using RenvoVio.Workflow.Core.Runtime;
+
+namespace RenvoVio.Workflow.Core.Plugins.Other
+{
+    /// <summary>
+    /// Blocking custom action run against a process instance, with named string parameters.
+    /// </summary>
+    public delegate void  Action(ProcessInstance processInstance, WorkflowRuntime runtime, Dictionary<string, string> parameters);
+   
+}

@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using RenvoVio.Workflow.Core.Model;
+using RenvoVio.Workflow.Core.Runtime;
+
+namespace RenvoVio.Workflow.Core.Plugins.Other
+{
+    /// <summary>
+    /// Asynchronous counterpart of Action; the token lets the runtime cancel the returned task.
+    /// </summary>
+    public delegate Task ActionAsync(ProcessInstance processInstance, WorkflowRuntime runtime,
+        Dictionary<string, string> parameters, 
+        CancellationToken token);
+}

@@ -1,0 +1,7 @@
+namespace RenvoVio.Workflow.Core.Plugins.Other
+{
+    /// <summary>
+    /// Exclusion rule with no arguments, so it can read no instance state.
+    /// </summary>
+    public delegate bool ExcludeRule();
+}

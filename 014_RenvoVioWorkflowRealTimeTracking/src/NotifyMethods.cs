@@ -1,0 +1,7 @@
+namespace RenvoVio.Workflow.RealTimeTrackingPlugin
+{
+    public static class NotifyMethods
+    {
+        public const string ProcessChanged = "ProcessChanged";
+    }
+}

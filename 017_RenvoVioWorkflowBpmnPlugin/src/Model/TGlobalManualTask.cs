@@ -1,0 +1,10 @@
+namespace RenvoVio.Workflow.BpmnPlugin.Model {
+    using System.Xml.Serialization;
+    
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("XmlSchemaClassGenerator", "2.1.1107.0")]
+    [System.Xml.Serialization.XmlTypeAttribute("tGlobalManualTask", Namespace="http://www.omg.org/spec/BPMN/20100524/MODEL")]
+    [System.Xml.Serialization.XmlRootAttribute("globalManualTask", Namespace="http://www.omg.org/spec/BPMN/20100524/MODEL")]
+    public class TGlobalManualTask : TGlobalTask {
+    }
+}

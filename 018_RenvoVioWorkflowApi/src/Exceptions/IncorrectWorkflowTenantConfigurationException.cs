@@ -1,0 +1,8 @@
+namespace RenvoVio.Workflow.Api.Exceptions;
+
+public class IncorrectWorkflowTenantConfigurationException : InvalidOperationException
+{
+    public IncorrectWorkflowTenantConfigurationException(string message) : base(message)
+    {
+    }
+}

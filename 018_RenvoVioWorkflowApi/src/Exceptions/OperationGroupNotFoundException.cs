@@ -1,0 +1,9 @@
+namespace RenvoVio.Workflow.Api.Exceptions;
+
+public class OperationGroupNotFoundException : InvalidOperationException
+{
+    public OperationGroupNotFoundException()
+        : base("Operation group not found.")
+    {
+    }
+}

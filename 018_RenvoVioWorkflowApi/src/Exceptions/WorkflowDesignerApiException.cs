@@ -1,0 +1,9 @@
+namespace RenvoVio.Workflow.Api.Exceptions;
+
+public class WorkflowDesignerApiException : InvalidOperationException
+{
+    public WorkflowDesignerApiException(string message)
+        : base(message)
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace RenvoVio.Workflow.Api.Models;
+
+internal enum BulkTaskState
+{
+    Created,
+    
+    Running,
+    
+    Completed,
+    
+    Failed
+}

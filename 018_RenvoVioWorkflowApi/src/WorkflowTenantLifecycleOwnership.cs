@@ -1,0 +1,8 @@
+namespace RenvoVio.Workflow.Api;
+
+public enum WorkflowTenantLifecycleOwnership
+{
+    Registry,
+    
+    External
+}

@@ -1,0 +1,10 @@
+namespace RenvoVio.WorkflowServer.Data;
+
+internal enum ProviderType
+{
+    Mssql,
+    Postgres,
+    Mysql,
+    Oracle,
+    Mongo,
+}

@@ -1,0 +1,85 @@
+namespace RenvoVio.WorkflowServer.Data.Repositories.SchemesRepository.SqlProviders;
+
+/// <summary>
+/// PostgreSQL implementation of the scheme store. Each call opens its own connection and disposes
+/// it before returning.
+/// </summary>
+internal class PostgresSchemeProvider : SqlSchemeProvider
+{
+    public PostgresSchemeProvider(DataContext context) : base(context)
+    {
+    }
+
+    public override string Table => SchemeProvider.ObjectName;
+
+    public override async Task<Result<Schemes.ListResult>> ListAsync(
+        QueryBuilder<Schemes.Column> query,
+        QueryBuilder<Schemes.Column> countQuery)
+    {
+        await using var connection = Provider.OpenConnection();
+
+        var schemes = await SchemeProvider.SelectAsync(connection, query.ToString(),
+            query.Parameters.ToNpgsqlParameter());
+
+        // The scalar is unboxed as long, so the count query must return bigint, as COUNT does in
+        // PostgreSQL. Convert.ToInt32 below throws above the int range.
+        var count = (long)await SchemeProvider.ExecuteCommandScalarAsync(connection, countQuery.ToString(),
+            countQuery.Parameters.ToNpgsqlParameter());
+
+        return Result.Success(
+            new Schemes.ListResult(schemes.Select(s => s.ToModel()).ToList(), Convert.ToInt32(count)),
+            $"List of {count} workflow schemes");
+    }
+
+    public override async Task<Result> UpdateAsync(Schemes.WorkflowScheme scheme)
+    {
+        await using var connection = Provider.OpenConnection();
+
+        var schemes = await SchemeProvider.SelectAsync(
+            connection,
+            $"""SELECT * FROM {SchemeProvider.ObjectName} WHERE "Code" = @code""",
+            new NpgsqlParameter("code", scheme.Code));
+
+        var entity = schemes.FirstOrDefault();
+
+        if (entity is null)
+        {
+            return Result.Fail($"Scheme with code '{scheme.Code}' wasn't found");
+        }
+
+        // No transaction is passed, so the row update and the tag update commit separately.
+        await SchemeProvider.UpdateAsync(
+            connection,
+            entity.Update(scheme),
+            transaction: null
+        );
+
+        // Tags are written with the tenant taken from the stored row, not from the incoming
+        // scheme.
+        await Provider.WorkflowScheme.SetSchemeTagsAsync(
+            connection,
+            scheme.Code,
+            entity.TenantId,
+            scheme.Tags,
+            Context.Runtime.Builder
+        );
+
+        return Result.Empty($"Scheme '{scheme.Code}' updated");
+    }
+
+    public override async Task<Result> DeleteAsync(string schemeCode)
+    {
+        await using var connection = Provider.OpenConnection();
+
+        await SchemeProvider.DeleteAsync(
+            connection,
+            schemeCode
+        );
+
+        return Result.Empty($"Scheme '{schemeCode}' deleted");
+    }
+
+    private PostgreSQLProvider Provider => (PostgreSQLProvider)Context.Runtime.PersistenceProvider;
+
+    private DbObject<WorkflowSchemeExEntity> SchemeProvider => Provider.WorkflowSchemeEx();
+}

@@ -1,0 +1,8 @@
+namespace RenvoVio.WorkflowServer.Forms
+{
+    public enum AccessType
+    {
+        Anonymous = 0,
+        Authorized = 1,
+    }
+}

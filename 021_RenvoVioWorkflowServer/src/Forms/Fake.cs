@@ -1,0 +1,11 @@
+namespace RenvoVio.WorkflowServer.Forms
+{
+    // ReSharper disable once UnusedType.Global
+    class Fake
+    {
+        public Fake()
+        {
+            
+        }
+    }
+}

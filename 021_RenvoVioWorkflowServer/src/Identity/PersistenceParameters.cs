@@ -1,0 +1,7 @@
+namespace RenvoVio.WorkflowServer.Identity
+{
+    public static class PersistenceParameters
+    {
+        public const string CreatorIdentity = "creatorIdentity";
+    }
+}

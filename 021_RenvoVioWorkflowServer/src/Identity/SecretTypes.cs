@@ -1,0 +1,7 @@
+namespace RenvoVio.WorkflowServer.Identity
+{
+    public static class SecretTypes
+    {
+        public const string AccessToken = "AccessToken";
+    }
+}

@@ -1,0 +1,3 @@
+namespace RenvoVio.WorkflowServer.Model;
+
+public record ReportPeriod(DateTime DateFrom, DateTime DateTo);
