@@ -131,14 +131,6 @@ internal enum TimerField
     Ignore
 }
 
-internal enum ApprovalField
-{
-    Id = 0,
-    ProcessId,
-    IdentityId,
-    TransitionTime
-}
-
 internal enum ProcessField
 {
     Id = 0,

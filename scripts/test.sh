@@ -1,0 +1,40 @@
+#!/usr/bin/env bash
+# Builds and tests the solution: installs what is missing (PostgreSQL) with apt-get, starts it on
+# loopback, creates the test database and user, exports their connection string and runs the tests.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+export DEBIAN_FRONTEND=noninteractive DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
+
+if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
+  apt-get update -qq
+  apt-get install -y -qq postgresql >/dev/null
+fi
+
+# the newest installed server; its cluster listens on localhost only (Debian's default)
+pgver=$(ls /usr/lib/postgresql | sort -n | tail -n 1)
+if ! pg_lsclusters -h | awk -v v="$pgver" '$1 == v && $2 == "main"' | grep -q .; then
+  pg_createcluster "$pgver" main >/dev/null
+fi
+pg_conftool "$pgver" main set listen_addresses localhost
+if ! pg_lsclusters -h | awk -v v="$pgver" '$1 == v && $2 == "main" && $4 == "online"' | grep -q .; then
+  pg_ctlcluster "$pgver" main start
+fi
+pgport=$(pg_lsclusters -h | awk -v v="$pgver" '$1 == v && $2 == "main" {print $3}')
+
+for _ in $(seq 1 30); do
+  runuser -u postgres -- pg_isready -q -h 127.0.0.1 -p "$pgport" && break
+  sleep 1
+done
+
+psql_admin() { runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 -h /var/run/postgresql -p "$pgport" "$@"; }
+if [ -z "$(psql_admin -tAc "SELECT 1 FROM pg_roles WHERE rolname = 'workflow_test'")" ]; then
+  psql_admin -c "CREATE ROLE workflow_test LOGIN PASSWORD 'workflow_test'"
+fi
+if [ -z "$(psql_admin -tAc "SELECT 1 FROM pg_database WHERE datname = 'workflow_test'")" ]; then
+  psql_admin -c "CREATE DATABASE workflow_test OWNER workflow_test"
+fi
+
+export WORKFLOW_TEST_POSTGRES="Host=127.0.0.1;Port=$pgport;Database=workflow_test;Username=workflow_test;Password=workflow_test"
+
+dotnet build RenvoVio.Workflow.sln -nologo -v q -clp:NoSummary
+dotnet test RenvoVio.Workflow.sln -nologo --no-build
