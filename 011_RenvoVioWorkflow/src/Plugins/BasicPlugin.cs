@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using RenvoVio.Workflow.Core;
 using RenvoVio.Workflow.Core.CodeActions;
-using RenvoVio.Workflow.Core.Extensions;
 using RenvoVio.Workflow.Core.Helpers;
 using RenvoVio.Workflow.Core.Model;
 using RenvoVio.Workflow.Core.Runtime;

@@ -1,0 +1,3 @@
+global using OneOf;
+global using RenvoVio.Workflow.Core;
+global using RenvoVio.Workflow.Core.Helpers.Serializers;

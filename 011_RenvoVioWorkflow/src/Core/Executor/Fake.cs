@@ -1,0 +1,11 @@
+namespace RenvoVio.Workflow.Core.Executor
+{
+    // ReSharper disable once UnusedType.Global
+    class Fake
+    {
+        public Fake()
+        {
+            
+        }
+    }
+}

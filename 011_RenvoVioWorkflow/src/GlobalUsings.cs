@@ -1,0 +1,2 @@
+global using RenvoVio.Workflow.Core;
+global using RenvoVio.Workflow.Core.Helpers.Serializers;

@@ -1,0 +1,11 @@
+namespace RenvoVio.Workflow.Plugins.BasicsPlugin.Rules
+{
+    // ReSharper disable once UnusedType.Global
+    class Fake
+    {
+        public Fake()
+        {
+            
+        }
+    }
+}
