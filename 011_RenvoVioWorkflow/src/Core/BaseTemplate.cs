@@ -6,6 +6,11 @@ namespace RenvoVio.Workflow.Core
     public enum BaseTemplate
     {
         Activity,
-        JsonForm
+        JsonForm,
+
+        /// <summary>
+        /// Notification template, so the element is not rendered as a state-bearing activity.
+        /// </summary>
+        Notification
     }
 }

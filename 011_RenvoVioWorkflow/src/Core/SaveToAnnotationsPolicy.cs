@@ -9,6 +9,21 @@ namespace RenvoVio.Workflow.Core
 
         DontSave,
 
-        SaveSpecified
+        SaveSpecified,
+
+        /// <summary>
+        /// Values are written to annotations only when they changed.
+        /// </summary>
+        IfChanged,
+
+        /// <summary>
+        /// An existing annotation value is kept rather than replaced on save.
+        /// </summary>
+        IfNotExistsOnly,
+
+        /// <summary>
+        /// Values are written to annotations only if they were specified.
+        /// </summary>
+        IfSpecified
     }
 }

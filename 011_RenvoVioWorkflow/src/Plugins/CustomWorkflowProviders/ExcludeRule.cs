@@ -1,4 +1,4 @@
-namespace RenvoVio.Workflow.Core.Plugins.Other
+namespace RenvoVio.Workflow.Plugins.CustomWorkflowProviders
 {
     /// <summary>
     /// Exclusion rule with no arguments, so it can read no instance state.
