@@ -9,6 +9,7 @@ namespace RenvoVio.Workflow.Core.Model
         SetActivity,
         SetState,
         Retry,
-        Ignore
+        Ignore,
+        NotSet = NotCorrect
     }
 }

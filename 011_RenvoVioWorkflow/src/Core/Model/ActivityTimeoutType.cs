@@ -8,6 +8,8 @@ namespace RenvoVio.Workflow.Core.Model
         NotCorrect,
         SetActivity,
         SetState,
-        Retry
+        Retry,
+        Reject,
+        NotSet = NotCorrect
     }
 }

@@ -6,6 +6,7 @@ namespace RenvoVio.Workflow.Core.Model
     public enum ActivityType
     {
         Ordinary,
-        Inline
+        Inline,
+        Final = Ordinary
     }
 }

@@ -8,6 +8,7 @@ namespace RenvoVio.Workflow.Core.Model
         Action,
         Always,
         Otherwise,
-        Expression
+        Expression,
+        Common = Action
     }
 }

@@ -7,6 +7,8 @@ namespace RenvoVio.Workflow.Core.Model
     {
         Temporary,
         Persistence,
-        System
+        System,
+        Volatile = Temporary,
+        Runtime = Temporary
     }
 }

@@ -209,6 +209,11 @@ namespace RenvoVio.Workflow.Core.Model
         
         public string CalendarName { get; set; }
 
+        /// <summary>
+        /// Serialized defining parameters of this version of the scheme (see DefiningParametersSerializer)
+        /// </summary>
+        public string DefiningParametersString { get; set; }
+
         internal static ProcessDefinition Create(string name, bool canBeInlined, List<ActorDefinition> actors, List<ParameterDefinition> parameters, List<CommandDefinition> commands, List<TimerDefinition> timers, List<ActivityDefinition> activities, List<TransitionDefinition> transitions,
             List<Translation> localization, List<CodeActionDefinition> codeActions, DesignerSettings designerSettings, List<string> tags, bool logEnabled = false, string commonUsings = null, List<CommentDefinition> comments = null, string calendarName = null)
         {

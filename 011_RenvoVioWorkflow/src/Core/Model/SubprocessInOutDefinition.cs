@@ -7,6 +7,9 @@ namespace RenvoVio.Workflow.Core.Model
     {
         Auto,
         Start,
-        Finalize
+        Finalize,
+        None = Auto,
+        Vertical = Start,
+        Horizontal = Finalize
     }
 }

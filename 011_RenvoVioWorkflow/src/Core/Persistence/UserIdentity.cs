@@ -1,0 +1,10 @@
+namespace RenvoVio.Workflow.Core.Persistence
+{
+    /// <summary>
+    /// A user chosen in the designer, referred to by its identity id.
+    /// </summary>
+    public class UserIdentity
+    {
+        public string Identity { get; set; }
+    }
+}
