@@ -299,7 +299,7 @@ namespace RenvoVio.Workflow.Core.Model
             if (activity != null)
                 return activity;
 
-            throw new ActivityNotFoundException(stateName, isForSetState: true, processName: Name);
+            throw new ActivityNotFoundException(stateName, isForSetState: true, schemeCode: Name);
         }
 
         /// <summary>

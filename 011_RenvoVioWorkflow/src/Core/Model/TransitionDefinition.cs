@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using RenvoVio.Workflow.Core.Runtime;
 using RenvoVio.Workflow.Core.Helpers;
 
 namespace RenvoVio.Workflow.Core.Model

@@ -9,6 +9,7 @@ using RenvoVio.Workflow.Core.Model;
 using RenvoVio.Workflow.Core.Runtime.Settings;
 using RenvoVio.Workflow.Core.Runtime.Timers;
 using RenvoVio.Workflow.Core.Fault;
+using WorkflowTimer = RenvoVio.Workflow.Core.Runtime.Timers.WorkflowTimer;
 
 // ReSharper disable once CheckNamespace
 namespace RenvoVio.Workflow.Core.Runtime.ServiceRunners

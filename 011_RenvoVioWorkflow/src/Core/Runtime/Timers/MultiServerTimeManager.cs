@@ -58,7 +58,7 @@ namespace RenvoVio.Workflow.Core.Runtime.Timers
 
             // Not immediate: the first tick waits for the delay computed from the stored next
             // timer date.
-            await _timer!.RestartAsync(immediate: false).ConfigureAwait(false);
+            await _timer!.RestartAsync(invokeTickOnStart: false).ConfigureAwait(false);
         }
 
         public override async Task StopAsync()

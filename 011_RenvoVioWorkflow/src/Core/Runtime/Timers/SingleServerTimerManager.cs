@@ -56,7 +56,7 @@ namespace RenvoVio.Workflow.Core.Runtime.Timers
 
             // Starts immediately, unlike the multi-server manager, so overdue timers run at
             // startup.
-            await _timer!.RestartAsync(immediate: true).ConfigureAwait(false);
+            await _timer!.RestartAsync(invokeTickOnStart: true).ConfigureAwait(false);
         }
 
         public override async Task StopAsync()

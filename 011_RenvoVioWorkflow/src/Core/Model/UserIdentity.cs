@@ -1,4 +1,4 @@
-namespace RenvoVio.Workflow.Core.Persistence
+namespace RenvoVio.Workflow.Core.Model
 {
     /// <summary>
     /// A user chosen in the designer, referred to by its identity id.

@@ -1,21 +1,28 @@
 using System;
 using System.Collections.Generic;
 
-namespace RenvoVio.Workflow.Core.Persistence
+namespace RenvoVio.Workflow.Core.Model
 {
     /// <summary>
-    /// The data of a new assignment. The process it belongs to and its initial status are set by
-    /// the one who stores it.
+    /// A stored assignment of a process. A soft-deleted assignment stays stored with IsDeleted
+    /// set.
     /// </summary>
-    public class AssignmentCreationForm
+    public class Assignment
     {
-        public Guid Id { get; set; }
+        public Guid AssignmentId { get; set; }
+
+        public Guid ProcessId { get; set; }
 
         public string AssignmentCode { get; set; }
 
         public string Name { get; set; }
 
         public string Description { get; set; }
+
+        /// <summary>
+        /// Free status text, such as "Created", "In Progress" or "Completed".
+        /// </summary>
+        public string StatusState { get; set; }
 
         /// <summary>
         /// Identity id of the user who has to do the work.
@@ -30,6 +37,8 @@ namespace RenvoVio.Workflow.Core.Persistence
         public List<string> Tags { get; set; }
 
         public bool IsActive { get; set; }
+
+        public bool IsDeleted { get; set; }
 
         public DateTime? DeadlineToStart { get; set; }
 

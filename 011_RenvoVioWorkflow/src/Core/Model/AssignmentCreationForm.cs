@@ -1,28 +1,21 @@
 using System;
 using System.Collections.Generic;
 
-namespace RenvoVio.Workflow.Core.Persistence
+namespace RenvoVio.Workflow.Core.Model
 {
     /// <summary>
-    /// A stored assignment of a process. A soft-deleted assignment stays stored with IsDeleted
-    /// set.
+    /// The data of a new assignment. The process it belongs to and its initial status are set by
+    /// the one who stores it.
     /// </summary>
-    public class Assignment
+    public class AssignmentCreationForm
     {
-        public Guid AssignmentId { get; set; }
-
-        public Guid ProcessId { get; set; }
+        public Guid Id { get; set; }
 
         public string AssignmentCode { get; set; }
 
         public string Name { get; set; }
 
         public string Description { get; set; }
-
-        /// <summary>
-        /// Free status text, such as "Created", "In Progress" or "Completed".
-        /// </summary>
-        public string StatusState { get; set; }
 
         /// <summary>
         /// Identity id of the user who has to do the work.
@@ -37,8 +30,6 @@ namespace RenvoVio.Workflow.Core.Persistence
         public List<string> Tags { get; set; }
 
         public bool IsActive { get; set; }
-
-        public bool IsDeleted { get; set; }
 
         public DateTime? DeadlineToStart { get; set; }
 

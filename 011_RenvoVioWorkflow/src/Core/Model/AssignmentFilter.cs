@@ -1,6 +1,6 @@
 using System;
 
-namespace RenvoVio.Workflow.Core.Persistence
+namespace RenvoVio.Workflow.Core.Model
 {
     /// <summary>
     /// Conditions for reading assignments, combined with AND. Each fluent method sets one
