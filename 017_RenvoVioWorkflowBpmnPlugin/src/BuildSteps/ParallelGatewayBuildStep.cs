@@ -44,7 +44,7 @@ namespace RenvoVio.Workflow.BpmnPlugin.BuildSteps
                     {
                         // An implicit gateway counts as a split only when every outgoing
                         // transition is a vertical fork; otherwise it is left unclassified.
-                        if (outgoingTransitionDefinitions.All(t => t.IsFork && t.SubprocessInOutDefinition == SubprocessInOutDefinition.Vertical))
+                        if (outgoingTransitionDefinitions.All(t => t.IsFork && t.SubprocessInOutDefinition == SubprocessInOutDefinition.Start))
                         {
                             splitGateways.Add(activity.Name);
                         }
@@ -66,7 +66,7 @@ namespace RenvoVio.Workflow.BpmnPlugin.BuildSteps
                     {
                         // Joining is only accepted when every incoming transition is a fork that
                         // ends a subprocess; any plain incoming transition fails the build.
-                        if (!incomingTransitionDefinitions.All(t => t.IsFork && t.SubprocessInOutDefinition != SubprocessInOutDefinition.None))
+                        if (!incomingTransitionDefinitions.All(t => t.IsFork && t.SubprocessInOutDefinition != SubprocessInOutDefinition.Auto))
                         {
                             return Task.FromResult(
                                 BuildStepResult.Fail("Activity with the name '" + activity.Name + "' has incorrect incoming transitions"));
@@ -93,9 +93,9 @@ namespace RenvoVio.Workflow.BpmnPlugin.BuildSteps
                         }
                         else
                         {
-                            // Horizontal forks are rejected on the outgoing side of a combined
+                            // Finalize forks are rejected on the outgoing side of a combined
                             // join/split gateway.
-                            if (!outgoingTransitionDefinitions.All(t => t.IsFork && t.SubprocessInOutDefinition != SubprocessInOutDefinition.Horizontal))
+                            if (!outgoingTransitionDefinitions.All(t => t.IsFork && t.SubprocessInOutDefinition != SubprocessInOutDefinition.Finalize))
                             {
                                 return Task.FromResult(
                                     BuildStepResult.Fail("Activity with the name '" + activity.Name + "' has incorrect outgoing transitions"));

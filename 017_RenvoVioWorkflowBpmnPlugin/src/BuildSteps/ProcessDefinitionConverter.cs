@@ -68,8 +68,8 @@ namespace RenvoVio.Workflow.BpmnPlugin.BuildSteps
             // An activity starting a vertical fork or ending a horizontal fork is an engine-level
             // parallel node.
             if (transitionDefinitions.Any(t => t.IsFork && 
-                                               ((t.From == activity && t.SubprocessInOutDefinition == SubprocessInOutDefinition.Vertical) || 
-                                                (t.To == activity && t.SubprocessInOutDefinition == SubprocessInOutDefinition.Horizontal))))
+                                               ((t.From == activity && t.SubprocessInOutDefinition == SubprocessInOutDefinition.Start) || 
+                                                (t.To == activity && t.SubprocessInOutDefinition == SubprocessInOutDefinition.Finalize))))
             {
                 return SchemeGraphNodeType.WorkflowEngineParallel;
             }

@@ -481,8 +481,8 @@ namespace RenvoVio.Workflow.BpmnPlugin.Import
                 mergeActivity);
 
             // A non-end final activity now has an outgoing transition to the merge, so it is
-            // turned into a basic activity when its type is Final.
-            if (finalActivity.ActivityType == ActivityType.Final)
+            // turned into a basic activity.
+            if (finalActivity.IsFinal)
             {
                 builder.UpdateActivity(finalActivity).Basic();
             }

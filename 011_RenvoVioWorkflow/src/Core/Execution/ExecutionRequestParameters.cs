@@ -23,7 +23,7 @@ namespace RenvoVio.Workflow.Core.Execution
         /// <summary>
         /// True for an empty condition list, because All over no items returns true.
         /// </summary>
-        public bool IsConditionOrExpression => Conditions.All(c => c.Type == ConditionType.Common || c.Type == ConditionType.Expression);
+        public bool IsConditionOrExpression => Conditions.All(c => c.Type == ConditionType.Action || c.Type == ConditionType.Expression);
         public bool HasExpression => Conditions.Any(c => c.Type == ConditionType.Expression);
 
 

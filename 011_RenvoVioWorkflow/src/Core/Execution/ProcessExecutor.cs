@@ -413,7 +413,7 @@ namespace RenvoVio.Workflow.Core.Execution
             {
                 foreach (var parameter in initialProcessParameters)
                 {
-                    var toPersist = persist?.Any(x => x == parameter.Key) == true ? ParameterPurpose.Persistence : ParameterPurpose.Volatile;
+                    var toPersist = persist?.Any(x => x == parameter.Key) == true ? ParameterPurpose.Persistence : ParameterPurpose.Temporary;
                     await processInstance.SetParameterAsync(parameter.Key, parameter.Value, toPersist).ConfigureAwait(false); 
                 }
             }
@@ -1561,7 +1561,7 @@ namespace RenvoVio.Workflow.Core.Execution
                             bool toPersist = persist?.Contains(parameter.Key) == true;
                             bool implicitParameter = implicitParameters?.Contains(parameter.Key) == true;
 
-                            var parameterPurpose = toPersist ? ParameterPurpose.Persistence : ParameterPurpose.Volatile;
+                            var parameterPurpose = toPersist ? ParameterPurpose.Persistence : ParameterPurpose.Temporary;
 
                             if (implicitParameter)
                             {

@@ -9,7 +9,6 @@ namespace RenvoVio.Workflow.Core.Model
         SetActivity,
         SetState,
         Retry,
-        Reject,
-        NotSet = NotCorrect
+        Reject
     }
 }

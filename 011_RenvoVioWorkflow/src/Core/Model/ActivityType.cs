@@ -6,7 +6,6 @@ namespace RenvoVio.Workflow.Core.Model
     public enum ActivityType
     {
         Ordinary,
-        Inline,
-        Final = Ordinary
+        Inline
     }
 }

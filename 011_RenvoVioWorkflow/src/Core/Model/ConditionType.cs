@@ -8,7 +8,6 @@ namespace RenvoVio.Workflow.Core.Model
         Action,
         Always,
         Otherwise,
-        Expression,
-        Common = Action
+        Expression
     }
 }

@@ -7,8 +7,6 @@ namespace RenvoVio.Workflow.Core.Model
     {
         Temporary,
         Persistence,
-        System,
-        Volatile = Temporary,
-        Runtime = Temporary
+        System
     }
 }

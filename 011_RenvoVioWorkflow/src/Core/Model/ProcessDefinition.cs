@@ -866,7 +866,7 @@ namespace RenvoVio.Workflow.Core.Model
                         // The execution timeout is written only when it is set. Extra attributes
                         // depend on the type: RetryCount for Retry, NameForSet for SetActivity and
                         // SetState, and nothing for Reject.
-                        if (activity.ExecutionTimeout != null && activity.ExecutionTimeout.Type != ActivityTimeoutType.NotSet)
+                        if (activity.ExecutionTimeout != null && activity.ExecutionTimeout.Type != ActivityTimeoutType.NotCorrect)
                         {
                             var timeout = new XElement("ExecutionTimeout");
                             timeout.SetAttributeValue("Timer", activity.ExecutionTimeout.Timer);
@@ -888,7 +888,7 @@ namespace RenvoVio.Workflow.Core.Model
                             activityXe.Add(timeout);
                         }
                         
-                        if (activity.IdleTimeout != null && activity.IdleTimeout.Type != ActivityTimeoutType.NotSet)
+                        if (activity.IdleTimeout != null && activity.IdleTimeout.Type != ActivityTimeoutType.NotCorrect)
                         {
                             // A Retry idle timeout is never written. Only the other non-NotSet
                             // types are stored, and none of them store RetryCount.
@@ -910,7 +910,7 @@ namespace RenvoVio.Workflow.Core.Model
                                 // Null handlers and handlers of type NotSet are skipped. The
                                 // ExceptionsHandlers element is still added, even if every handler
                                 // is skipped and it ends up empty.
-                                if(handler == null || handler.Type == ActivityExceptionsHandlerType.NotSet)
+                                if(handler == null || handler.Type == ActivityExceptionsHandlerType.NotCorrect)
                                     continue;
 
                                 var hanlderXe = new XElement("ExceptionsHandler");
@@ -1071,7 +1071,7 @@ namespace RenvoVio.Workflow.Core.Model
                     if (transition.IsFork)
                     {
                         transitionXe.SetAttributeValue("IsFork", transition.IsFork);
-                        if (transition.SubprocessInOutDefinition != SubprocessInOutDefinition.None)
+                        if (transition.SubprocessInOutDefinition != SubprocessInOutDefinition.Auto)
                         {
                             transitionXe.SetAttributeValue("SubprocessInOutDefinition", transition.SubprocessInOutDefinition);
                         }

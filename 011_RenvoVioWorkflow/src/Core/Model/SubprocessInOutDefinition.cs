@@ -7,9 +7,6 @@ namespace RenvoVio.Workflow.Core.Model
     {
         Auto,
         Start,
-        Finalize,
-        None = Auto,
-        Vertical = Start,
-        Horizontal = Finalize
+        Finalize
     }
 }

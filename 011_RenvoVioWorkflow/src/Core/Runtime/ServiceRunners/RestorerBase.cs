@@ -246,7 +246,7 @@ namespace RenvoVio.Workflow.Core.Runtime.ServiceRunners
                 // A parameter is persisted only if its key appears in Persist. For example,
                 // parameters {A, B} with Persist [A] make A Persistence and B Runtime.
                 bool isPersist = restoreDecision.Persist.Any(x => x == parameter.Key);
-                var parameterPurpose = isPersist ? ParameterPurpose.Persistence : ParameterPurpose.Runtime;
+                var parameterPurpose = isPersist ? ParameterPurpose.Persistence : ParameterPurpose.Temporary;
                 processInstance.SetParameter(parameter.Key, parameter.Value, parameterPurpose);
             }
         }
