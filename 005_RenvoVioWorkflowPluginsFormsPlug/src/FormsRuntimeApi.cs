@@ -195,7 +195,7 @@ namespace RenvoVio.Workflow.Plugins.FormsPlugin
                 // Setting the status to Running locks the process against concurrent commands
                 // while the draft is read and replaced. runIfIdled is false, so an idled process
                 // is not started by this call.
-                await WorkflowRuntime.SetProcessNewStatusAsync(processInstance, ProcessStatus.Running, runIfIdled: false);
+                await WorkflowRuntime.SetProcessNewStatusAsync(processInstance, ProcessStatus.Running, suppressEvent: false);
 
                 try
                 {
@@ -279,7 +279,7 @@ namespace RenvoVio.Workflow.Plugins.FormsPlugin
             var unlockContext = new ProcessStatusUnlockContext(WorkflowRuntime, processInstance);
             try
             {
-                await WorkflowRuntime.SetProcessNewStatusAsync(processInstance, ProcessStatus.Running, runIfIdled: false);
+                await WorkflowRuntime.SetProcessNewStatusAsync(processInstance, ProcessStatus.Running, suppressEvent: false);
 
                 await processLoadContext.LoadAllParametersAsync();
 

@@ -96,9 +96,9 @@ namespace RenvoVio.Workflow.Plugins
             // back to false.
             var isPost = bool.Parse(GetParameterOrDefault<ParametersBasicPlugin>(parameters, ParametersBasicPlugin.Post, false.ToLowerCaseString(), false));
             var storeResponse = bool.Parse(GetParameterOrDefault<ParametersBasicPlugin>(parameters, ParametersBasicPlugin.StoreResponse, false.ToLowerCaseString(), false));
-            var username = GetParameterOrDefault<ParametersBasicPlugin>(parameters, ParametersBasicPlugin.Username, Empty);
-            var password = GetParameterOrDefault<ParametersBasicPlugin>(parameters, ParametersBasicPlugin.Password, Empty);
-            var headers = GetParameterOrDefault<ParametersBasicPlugin>(parameters, ParametersBasicPlugin.Headers, Empty);
+            var username = GetParameterOrDefault<ParametersBasicPlugin>(parameters, ParametersBasicPlugin.Username, string.Empty);
+            var password = GetParameterOrDefault<ParametersBasicPlugin>(parameters, ParametersBasicPlugin.Password, string.Empty);
+            var headers = GetParameterOrDefault<ParametersBasicPlugin>(parameters, ParametersBasicPlugin.Headers, string.Empty);
 
             // A new handler and client are built for each call and disposed at the end, so
             // credentials and headers never carry over between runs.
@@ -135,7 +135,7 @@ namespace RenvoVio.Workflow.Plugins
 
                     if (isPost)
                     {
-                        var postData = GetParameterOrDefault<ParametersBasicPlugin>(parameters, ParametersBasicPlugin.Parameters, Empty);
+                        var postData = GetParameterOrDefault<ParametersBasicPlugin>(parameters, ParametersBasicPlugin.Parameters, string.Empty);
 
                         // contenttype is required only for POST; GET never reads it.
                         var t = HelperEnum.GetValue<ContentTypeHeaderHTTP>(GetParameter<ParametersBasicPlugin>(parameters, ParametersBasicPlugin.ContentType));
@@ -342,7 +342,7 @@ namespace RenvoVio.Workflow.Plugins
         public virtual async Task ActionRemoveParameterAsync(ProcessInstance processInstance, WorkflowRuntime runtime, Dictionary<string, string> parameters, CancellationToken token)
         {
             // parametername defaults to an empty string, which is passed on for removal as it is.
-            var parameterName = GetParameterOrDefault<ParametersBasicPlugin>(parameters, ParametersBasicPlugin.ParameterName, Empty);
+            var parameterName = GetParameterOrDefault<ParametersBasicPlugin>(parameters, ParametersBasicPlugin.ParameterName, string.Empty);
             var forRootProcessParameter = bool.Parse(GetParameterOrDefault<ParametersBasicPlugin>(parameters, ParametersBasicPlugin.ForRootProcess, false.ToLowerCaseString(), false));
 
             // forrootprocess removes the stored value from the root process. Otherwise the value

@@ -232,6 +232,52 @@ namespace RenvoVio.Workflow.Plugins
                     }
                 }
             }
+
+            // The whole body is compared first; with ResultFieldName the answer is that JSON
+            // field's comparison instead, and a body that is not a JSON object is then an error.
+            async Task<bool> CheckResponse(HttpResponseMessage res)
+            {
+                var result = await res.Content.ReadAsStringAsync(token).ConfigureAwait(false);
+
+                if (storeResponse)
+                {
+                    await StoreResponse(result, processInstance, parameters).ConfigureAwait(false);
+                }
+
+                var requestResult = GetCompareResult(compareTypeEnum, result, resultFieldValue, separator);
+
+                try
+                {
+                    var json = JObject.Parse(result);
+                    if (!string.IsNullOrEmpty(resultFieldName))
+                    {
+                        if (!json.ContainsKey(resultFieldName))
+                        {
+                            throw new ArgumentException($"Response result dictionary not contains parameter with name \"{resultFieldName}\"");
+                        }
+
+                        requestResult = GetCompareResult(compareTypeEnum, (string)json.SelectToken(resultFieldName), resultFieldValue, separator);
+                    }
+
+                    // Each top-level field is also stored as a Temporary parameter of its own name.
+                    if (storeResponse)
+                    {
+                        foreach (var field in json)
+                        {
+                            await processInstance.SetParameterAsync(field.Key, field.Value, ParameterPurpose.Temporary).ConfigureAwait(false);
+                        }
+                    }
+                }
+                catch (JsonException)
+                {
+                    if (!string.IsNullOrEmpty(resultFieldName))
+                    {
+                        throw new ArgumentException("Response result is not dictionary");
+                    }
+                }
+
+                return requestResult;
+            }
         }
 
         public virtual async Task<bool> ConditionIsApproveCompleteAsync(ProcessInstance processInstance, WorkflowRuntime runtime,

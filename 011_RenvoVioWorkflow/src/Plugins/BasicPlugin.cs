@@ -36,8 +36,6 @@ namespace RenvoVio.Workflow.Plugins
         public GetPredefinedIdentitiesAsyncDelegate GetPredefinedIdentitiesAsync;
         public UpdateDocumentStateDelegate UpdateDocumentStateAsync;
 
-        public bool Setting_DontCompileExpressions { get; set; } = false;
-
         protected virtual void InitialActions()
         {
             Actions.Add(ActionsBasicPlugin.SetActivity, ActionAsyncSetActivity);
@@ -166,7 +164,7 @@ namespace RenvoVio.Workflow.Plugins
             if (usingExpression)
             {
                 var expressionManager = await ExpressionsUtils.GetExpressionManagerAsync(runtime, processInstance.ProcessScheme).ConfigureAwait(false);
-                valueProcessed = await expressionManager.CompileIfNotContainsAndInvokeAsync<object>(processInstance, value, false).ConfigureAwait(false);
+                valueProcessed = await expressionManager.CompileIfNotContainsAndInvokeAsync<object>(processInstance, value, false, ExpressionsInvoker.FunctionNameStatic).ConfigureAwait(false);
             }
             else
             {
@@ -325,7 +323,7 @@ namespace RenvoVio.Workflow.Plugins
                 if (usingExpression)
                 {
                     var expressionManager = await ExpressionsUtils.GetExpressionManagerAsync(runtime, processInstance.ProcessScheme).ConfigureAwait(false);
-                    valueProcessed = await expressionManager.CompileIfNotContainsAndInvokeAsync<object>(processInstance, param.Value, false).ConfigureAwait(false);
+                    valueProcessed = await expressionManager.CompileIfNotContainsAndInvokeAsync<object>(processInstance, param.Value, false, ExpressionsInvoker.FunctionNameStatic).ConfigureAwait(false);
                 }
 
                 string name = null;

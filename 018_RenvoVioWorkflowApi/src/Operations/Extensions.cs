@@ -46,7 +46,7 @@ internal static class Extensions
             .SetProcessNewStatusAsync(
                 processInstance,
                 ProcessStatus.Running,
-                unlockProcess: false)
+                suppressEvent: false)
             .ConfigureAwait(false);
 
         try

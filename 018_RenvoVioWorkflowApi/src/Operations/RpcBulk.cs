@@ -110,7 +110,7 @@ internal class RpcBulk: IOperationGroup
         if (!Converter.TryParseCulture(request.Culture, out var cultureInfo))
             return TypedResults.BadRequest(Error.BadRequest($"Invalid culture code: '{request.Culture}'"));
 
-        var result = Runtime.Bulk.GetAvailableCommandsAsync(request.ProcessIds, request.IdentityIds ?? new List<string>(), request.CommandNameFilter, cultureInfo: cultureInfo, conditionCheck: request.ConditionCheck, maxDegreeOfParallelism: request.MaxDegreeOfParallelism).ConfigureAwait(false);
+        var result = Runtime.Bulk.GetAvailableCommandsAsync(request.ProcessIds, request.IdentityIds ?? new List<string>(), request.CommandNameFilter, culture: cultureInfo, conditionCheck: request.ConditionCheck, maxDegreeOfParallelism: request.MaxDegreeOfParallelism).ConfigureAwait(false);
         return TypedResults.Ok((await result).ToDictionary(pair => pair.Key, pair => BulkTaskResult<List<WorkflowCommand>>.MapFromCoreModel(pair.Value, commands => commands is null ? null : commands.Select(command => new WorkflowCommand(command)).ToList())));
     }
 

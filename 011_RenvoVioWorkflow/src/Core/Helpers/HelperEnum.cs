@@ -284,7 +284,7 @@ namespace RenvoVio.Workflow.Core.Helpers
                 .Select(x => new DropdownValue(x)).ToList();
         }
 
-        public static List<DropdownValue> ToDropdownListWithout<TEnum>(List<TEnum> values, bool withoutDefault)
+        public static List<DropdownValue> ToDropdownListWithout<TEnum>(List<TEnum> values, bool withoutDefault = true)
             where TEnum : struct
         {
             return GetNamesWithout(values, withoutDefault).Select(x => new DropdownValue(x)).ToList();

@@ -87,6 +87,11 @@ namespace RenvoVio.Workflow.Core.Persistence
         Task SetProcessStatusAsync(Guid processId, ProcessStatus newStatus);
 
         /// <summary>
+        /// Returns the stored status of the process; throws StatusNotDefinedException when the process has no status record.
+        /// </summary>
+        Task<ProcessStatus> GetInstanceStatusAsync(Guid processId);
+
+        /// <summary>
         /// Sets the Initialized status, locked to this runtime.
         /// </summary>
         Task SetWorkflowInitializedAsync(ProcessInstance processInstance);
@@ -115,6 +120,36 @@ namespace RenvoVio.Workflow.Core.Persistence
         /// Returns the number of transition history records of the process.
         /// </summary>
         Task<int> GetProcessHistoryCountAsync(Guid processId);
+
+        /// <summary>
+        /// Returns the transition history records of the process in transition time order, one page when paging is given.
+        /// </summary>
+        Task<List<ProcessHistoryItem>> GetProcessHistoryAsync(Guid processId, Paging paging = null);
+
+        /// <summary>
+        /// True when the process record with the id exists.
+        /// </summary>
+        Task<bool> IsProcessExistsAsync(Guid processId);
+
+        /// <summary>
+        /// Returns the tree items (ids, parent, subprocess name, starting transition) of the root process and of every subprocess under it.
+        /// </summary>
+        Task<List<IProcessInstanceTreeItem>> GetProcessInstanceTreeAsync(Guid rootProcessId);
+
+        /// <summary>
+        /// Writes the scheme id of the instance to its process record, so the process runs on that scheme from now on.
+        /// </summary>
+        Task BindProcessToNewSchemeAsync(ProcessInstance processInstance);
+
+        /// <summary>
+        /// Deletes the process with its status, parameters, transition history, timers and inbox records; a missing process is ignored.
+        /// </summary>
+        Task DeleteProcessAsync(Guid processId);
+
+        /// <summary>
+        /// Deletes the processes with their statuses, parameters, transition history, timers and inbox records; missing processes are ignored.
+        /// </summary>
+        Task DeleteProcessAsync(Guid[] processIds);
 
         #endregion
 
@@ -294,6 +329,11 @@ namespace RenvoVio.Workflow.Core.Persistence
         /// Returns all designer schemes with their code and text.
         /// </summary>
         Task<List<SchemeItem>> GetSchemesAsync();
+
+        /// <summary>
+        /// Returns the codes of the designer schemes of the tenant; those without a tenant when tenantId is null.
+        /// </summary>
+        Task<List<string>> GetSchemeCodesAsync(string tenantId);
 
         #endregion
 

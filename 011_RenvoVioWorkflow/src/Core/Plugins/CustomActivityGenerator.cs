@@ -39,7 +39,7 @@ public sealed class CustomActivityGenerator
 
             // Wrapped in a function so the format is looked up when the designer asks for it, not
             // when the activity is built.
-            string? ParametersGetter()
+            List<CodeActionParameterDefinition> ParametersGetter()
             {
                 return _designerParameterFormatProvider.GetFormat(CodeActionType.Action, actionName);
             }

@@ -19,10 +19,15 @@ namespace RenvoVio.Workflow.Core.Runtime
     /// </summary>
     public sealed partial class WorkflowRuntime
     {
+        /// <summary>
+        /// The runtime starts as a single-server runtime with in-memory default settings; call
+        /// AsMultiServer to change that.
+        /// </summary>
         public WorkflowRuntime(Guid runtimeId)
         {
             Id = runtimeId.ToString();
             CodeAutocompleteProvider = new CodeAutocompleteProvider(() => Logger);
+            AsSingleServer();
         }
 
         /// <summary>
@@ -179,11 +184,63 @@ namespace RenvoVio.Workflow.Core.Runtime
         }
 
         /// <summary>
-        /// Replaces the timer manager. Null turns timer processing off in this runtime.
+        /// Replaces the timer manager chosen by AsSingleServer or AsMultiServer. Null turns timer
+        /// processing off in this runtime.
         /// </summary>
         public WorkflowRuntime WithTimerManager(ITimerManager timerManager)
         {
             TimerManager = timerManager;
+            return this;
+        }
+
+        /// <summary>
+        /// Single-server mode with the given settings, kept in memory; null uses the defaults.
+        /// </summary>
+        public WorkflowRuntime AsSingleServer(SingleServerSettings settings = null)
+        {
+            return AsSingleServer(new InMemorySingleServerSettingsSource(settings ?? new SingleServerSettings()));
+        }
+
+        /// <summary>
+        /// Single-server mode: this runtime alone restores processes and executes timers. The
+        /// runner refuses to start when multi-server runtimes use the same storage.
+        /// </summary>
+        public WorkflowRuntime AsSingleServer(ISingleServerSettingsSource settingsSource)
+        {
+            if (settingsSource == null)
+                throw new ArgumentNullException(nameof(settingsSource));
+
+            WorkflowServiceRunner = new SingleServerServiceRunner(this, settingsSource);
+            TimerManager = new SingleServerTimerManager(settingsSource);
+            return this;
+        }
+
+        /// <summary>
+        /// Multi-server mode with the given settings, kept in memory; null reads and stores the
+        /// settings as a global parameter in persistence, shared by all runtimes.
+        /// </summary>
+        public WorkflowRuntime AsMultiServer(MultiServerSettings settings = null)
+        {
+            return AsMultiServer(settings == null
+                ? new DefaultMultiServerSettingsSource(this)
+                : new InMemoryMultiServerSettingsSource(settings));
+        }
+
+        /// <summary>
+        /// Multi-server mode: runtimes over one storage share timers and restore each other's
+        /// processes. Needs the persistence provider, because the runner registers its alive and
+        /// service timers with the shutdown manager here.
+        /// </summary>
+        public WorkflowRuntime AsMultiServer(IMultiServerSettingsSource settingsSource)
+        {
+            if (settingsSource == null)
+                throw new ArgumentNullException(nameof(settingsSource));
+
+            if (ShutdownManager == null)
+                throw new InvalidOperationException($"Call {nameof(WithPersistenceProvider)} before {nameof(AsMultiServer)}.");
+
+            WorkflowServiceRunner = new MultiServerServiceRunner(this, settingsSource);
+            TimerManager = new MultiServerTimeManager(settingsSource);
             return this;
         }
     }

@@ -2,11 +2,11 @@ using System.Collections.Generic;
 using RenvoVio.Workflow.Core.Model;
 using RenvoVio.Workflow.Core.Runtime;
 
-namespace RenvoVio.Workflow.Core.Plugins.Other
+namespace RenvoVio.Workflow.Plugins.CustomWorkflowProviders
 {
     /// <summary>
     /// Blocking custom action run against a process instance, with named string parameters.
     /// </summary>
-    public delegate void  Action(ProcessInstance processInstance, WorkflowRuntime runtime, Dictionary<string, string> parameters);
+    public delegate void ActionDelegate(ProcessInstance processInstance, WorkflowRuntime runtime, Dictionary<string, string> parameters);
    
 }

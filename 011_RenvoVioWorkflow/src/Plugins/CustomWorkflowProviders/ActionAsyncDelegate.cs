@@ -4,12 +4,12 @@ using System.Threading.Tasks;
 using RenvoVio.Workflow.Core.Model;
 using RenvoVio.Workflow.Core.Runtime;
 
-namespace RenvoVio.Workflow.Core.Plugins.Other
+namespace RenvoVio.Workflow.Plugins.CustomWorkflowProviders
 {
     /// <summary>
-    /// Asynchronous counterpart of Action; the token lets the runtime cancel the returned task.
+    /// Asynchronous counterpart of ActionDelegate; the token lets the runtime cancel the returned task.
     /// </summary>
-    public delegate Task ActionAsync(ProcessInstance processInstance, WorkflowRuntime runtime,
+    public delegate Task ActionAsyncDelegate(ProcessInstance processInstance, WorkflowRuntime runtime,
         Dictionary<string, string> parameters, 
         CancellationToken token);
 }
