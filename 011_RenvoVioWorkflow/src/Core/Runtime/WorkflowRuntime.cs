@@ -120,6 +120,7 @@ namespace RenvoVio.Workflow.Core.Runtime
         public WorkflowRuntime WithPersistenceProvider(IPersistenceProvider persistenceProvider)
         {
             PersistenceProvider = persistenceProvider ?? throw new ArgumentNullException(nameof(persistenceProvider));
+            persistenceProvider.Init(this);
             ShutdownManager = new ShutdownManager(Id, this, persistenceProvider);
             return this;
         }
