@@ -514,6 +514,9 @@ namespace RenvoVio.Workflow.Core.Builder
                 return (false, errors, name);
             }
 
+            // The parser refuses a scheme over the licence limits, so one is not stored either.
+            License.Licensing.CheckSchemeRestrictions(pd);
+
             // A null inlined list is replaced with an empty one so the provider always receives a
             // list.
             await persistenceProvider.SaveSchemeAsync(schemeCode, pd.CanBeInlined, inlinedSchemeList ?? new List<string>(), parser.SerializeToString(pd), pd.Tags, tenantId).ConfigureAwait(false);
