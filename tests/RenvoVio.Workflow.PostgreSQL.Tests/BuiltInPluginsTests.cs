@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using netDumbster.smtp;
 using Newtonsoft.Json.Linq;
 using RenvoVio.Workflow.Core.Builder;
 using RenvoVio.Workflow.Core.Parser;
@@ -220,6 +221,39 @@ public class BuiltInPluginsTests : IClassFixture<PostgresFixture>
                 (method, path, (int)body["x"]!, (string)body["processId"]!, (string)body["scheme"]!));
             var instance = await runtime.GetProcessInstanceAndFillProcessParametersAsync(processId);
             Assert.Equal(("Done", "ok", 42), (instance.CurrentActivityName, instance.GetParameter<string>("Reply.status"), instance.GetParameter<int>("Reply.amount")));
+        });
+    }
+
+    [Fact]
+    public async Task SendEmailDeliversTheMessageWithTheSchemeAddressSubjectAndSubstitutedBody()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = SimpleSmtpServer.Start(port);
+        var mail = $"{{\"MailServer\":\"127.0.0.1\",\"MailServerPort\":\"{port}\",\"MailServerFrom\":\"flow@example.com\",\"MailServerSsl\":\"false\","
+            + "\"To\":\"boss@example.com\",\"Subject\":\"Order ready\",\"Body\":\"Dear @Customer, your order is ready.\"}";
+        var scheme = $"""
+            <Process Name="Mail">
+              <Parameters><Parameter Name="Customer" Type="String" Purpose="Persistence" /></Parameters>
+              <Activities>
+                <Activity Name="Send" State="Send" IsInitial="true" IsForSetState="true">{Act("SendEmail", mail)}</Activity>
+                <Activity Name="Done" State="Done" IsFinal="true" />
+              </Activities>
+              <Transitions>{Auto("Send", "Done", Always)}</Transitions>
+            </Process>
+            """;
+        await RunAsync(scheme, new IWorkflowPlugin[] { new BasicPlugin() }, async (runtime, code) =>
+        {
+            var processId = Guid.NewGuid();
+            await runtime.CreateInstanceAsync(new CreateInstanceParams(code, processId) { InitialProcessParameters = new() { ["Customer"] = "Ann" } });
+            for (var waited = 0; server.ReceivedEmailCount == 0 && waited < 10_000; waited += 100)
+                await Task.Delay(100);
+            var message = Assert.Single(server.ReceivedEmail);
+            Assert.Equal(("boss@example.com", "flow@example.com", "Order ready", "Dear Ann, your order is ready."),
+                (Assert.Single(message.ToAddresses).Address, message.FromAddress.Address, message.Headers["Subject"], message.MessageParts[0].BodyData.Trim()));
+            Assert.Equal("Done", await runtime.GetCurrentActivityNameAsync(processId));
         });
     }
 }
