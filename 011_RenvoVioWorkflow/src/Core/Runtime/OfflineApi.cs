@@ -104,18 +104,23 @@ public sealed class OfflineApi
     /// </summary>
     public async Task<List<CommandExecutionResult>> ExecuteSomeCommandsAsync(IEnumerable<Command> commands)
     {
-        var result = new List<CommandExecutionResult>();
+        // Each process's results come back in the caller's order of that process's commands, so
+        // they are put back at the positions of those commands. Matching by name alone would mix
+        // up the results of different processes that share command names.
+        var list = commands.ToList();
+        var result = new CommandExecutionResult[list.Count];
 
-        foreach (var processCommands in commands.GroupBy(command => command.ProcessId))
+        foreach (var processCommands in list.Select((command, index) => (command, index)).GroupBy(c => c.command.ProcessId))
         {
-            result.AddRange(await ExecuteSomeCommandsAsync(processCommands.Key, processCommands.ToArray()).ConfigureAwait(false));
+            var executed = await ExecuteSomeCommandsAsync(processCommands.Key, processCommands.Select(c => c.command).ToArray()).ConfigureAwait(false);
+            var k = 0;
+            foreach (var (_, index) in processCommands)
+            {
+                result[index] = executed[k++];
+            }
         }
 
-        // The commands are enumerated again here, so the sequence must give the same items in the
-        // same order on every pass.
-        SortAsBefore(ref result, commands);
-
-        return result;
+        return result.ToList();
     }
 
     public async Task<List<CommandExecutionResult>> ExecuteSomeCommandsAsync(Guid processId, IEnumerable<Command> commands)
@@ -123,10 +128,11 @@ public sealed class OfflineApi
         var isExecuteFailed = false;
         var result = new List<CommandExecutionResult>();
         // Commands run in DateTime order, the order in which they were recorded offline. Results
-        // are reordered afterwards.
-        var orderedCommands = commands.OrderBy(order => order.DateTime);
+        // are reordered afterwards by position, since a name may repeat.
+        var list = commands.ToList();
+        var order = Enumerable.Range(0, list.Count).OrderBy(i => list[i].DateTime).ToList();
 
-        foreach (var command in orderedCommands)
+        foreach (var command in order.Select(i => list[i]))
         {
             // After the first failure, every later command in this process is reported as failed
             // without being run.
@@ -170,28 +176,13 @@ public sealed class OfflineApi
             }
         }
 
-        SortAsBefore(ref result, commands);
-
-        return result;
-    }
-
-    /// <summary>
-    /// Reorders the results to match the order of the commands, matching by command name. When
-    /// names repeat, the k-th command with a name gets the k-th remaining result with that name.
-    /// Taking matched results out of the list stops one result from being used twice.
-    /// </summary>
-    private static void SortAsBefore(ref List<CommandExecutionResult> result, IEnumerable<Command> commands)
-    {
-        var sortedResult = new List<CommandExecutionResult>();
-
-        foreach (var command in commands)
+        // The i-th result belongs to the i-th command run and goes back to that command's position.
+        var sorted = new CommandExecutionResult[list.Count];
+        for (var i = 0; i < order.Count; i++)
         {
-            var r = result.Find(c => c.CommandName == command.Name);
-
-            sortedResult.Add(r);
-            result.Remove(r);
+            sorted[order[i]] = result[i];
         }
 
-        result = sortedResult;
+        return sorted.ToList();
     }
 }

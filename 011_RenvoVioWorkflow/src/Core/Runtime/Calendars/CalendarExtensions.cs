@@ -85,7 +85,9 @@ namespace RenvoVio.Workflow.Core.Runtime.Calendars
             {
                 while (!calendar.IsWorkday(result)) { result = GetNextDay(result, calendar); }
                 TimeSpan reductionToEndOfWorkDayTimeSpan = calendar.GetRestOfWorkday(result);
-                double TotalRestOfTheWorkingTime = reductionToEndOfWorkDayTimeSpan.TotalSeconds;
+                // After the end of the day's hours nothing of it is left; a negative rest would
+                // count the time past the end as working time.
+                double TotalRestOfTheWorkingTime = Math.Max(0, reductionToEndOfWorkDayTimeSpan.TotalSeconds);
                 double reductionTimeIntervalTotalMilliseconds = lastDayOfWorkingWeek.TotalSeconds;
                 // Positive means the interval runs past today's end of work and must continue on
                 // the next workday.
@@ -116,9 +118,10 @@ namespace RenvoVio.Workflow.Core.Runtime.Calendars
 
         private static DateTime GetNextDay(DateTime date, ICalendar calendar)
         {
-            // The next day starts at the calendar-wide start, not at any per-day start from a year
-            // entry.
-            return new DateTime(date.Year, date.Month, date.Day, calendar.StartOfWork.Hours, calendar.StartOfWork.Minutes, 0).AddDays(1);
+            // The next day starts at its own start of work: a day listed in a year entry keeps its
+            // own hours.
+            var nextDay = date.Date.AddDays(1);
+            return nextDay + calendar.GetStartOfWorkday(nextDay);
         }
 
         /// <summary>
