@@ -83,7 +83,7 @@ namespace RenvoVio.Workflow.PostgreSQL
             var rows = await SelectGlobalParametersAsync(scope.TenantId, scope.Type, sort, paging).ConfigureAwait(false);
 
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
-            await using var count = NewCommand(connection,
+            await using var count = CreateCommand(connection,
                 $"SELECT COUNT(*) FROM {WorkflowGlobalParameter.ObjectName} WHERE \"Type\" = @type AND \"TenantId\" IS NOT DISTINCT FROM @tenantId",
                 VarcharParameter("type", scope.Type),
                 VarcharParameter("tenantId", scope.TenantId));
@@ -126,7 +126,7 @@ namespace RenvoVio.Workflow.PostgreSQL
         private async Task<T> LoadGlobalParameterValueAsync<T>(string tenantId, string type, string name)
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
-            await using var command = NewCommand(connection,
+            await using var command = CreateCommand(connection,
                 $"SELECT \"Value\" FROM {WorkflowGlobalParameter.ObjectName} " +
                 "WHERE \"Type\" = @type AND \"Name\" = @name AND \"TenantId\" IS NOT DISTINCT FROM @tenantId LIMIT 1",
                 VarcharParameter("type", type),
@@ -161,7 +161,7 @@ namespace RenvoVio.Workflow.PostgreSQL
             }
 
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
-            await using var command = NewCommand(connection, sql, parameters.ToArray());
+            await using var command = CreateCommand(connection, sql, parameters.ToArray());
             await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
 
             var rows = new List<(string Name, string Value)>();
@@ -207,14 +207,14 @@ namespace RenvoVio.Workflow.PostgreSQL
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
             await using var transaction = await connection.BeginTransactionAsync().ConfigureAwait(false);
 
-            await using (var lockCommand = NewCommand(connection, "SELECT pg_advisory_xact_lock(hashtext(@lockKey))",
+            await using (var lockCommand = CreateCommand(connection, "SELECT pg_advisory_xact_lock(hashtext(@lockKey))",
                              TextParameter("lockKey", $"{WorkflowGlobalParameter.ObjectName}.{type}.{name}")))
             {
                 lockCommand.Transaction = transaction;
                 await lockCommand.ExecuteNonQueryAsync().ConfigureAwait(false);
             }
 
-            await using (var upsert = NewCommand(connection,
+            await using (var upsert = CreateCommand(connection,
                              $"WITH updated AS (UPDATE {WorkflowGlobalParameter.ObjectName} SET \"Value\" = @value " +
                              "WHERE \"Type\" = @type AND \"Name\" = @name AND \"TenantId\" IS NOT DISTINCT FROM @tenantId RETURNING 1) " +
                              $"INSERT INTO {WorkflowGlobalParameter.ObjectName} (\"Id\", \"Type\", \"Name\", \"Value\", \"TenantId\") " +
@@ -238,7 +238,7 @@ namespace RenvoVio.Workflow.PostgreSQL
         private async Task DeleteGlobalParameterRowsAsync(string tenantId, string type, string name)
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
-            await using var command = NewCommand(connection,
+            await using var command = CreateCommand(connection,
                 $"DELETE FROM {WorkflowGlobalParameter.ObjectName} WHERE \"Type\" = @type AND \"TenantId\" IS NOT DISTINCT FROM @tenantId" +
                 (name == null ? string.Empty : " AND \"Name\" = @name"),
                 VarcharParameter("type", type),

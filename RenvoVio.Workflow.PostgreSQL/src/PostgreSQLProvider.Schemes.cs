@@ -36,7 +36,7 @@ namespace RenvoVio.Workflow.PostgreSQL
         public async Task<SchemeDefinition<XElement>> GetProcessSchemeByProcessIdAsync(Guid processId)
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
-            await using var command = NewCommand(connection,
+            await using var command = CreateCommand(connection,
                 $"SELECT p.\"SchemeId\", s.\"Id\" AS \"StoredSchemeId\", s.\"SchemeCode\", s.\"Scheme\", s.\"IsObsolete\", s.\"RootSchemeCode\", s.\"RootSchemeId\", " +
                 $"s.\"AllowedActivities\", s.\"StartingTransition\", s.\"TenantId\" " +
                 $"FROM {WorkflowProcessInstance.ObjectName} p LEFT JOIN {WorkflowProcessScheme.ObjectName} s ON s.\"Id\" = p.\"SchemeId\" " +
@@ -86,7 +86,7 @@ namespace RenvoVio.Workflow.PostgreSQL
 
             // Saves of the same code wait for each other, so two runtimes that miss the scheme at
             // once store one version and both get it.
-            await using (var lockCommand = NewCommand(connection, "SELECT pg_advisory_xact_lock(hashtext(@lockKey))",
+            await using (var lockCommand = CreateCommand(connection, "SELECT pg_advisory_xact_lock(hashtext(@lockKey))",
                              TextParameter("lockKey", $"{WorkflowProcessScheme.ObjectName}.{scheme.SchemeCode}")))
             {
                 lockCommand.Transaction = transaction;
@@ -100,7 +100,7 @@ namespace RenvoVio.Workflow.PostgreSQL
 
             if (stored == null)
             {
-                await using var insert = NewCommand(connection,
+                await using var insert = CreateCommand(connection,
                     $"INSERT INTO {WorkflowProcessScheme.ObjectName} ({ProcessSchemeColumns}, \"DefiningParameters\", \"DefiningParametersHash\") " +
                     "VALUES (@id, @schemeCode, @scheme, @isObsolete, @rootSchemeCode, @rootSchemeId, @allowedActivities, @startingTransition, @tenantId, @definingParameters, @definingParametersHash)",
                     ProcessSchemeRowParameters(scheme));
@@ -118,7 +118,7 @@ namespace RenvoVio.Workflow.PostgreSQL
                 throw new ArgumentNullException(nameof(scheme));
 
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
-            await using var command = NewCommand(connection,
+            await using var command = CreateCommand(connection,
                 $"INSERT INTO {WorkflowProcessScheme.ObjectName} ({ProcessSchemeColumns}, \"DefiningParameters\", \"DefiningParametersHash\") " +
                 "VALUES (@id, @schemeCode, @scheme, @isObsolete, @rootSchemeCode, @rootSchemeId, @allowedActivities, @startingTransition, @tenantId, @definingParameters, @definingParametersHash) " +
                 "ON CONFLICT (\"Id\") DO UPDATE SET \"SchemeCode\" = EXCLUDED.\"SchemeCode\", \"Scheme\" = EXCLUDED.\"Scheme\", \"IsObsolete\" = EXCLUDED.\"IsObsolete\", " +
@@ -132,7 +132,7 @@ namespace RenvoVio.Workflow.PostgreSQL
         public async Task SetSchemeIsObsoleteAsync(string schemeCode, string tenantId)
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
-            await using var command = NewCommand(connection,
+            await using var command = CreateCommand(connection,
                 $"UPDATE {WorkflowProcessScheme.ObjectName} SET \"IsObsolete\" = TRUE " +
                 "WHERE (\"SchemeCode\" = @schemeCode OR \"RootSchemeCode\" = @schemeCode) AND \"TenantId\" IS NOT DISTINCT FROM @tenantId",
                 VarcharParameter("schemeCode", schemeCode),
@@ -147,7 +147,7 @@ namespace RenvoVio.Workflow.PostgreSQL
         public async Task<XElement> GetSchemeAsync(string code, string tenantId)
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
-            await using var command = NewCommand(connection,
+            await using var command = CreateCommand(connection,
                 $"SELECT \"Scheme\" FROM {WorkflowScheme.ObjectName} WHERE \"Code\" = @code AND \"TenantId\" IS NOT DISTINCT FROM @tenantId",
                 VarcharParameter("code", code),
                 VarcharParameter("tenantId", tenantId));
@@ -172,7 +172,7 @@ namespace RenvoVio.Workflow.PostgreSQL
         public async Task SaveSchemeAsync(string schemeCode, bool canBeInlined, List<string> inlinedSchemes, string scheme, List<string> tags, string tenantId)
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
-            await using var command = NewCommand(connection,
+            await using var command = CreateCommand(connection,
                 $"INSERT INTO {WorkflowScheme.ObjectName} (\"Code\", \"Scheme\", \"CanBeInlined\", \"InlinedSchemes\", \"Tags\", \"TenantId\") " +
                 "VALUES (@code, @scheme, @canBeInlined, @inlinedSchemes, @tags, @tenantId) " +
                 "ON CONFLICT (\"Code\") DO UPDATE SET \"Scheme\" = EXCLUDED.\"Scheme\", \"CanBeInlined\" = EXCLUDED.\"CanBeInlined\", " +
@@ -189,7 +189,7 @@ namespace RenvoVio.Workflow.PostgreSQL
         public async Task<List<SchemeItem>> GetSchemesAsync()
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
-            await using var command = NewCommand(connection,
+            await using var command = CreateCommand(connection,
                 $"SELECT \"Code\", \"Scheme\", \"CanBeInlined\", \"InlinedSchemes\", \"Tags\" FROM {WorkflowScheme.ObjectName} ORDER BY \"Code\"");
             await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
 
@@ -287,7 +287,7 @@ namespace RenvoVio.Workflow.PostgreSQL
 
             string scheme;
             string storedTags;
-            await using (var select = NewCommand(connection,
+            await using (var select = CreateCommand(connection,
                              $"SELECT \"Scheme\", \"Tags\" FROM {WorkflowScheme.ObjectName} WHERE \"Code\" = @code AND \"TenantId\" IS NOT DISTINCT FROM @tenantId FOR UPDATE",
                              VarcharParameter("code", schemeCode),
                              VarcharParameter("tenantId", tenantId)))
@@ -306,7 +306,7 @@ namespace RenvoVio.Workflow.PostgreSQL
             var newTags = TagHelper.PrepareTagsList(getNewTags(TagHelper.FromTagStringForDatabase(storedTags)));
             var newScheme = builder.ReplaceTagsInScheme(scheme, newTags);
 
-            await using (var update = NewCommand(connection,
+            await using (var update = CreateCommand(connection,
                              $"UPDATE {WorkflowScheme.ObjectName} SET \"Tags\" = @tags, \"Scheme\" = @scheme WHERE \"Code\" = @code",
                              TextParameter("tags", TagHelper.ToTagStringForDatabase(newTags)),
                              TextParameter("scheme", newScheme),
@@ -376,7 +376,7 @@ namespace RenvoVio.Workflow.PostgreSQL
         private async Task<SchemeDefinition<XElement>> SelectProcessSchemeAsync(NpgsqlConnection connection, NpgsqlTransaction transaction, string condition,
             params NpgsqlParameter[] parameters)
         {
-            await using var command = NewCommand(connection,
+            await using var command = CreateCommand(connection,
                 $"SELECT {ProcessSchemeColumns} FROM {WorkflowProcessScheme.ObjectName} WHERE {condition} ORDER BY \"IsObsolete\" LIMIT 1",
                 parameters);
             command.Transaction = transaction;
@@ -413,7 +413,7 @@ namespace RenvoVio.Workflow.PostgreSQL
         private async Task<List<string>> SelectSchemeCodesAsync(string condition, params NpgsqlParameter[] parameters)
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
-            await using var command = NewCommand(connection,
+            await using var command = CreateCommand(connection,
                 $"SELECT \"Code\" FROM {WorkflowScheme.ObjectName} WHERE \"TenantId\" IS NOT DISTINCT FROM @tenantId AND {condition} ORDER BY \"Code\"",
                 parameters);
             await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
@@ -430,13 +430,6 @@ namespace RenvoVio.Workflow.PostgreSQL
         private static List<string> FromJsonList(string value)
         {
             return string.IsNullOrEmpty(value) ? null : JsonConvert.DeserializeObject<List<string>>(value);
-        }
-
-        private NpgsqlCommand NewCommand(NpgsqlConnection connection, string sql, params NpgsqlParameter[] parameters)
-        {
-            var command = new NpgsqlCommand(sql, connection) { CommandTimeout = GlobalCommandTimeout };
-            command.Parameters.AddRange(parameters);
-            return command;
         }
 
         private static NpgsqlParameter VarcharParameter(string name, string value) =>
