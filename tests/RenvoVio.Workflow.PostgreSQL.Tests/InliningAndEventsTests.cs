@@ -15,8 +15,9 @@ using Xunit;
 namespace RenvoVio.Workflow.PostgreSQL.Tests;
 
 /// <summary>
-/// Scheme inlining (a template merged into a host scheme by SchemeInlineUtils and saved through the
-/// builder) and the activity- and status-changed events of the runtime, on the PostgreSQL provider.
+/// Scheme inlining (an inline activity expanded by the builder's InlineActivitiesStep, and a template
+/// merged into a host scheme by SchemeInlineUtils) and the activity- and status-changed events of the
+/// runtime, on the PostgreSQL provider.
 /// </summary>
 public class InliningAndEventsTests : IClassFixture<PostgresFixture>, IAsyncLifetime
 {
@@ -42,6 +43,11 @@ public class InliningAndEventsTests : IClassFixture<PostgresFixture>, IAsyncLife
     private static string Host(string parameterType, string extraActivity = "") => Scheme("Order",
         $"<Parameters><Parameter Name=\"Comment\" Type=\"{parameterType}\" Purpose=\"Persistence\" /></Parameters>" +
         $"<Activities><Activity Name=\"Draft\" State=\"Draft\" IsInitial=\"true\" />{extraActivity}</Activities>");
+
+    private static string InliningHost(string inlinedCode) => Scheme("Order",
+        "<Parameters><Parameter Name=\"Comment\" Type=\"String\" Purpose=\"Persistence\" /></Parameters>" +
+        $"<Activities><Activity Name=\"Draft\" State=\"Draft\" IsInitial=\"true\" /><Inline Name=\"Step\" SchemeCode=\"{inlinedCode}\" /></Activities>" +
+        "<Transitions>" + Move("ToStep", "Draft", "Step", null, null) + "</Transitions>");
 
     private static string Template(string name, int extraSteps = 0) => Scheme(name,
         "<Actors><Actor Name=\"Manager\" Rule=\"Anyone\" Value=\"\" /></Actors>" +
@@ -101,26 +107,31 @@ public class InliningAndEventsTests : IClassFixture<PostgresFixture>, IAsyncLife
     }
 
     [Fact]
-    public async Task InlinedTemplateRunsInTheHostAndIsRecordedAsInlined()
+    public async Task InlineActivityIsExpandedIntoTheHostAndIsRecordedAsInlined()
     {
-        var template = await SaveAndGetAsync("Approval", Template("Approval"));
-        var host = _builder.Parse(Host("String"));
+        await SaveAndGetAsync("Approval", Template("Approval"));
 
-        var (merged, errors) = SchemeInlineUtils.InlineTemplate(host, template);
-        ProcessDefinitionBuilder.WithMutableProcessDefinition(host).GetActivity("Draft", out var draft).GetActivity("Review", out var review)
-            .CreateTransition("ToReview", draft, review).Auto().Always();
-        var (saved, saveErrors, _) = await _builder.SaveProcessSchemeAsync("Order", host);
+        await SaveAndGetAsync("Order", InliningHost("Approval"));
 
-        Assert.True(merged, string.Join("; ", errors));
-        Assert.True(saved, string.Join("; ", saveErrors ?? new List<string>()));
         Assert.Equal(new[] { "Order" }, await _builder.GetRelatedByInliningSchemeCodesAsync("Approval"));
         Assert.Equal("Comment", Assert.Single((await _builder.GetInlinedSchemeParametersAsync())["Approval"]).Name);
-
         var processId = Guid.NewGuid();
         await _runtime.CreateInstanceAsync(new CreateInstanceParams("Order", processId));
-        Assert.Equal("Review", await _runtime.GetCurrentActivityNameAsync(processId));
+        Assert.Equal("Step_Approval_Review", await _runtime.GetCurrentActivityNameAsync(processId));
         Assert.True((await ExecuteAsync(processId, "Approve")).WasExecuted);
-        Assert.Equal(("Approved", "Finalized"), (await _runtime.GetCurrentActivityNameAsync(processId), (await _runtime.GetProcessStatusAsync(processId)).Name));
+        Assert.Equal(("Step_Approval_Approved", "Finalized"), (await _runtime.GetCurrentActivityNameAsync(processId), (await _runtime.GetProcessStatusAsync(processId)).Name));
+    }
+
+    [Fact]
+    public async Task InliningASchemeThatCanNotBeInlinedIsRefused()
+    {
+        await _provider.SaveSchemeAsync("Plain", false, null, Scheme("Plain", "<Activities><Activity Name=\"A\" IsInitial=\"true\" /></Activities>"), null, null);
+
+        var (saved, errors, step) = await _builder.SaveProcessSchemeAsync("Order", _builder.Parse(InliningHost("Plain")));
+
+        Assert.False(saved);
+        Assert.Equal(("InlineActivitiesStep", "Scheme Plain of inline activity Step can not be inlined"), (step, Assert.Single(errors)));
+        Assert.Empty(await _builder.GetRelatedByInliningSchemeCodesAsync("Plain"));
     }
 
     [Fact]

@@ -72,6 +72,8 @@ namespace RenvoVio.Workflow.Core.Builder
             Generator = generator;
             Parser = parser;
             SchemePersistenceProvider = schemePersistenceProvider;
+            // Default system step: inline activities are expanded before every other step.
+            AddSystemBuildStepAtTheEnd(new InlineActivitiesStep());
         }
 
         public async Task<ProcessDefinition> GetProcessSchemeAsync(Guid schemeId)
