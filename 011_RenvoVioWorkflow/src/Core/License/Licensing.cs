@@ -135,19 +135,6 @@ namespace RenvoVio.Workflow.Core.License
             CheckLimit(processDefinition.Name, "commands", processDefinition.Commands?.Count ?? 0, restrictions.MaxNumberOfCommands);
         }
 
-        /// <summary>
-        /// Throws LicenseException when a runtime would use more schemes (distinct root scheme
-        /// codes) than the licence in force allows. A negative limit means no limit.
-        /// </summary>
-        internal static void CheckNumberOfSchemes(int numberOfSchemes)
-        {
-            var max = CurrentRestrictions.MaxNumberOfSchemes;
-            if (max >= 0 && numberOfSchemes > max)
-            {
-                throw new LicenseException($"Maximum number of schemes for your license is {max}.");
-            }
-        }
-
         private static void CheckLimit(string schemeName, string items, int count, int max)
         {
             if (max >= 0 && count > max)

@@ -80,7 +80,9 @@ namespace RenvoVio.Workflow.Core.Runtime.Calendars
             restOfTheWorkingTime = TimeSpan.FromTicks(timeSpan.Ticks * days);
             // The TimeSpan constructor carries minutes over 59 into hours.
             lastDayOfWorkingWeek = new TimeSpan(0, hours + (int)Math.Floor(restOfTheWorkingTime.TotalHours), minutes + restOfTheWorkingTime.Minutes, 0);
-            result = startDateTime;
+            // Starting before the day's start of work counts from the start of work; the early gap
+            // is part of the interval.
+            result = difference.TotalMilliseconds < 0 ? startDateTime.Subtract(difference) : startDateTime;
             while (lastDayOfWorkingWeek.TotalSeconds > 0)
             {
                 while (!calendar.IsWorkday(result)) { result = GetNextDay(result, calendar); }
@@ -96,24 +98,12 @@ namespace RenvoVio.Workflow.Core.Runtime.Calendars
                 {
                     // Whole seconds only; fractions are rounded by Convert.ToInt32.
                     result = result.Add(new TimeSpan(0, 0, Convert.ToInt32(reductionTimeIntervalTotalMilliseconds)));
-                    restOfTheWorkingTime = result.Subtract(startDateTime);
-                    // Starting before the day's start of work adds the early gap back into the
-                    // result.
-                    if (difference.TotalMilliseconds < 0)
-                    {
-                        restOfTheWorkingTime = restOfTheWorkingTime.Add(difference.Negate());
-                    }
-                    return restOfTheWorkingTime;
+                    return result.Subtract(startDateTime);
                 }
                 else lastDayOfWorkingWeek = lastDayOfWorkingWeek.Subtract(new TimeSpan(0, 0, Convert.ToInt32(TotalRestOfTheWorkingTime)));
                 result = GetNextDay(result, calendar);
             }
-            restOfTheWorkingTime = result.Subtract(startDateTime);
-            if (difference.TotalMilliseconds < 0)
-            {
-                restOfTheWorkingTime = restOfTheWorkingTime.Add(difference.Negate());
-            }
-            return restOfTheWorkingTime;
+            return result.Subtract(startDateTime);
         }
 
         private static DateTime GetNextDay(DateTime date, ICalendar calendar)
