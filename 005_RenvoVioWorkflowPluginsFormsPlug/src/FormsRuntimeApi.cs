@@ -431,7 +431,7 @@ namespace RenvoVio.Workflow.Plugins.FormsPlugin
         internal async Task SetProcessFormsAsync(ProcessInstance processInstance, ProcessParameterForms processParameterForms)
         {
             await processInstance.SetParameterAsync(Settings.FormsProcessParameterName, processParameterForms, 
-                purpose: ParameterPurpose.Persistence);
+                purposeIfMissing: ParameterPurpose.Persistence);
         }
 
         /// <summary>
