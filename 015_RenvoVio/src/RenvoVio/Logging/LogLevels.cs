@@ -7,6 +7,8 @@ namespace RenvoVio.Logging
     {
         Debug = 0x01,
         Info = 0x02,
-        Error = 0x04
+        Error = 0x04,
+        Warn = 0x08,
+        Exception = 0x10
     }
 }
