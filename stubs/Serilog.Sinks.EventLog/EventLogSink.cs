@@ -1,7 +1,6 @@
 // A stand-in for the Serilog.Sinks.EventLog package (not served for net10.0): the sink behind
 // WriteTo.EventLog. The Windows event log exists only on Windows; elsewhere the caller never
 // adds this sink (EventLogChecker.CanUseEventLog).
-using System;
 using System.Diagnostics;
 using System.IO;
 using Serilog.Core;
@@ -21,9 +20,9 @@ namespace Serilog.Sinks.EventLog
 
         public EventLogSink(string source, string logName, ITextFormatter formatter)
         {
-            _source = source ?? throw new ArgumentNullException(nameof(source));
+            _source = source;
             _logName = logName;
-            _formatter = formatter ?? throw new ArgumentNullException(nameof(formatter));
+            _formatter = formatter;
         }
 
         public void Emit(LogEvent logEvent)

@@ -1,6 +1,5 @@
 // A stand-in for the Serilog.Sinks.EventLog package (not served for net10.0): only the
 // WriteTo.EventLog form that RenvoVio.Logging.SerilogInitializer calls. Compiled into 015.
-using System;
 using Serilog.Configuration;
 using Serilog.Formatting;
 using Serilog.Sinks.EventLog;
@@ -19,8 +18,6 @@ namespace Serilog
             string logName,
             ITextFormatter formatter)
         {
-            if (loggerConfiguration == null) throw new ArgumentNullException(nameof(loggerConfiguration));
-
             return loggerConfiguration.Sink(new EventLogSink(source, logName, formatter));
         }
     }
