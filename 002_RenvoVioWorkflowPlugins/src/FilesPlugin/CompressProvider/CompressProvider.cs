@@ -203,21 +203,21 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.CompressProvider
                 {
                     Name = HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.ArchivePath),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.ArchivePath), true),
-                    Type = ParameterType.String,
+                    Type = ParameterType.Text,
                     IsRequired = true
                 },
                 new CodeActionParameterDefinition()
                 {
                     Name = HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.DirectoryPath),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.DirectoryPath), true),
-                    Type = ParameterType.String,
+                    Type = ParameterType.Text,
                     IsRequired = true
                 },
                 new CodeActionParameterDefinition()
                 {
                     Name = HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.SubDirectory),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.SubDirectory), true),
-                    Type = ParameterType.Boolean,
+                    Type = ParameterType.Checkbox,
                     IsRequired = true,
                     DefaultValue = true.ToLowerCaseString()
                 },
@@ -225,7 +225,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.CompressProvider
                 {
                     Name = HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.MaskSubDirectories),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.MaskSubDirectories), true),
-                    Type = ParameterType.String,
+                    Type = ParameterType.Text,
                     IsRequired = true,
                     DefaultValue = defaultMask
                 },
@@ -233,7 +233,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.CompressProvider
                 {
                     Name = HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.MaskFiles),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.MaskFiles), true),
-                    Type = ParameterType.String,
+                    Type = ParameterType.Text,
                     IsRequired = true,
                     DefaultValue = defaultMask
                 },
@@ -241,7 +241,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.CompressProvider
                 {
                     Name =HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.ArchiveType),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.ArchiveType), true),
-                    Type = ParameterType.Enum,
+                    Type = ParameterType.Dropdown,
                     IsRequired = true,
                     DropdownValues = HelperEnum.ToDropdownList<HelperSharpZIPLib.ArchiveType>(true, HelperSharpZIPLib.ArchiveType.NotCorrect),
                     DefaultValue =  HelperEnum.GetName(HelperSharpZIPLib.ArchiveType.ZIP)
@@ -257,7 +257,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.CompressProvider
                 {
                     Name = HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.ArchivePath),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.ArchivePath), true),
-                    Type = ParameterType.String,
+                    Type = ParameterType.Text,
                     IsRequired = true
                 },
                 new CodeActionParameterDefinition()
@@ -265,14 +265,14 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.CompressProvider
                     Name = HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.FilesPaths),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.FilesPaths), true),
                     Comment = "Example: file path 1, file path 2",
-                    Type = ParameterType.ArrayString,
+                    Type = ParameterType.TextArea,
                     IsRequired = true
                 },
                 new CodeActionParameterDefinition()
                 {
                     Name = HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.MaskFiles),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.MaskFiles), true),
-                    Type = ParameterType.String,
+                    Type = ParameterType.Text,
                     IsRequired = true,
                     DefaultValue = defaultMask
                 },
@@ -280,7 +280,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.CompressProvider
                 {
                     Name = HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.ArchiveType),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.ArchiveType), true),
-                    Type = ParameterType.Enum,
+                    Type = ParameterType.Dropdown,
                     IsRequired = true,
                     DropdownValues = HelperEnum.ToDropdownList<HelperSharpZIPLib.ArchiveType>(true, HelperSharpZIPLib.ArchiveType.NotCorrect),
                     DefaultValue = HelperEnum.GetName(HelperSharpZIPLib.ArchiveType.ZIP)
@@ -296,21 +296,21 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.CompressProvider
                 {
                     Name = HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.ArchivePath),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.ArchivePath), true),
-                    Type = ParameterType.String,
+                    Type = ParameterType.Text,
                     IsRequired = true
                 },
                 new CodeActionParameterDefinition()
                 {
                     Name = HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.DirectoryPath),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.DirectoryPath), true),
-                    Type = ParameterType.String,
+                    Type = ParameterType.Text,
                     IsRequired = true
                 },
                 new CodeActionParameterDefinition()
                 {
                     Name =HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.ArchiveType),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForCompress>(ParametersForCompress.ArchiveType), true),
-                    Type = ParameterType.Enum,
+                    Type = ParameterType.Dropdown,
                     IsRequired = true,
                     DropdownValues = HelperEnum.ToDropdownList<HelperSharpZIPLib.ArchiveType>(true, HelperSharpZIPLib.ArchiveType.NotCorrect),
                     DefaultValue =  HelperEnum.GetName(HelperSharpZIPLib.ArchiveType.ZIP)

@@ -370,7 +370,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.DirectoryProvider
                     Name = HelperEnum.GetName<ActionsDirectoryProvider>(ActionsDirectoryProvider.DirectoryGetFiles),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ActionsDirectoryProvider>(ActionsDirectoryProvider.DirectoryGetFiles), true),
                     Comment = "Example: path 1 => parameter name 1; path 2, path 3, path 4  => parameter name 2",
-                    Type = ParameterType.Dictionary,
+                    Type = ParameterType.TextArea,
                     IsRequired = true,
                 },
                 new CodeActionParameterDefinition
@@ -379,7 +379,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.DirectoryProvider
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForDirectory>(ParametersForDirectory.ParameterPurpose), true),
                     Type = ParameterType.Dropdown,
                     IsRequired = true,
-                    DropdownValues = HelperEnum.ToDropdownList<ParameterPurpose>().Where(x => x.Name != HelperEnum.GetName(ParameterPurpose.System)).ToList(),
+                    DropdownValues = HelperEnum.ToDropdownList<ParameterPurpose>(false).Where(x => x.Name != HelperEnum.GetName(ParameterPurpose.System)).ToList(),
                     DefaultValue = HelperEnum.GetName(ParameterPurpose.Temporary),
                 },
                 new CodeActionParameterDefinition
@@ -433,7 +433,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.DirectoryProvider
                     Name = HelperEnum.GetName<ActionsDirectoryProvider>(ActionsDirectoryProvider.DirectoryGetDirectories),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ActionsDirectoryProvider>(ActionsDirectoryProvider.DirectoryGetDirectories), true),
                     Comment = "Example: path 1 => parameter name 1; path 2, path 3, path 4  => parameter name 2",
-                    Type = ParameterType.Dictionary,
+                    Type = ParameterType.TextArea,
                     IsRequired = true,
                 },
                 new CodeActionParameterDefinition
@@ -442,7 +442,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.DirectoryProvider
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName<ParametersForDirectory>(ParametersForDirectory.ParameterPurpose), true),
                     Type = ParameterType.Dropdown,
                     IsRequired = true,
-                    DropdownValues = HelperEnum.ToDropdownList<ParameterPurpose>().Where(x => x.Name != HelperEnum.GetName(ParameterPurpose.System)).ToList(),
+                    DropdownValues = HelperEnum.ToDropdownList<ParameterPurpose>(false).Where(x => x.Name != HelperEnum.GetName(ParameterPurpose.System)).ToList(),
                     DefaultValue = HelperEnum.GetName(ParameterPurpose.Temporary),
                 },
                 new CodeActionParameterDefinition

@@ -205,7 +205,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.FileProvider
         {
             return new List<CodeActionParameterDefinition>()
             {
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Path), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Path)), Type = ParameterType.String, IsRequired = true}
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Path), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Path)), Type = ParameterType.Text, IsRequired = true}
             };
         }
 
@@ -213,8 +213,8 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.FileProvider
         {
             return new List<CodeActionParameterDefinition>()
             {
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Path), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Path)), Type = ParameterType.String, IsRequired = true},
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.PathForMove), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.PathForMove)), Type = ParameterType.String, IsRequired = true}
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Path), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Path)), Type = ParameterType.Text, IsRequired = true},
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.PathForMove), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.PathForMove)), Type = ParameterType.Text, IsRequired = true}
             };
         }
 
@@ -222,8 +222,8 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.FileProvider
         {
             return new List<CodeActionParameterDefinition>()
             {
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Path), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Path)), Type = ParameterType.String, IsRequired = true},
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.PathForCopy), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.PathForCopy)), Type = ParameterType.String, IsRequired = true}
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Path), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Path)), Type = ParameterType.Text, IsRequired = true},
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.PathForCopy), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.PathForCopy)), Type = ParameterType.Text, IsRequired = true}
             };
         }
 
@@ -231,8 +231,8 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.FileProvider
         {
             return new List<CodeActionParameterDefinition>()
             {
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Path), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Path)), Type = ParameterType.String, IsRequired = true},
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.NewPath), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.NewPath)), Type = ParameterType.String, IsRequired = true}
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Path), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Path)), Type = ParameterType.Text, IsRequired = true},
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.NewPath), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.NewPath)), Type = ParameterType.Text, IsRequired = true}
             };
         }
 
@@ -240,10 +240,10 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.FileProvider
         {
             return new List<CodeActionParameterDefinition>()
             {
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Path), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Path)), Type = ParameterType.String, IsRequired = true},
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Text), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Text)), Type = ParameterType.MultilineString, IsRequired = true},
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.FileMode), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.FileMode)), Type = ParameterType.Dropdown, IsRequired = true, DropdownValues = HelperEnum.ToDropdownList<FileMode>(), DefaultValue = HelperEnum.GetName(FileMode.OpenOrCreate)},
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.FileAccess), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.FileAccess)), Type = ParameterType.Dropdown, IsRequired = true, DropdownValues = HelperEnum.ToDropdownList<FileAccess>(), DefaultValue = HelperEnum.GetName(FileAccess.Write)},
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Path), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Path)), Type = ParameterType.Text, IsRequired = true},
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Text), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Text)), Type = ParameterType.TextArea, IsRequired = true},
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.FileMode), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.FileMode)), Type = ParameterType.Dropdown, IsRequired = true, DropdownValues = HelperEnum.ToDropdownList<FileMode>(false), DefaultValue = HelperEnum.GetName(FileMode.OpenOrCreate)},
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.FileAccess), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.FileAccess)), Type = ParameterType.Dropdown, IsRequired = true, DropdownValues = HelperEnum.ToDropdownList<FileAccess>(false), DefaultValue = HelperEnum.GetName(FileAccess.Write)},
                 new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.FileShare), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.FileShare)), Type = ParameterType.Dropdown, IsRequired = true, DropdownValues = HelperEnum.ToDropdownList<FileShare>(false, FileShare.None), DefaultValue=HelperEnum.GetName(FileShare.None)}
             };
         }
@@ -252,14 +252,14 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.FileProvider
         {
             return new List<CodeActionParameterDefinition>()
             {
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Path), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Path)), Type = ParameterType.String, IsRequired = true},
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.ParameterName), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.ParameterName)), Type = ParameterType.String, IsRequired = true},
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.ParameterPurpose), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.ParameterPurpose)), Type = ParameterType.Dropdown, DropdownValues = HelperEnum.ToDropdownList<ParameterPurpose>().Where(x => x.Name != HelperEnum.GetName(ParameterPurpose.System)).ToList(), DefaultValue = HelperEnum.GetName(ParameterPurpose.Temporary), IsRequired = true},
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Path), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Path)), Type = ParameterType.Text, IsRequired = true},
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.ParameterName), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.ParameterName)), Type = ParameterType.Text, IsRequired = true},
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.ParameterPurpose), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.ParameterPurpose)), Type = ParameterType.Dropdown, DropdownValues = HelperEnum.ToDropdownList<ParameterPurpose>(false).Where(x => x.Name != HelperEnum.GetName(ParameterPurpose.System)).ToList(), DefaultValue = HelperEnum.GetName(ParameterPurpose.Temporary), IsRequired = true},
                 new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.ParameterType), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.ParameterType)), Type = ParameterType.Dropdown, DropdownValues = HelperEnum.ToDropdownList<FileTypeForRead>(true, FileTypeForRead.NotCorrect), DefaultValue = HelperEnum.GetName(FileTypeForRead.String), IsRequired = true},
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.FileMode), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.FileMode)), Type = ParameterType.Dropdown, DropdownValues = HelperEnum.ToDropdownList<FileMode>(), DefaultValue = HelperEnum.GetName(FileMode.Open), IsRequired = true},
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.FileAccess), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.FileAccess)), Type = ParameterType.Dropdown, DropdownValues = HelperEnum.ToDropdownList<FileAccess>(), DefaultValue = HelperEnum.GetName(FileAccess.Read), IsRequired = true},
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.FileMode), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.FileMode)), Type = ParameterType.Dropdown, DropdownValues = HelperEnum.ToDropdownList<FileMode>(false), DefaultValue = HelperEnum.GetName(FileMode.Open), IsRequired = true},
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.FileAccess), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.FileAccess)), Type = ParameterType.Dropdown, DropdownValues = HelperEnum.ToDropdownList<FileAccess>(false), DefaultValue = HelperEnum.GetName(FileAccess.Read), IsRequired = true},
                 new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.FileShare), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.FileShare)), Type = ParameterType.Dropdown, DropdownValues = HelperEnum.ToDropdownList<FileShare>(false, FileShare.None), DefaultValue = HelperEnum.GetName(FileShare.None), IsRequired = true},
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.BufferSize), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.BufferSize)), Type = ParameterType.Int, DefaultValue = bufferSize.ToString(), IsRequired = true}
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.BufferSize), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.BufferSize)), Type = ParameterType.Number, DefaultValue = bufferSize.ToString(), IsRequired = true}
             };
         }
 
@@ -267,7 +267,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.FileProvider
         {
             return new List<CodeActionParameterDefinition>()
             {
-                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Path), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Path)), Type = ParameterType.String, IsRequired = true}
+                new CodeActionParameterDefinition() {Name = HelperEnum.GetName(ParametersFileProvider.Path), Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersFileProvider.Path)), Type = ParameterType.Text, IsRequired = true}
             };
         }
     }

@@ -245,19 +245,19 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.ListFilesProvider
             // The seed is the identity of the chosen operator: true for AND, false for OR, so an
             // empty list gives true under AND and false under OR; any other concatenation value
             // leaves it false.
-            bool result = conditionConcatenation == ConcatenationType.AND;
+            bool result = conditionConcatenation == ConcatenationType.And;
 
             foreach (var path in filePathes)
             {
                 switch (conditionConcatenation)
                 {
-                    case ConcatenationType.AND:
+                    case ConcatenationType.And:
                         // Short-circuiting means once a file is missing under AND, later paths are
                         // not checked on disk.
                         result = result && File.Exists(path);
                         break;
 
-                    case ConcatenationType.OR:
+                    case ConcatenationType.Or:
                         // Under OR, checks stop hitting the disk after the first file found.
                         result = result || File.Exists(path);
                         break;
@@ -296,7 +296,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.ListFilesProvider
                     Name = HelperEnum.GetName(ActionsListFilesProvider.FilesListDelete),
                     Comment = "Example: file path 1, file path 2",
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ActionsListFilesProvider.FilesListDelete)),
-                    Type = ParameterType.MultilineString,
+                    Type = ParameterType.TextArea,
                     IsRequired = true
                 },
             };
@@ -309,7 +309,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.ListFilesProvider
                     Name = HelperEnum.GetName(ActionsListFilesProvider.FilesListMove),
                     Comment = "Example: file path 1 => path for move 1, file path 2 => path for move 2",
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ActionsListFilesProvider.FilesListMove)),
-                    Type = ParameterType.MultilineString,
+                    Type = ParameterType.TextArea,
                     IsRequired = true
                 },
             };
@@ -322,7 +322,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.ListFilesProvider
                     Name = HelperEnum.GetName(ActionsListFilesProvider.FilesListCopy),
                     Comment = "Example: file path 1 => path for copy 1, filePath2 => path for copy 2",
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ActionsListFilesProvider.FilesListCopy)),
-                    Type = ParameterType.MultilineString,
+                    Type = ParameterType.TextArea,
                     IsRequired = true
                 },
             };
@@ -335,7 +335,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.ListFilesProvider
                     Name = HelperEnum.GetName(ActionsListFilesProvider.FilesListRename),
                     Comment = "Example: file path 1 => file new path 1, file path 2 => file new path 2",
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ActionsListFilesProvider.FilesListRename)),
-                    Type = ParameterType.MultilineString,
+                    Type = ParameterType.TextArea,
                     IsRequired = true
                 },
             };
@@ -348,15 +348,15 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.ListFilesProvider
                     Name = HelperEnum.GetName(ActionsAsyncListFilesProvider.FilesListRead),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ActionsAsyncListFilesProvider.FilesListRead)),
                     Comment = "Example: file path 1 => parameter name 1; file path 2, file path 3, file path 4 => parameter name 2",
-                    Type = ParameterType.MultilineString,
+                    Type = ParameterType.TextArea,
                     IsRequired = true
                 },
                 new CodeActionParameterDefinition() {
                     Name = HelperEnum.GetName(ParametersListFilesProvider.ParameterPurpose),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersListFilesProvider.ParameterPurpose)),
-                    Type = ParameterType.Enum,
+                    Type = ParameterType.Dropdown,
                     IsRequired = true,
-                    DropdownValues = HelperEnum.ToDropdownList<ParameterPurpose>()
+                    DropdownValues = HelperEnum.ToDropdownList<ParameterPurpose>(false)
                         .Where(x => x.Name != HelperEnum.GetName(ParameterPurpose.System))
                         .ToList(),
                     DefaultValue = HelperEnum.GetName(ParameterPurpose.Temporary)
@@ -364,7 +364,7 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.ListFilesProvider
                 new CodeActionParameterDefinition() {
                     Name = HelperEnum.GetName(ParametersListFilesProvider.WriteFilesContentAs),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersListFilesProvider.WriteFilesContentAs)),
-                    Type = ParameterType.Enum,
+                    Type = ParameterType.Dropdown,
                     IsRequired = true,
                     Comment="Format for save content of files in parameter",
                     DropdownValues = HelperEnum.ToDropdownList<WriteFilesContentAs>(true),
@@ -374,14 +374,14 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.ListFilesProvider
                     Name = ParametersListFilesProvider.Separator.Name(),
                     Title = HelperParser.CamelCasingToPhrase(ParametersListFilesProvider.Separator.Name()),
                     Comment="Separator for join content of files in string",
-                    Type = ParameterType.String,
+                    Type = ParameterType.Text,
                     IsRequired = true,
                     DefaultValue = "|"
                 },
                 new CodeActionParameterDefinition() {
                     Name = HelperEnum.GetName(ParametersListFilesProvider.IdentifyByFullName),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersListFilesProvider.IdentifyByFullName)),
-                    Type = ParameterType.Bool,
+                    Type = ParameterType.Checkbox,
                     Comment="If your files have unique names, off this parameter for get simple names in dictionary. ",
                     IsRequired = true,
                     DefaultValue = true.ToLowerCaseString()
@@ -389,33 +389,33 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.ListFilesProvider
                 new CodeActionParameterDefinition() {
                     Name = HelperEnum.GetName(ParametersListFilesProvider.ParameterType),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersListFilesProvider.ParameterType)),
-                    Type = ParameterType.Enum,
+                    Type = ParameterType.Dropdown,
                     IsRequired = true,
-                    DropdownValues = HelperEnum.ToDropdownList<FilesListTypeForRead>(),
+                    DropdownValues = HelperEnum.ToDropdownList<FilesListTypeForRead>(false),
                     DefaultValue = HelperEnum.GetName(FilesListTypeForRead.String)
                 },
                 new CodeActionParameterDefinition() {
                     Name = HelperEnum.GetName(ParametersListFilesProvider.ListFilesMode),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersListFilesProvider.ListFilesMode)),
-                    Type = ParameterType.Enum,
+                    Type = ParameterType.Dropdown,
                     IsRequired = true,
-                    DropdownValues = HelperEnum.ToDropdownList<FileMode>(),
+                    DropdownValues = HelperEnum.ToDropdownList<FileMode>(false),
                     DefaultValue = HelperEnum.GetName(FileMode.Open)
                 },
                 new CodeActionParameterDefinition() {
                     Name = HelperEnum.GetName(ParametersListFilesProvider.ListFilesAccess),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersListFilesProvider.ListFilesAccess)),
-                    Type = ParameterType.Enum,
+                    Type = ParameterType.Dropdown,
                     IsRequired = true,
-                    DropdownValues = HelperEnum.ToDropdownList<FileAccess>(),
+                    DropdownValues = HelperEnum.ToDropdownList<FileAccess>(false),
                     DefaultValue = HelperEnum.GetName(FileAccess.Read)
                 },
                 new CodeActionParameterDefinition() {
                     Name = HelperEnum.GetName(ParametersListFilesProvider.ListFilesShare),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersListFilesProvider.ListFilesShare)),
-                    Type = ParameterType.Enum,
+                    Type = ParameterType.Dropdown,
                     IsRequired = true,
-                    DropdownValues = HelperEnum.ToDropdownList<FileShare>(),
+                    DropdownValues = HelperEnum.ToDropdownList<FileShare>(false),
                     DefaultValue = HelperEnum.GetName(FileShare.None)
                 },
                 new CodeActionParameterDefinition() {
@@ -435,16 +435,16 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.ListFilesProvider
                     Name = HelperEnum.GetName(ConditionsListFilesProvider.FilesListExists),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ConditionsListFilesProvider.FilesListExists)),
                     Comment = "Example: file path 1, file path 2",
-                    Type = ParameterType.MultilineString,
+                    Type = ParameterType.TextArea,
                     IsRequired = true
                 },
                 new CodeActionParameterDefinition() {
                     Name = HelperEnum.GetName(ParametersListFilesProvider.Concatenation),
                     Title = HelperParser.CamelCasingToPhrase(HelperEnum.GetName(ParametersListFilesProvider.Concatenation)),
-                    Type = ParameterType.Enum,
+                    Type = ParameterType.Dropdown,
                     IsRequired = true,
-                    DropdownValues = HelperEnum.ToDropdownList<ConcatenationType>(),
-                    DefaultValue = HelperEnum.GetName(ConcatenationType.AND)
+                    DropdownValues = HelperEnum.ToDropdownList<ConcatenationType>(false),
+                    DefaultValue = HelperEnum.GetName(ConcatenationType.And)
                 },
             };
         }

@@ -34,7 +34,7 @@ namespace RenvoVio.Workflow.FilesPlugin.SFTPProvider
             {
                 return this.Port == PortDefault
                     ? new FtpClient(Host, Username, Password)
-                    : new FtpClient(Host, Port, Username, Password);
+                    : new FtpClient(Host, Username, Password, Port);
             }
 
             return new FtpClient(Host);
