@@ -5,8 +5,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using FubarDev.FtpServer;
+using FubarDev.FtpServer.FileSystem.DotNet;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using RenvoVio.Workflow.Core.Builder;
 using RenvoVio.Workflow.Core.Parser;
@@ -129,6 +133,76 @@ public class FilePluginTests : IClassFixture<PostgresFixture>, IDisposable
             Assert.Equal(("alpha", "beta"), (File.ReadAllText(At("unzipped/data/a.txt")), File.ReadAllText(At("unzipped/data/sub/b.txt"))));
             Assert.Equal(("alpha", "beta"), (File.ReadAllText(At("untarred/a.txt")), File.ReadAllText(At("untarred/sub/b.txt"))));
             Assert.Equal(("alpha", "beta"), (File.ReadAllText(At("flat/a.txt")), File.ReadAllText(At("flat/b.txt"))));
+        });
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    [Fact]
+    public async Task FilesAndFoldersGoUpToAnFtpServerAndComeBack()
+    {
+        var port = FreePort();
+        Directory.CreateDirectory(At("server"));
+        Directory.CreateDirectory(At("local/folder/sub"));
+        File.WriteAllText(At("local/report.txt"), "report");
+        File.WriteAllText(At("local/folder/sub/c.txt"), "gamma");
+        var services = new ServiceCollection().AddLogging()
+            .Configure<FtpServerOptions>(o => { o.ServerAddress = "127.0.0.1"; o.Port = port; })
+            .Configure<DotNetFileSystemOptions>(o => o.RootPath = At("server"))
+            .AddFtpServer(builder => builder.UseDotNetFileSystem().EnableAnonymousAuthentication());
+        await using var serviceProvider = services.BuildServiceProvider();
+        var server = serviceProvider.GetRequiredService<IFtpServerHost>();
+        await server.StartAsync(CancellationToken.None);
+        object Ftp(string local, string remote) => new { Protocol = "FTP", Host = "127.0.0.1", Port = port.ToString(), Username = "anonymous",
+            Password = "flow@example.com", LocalPath = At(local), RemotePath = remote };
+        var scheme = Chain("Ftp",
+            ("Upload", new (string, object)[] { ("FileUpload", Ftp("local/report.txt", "/report.txt")), ("DirectoryUpload", Ftp("local/folder", "/folder")) }),
+            ("Download", new (string, object)[] { ("FileDownload", Ftp("back/report.txt", "/report.txt")), ("DirectoryDownload", Ftp("back/folder", "/folder")) }));
+        try
+        {
+            await RunAsync(scheme, async (runtime, code) =>
+            {
+                var processId = Guid.NewGuid();
+                await runtime.CreateInstanceAsync(code, processId);
+                Assert.Equal("Done", await runtime.GetCurrentActivityNameAsync(processId));
+                Assert.Equal(("report", "gamma"), (File.ReadAllText(At("server/report.txt")), File.ReadAllText(At("server/folder/sub/c.txt"))));
+                Assert.Equal(("report", "gamma"), (File.ReadAllText(At("back/report.txt")), File.ReadAllText(At("back/folder/sub/c.txt"))));
+            });
+        }
+        finally { await server.StopAsync(CancellationToken.None); }
+    }
+
+    [Fact]
+    public async Task FileDownloadOverHttpSavesTheServedContent()
+    {
+        var port = FreePort();
+        using var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        listener.Start();
+        var served = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes("price list"));
+            context.Response.Close();
+            return context.Request.Url!.AbsolutePath;
+        });
+        var scheme = Chain("Http", ("Fetch", new (string, object)[]
+        {
+            ("FileDownload", new { Protocol = "HTTP", URL = $"http://127.0.0.1:{port}/files/prices.txt", LocalPath = At("prices.txt") }),
+        }));
+        await RunAsync(scheme, async (runtime, code) =>
+        {
+            var processId = Guid.NewGuid();
+            await runtime.CreateInstanceAsync(code, processId);
+            Assert.Equal("/files/prices.txt", await served.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal("Done", await runtime.GetCurrentActivityNameAsync(processId));
+            Assert.Equal("price list", File.ReadAllText(At("prices.txt")));
         });
     }
 }
