@@ -13,8 +13,8 @@ using FubarDev.FtpServer.FileSystem.DotNet;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using RenvoVio.Workflow.Core.Builder;
+using RenvoVio.Workflow.Core.Fault;
 using RenvoVio.Workflow.Core.Parser;
-using RenvoVio.Workflow.Core.Persistence;
 using RenvoVio.Workflow.Core.Runtime;
 using RenvoVio.Workflow.PostgreSQL.Tests;
 using Xunit;
@@ -203,6 +203,56 @@ public class FilePluginTests : IClassFixture<PostgresFixture>, IDisposable
             Assert.Equal("/files/prices.txt", await served.WaitAsync(TimeSpan.FromSeconds(10)));
             Assert.Equal("Done", await runtime.GetCurrentActivityNameAsync(processId));
             Assert.Equal("price list", File.ReadAllText(At("prices.txt")));
+        });
+    }
+
+    [Fact]
+    public async Task CopyOfAMissingFileFailsTheProcessAtThatStep()
+    {
+        var scheme = Chain("Missing", ("Copy", new (string, object)[] { ("FileCopy", new { Path = At("absent.txt"), PathForCopy = At("copy.txt") }) }));
+        await RunAsync(scheme, async (runtime, code) =>
+        {
+            var errors = new List<Exception>();
+            runtime.OnWorkflowErrorAsync += (_, e, _) => { errors.Add(e.Exception); return Task.CompletedTask; };
+            var processId = Guid.NewGuid();
+            await Assert.ThrowsAsync<ProcessExecutionException>(() => runtime.CreateInstanceAsync(code, processId));
+            Assert.IsType<FileNotFoundException>(Assert.Single(errors));
+            Assert.Equal("Copy", await runtime.GetCurrentActivityNameAsync(processId));
+            Assert.False(File.Exists(At("copy.txt")));
+        });
+    }
+
+    [Fact]
+    public async Task FilesListExistsJoinsTheChecksWithAndOrOr()
+    {
+        var files = $"{At("x.txt")}, {At("y.txt")}";
+        var scheme = $"""
+            <Process Name="Exists">
+              <Activities>
+                <Activity Name="Check" State="Check" IsInitial="true" />
+                <Activity Name="All" State="All" IsFinal="true" />
+                <Activity Name="Some" State="Some" IsFinal="true" />
+                <Activity Name="None" State="None" IsFinal="true" />
+              </Activities>
+              <Transitions>
+                {Auto("Check", "All", If("FilesListExists", new { FilesListExists = files, Concatenation = "And" }))}
+                {Auto("Check", "Some", If("FilesListExists", new { FilesListExists = files, Concatenation = "Or" }))}
+                {Auto("Check", "None", Otherwise)}
+              </Transitions>
+            </Process>
+            """;
+        await RunAsync(scheme, async (runtime, code) =>
+        {
+            foreach (var (present, expected) in new[] { (new[] { "x.txt", "y.txt" }, "All"), (new[] { "y.txt" }, "Some"), (new string[0], "None") })
+            {
+                foreach (var name in new[] { "x.txt", "y.txt" })
+                    File.Delete(At(name));
+                foreach (var name in present)
+                    File.WriteAllText(At(name), name);
+                var processId = Guid.NewGuid();
+                await runtime.CreateInstanceAsync(code, processId);
+                Assert.Equal(expected, await runtime.GetCurrentActivityNameAsync(processId));
+            }
         });
     }
 }
