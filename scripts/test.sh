@@ -1,13 +1,17 @@
 #!/usr/bin/env bash
-# Builds and tests the solution: installs what is missing (PostgreSQL) with apt-get, starts it on
-# loopback, creates the test database and user, exports their connection string and runs the tests.
+# Builds and tests the solution: installs what is missing (PostgreSQL, MariaDB) with apt-get, starts
+# them on loopback, creates the test databases and users, exports their connection strings and runs
+# the tests.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export DEBIAN_FRONTEND=noninteractive DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
-if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
+missing=()
+ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1 || missing+=(postgresql)
+command -v mariadbd >/dev/null 2>&1 || missing+=(mariadb-server)
+if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -qq
-  apt-get install -y -qq postgresql >/dev/null
+  apt-get install -y -qq "${missing[@]}" >/dev/null
 fi
 
 # the newest installed server; its cluster listens on localhost only (Debian's default)
@@ -35,6 +39,28 @@ if [ -z "$(psql_admin -tAc "SELECT 1 FROM pg_database WHERE datname = 'workflow_
 fi
 
 export WORKFLOW_TEST_POSTGRES="Host=127.0.0.1;Port=$pgport;Database=workflow_test;Username=workflow_test;Password=workflow_test"
+
+# MariaDB: no service manager here, so the server is started directly, on loopback only; root logs
+# in through the socket (Debian's unix_socket authentication).
+if ! mariadb-admin --protocol=socket ping >/dev/null 2>&1; then
+  [ -d /var/lib/mysql/mysql ] || mariadb-install-db --user=mysql --datadir=/var/lib/mysql >/dev/null
+  install -d -o mysql -g mysql /run/mysqld
+  setsid nohup mariadbd --user=mysql --bind-address=127.0.0.1 --port=3306 >/var/log/mariadbd-test.log 2>&1 < /dev/null &
+  for _ in $(seq 1 30); do
+    mariadb-admin --protocol=socket ping >/dev/null 2>&1 && break
+    sleep 1
+  done
+fi
+# the tests create a database of their own per test class, named workflow_test_...
+mariadb --protocol=socket -u root <<'SQL'
+CREATE DATABASE IF NOT EXISTS workflow_test;
+CREATE USER IF NOT EXISTS 'workflow_test'@'127.0.0.1' IDENTIFIED BY 'workflow_test';
+CREATE USER IF NOT EXISTS 'workflow_test'@'localhost' IDENTIFIED BY 'workflow_test';
+GRANT ALL PRIVILEGES ON `workflow\_test%`.* TO 'workflow_test'@'127.0.0.1';
+GRANT ALL PRIVILEGES ON `workflow\_test%`.* TO 'workflow_test'@'localhost';
+SQL
+
+export WORKFLOW_TEST_MYSQL="Server=127.0.0.1;Port=3306;Database=workflow_test;User ID=workflow_test;Password=workflow_test"
 
 dotnet build RenvoVio.Workflow.sln -nologo -v q -clp:NoSummary
 dotnet test RenvoVio.Workflow.sln -nologo --no-build
