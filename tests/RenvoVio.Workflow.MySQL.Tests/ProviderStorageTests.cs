@@ -59,18 +59,20 @@ public class ProviderStorageTests : IClassFixture<MySqlFixture>
     }
 
     [Fact]
-    public async Task PersistedParametersAreSavedUpdatedAndDeletedByANullValue()
+    public async Task PersistedParametersAreSavedByCaseSensitiveNameUpdatedAndDeletedByANullValue()
     {
         var created = NewInstance(Guid.NewGuid());
         await _provider.InitializeProcessAsync(created);
         await Assert.ThrowsAsync<ProcessAlredyExistsException>(() => _provider.InitializeProcessAsync(created));
         await created.SetParameterAsync("Amount", 5, ParameterPurpose.Persistence);
         await created.SetParameterAsync("Note", "first", ParameterPurpose.Persistence);
+        await created.SetParameterAsync("note", "apart", ParameterPurpose.Persistence);
         await _provider.SavePersistenceParametersAsync(created);
 
         var loaded = NewInstance(created.ProcessId);
         await _provider.FillProcessParametersAsync(loaded);
-        Assert.Equal((5L, "first", "Draft"), (loaded.GetParameter<long>("Amount"), loaded.GetParameter<string>("Note"), loaded.CurrentActivityName));
+        Assert.Equal((5L, "first", "apart", "Draft"),
+            (loaded.GetParameter<long>("Amount"), loaded.GetParameter<string>("Note"), loaded.GetParameter<string>("note"), loaded.CurrentActivityName));
         await loaded.SetParameterAsync("Amount", 7);
         loaded.RemoveParameter("Note");
         await _provider.SavePersistenceParameterAsync(loaded, "Amount");

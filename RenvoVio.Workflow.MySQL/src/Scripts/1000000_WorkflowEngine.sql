@@ -1,6 +1,8 @@
 -- Engine tables of the MySQL provider, created in the connection's database. Table names are lower
 -- case (as the server code names them), Guids are BINARY(16) in Guid.ToByteArray order, times are
--- DATETIME(6). Indexes are declared inside the tables so the script can run again.
+-- DATETIME(6). Codes and names the engine tells apart by case (scheme codes, parameter, timer and
+-- form names) are compared in utf8mb4_bin. Indexes are declared inside the tables so the script
+-- can run again.
 
 CREATE TABLE IF NOT EXISTS `workflowprocessinstance` (
     `Id` binary(16) NOT NULL PRIMARY KEY,
@@ -38,14 +40,14 @@ CREATE TABLE IF NOT EXISTS `workflowprocessinstancestatus` (
 CREATE TABLE IF NOT EXISTS `workflowprocessinstancepersistence` (
     `Id` binary(16) NOT NULL PRIMARY KEY,
     `ProcessId` binary(16) NOT NULL,
-    `ParameterName` varchar(256) NOT NULL,
+    `ParameterName` varchar(256) COLLATE utf8mb4_bin NOT NULL,
     `Value` longtext NOT NULL,
     `TenantId` varchar(1024) NULL,
     UNIQUE INDEX `ix_workflowprocessinstancepersistence_processid_name` (`ProcessId`, `ParameterName`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
 CREATE TABLE IF NOT EXISTS `workflowscheme` (
-    `Code` varchar(256) NOT NULL PRIMARY KEY,
+    `Code` varchar(256) COLLATE utf8mb4_bin NOT NULL PRIMARY KEY,
     `Scheme` longtext NOT NULL,
     `CanBeInlined` boolean NOT NULL DEFAULT FALSE,
     `InlinedSchemes` longtext NULL,
@@ -57,10 +59,10 @@ CREATE TABLE IF NOT EXISTS `workflowprocessscheme` (
     `Id` binary(16) NOT NULL PRIMARY KEY,
     `DefiningParameters` longtext NOT NULL,
     `DefiningParametersHash` varchar(24) NOT NULL,
-    `SchemeCode` varchar(256) NOT NULL,
+    `SchemeCode` varchar(256) COLLATE utf8mb4_bin NOT NULL,
     `Scheme` longtext NOT NULL,
     `IsObsolete` boolean NOT NULL DEFAULT FALSE,
-    `RootSchemeCode` varchar(256) NULL,
+    `RootSchemeCode` varchar(256) COLLATE utf8mb4_bin NULL,
     `RootSchemeId` binary(16) NULL,
     `AllowedActivities` longtext NULL,
     `StartingTransition` longtext NULL,
@@ -94,7 +96,7 @@ CREATE TABLE IF NOT EXISTS `workflowprocesstimer` (
     `Id` binary(16) NOT NULL PRIMARY KEY,
     `ProcessId` binary(16) NOT NULL,
     `RootProcessId` binary(16) NOT NULL,
-    `Name` varchar(256) NOT NULL,
+    `Name` varchar(256) COLLATE utf8mb4_bin NOT NULL,
     `NextExecutionDateTime` datetime(6) NOT NULL,
     `Ignore` boolean NOT NULL DEFAULT FALSE,
     `TenantId` varchar(1024) NULL,
@@ -115,8 +117,8 @@ CREATE TABLE IF NOT EXISTS `workflowruntime` (
 
 CREATE TABLE IF NOT EXISTS `workflowglobalparameter` (
     `Id` binary(16) NOT NULL PRIMARY KEY,
-    `Type` varchar(512) NOT NULL,
-    `Name` varchar(256) NOT NULL,
+    `Type` varchar(512) COLLATE utf8mb4_bin NOT NULL,
+    `Name` varchar(256) COLLATE utf8mb4_bin NOT NULL,
     `Value` longtext NOT NULL,
     `TenantId` varchar(1024) NULL,
     INDEX `ix_workflowglobalparameter_type_name` (`Type`, `Name`)
@@ -172,7 +174,7 @@ CREATE TABLE IF NOT EXISTS `workflowprocessassignment` (
 
 CREATE TABLE IF NOT EXISTS `workflowform` (
     `Id` binary(16) NOT NULL PRIMARY KEY,
-    `Name` varchar(512) NOT NULL,
+    `Name` varchar(512) COLLATE utf8mb4_bin NOT NULL,
     `Version` int NOT NULL,
     `CreationDate` datetime(6) NOT NULL,
     `UpdatedDate` datetime(6) NOT NULL,
