@@ -8,7 +8,7 @@ export DEBIAN_FRONTEND=noninteractive DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOG
 
 missing=()
 ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1 || missing+=(postgresql)
-command -v mariadbd >/dev/null 2>&1 || missing+=(mariadb-server)
+[ -x /usr/sbin/mariadbd ] || missing+=(mariadb-server)
 if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -qq
   apt-get install -y -qq "${missing[@]}" >/dev/null
@@ -45,7 +45,7 @@ export WORKFLOW_TEST_POSTGRES="Host=127.0.0.1;Port=$pgport;Database=workflow_tes
 if ! mariadb-admin --protocol=socket ping >/dev/null 2>&1; then
   [ -d /var/lib/mysql/mysql ] || mariadb-install-db --user=mysql --datadir=/var/lib/mysql >/dev/null
   install -d -o mysql -g mysql /run/mysqld
-  setsid nohup mariadbd --user=mysql --bind-address=127.0.0.1 --port=3306 >/var/log/mariadbd-test.log 2>&1 < /dev/null &
+  setsid nohup /usr/sbin/mariadbd --user=mysql --bind-address=127.0.0.1 --port=3306 >/var/log/mariadbd-test.log 2>&1 < /dev/null &
   for _ in $(seq 1 30); do
     mariadb-admin --protocol=socket ping >/dev/null 2>&1 && break
     sleep 1
