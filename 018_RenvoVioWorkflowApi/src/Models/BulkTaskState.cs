@@ -4,7 +4,7 @@ internal enum BulkTaskState
 {
     Created,
     
-    Running,
+    Started,
     
     Completed,
     

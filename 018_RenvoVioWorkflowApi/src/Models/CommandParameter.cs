@@ -36,7 +36,7 @@ namespace RenvoVio.Workflow.Api.Models
             TypeName = parameter.TypeName;
             // The cast keeps the numeric value, so Persistence and Runtime must share underlying
             // values in both enums.
-            Purpose = (ParameterPurposeWithoutSystem)(parameter.IsPersistent ? ParameterPurpose.Persistence : ParameterPurpose.Runtime);
+            Purpose = (ParameterPurposeWithoutSystem)(parameter.IsPersistent ? ParameterPurpose.Persistence : ParameterPurpose.Temporary);
         }
 
         public string Name { get; init; }

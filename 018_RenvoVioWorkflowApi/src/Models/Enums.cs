@@ -210,5 +210,7 @@ internal enum RuntimeRunningStatus
 {
     Stopped = 0,
     Running,
-    RunningCold
+    Cold,
+    ShutDown,
+    NotConfigured
 }

@@ -14,7 +14,7 @@ namespace RenvoVio.Workflow.Api.Models
         /// Previous state and activity appear in three forms each: plain, ForDirect and ForReverse.
         /// </summary>
         public static readonly ProcessField[] Process = [ProcessField.StateName, ProcessField.ActivityName, ProcessField.PreviousState, ProcessField.PreviousStateForDirect, ProcessField.PreviousStateForReverse, ProcessField.PreviousActivity, ProcessField.PreviousActivityForDirect, ProcessField.PreviousActivityForReverse, ProcessField.StartingTransition, ProcessField.SubprocessName, ProcessField.CalendarName];
-        public static readonly RuntimeField[] Runtime = [RuntimeField.TenantId];
+        public static readonly RuntimeField[] Runtime = [RuntimeField.RuntimeId];
         public static readonly SchemeField[] Scheme = [SchemeField.Code, SchemeField.Tags];
         public static readonly StatusField[] Status = [StatusField.RuntimeId];
         public static readonly TimerField[] Timer = [TimerField.Name];

@@ -20,7 +20,7 @@ internal record TenantStatus {
     /// Healthy requires a successful database and any runtime status other than NotConfigured. A
     /// runtime exception alone does not make the tenant unhealthy.
     /// </summary>
-    public bool IsHealthy => DatabaseStatus == DatabaseStatus.Success && WorkflowRuntimeRunningStatus != RuntimeRunningStatus.NotConfigured;
+    public bool IsHealthy => DatabaseStatus == DatabaseStatus.Connected && WorkflowRuntimeRunningStatus != RuntimeRunningStatus.NotConfigured;
 
     /// <summary>
     /// Both attributes are needed so the enum is written as its name under Newtonsoft.Json and

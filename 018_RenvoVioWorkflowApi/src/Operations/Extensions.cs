@@ -10,7 +10,9 @@ using RenvoVio.Workflow.Core.Persistence;
 using RenvoVio.Workflow.Core.Runtime;
 using RenvoVio.Workflow.Core.Runtime.Shutdown;
 using Environment = System.Environment;
-using HttpMethod = RenvoVio.Workflow.Api.Builder.HttpMethod;
+using ParameterPurpose = RenvoVio.Workflow.Core.Model.ParameterPurpose;
+using ProcessInstance = RenvoVio.Workflow.Core.Model.ProcessInstance;
+using ProcessStatus = RenvoVio.Workflow.Core.Persistence.ProcessStatus;
 
 namespace RenvoVio.Workflow.Api.Operations;
 

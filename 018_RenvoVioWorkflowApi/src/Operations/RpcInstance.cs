@@ -17,6 +17,7 @@ using ProcessInstance = RenvoVio.Workflow.Api.Models.ProcessInstance;
 using ProcessInstancesTree = RenvoVio.Workflow.Api.Models.ProcessInstancesTree;
 using ProcessHistoryItem = RenvoVio.Workflow.Api.Models.ProcessHistoryItem;
 using Paging = RenvoVio.Workflow.Api.Models.Paging;
+using ParameterPurpose = RenvoVio.Workflow.Core.Model.ParameterPurpose;
 using Microsoft.AspNetCore.Http;
 
 namespace RenvoVio.Workflow.Api.Operations
