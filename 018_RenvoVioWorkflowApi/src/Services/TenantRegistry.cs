@@ -151,7 +151,7 @@ internal sealed class TenantRegistry : IWorkflowTenantRegistry,
 
                     shutdownPlan = _shutdownCoordinator.CreateShutdownPlan(
                         GetRegistryLifecycleTenantsForShutdown(),
-                        blockNewUsage: true);
+                        includeFailedShutdowns: true);
 
                     // RunContinuationsAsynchronously keeps callers awaiting _stopTask from running
                     // inline inside TrySetResult or TrySetException.
@@ -170,7 +170,7 @@ internal sealed class TenantRegistry : IWorkflowTenantRegistry,
                     // Stop waits for them and returns at once only when none exist.
                     shutdownPlan = _shutdownCoordinator.CreateShutdownPlan(
                         [],
-                        blockNewUsage: true);
+                        includeFailedShutdowns: true);
 
                     if (shutdownPlan.NewReservations.Length == 0
                         && shutdownPlan.ExistingShutdownTasks.Length == 0)
@@ -637,7 +637,7 @@ internal sealed class TenantRegistry : IWorkflowTenantRegistry,
             // so that no new use starts during a stop.
             var shutdownPlan = _shutdownCoordinator.CreateShutdownPlan(
                 tenantsToShutdown,
-                blockNewUsage: false);
+                includeFailedShutdowns: false);
 
             reservations = shutdownPlan.NewReservations;
 
@@ -771,7 +771,7 @@ internal sealed class TenantRegistry : IWorkflowTenantRegistry,
                                  .Where(tenant => tenant.LifecycleOwnership ==
                                                   WorkflowTenantLifecycleOwnership
                                                       .Registry)
-                                 .Distinct(ReferenceEqualityComparer.Instance)
+                                 .Distinct<IWorkflowTenant>(ReferenceEqualityComparer.Instance)
                                  .ToArray();
     }
 

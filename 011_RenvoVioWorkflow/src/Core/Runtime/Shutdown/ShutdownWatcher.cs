@@ -8,7 +8,7 @@ namespace RenvoVio.Workflow.Core.Runtime.Shutdown
     /// Holds one operation slot for its lifetime. Use it in a using block so EndOperation runs on
     /// every exit path.
     /// </summary>
-    internal sealed class ShutdownWatcher : IDisposable
+    public sealed class ShutdownWatcher : IDisposable
     {
         private readonly IShutdownManager _shutdownManager;
 
