@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
+using RenvoVio.Workflow.Api.Models;
 using RenvoVio.Workflow.Api.Services;
 using RenvoVio.Workflow.Core.Runtime;
 
@@ -57,7 +58,9 @@ internal class Operation
         {
             builder.AddEndpointFilter(async (context, next) => 
             {
-                var processIds = context.Arguments.OfType<ProcessTenantValidationContext>().Cast<ProcessTenantValidationContext?>().SingleOrDefault();
+                // RPC calls may load only processes of the request's tenant: the scope is open
+                // while the handler runs and flows into it.
+                using var processIds = new ProcessTenantValidationContext(context.HttpContext.RequestServices.GetHttpContextWorkflowTenantId().NormalizeTenantId());
                 
                 return await next(context);
             });
