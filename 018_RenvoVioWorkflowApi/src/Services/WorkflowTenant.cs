@@ -19,7 +19,6 @@ internal sealed class WorkflowTenant : IWorkflowTenant
     {
     }
 
-    /// <param name="ids">No id means the single-tenant id ""</param>
     public WorkflowTenant(
         IEnumerable<string> ids,
         WorkflowRuntime runtime,
@@ -28,8 +27,7 @@ internal sealed class WorkflowTenant : IWorkflowTenant
         bool ignoreNotCompiledGlobalActionsOnStart,
         WorkflowTenantLifecycleOwnership lifecycleOwnership)
     {
-        var idArray = (ids ?? []).ToArray();
-        Ids = Array.AsReadOnly(idArray.Length == 0 ? [string.Empty] : idArray);
+        Ids = Array.AsReadOnly(ids.ToArray());
         WorkflowRuntime = runtime;
         DataProvider = dataProvider;
         LifecycleOwnership = lifecycleOwnership;
