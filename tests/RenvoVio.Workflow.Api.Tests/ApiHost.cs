@@ -14,6 +14,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using RenvoVio.Workflow.Api.Options;
 using RenvoVio.Workflow.Core.Persistence;
+using RenvoVio.Workflow.Core.Runtime;
 using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.Workflow.PostgreSQL.Tests;
 
@@ -42,8 +43,10 @@ internal sealed class ApiHost : IAsyncDisposable
 
     /// <param name="secured">Adds AddWorkflowApiSecurity over a test scheme that takes the
     /// permissions claim value from the PermissionsHeader request header.</param>
+    /// <param name="configureRuntime">Runs on the tenant's runtime before it starts.</param>
     /// <param name="tenantIds">Ids of the tenant; by default the single-tenant id "".</param>
-    public static async Task<ApiHost> StartAsync(PostgresFixture fixture, bool secured = false, string[] tenantIds = null)
+    public static async Task<ApiHost> StartAsync(PostgresFixture fixture, bool secured = false, string[] tenantIds = null,
+        Action<WorkflowRuntime> configureRuntime = null)
     {
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseTestServer();
@@ -55,7 +58,7 @@ internal sealed class ApiHost : IAsyncDisposable
             TenantIds = tenantIds ?? [""],
             ConnectionString = fixture.ConnectionString,
             DataProviderCreationOptions = { DatabaseSchema = fixture.SchemaName },
-            WorkflowRuntimeCreationOptions = { RuntimeId = Guid.NewGuid() }
+            WorkflowRuntimeCreationOptions = { RuntimeId = Guid.NewGuid(), ConfigureWorkflowRuntime = configureRuntime ?? (_ => { }) }
         });
         if (secured)
         {

@@ -18,6 +18,7 @@ public class WorkflowApiTests : IClassFixture<PostgresFixture>, IAsyncLifetime
 
     private const string Scheme = """
         <Process Name="Order">
+          <Parameters><Parameter Name="Amount" Type="Decimal" Purpose="Persistence" /></Parameters>
           <Commands><Command Name="Submit" /></Commands>
           <Activities>
             <Activity Name="Draft" State="Draft" IsInitial="true" IsForSetState="true" />
@@ -74,6 +75,26 @@ public class WorkflowApiTests : IClassFixture<PostgresFixture>, IAsyncLifetime
     }
 
     [Fact]
+    public async Task PersistentParameterGivenAtCreationAndSetLaterIsReadBackTyped()
+    {
+        var processId = Guid.NewGuid();
+        await _host.PostAsync("rpc/create-instance", new
+        {
+            schemeCode = Code,
+            processId,
+            initialProcessParameters = new[] { new { name = "Amount", value = 1500.5, purpose = "Persistence" } }
+        });
+        var initial = await _host.PostAsync("rpc/get-process-parameter", new { processId, name = "Amount" });
+
+        await _host.PostAsync("rpc/set-process-parameter", new { processId, name = "Amount", value = "20" });
+        var changed = await _host.PostAsync("rpc/get-process-parameter", new { processId, name = "Amount" });
+
+        Assert.Equal(1500.5m, initial.GetProperty("value").GetDecimal());
+        // The string "20" is converted to the declared Decimal, so it comes back as a number.
+        Assert.Equal(20m, changed.GetProperty("value").GetDecimal());
+    }
+
+    [Fact]
     public async Task AvailableCommandExecutedThroughTheApiMovesTheInstance()
     {
         var processId = await CreateInstanceAsync();
@@ -124,6 +145,19 @@ public class WorkflowApiTests : IClassFixture<PostgresFixture>, IAsyncLifetime
         var result = await _host.PostAsync("rpc/runtime-get-running-status", new { });
 
         Assert.Equal("Running", result.GetProperty("runningStatus").GetString());
+    }
+
+    [Fact]
+    public async Task LogMessageReachesTheRuntimeLoggerWithJsonParameters()
+    {
+        var logger = new RecordingLogger();
+        await using var host = await ApiHost.StartAsync(_fixture, configureRuntime: runtime => runtime.Logger = logger);
+
+        await host.PostAsync("rpc/log-info", new { message = "From the API", parameters = new { order = new { id = 7 } } });
+
+        var (template, values) = Assert.Single(logger.Infos, entry => entry.Template.StartsWith("From the API"));
+        Assert.Contains("{order}", template);
+        Assert.Equal("{\"id\":7}", Assert.Single(values));
     }
 
     [Fact]
