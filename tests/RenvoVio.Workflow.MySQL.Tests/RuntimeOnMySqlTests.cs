@@ -208,8 +208,9 @@ public class RuntimeOnMySqlTests : IClassFixture<MySqlFixture>
             await runtime.CreateInstanceAsync(code, processId);
             Assert.Equal("Tick", Assert.Single(await runtime.GetProcessTimersAsync(processId)).Name);
 
-            await WaitForAsync(() => runtime.GetCurrentActivityNameAsync(processId), a => a == "Done");
-            Assert.Equal(ProcessStatus.Finalized, await runtime.GetProcessStatusAsync(processId));
+            // The activity is stored before the status, so the status is what the wait reads.
+            await WaitForAsync(() => runtime.GetProcessStatusAsync(processId), s => s == ProcessStatus.Finalized);
+            Assert.Equal("Done", await runtime.GetCurrentActivityNameAsync(processId));
             Assert.Empty(await runtime.GetProcessTimersAsync(processId));
         });
 
