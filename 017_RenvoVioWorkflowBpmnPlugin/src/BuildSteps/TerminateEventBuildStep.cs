@@ -18,8 +18,8 @@ namespace RenvoVio.Workflow.BpmnPlugin.BuildSteps
         public override Task<BuildStepResult> ExecuteAsync(Core.Model.ProcessDefinition processDefinition)
         {
             return Task.FromResult(BuildStepResult.Success(
-                processDefinition
-                    .WithProcessDefinition()
+                ProcessDefinitionBuilder
+                    .WithProcessDefinition(processDefinition)
                     .ForEachActivity(activityBuilder =>
                     {
                         if (activityBuilder.Activity.IsTerminateEvent())

@@ -32,7 +32,7 @@ namespace RenvoVio.Workflow.BpmnPlugin.Import
 
             var diagram = document.BpmnDiagram.FirstOrDefault();
 
-            var processName = GetProcessName(process, processNameStrategy);
+            var processName = GetProcessName(process, document, processNameStrategy);
             var parentConvertedFlow = ConvertFlow(
                 process.FlowElement,
                 processName,
@@ -74,12 +74,17 @@ namespace RenvoVio.Workflow.BpmnPlugin.Import
         [NotNull]
         private static string GetProcessName(
             [NotNull] TProcess process,
+            [NotNull] TDefinitions document,
             ProcessNameStrategy processNameStrategy)
         {
             var name = processNameStrategy switch
             {
                 ProcessNameStrategy.NameOrId => process.Name ?? process.Id,
                 ProcessNameStrategy.Id => process.Id,
+                ProcessNameStrategy.Name => process.Name ?? process.Id,
+                // Numbered in document order, so the same document gives the same names each time.
+                ProcessNameStrategy.NameAndSequentialNumber =>
+                    $"{process.Name ?? process.Id}_{document.RootElement.OfType<TProcess>().Where(p => p.Name == process.Name).ToList().IndexOf(process) + 1}",
                 _ => throw new ArgumentOutOfRangeException(
                     nameof(processNameStrategy),
                     processNameStrategy,
