@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
+using RenvoVio.Workflow.BpmnPlugin.Import;
 using RenvoVio.Workflow.Core.Builder;
 using RenvoVio.Workflow.Core.Parser;
 using RenvoVio.Workflow.Core.Persistence;
@@ -110,5 +111,18 @@ public class BpmnPluginTests : IClassFixture<PostgresFixture>
             Assert.True((await runtime.ExecuteCommandAsync(approve, "anyone")).WasExecuted);
             Assert.Equal(ProcessStatus.Finalized, await runtime.GetProcessStatusAsync(processId));
         });
+    }
+
+    [Fact]
+    public void ProcessesOfTheSameNameGetNumberedSchemeNames()
+    {
+        static string Process(string id, string name) =>
+            $"<process id=\"{id}\" {name}><startEvent id=\"{id}_s\" /><endEvent id=\"{id}_e\" /><sequenceFlow id=\"{id}_f\" sourceRef=\"{id}_s\" targetRef=\"{id}_e\" /></process>";
+        var document = "<definitions xmlns=\"http://www.omg.org/spec/BPMN/20100524/MODEL\" id=\"D\" targetNamespace=\"urn:test\">"
+            + Process("P1", "name=\"Review\"") + Process("P2", "name=\"Review\"") + Process("P3", "") + "</definitions>";
+
+        var converted = BpmnConverterBuilder.Create().Build().ConvertBpmnDocument(new StringReader(document));
+
+        Assert.Equal(new[] { "Review_1", "Review_2", "P3" }, converted.Select(c => c.ProcessDefinition.Name));
     }
 }
