@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 using RenvoVio.Workflow.BpmnPlugin.Import;
 using RenvoVio.Workflow.Core.Builder;
+using RenvoVio.Workflow.Core.Fault;
 using RenvoVio.Workflow.Core.Parser;
 using RenvoVio.Workflow.Core.Persistence;
 using RenvoVio.Workflow.Core.Runtime;
@@ -34,10 +35,10 @@ public class BpmnPluginTests : IClassFixture<PostgresFixture>
         finally { await runtime.ShutdownAsync(-1); }
     }
 
-    /// <summary>Uploads Order.bpmn through the designer API and returns the action's log.</summary>
-    private static async Task<string> UploadAsync(WorkflowRuntime runtime, string mainSchemeCode, bool overwrite = false)
+    /// <summary>Uploads the document through the designer API and returns the action's log.</summary>
+    private static async Task<string> UploadAsync(WorkflowRuntime runtime, string mainSchemeCode, bool overwrite = false, string document = "Order.bpmn")
     {
-        await using var file = File.OpenRead(Path.Combine(AppContext.BaseDirectory, "Order.bpmn"));
+        await using var file = File.OpenRead(Path.Combine(AppContext.BaseDirectory, document));
         var form = new NameValueCollection { ["operation"] = BpmnPlugin.UploadBpmnActionName, ["mainSchemeCode"] = mainSchemeCode,
             ["overwriteExisting"] = overwrite ? "true" : null };
         var (response, failed) = await runtime.DesignerAPIAsync(form, file, catchExceptions: true);
@@ -110,6 +111,32 @@ public class BpmnPluginTests : IClassFixture<PostgresFixture>
             Assert.Equal("Approve", approve.CommandName);
             Assert.True((await runtime.ExecuteCommandAsync(approve, "anyone")).WasExecuted);
             Assert.Equal(ProcessStatus.Finalized, await runtime.GetProcessStatusAsync(processId));
+        });
+    }
+
+    [Fact]
+    public async Task ATimerCatchEventLetsTheProcessOnWhenItsDurationHasPassed()
+    {
+        await RunAsync(async runtime =>
+        {
+            Assert.Contains("Scheme ReminderRun has been successfully saved.", await UploadAsync(runtime, "ReminderRun", document: "Reminder.bpmn"));
+            var processId = Guid.NewGuid();
+            await runtime.CreateInstanceAsync("ReminderRun", processId);
+            Assert.Equal("Wait", await runtime.GetCurrentActivityNameAsync(processId));
+
+            Assert.True(await WaitUntilAsync(async () => await runtime.GetProcessStatusAsync(processId) == ProcessStatus.Finalized));
+            Assert.Equal("Reminded", await runtime.GetCurrentActivityNameAsync(processId));
+        });
+    }
+
+    [Fact]
+    public async Task ADocumentWithADtdIsRefusedAndNothingIsStored()
+    {
+        await RunAsync(async runtime =>
+        {
+            var log = await UploadAsync(runtime, "OrderDtd", document: "Dtd.bpmn");
+            Assert.StartsWith("Import failed:", log);
+            await Assert.ThrowsAsync<SchemeNotFoundException>(() => runtime.Builder.GetProcessSchemeForDesignerAsync("OrderDtd"));
         });
     }
 
