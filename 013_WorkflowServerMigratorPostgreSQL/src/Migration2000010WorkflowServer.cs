@@ -10,6 +10,7 @@ namespace WorkflowServer.Migrator.PostgreSQL.Migrations
     /// embedded SQL resource.
     /// </summary>
     [Migration(2_000_0010, "WorkflowServer.Migrations.Updates.WorkflowServer.sql")]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.WorkflowServer.sql")]
     public class Migration2000010WorkflowServer : Migration
     {
         public override void Up()
