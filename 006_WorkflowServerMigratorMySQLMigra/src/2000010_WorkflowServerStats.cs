@@ -8,6 +8,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
     /// step at 2000030 checks it.
     /// </summary>
     [Migration(2000010)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000010_WorkflowServerStats.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000010WorkflowServerStats : Migration
     {
@@ -29,6 +30,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
     /// This must run before 2000040, whose index check reads this table.
     /// </summary>
     [Migration(2000020)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000020_WorkflowServerProcessHistory.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000020WorkflowServerProcessHistory : Migration
     {
@@ -43,6 +45,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
     }
 
     [Migration(2000030)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000030_WorkflowServerStatsIndex.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000030WorkflowServerStatsIndex : Migration
     {
@@ -60,6 +63,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
     }
 
     [Migration(2000040)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000040_WorkflowServerProcessHistoryIndex.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000040WorkflowServerProcessHistoryIndex : Migration
     {
@@ -82,6 +86,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
     /// version table to keep it from running twice.
     /// </summary>
     [Migration(2000050)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000050_AlterWorkflowInbox.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000050AlterWorkflowInbox : Migration
     {
@@ -96,6 +101,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
     }
 
     [Migration(2000060)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000060_WorkflowReportBySchemes.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000060WorkflowReportBySchemes : Migration
     {
@@ -114,6 +120,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
     /// one.
     /// </summary>
     [Migration(2000070)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000070_WorkflowReportByTransitions.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000070WorkflowReportByTransitions : Migration
     {
@@ -132,6 +139,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
     /// one.
     /// </summary>
     [Migration(2000080)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000080_WorkflowReportByStats.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000080WorkflowReportByStats : Migration
     {
@@ -146,6 +154,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
     }
 
     [Migration(2000090)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000090_AddColumnDeleteFinalized.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000090AddColumnDeleteFinalized : Migration
     {
@@ -163,6 +172,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
 
 
     [Migration(2000100)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000100_AddColumnDontFillInbox.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000100AddColumnDontFillInbox : Migration
     {
@@ -180,6 +190,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
 
 
     [Migration(2000110)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000110_AddColumnDontPreExecute.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000110AddColumnDontPreExecute : Migration
     {
@@ -196,6 +207,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
 
 
     [Migration(2000120)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000120_AddColumnAutoStart.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000120AddColumnAutoStart : Migration
     {
@@ -212,6 +224,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
 
 
     [Migration(2000130)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000130_AddColumnDefaultForm.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000130AddColumnDefaultForm : Migration
     {
@@ -228,6 +241,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
 
 
     [Migration(2000140)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000140_WorkflowServerLogs.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000140WorkflowServerLogs : Migration
     {
@@ -242,6 +256,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
     }
 
     [Migration(2000150)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000150_WorkflowServerUser.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000150WorkflowServerUser : Migration
     {
@@ -260,6 +275,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
     /// Numbered after 2000150, so the user table is created before the credential script runs.
     /// </summary>
     [Migration(2000160)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000160_WorkflowServerUserCredential.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000160WorkflowServerUserCredential : Migration
     {
@@ -274,6 +290,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
     }
 
     [Migration(2000170)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000170_WorkflowServerProcessLogs.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000170WorkflowServerProcessLogs : Migration
     {
@@ -288,6 +305,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
     }
 
     [Migration(2000180)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000180_WorkflowReportByTransitions.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000180WorkflowReportByTransitions : Migration
     {
@@ -302,6 +320,7 @@ namespace WorkflowServer.Migrator.MySQL.Migrations
     }
 
     [Migration(2000190)]
+    [WorkflowEngineMigration("WorkflowServer.Migrations.Updates.2000190_WorkflowReportByStats.sql")]
     // ReSharper disable once InconsistentNaming
     public class Migration2000190WorkflowReportByStats : Migration
     {
