@@ -10,6 +10,7 @@ namespace WorkflowServer.Migrator.MSSQL.Migrations;
 /// FluentMigrator orders migrations by this number; changing it alters when this runs.
 /// </summary>
 [Migration(2000010)]
+[WorkflowEngineMigration("WorkflowServer.Migrations.Updates.WorkflowServer.sql")]
 public class Migration2000010WorkflowServer : Migration
 {
     public override void Up()
