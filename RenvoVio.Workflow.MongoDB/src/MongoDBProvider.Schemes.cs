@@ -30,7 +30,7 @@ namespace RenvoVio.Workflow.MongoDB
 
         private static FilterDefinitionBuilder<WorkflowProcessSchemeEntity> ProcessSchemeFilter => Builders<WorkflowProcessSchemeEntity>.Filter;
 
-        private static FilterDefinitionBuilder<WorkflowScheme> SchemeFilter => Builders<WorkflowScheme>.Filter;
+        private static FilterDefinitionBuilder<WorkflowSchemeDocument> SchemeFilter => Builders<WorkflowSchemeDocument>.Filter;
 
         #region Process schemes
 
@@ -207,7 +207,7 @@ namespace RenvoVio.Workflow.MongoDB
         /// </summary>
         public async Task SaveSchemeAsync(string schemeCode, bool canBeInlined, List<string> inlinedSchemes, string scheme, List<string> tags, string tenantId)
         {
-            var update = Builders<WorkflowScheme>.Update;
+            var update = Builders<WorkflowSchemeDocument>.Update;
             await Schemes.UpdateOneAsync(SchemeFilter.Eq(s => s.Code, schemeCode),
                 update.Combine(
                     update.Set(s => s.Scheme, scheme),
@@ -251,7 +251,7 @@ namespace RenvoVio.Workflow.MongoDB
         /// <summary>
         /// The codes of the tenant's designer schemes that meet the condition, in code order.
         /// </summary>
-        private async Task<List<string>> SelectSchemeCodesAsync(string tenantId, FilterDefinition<WorkflowScheme> condition)
+        private async Task<List<string>> SelectSchemeCodesAsync(string tenantId, FilterDefinition<WorkflowSchemeDocument> condition)
         {
             return await Schemes.Find(SchemeFilter.Eq(s => s.TenantId, tenantId) & condition)
                 .SortBy(s => s.Code)
@@ -325,7 +325,7 @@ namespace RenvoVio.Workflow.MongoDB
                 var newScheme = builder.ReplaceTagsInScheme(stored.Scheme, newTags);
 
                 var result = await Schemes.UpdateOneAsync(filter & SchemeFilter.Eq(s => s.Scheme, stored.Scheme),
-                    Builders<WorkflowScheme>.Update.Set(s => s.Tags, newTags).Set(s => s.Scheme, newScheme)).ConfigureAwait(false);
+                    Builders<WorkflowSchemeDocument>.Update.Set(s => s.Tags, newTags).Set(s => s.Scheme, newScheme)).ConfigureAwait(false);
 
                 if (result.MatchedCount > 0)
                     return;

@@ -98,7 +98,7 @@ namespace RenvoVio.Workflow.MongoDB
         internal IMongoCollection<WorkflowProcessSchemeEntity> ProcessSchemes => Store.GetCollection<WorkflowProcessSchemeEntity>(WorkflowProcessSchemeCollection);
         internal IMongoCollection<WorkflowProcessTransitionHistoryEntity> TransitionHistory => Store.GetCollection<WorkflowProcessTransitionHistoryEntity>(WorkflowProcessTransitionHistoryCollection);
         internal IMongoCollection<WorkflowProcessTimerEntity> Timers => Store.GetCollection<WorkflowProcessTimerEntity>(WorkflowProcessTimerCollection);
-        internal IMongoCollection<WorkflowScheme> Schemes => Store.GetCollection<WorkflowScheme>(WorkflowSchemeCollection);
+        internal IMongoCollection<WorkflowSchemeDocument> Schemes => Store.GetCollection<WorkflowSchemeDocument>(WorkflowSchemeCollection);
         internal IMongoCollection<WorkflowRuntimeEntity> Runtimes => Store.GetCollection<WorkflowRuntimeEntity>(WorkflowRuntimeCollection);
         internal IMongoCollection<WorkflowGlobalParameterEntity> GlobalParameters => Store.GetCollection<WorkflowGlobalParameterEntity>(WorkflowGlobalParameterCollection);
         internal IMongoCollection<InboxEntity> Inbox => Store.GetCollection<InboxEntity>(WorkflowInboxCollection);
@@ -153,8 +153,8 @@ namespace RenvoVio.Workflow.MongoDB
                 new CreateIndexModel<WorkflowProcessTimerEntity>(Builders<WorkflowProcessTimerEntity>.IndexKeys.Ascending(t => t.Ignore).Ascending(t => t.NextExecutionDateTime))
             }).ConfigureAwait(false);
 
-            await Schemes.Indexes.CreateOneAsync(new CreateIndexModel<WorkflowScheme>(
-                Builders<WorkflowScheme>.IndexKeys.Ascending(s => s.Code), unique)).ConfigureAwait(false);
+            await Schemes.Indexes.CreateOneAsync(new CreateIndexModel<WorkflowSchemeDocument>(
+                Builders<WorkflowSchemeDocument>.IndexKeys.Ascending(s => s.Code), unique)).ConfigureAwait(false);
 
             await GlobalParameters.Indexes.CreateOneAsync(new CreateIndexModel<WorkflowGlobalParameterEntity>(
                 Builders<WorkflowGlobalParameterEntity>.IndexKeys.Ascending(p => p.Type).Ascending(p => p.Name).Ascending(p => p.TenantId), unique)).ConfigureAwait(false);

@@ -6,9 +6,10 @@ namespace RenvoVio.Workflow.MongoDB
     /// <summary>
     /// Document of "WorkflowScheme": a designer scheme, unique by Code. The lists are stored as
     /// arrays, so tags and inlined codes are matched by the server. The server keeps its scheme
-    /// settings in the same documents.
+    /// settings in the same documents. Named apart from the server's WorkflowScheme model, which the
+    /// server files import next to this namespace.
     /// </summary>
-    public class WorkflowScheme
+    public class WorkflowSchemeDocument
     {
         public Guid Id { get; set; }
 
