@@ -132,9 +132,8 @@ namespace RenvoVio.Workflow.MongoDB
 
         private async Task<T> LoadGlobalParameterValueAsync<T>(string tenantId, string type, string name)
         {
-            var value = await GlobalParameters.Find(GlobalParameterScopeFilter(tenantId, type) & GlobalParameterFilter.Eq(p => p.Name, name))
-                .Project(p => p.Value)
-                .FirstOrDefaultAsync().ConfigureAwait(false);
+            var value = (await GlobalParameters.Find(GlobalParameterScopeFilter(tenantId, type) & GlobalParameterFilter.Eq(p => p.Name, name))
+                .FirstOrDefaultAsync().ConfigureAwait(false))?.Value;
 
             return value == null ? default : DeserializeGlobalParameter<T>(value);
         }

@@ -22,6 +22,18 @@ namespace RenvoVio.Workflow.MongoDB
 
         private static UpdateDefinitionBuilder<WorkflowProcessInstance> ProcessUpdate => Builders<WorkflowProcessInstance>.Update;
 
+        private static ProjectionDefinitionBuilder<WorkflowProcessInstance> ProcessProjection => Builders<WorkflowProcessInstance>.Projection;
+
+        /// <summary>
+        /// The fields of the projection of the process document, the others left at their
+        /// defaults; null when the process has no document. A document another part wrote may lack
+        /// a field, which a projection to the field's value could not read.
+        /// </summary>
+        private Task<WorkflowProcessInstance> FindProcessAsync(Guid processId, ProjectionDefinition<WorkflowProcessInstance> projection)
+        {
+            return Processes.Find(ProcessFilter.Eq(p => p.Id, processId)).Project<WorkflowProcessInstance>(projection).FirstOrDefaultAsync();
+        }
+
         #region Process record
 
         public async Task InitializeProcessAsync(ProcessInstance processInstance)
@@ -77,19 +89,20 @@ namespace RenvoVio.Workflow.MongoDB
 
         public async Task<List<IProcessInstanceTreeItem>> GetProcessInstanceTreeAsync(Guid rootProcessId)
         {
-            var items = await Processes
+            var processes = await Processes
                 .Find(ProcessFilter.Or(ProcessFilter.Eq(p => p.RootProcessId, rootProcessId), ProcessFilter.Eq(p => p.Id, rootProcessId)))
-                .Project(p => new ProcessInstanceTreeItem
-                {
-                    Id = p.Id,
-                    ParentProcessId = p.ParentProcessId,
-                    RootProcessId = p.RootProcessId,
-                    SubprocessName = p.SubprocessName,
-                    StartingTransition = p.StartingTransition
-                })
+                .Project<WorkflowProcessInstance>(ProcessProjection.Include(p => p.ParentProcessId).Include(p => p.RootProcessId)
+                    .Include(p => p.SubprocessName).Include(p => p.StartingTransition))
                 .ToListAsync().ConfigureAwait(false);
 
-            return items.Cast<IProcessInstanceTreeItem>().ToList();
+            return processes.Select(p => (IProcessInstanceTreeItem) new ProcessInstanceTreeItem
+            {
+                Id = p.Id,
+                ParentProcessId = p.ParentProcessId,
+                RootProcessId = p.RootProcessId,
+                SubprocessName = p.SubprocessName,
+                StartingTransition = p.StartingTransition
+            }).ToList();
         }
 
         public Task DeleteProcessAsync(Guid processId)
@@ -135,9 +148,7 @@ namespace RenvoVio.Workflow.MongoDB
             if (processInstance == null)
                 throw new ArgumentNullException(nameof(processInstance));
 
-            var process = await Processes.Find(ProcessFilter.Eq(p => p.Id, processInstance.ProcessId))
-                              .Project<WorkflowProcessInstance>(Builders<WorkflowProcessInstance>.Projection.Exclude(p => p.Persistence))
-                              .FirstOrDefaultAsync().ConfigureAwait(false)
+            var process = await FindProcessAsync(processInstance.ProcessId, ProcessProjection.Exclude(p => p.Persistence)).ConfigureAwait(false)
                           ?? throw new ProcessNotFoundException();
 
             processInstance.AddParameters(new List<ParameterDefinitionWithValue>
@@ -193,11 +204,9 @@ namespace RenvoVio.Workflow.MongoDB
             if (processInstance == null)
                 throw new ArgumentNullException(nameof(processInstance));
 
-            var stored = await Processes.Find(ProcessFilter.Eq(p => p.Id, processInstance.ProcessId))
-                .Project(p => p.Persistence)
-                .FirstOrDefaultAsync().ConfigureAwait(false);
+            var process = await FindProcessAsync(processInstance.ProcessId, ProcessProjection.Include(p => p.Persistence)).ConfigureAwait(false);
 
-            var loaded = (stored ?? new List<WorkflowProcessInstancePersistence>())
+            var loaded = (process?.Persistence ?? new List<WorkflowProcessInstancePersistence>())
                 .Where(p => (parameterName == null || p.ParameterName == parameterName) && !DefaultDefinitions.IsSystemParameter(p.ParameterName))
                 .Select(p => CreatePersistedParameter(processInstance, p.ParameterName, p.Value))
                 .ToList();
@@ -232,7 +241,7 @@ namespace RenvoVio.Workflow.MongoDB
             if (batch.IsEmpty)
                 return;
 
-            await Processes.BulkWriteAsync(PersistenceParameterWrites(batch), new BulkWriteOptions {IsOrdered = true}).ConfigureAwait(false);
+            await Processes.BulkWriteAsync(PersistenceParameterWrites(batch.ProcessId, batch.Parameters), new BulkWriteOptions {IsOrdered = true}).ConfigureAwait(false);
 
             batch.CommitFlags();
         }
@@ -242,12 +251,12 @@ namespace RenvoVio.Workflow.MongoDB
         /// name and pushed where it has not: the two writes exclude each other, so the name is
         /// stored once whether it was there before or not.
         /// </summary>
-        internal static List<WriteModel<WorkflowProcessInstance>> PersistenceParameterWrites(PersistenceParametersBatch batch)
+        internal static List<WriteModel<WorkflowProcessInstance>> PersistenceParameterWrites(Guid processId, IEnumerable<SerializedParameter> parameters)
         {
             var writes = new List<WriteModel<WorkflowProcessInstance>>();
-            var process = ProcessFilter.Eq(p => p.Id, batch.ProcessId);
+            var process = ProcessFilter.Eq(p => p.Id, processId);
 
-            foreach (var parameter in batch.Parameters)
+            foreach (var parameter in parameters)
             {
                 var name = parameter.Name;
 
@@ -501,10 +510,7 @@ namespace RenvoVio.Workflow.MongoDB
 
         public async Task<ProcessStatus> GetInstanceStatusAsync(Guid processId)
         {
-            var status = await Processes.Find(ProcessFilter.Eq(p => p.Id, processId))
-                .Project(p => p.Status)
-                .FirstOrDefaultAsync().ConfigureAwait(false);
-
+            var status = (await FindProcessAsync(processId, ProcessProjection.Include(p => p.Status)).ConfigureAwait(false))?.Status;
             if (status == null)
                 throw new StatusNotDefinedException();
 

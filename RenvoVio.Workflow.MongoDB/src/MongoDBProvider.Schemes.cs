@@ -36,9 +36,7 @@ namespace RenvoVio.Workflow.MongoDB
 
         public async Task<SchemeDefinition<XElement>> GetProcessSchemeByProcessIdAsync(Guid processId)
         {
-            var process = await Processes.Find(ProcessFilter.Eq(p => p.Id, processId))
-                              .Project(p => new {p.SchemeId})
-                              .FirstOrDefaultAsync().ConfigureAwait(false)
+            var process = await FindProcessAsync(processId, ProcessProjection.Include(p => p.SchemeId)).ConfigureAwait(false)
                           ?? throw new ProcessNotFoundException();
 
             if (process.SchemeId == null)
@@ -182,9 +180,8 @@ namespace RenvoVio.Workflow.MongoDB
 
         public async Task<XElement> GetSchemeAsync(string code, string tenantId)
         {
-            var scheme = await Schemes.Find(SchemeFilter.Eq(s => s.Code, code) & SchemeFilter.Eq(s => s.TenantId, tenantId))
-                .Project(s => s.Scheme)
-                .FirstOrDefaultAsync().ConfigureAwait(false);
+            var scheme = (await Schemes.Find(SchemeFilter.Eq(s => s.Code, code) & SchemeFilter.Eq(s => s.TenantId, tenantId))
+                .FirstOrDefaultAsync().ConfigureAwait(false))?.Scheme;
 
             if (string.IsNullOrEmpty(scheme))
             {
