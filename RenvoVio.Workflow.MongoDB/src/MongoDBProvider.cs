@@ -131,8 +131,10 @@ namespace RenvoVio.Workflow.MongoDB
 
             await ProcessSchemes.Indexes.CreateManyAsync(new[]
             {
+                // A key pattern apart from the partial index below, which a server may refuse to share.
                 new CreateIndexModel<WorkflowProcessSchemeEntity>(Builders<WorkflowProcessSchemeEntity>.IndexKeys
-                    .Ascending(s => s.SchemeCode).Ascending(s => s.RootSchemeId).Ascending(s => s.DefiningParametersHash).Ascending(s => s.TenantId)),
+                    .Ascending(s => s.SchemeCode).Ascending(s => s.RootSchemeId).Ascending(s => s.DefiningParametersHash).Ascending(s => s.TenantId)
+                    .Ascending(s => s.IsObsolete)),
                 // One current version of a scheme: SaveSchemeAsync relies on it when runtimes race.
                 new CreateIndexModel<WorkflowProcessSchemeEntity>(Builders<WorkflowProcessSchemeEntity>.IndexKeys
                         .Ascending(s => s.SchemeCode).Ascending(s => s.RootSchemeId).Ascending(s => s.DefiningParametersHash).Ascending(s => s.TenantId),
