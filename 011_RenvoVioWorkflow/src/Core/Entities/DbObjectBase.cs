@@ -76,6 +76,11 @@ namespace RenvoVio.Workflow.Core.Entities
         protected virtual object FromDbValue(string columnName, object value) => value;
 
         /// <summary>
+        /// The entity key of a column the reader returns, for databases that fold unquoted names (Oracle).
+        /// </summary>
+        protected virtual string ToEntityKey(string columnName) => columnName;
+
+        /// <summary>
         /// Runs the query and fills one entity per row. Only the columns the reader returns are set,
         /// so a query of some columns gives entities with the others left at their defaults.
         /// </summary>
@@ -86,7 +91,7 @@ namespace RenvoVio.Workflow.Core.Entities
             await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
 
             var result = new List<TEntity>();
-            var names = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray();
+            var names = Enumerable.Range(0, reader.FieldCount).Select(i => ToEntityKey(reader.GetName(i))).ToArray();
             while (await reader.ReadAsync().ConfigureAwait(false))
             {
                 var entity = new TEntity();

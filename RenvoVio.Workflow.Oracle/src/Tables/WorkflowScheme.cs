@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Oracle.ManagedDataAccess.Client;
+using System.Data;
+using Oracle.ManagedDataAccess.Client;
+using RenvoVio.Workflow.Core.Builder;
+using RenvoVio.Workflow.Core.Entities;
+using RenvoVio.Workflow.Core.Model;
+
+namespace RenvoVio.Workflow.Oracle.Tables
+{
+    /// <summary>
+    /// Table object of "WORKFLOWSCHEME".
+    /// </summary>
+    public class WorkflowScheme : DbObject<WorkflowSchemeEntity>
+    {
+        public WorkflowScheme(string schemaName, int commandTimeout) : base(schemaName, "WORKFLOWSCHEME", commandTimeout)
+        {
+            DBColumns.AddRange(new[]
+            {
+                new ColumnInfo { Name = "Code", Type = OracleDbType.NVarchar2, Size = 256, IsKey = true },
+                new ColumnInfo { Name = "Scheme", Type = OracleDbType.NClob },
+                new ColumnInfo { Name = "CanBeInlined", Type = OracleDbType.Char, Size = 1 },
+                new ColumnInfo { Name = "InlinedSchemes", Type = OracleDbType.NClob },
+                new ColumnInfo { Name = "Tags", Type = OracleDbType.NClob },
+                new ColumnInfo { Name = "TenantId", Type = OracleDbType.NVarchar2, Size = 1024 },
+            });
+        }
+
+        /// <summary>
+        /// Replaces the tags of the scheme with the code: the Tags column (JSON list) and the tags
+        /// inside the scheme text, in one update. A tenantId, when given, must match the row's.
+        /// Returns false when no such scheme exists.
+        /// </summary>
+        public async Task<bool> SetSchemeTagsAsync(OracleConnection connection, string code, string tenantId,
+            IEnumerable<string> tags, IWorkflowBuilder builder)
+        {
+            var tagList = TagHelper.PrepareTagsList(tags?.ToList() ?? new List<string>());
+            var scheme = await SelectByKeyAsync(connection, code).ConfigureAwait(false);
+            if (scheme == null || (tenantId != null && scheme.TenantId != tenantId))
+                return false;
+
+            string commandText = $"UPDATE {ObjectName} SET Tags = :tags, Scheme = :scheme WHERE Code = :code";
+            int updated = await ExecuteCommandNonQueryAsync(connection, commandText,
+                new OracleParameter("tags", OracleDbType.NVarchar2, -1) { Value = (object)TagHelper.ToTagStringForDatabase(tagList) ?? System.DBNull.Value },
+                new OracleParameter("scheme", OracleDbType.NVarchar2, -1) { Value = builder.ReplaceTagsInScheme(scheme.Scheme, tagList) },
+                new OracleParameter("code", OracleDbType.NVarchar2, 256) { Value = code }).ConfigureAwait(false);
+            return updated > 0;
+        }
+    }
+}
