@@ -28,7 +28,7 @@ namespace RenvoVio.Workflow.Oracle
             [nameof(Assignment.ProcessId)] = "ProcessId",
             [nameof(Assignment.AssignmentCode)] = "AssignmentCode",
             [nameof(Assignment.Name)] = "Name",
-            [nameof(Assignment.Description)] = "Description",
+            [nameof(Assignment.Description)] = "DBMS_LOB.SUBSTR(Description, 2000, 1)",
             [nameof(Assignment.StatusState)] = "StatusState",
             [nameof(Assignment.Executor)] = "Executor",
             [nameof(Assignment.IsActive)] = "IsActive",
@@ -55,8 +55,8 @@ namespace RenvoVio.Workflow.Oracle
             {
                 assignments.Add(new Assignment
                 {
-                    AssignmentId = reader.GetGuid(0),
-                    ProcessId = reader.GetGuid(1),
+                    AssignmentId = ReadGuid(reader, 0),
+                    ProcessId = ReadGuid(reader, 1),
                     AssignmentCode = reader.IsDBNull(2) ? null : reader.GetString(2),
                     Name = reader.IsDBNull(3) ? null : reader.GetString(3),
                     Description = reader.IsDBNull(4) ? null : reader.GetString(4),
@@ -64,8 +64,8 @@ namespace RenvoVio.Workflow.Oracle
                     Executor = reader.IsDBNull(6) ? null : reader.GetString(6),
                     Observers = ReadJsonList(reader.IsDBNull(7) ? null : reader.GetString(7)),
                     Tags = ReadJsonList(reader.IsDBNull(8) ? null : reader.GetString(8)),
-                    IsActive = reader.GetBoolean(9),
-                    IsDeleted = reader.GetBoolean(10),
+                    IsActive = ReadBoolean(reader, 9),
+                    IsDeleted = ReadBoolean(reader, 10),
                     DeadlineToStart = reader.IsDBNull(11) ? null : reader.GetDateTime(11),
                     DeadlineToComplete = reader.IsDBNull(12) ? null : reader.GetDateTime(12)
                 });
@@ -113,7 +113,7 @@ namespace RenvoVio.Workflow.Oracle
                 parameters.Add(Parameter("isDeleted", filter.Deleted.Value));
             }
 
-            // SQL Server refuses a column named twice in ORDER BY, so a column already sorted on
+            // A column named twice in ORDER BY is redundant, so a column already sorted on
             // is not added again; the first sorting of a column is the one that counts.
             var order = new List<string>();
             var sorted = new HashSet<string>();
@@ -125,10 +125,10 @@ namespace RenvoVio.Workflow.Oracle
                 }
 
                 if (sorted.Add(column))
-                    order.Add($"[{column}] {(sorting.SortDirection == SortDirection.Desc ? "DESC" : "ASC")}");
+                    order.Add($"{column} {(sorting.SortDirection == SortDirection.Desc ? "DESC" : "ASC")}");
             }
 
-            order.AddRange(new[] { "DateCreation", "Id" }.Where(sorted.Add).Select(c => $"[{c}]"));
+            order.AddRange(new[] { "DateCreation", "Id" }.Where(sorted.Add).Select(c => $"{c}"));
 
             return $"SELECT {AssignmentColumns} FROM {ObjectNameOf(AssignmentTable)}" +
                    (conditions.Count > 0 ? " WHERE " + string.Join(" AND ", conditions) : string.Empty) +

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Threading.Tasks;
 using Oracle.ManagedDataAccess.Client;
 using RenvoVio.Workflow.Core.Persistence;
@@ -139,12 +140,15 @@ namespace RenvoVio.Workflow.Oracle
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
             await using var command = CreateCommand(connection,
-                $"UPDATE {ObjectNameOf(FormTable)} SET Definition = :definition, UpdatedDate = :now, LOCKFLAG = LOCKFLAG + 1 OUTPUT INSERTED.LOCKFLAG " +
-                $"WHERE Name = :name AND Version = :version AND LOCKFLAG = :lock AND {FormTenantCondition}",
+                $"UPDATE {ObjectNameOf(FormTable)} SET Definition = :definition, UpdatedDate = :now, LOCKFLAG = LOCKFLAG + 1 " +
+                $"WHERE Name = :name AND Version = :version AND LOCKFLAG = :lock AND {FormTenantCondition} RETURNING LOCKFLAG INTO :newLock",
                 Parameter("definition", definition ?? string.Empty), Parameter("now", RuntimeNow), Parameter("name", name),
-                Parameter("version", version), Parameter("lock", lockValue), Parameter("tenantId", tenantId));
+                Parameter("version", version), Parameter("lock", lockValue), Parameter("tenantId", tenantId),
+                new OracleParameter("newLock", OracleDbType.Int32, ParameterDirection.Output));
 
-            var newLock = await command.ExecuteScalarAsync().ConfigureAwait(false);
+            // RETURNING fills :newLock only when a row was updated.
+            var updated = await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+            var newLock = updated > 0 ? command.Parameters["newLock"].Value?.ToString() : null;
             if (newLock == null)
             {
                 throw new InvalidOperationException($"The version {version} of the form '{name}' does not exist or was changed by someone else.");
@@ -181,7 +185,7 @@ namespace RenvoVio.Workflow.Oracle
             {
                 forms.Add(new Form
                 {
-                    Id = reader.GetGuid(0),
+                    Id = ReadGuid(reader, 0),
                     Name = reader.GetString(1),
                     Version = reader.GetInt32(2),
                     CreationDate = reader.GetDateTime(3),

@@ -127,8 +127,8 @@ namespace RenvoVio.Workflow.Oracle
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
             await using var command = CreateCommand(connection,
-                $"SELECT TOP 1 Value FROM {WorkflowGlobalParameter.ObjectName} " +
-                $"WHERE Type = :type AND Name = :name AND {NullSafeEquals("TenantId", "tenantId")}",
+                $"SELECT Value FROM {WorkflowGlobalParameter.ObjectName} " +
+                $"WHERE Type = :type AND Name = :name AND {NullSafeEquals("TenantId", "tenantId")} FETCH FIRST 1 ROWS ONLY",
                 VarcharParameter("type", type),
                 VarcharParameter("name", name),
                 VarcharParameter("tenantId", tenantId));
@@ -189,14 +189,18 @@ namespace RenvoVio.Workflow.Oracle
             var column = GlobalParameterSortColumns.FirstOrDefault(c => string.Equals(c, sort.FieldName, StringComparison.OrdinalIgnoreCase));
             if (column != null)
             {
-                // SQL Server refuses a column named twice in ORDER BY, so the sorted column leaves the tie-break.
-                var rest = new[] { "Name", "Id" }.Where(c => c != column).Select(c => $"[{c}]");
-                return string.Join(", ", rest.Prepend($"[{column}] {direction}"));
+                // The sorted column leaves the tie-break, so no column is named twice in ORDER BY.
+                var rest = new[] { "Name", "Id" }.Where(c => c != column);
+                // A NCLOB cannot be sorted on; its first 2000 characters are.
+                var sortKey = column == "Value" ? "DBMS_LOB.SUBSTR(Value, 2000, 1)" : column;
+                return string.Join(", ", rest.Prepend($"{sortKey} {direction}"));
             }
 
             // The property is named in a JSON path, quoted so that any name is taken as it is.
-            parameters.Add(TextParameter("sortPath", $"$.\"{sort.FieldName.Replace("\\", "\\\\").Replace("\"", "\\\"")}\""));
-            return $"JSON_VALUE(Value, :sortPath) {direction}, {tieBreak}";
+            // Oracle takes the path of JSON_VALUE only as a literal, not as a bind variable, so it
+            // is written into the text with its quotes doubled.
+            var path = $"$.\"{sort.FieldName.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"";
+            return $"JSON_VALUE(Value, '{path.Replace("'", "''")}') {direction}, {tieBreak}";
         }
 
         /// <summary>

@@ -95,8 +95,8 @@ namespace RenvoVio.Workflow.Oracle
                 {
                     items.Add(new InboxItem
                     {
-                        Id = reader.GetGuid(0),
-                        ProcessId = reader.GetGuid(1),
+                        Id = ReadGuid(reader, 0),
+                        ProcessId = ReadGuid(reader, 1),
                         TenantId = reader.IsDBNull(2) ? null : reader.GetString(2),
                         IdentityId = reader.IsDBNull(3) ? null : reader.GetString(3),
                         AddingDate = reader.GetDateTime(4),
@@ -153,8 +153,8 @@ namespace RenvoVio.Workflow.Oracle
             var parameters = new List<OracleParameter> { Parameter("identityId", identityId) };
             var table = ObjectNameOf(ApprovalHistoryTable);
             var sql = "SELECT h.ProcessId, MIN(h.TransitionTime), MAX(h.TransitionTime), COUNT(*), " +
-                      $"(SELECT TOP 1 l.TriggerName FROM {table} l WHERE l.ProcessId = h.ProcessId AND l.IdentityId = :identityId " +
-                      "AND l.TransitionTime IS NOT NULL ORDER BY l.TransitionTime DESC, l.Sort DESC) " +
+                      $"(SELECT l.TriggerName FROM {table} l WHERE l.ProcessId = h.ProcessId AND l.IdentityId = :identityId " +
+                      "AND l.TransitionTime IS NOT NULL ORDER BY l.TransitionTime DESC, l.Sort DESC FETCH FIRST 1 ROWS ONLY) " +
                       $"FROM {table} h WHERE h.IdentityId = :identityId AND h.TransitionTime IS NOT NULL " +
                       "GROUP BY h.ProcessId ORDER BY MAX(h.TransitionTime) DESC, h.ProcessId" + PageClause(paging, parameters);
 
@@ -166,7 +166,7 @@ namespace RenvoVio.Workflow.Oracle
             {
                 items.Add(new OutboxItem
                 {
-                    ProcessId = reader.GetGuid(0),
+                    ProcessId = ReadGuid(reader, 0),
                     FirstApprovalTime = reader.IsDBNull(1) ? null : reader.GetDateTime(1),
                     LastApprovalTime = reader.IsDBNull(2) ? null : reader.GetDateTime(2),
                     ApprovalCount = reader.GetInt32(3),
@@ -200,9 +200,9 @@ namespace RenvoVio.Workflow.Oracle
             {
                 var completed = await ExecuteNonQueryAsync(connection,
                     $"UPDATE {table} SET IdentityId = :identityId, TransitionTime = :transitionTime, Commentary = :commentary " +
-                    $"WHERE Id = (SELECT TOP 1 Id FROM {table} WITH (UPDLOCK, ROWLOCK) WHERE ProcessId = :processId AND TransitionTime IS NULL " +
+                    $"WHERE Id = (SELECT Id FROM {table} WHERE ProcessId = :processId AND TransitionTime IS NULL " +
                     $"AND {NullSafeEquals("InitialState", "initialState")} AND {NullSafeEquals("DestinationState", "destinationState")} " +
-                    $"AND {NullSafeEquals("TriggerName", "triggerName")} ORDER BY Sort)",
+                    $"AND {NullSafeEquals("TriggerName", "triggerName")} ORDER BY Sort FETCH FIRST 1 ROWS ONLY)",
                     Parameter("identityId", approvalHistoryItem.IdentityId),
                     TimeParameter("transitionTime", approvalHistoryItem.TransitionTime),
                     Parameter("commentary", approvalHistoryItem.Commentary ?? string.Empty),
@@ -292,8 +292,8 @@ namespace RenvoVio.Workflow.Oracle
             {
                 items.Add(new ApprovalHistoryItem
                 {
-                    Id = reader.GetGuid(0),
-                    ProcessId = reader.GetGuid(1),
+                    Id = ReadGuid(reader, 0),
+                    ProcessId = ReadGuid(reader, 1),
                     TenantId = reader.IsDBNull(2) ? null : reader.GetString(2),
                     IdentityId = reader.IsDBNull(3) ? null : reader.GetString(3),
                     AllowedTo = SplitList(reader.IsDBNull(4) ? null : reader.GetString(4)),

@@ -43,8 +43,8 @@ namespace RenvoVio.Workflow.Oracle
             var inserted = await ExecuteProcessCommandAsync(connection, null,
                 $"INSERT INTO {WorkflowProcessInstance.ObjectName} (Id, StateName, ActivityName, SchemeId, ParentProcessId, RootProcessId, " +
                 "StartingTransition, SubprocessName, CreationDate, CalendarName, TenantId) " +
-                "SELECT :id, :stateName, :activityName, :schemeId, :parentProcessId, :rootProcessId, :startingTransition, :subprocessName, :creationDate, :calendarName, :tenantId " +
-                $"WHERE NOT EXISTS (SELECT 1 FROM {WorkflowProcessInstance.ObjectName} WITH (UPDLOCK, HOLDLOCK) WHERE Id = :id)",
+                "SELECT :id, :stateName, :activityName, :schemeId, :parentProcessId, :rootProcessId, :startingTransition, :subprocessName, :creationDate, :calendarName, :tenantId FROM DUAL " +
+                $"WHERE NOT EXISTS (SELECT 1 FROM {WorkflowProcessInstance.ObjectName} WHERE Id = :id)",
                 Parameter("id", processInstance.ProcessId),
                 Parameter("stateName", stateName),
                 Parameter("activityName", activityName),
@@ -65,10 +65,11 @@ namespace RenvoVio.Workflow.Oracle
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
             await using var command = CreateProcessCommand(connection, null,
-                $"SELECT CASE WHEN EXISTS (SELECT 1 FROM {WorkflowProcessInstance.ObjectName} WHERE Id = :id) THEN CAST(1 AS bit) ELSE CAST(0 AS bit) END",
+                $"SELECT COUNT(*) FROM {WorkflowProcessInstance.ObjectName} WHERE Id = :id",
                 Parameter("id", processId));
 
-            return (bool) await command.ExecuteScalarAsync().ConfigureAwait(false);
+            // COUNT comes back as an Oracle NUMBER (decimal).
+            return Convert.ToInt32(await command.ExecuteScalarAsync().ConfigureAwait(false)) > 0;
         }
 
         public async Task BindProcessToNewSchemeAsync(ProcessInstance processInstance)
@@ -100,9 +101,9 @@ namespace RenvoVio.Workflow.Oracle
             {
                 items.Add(new ProcessInstanceTreeItem
                 {
-                    Id = reader.GetGuid(0),
+                    Id = ReadGuid(reader, 0),
                     ParentProcessId = reader[1] as Guid?,
-                    RootProcessId = reader.GetGuid(2),
+                    RootProcessId = ReadGuid(reader, 2),
                     SubprocessName = reader[3] as string,
                     StartingTransition = reader[4] as string
                 });
@@ -146,7 +147,7 @@ namespace RenvoVio.Workflow.Oracle
                 {
                     var parameters = new List<OracleParameter>();
                     await ExecuteProcessCommandAsync(connection, transaction,
-                        $"DELETE FROM {table} WHERE [{column}] IN ({InList("id", chunk, parameters)})",
+                        $"DELETE FROM {table} WHERE {column} IN ({InList("id", chunk, parameters)})",
                         parameters.ToArray()).ConfigureAwait(false);
                 }
             }
@@ -195,7 +196,7 @@ namespace RenvoVio.Workflow.Oracle
             });
 
             processInstance.ParentProcessId = reader[8] as Guid?;
-            processInstance.RootProcessId = reader.GetGuid(9);
+            processInstance.RootProcessId = ReadGuid(reader, 9);
             processInstance.SubprocessName = reader[10] as string;
             processInstance.CreationDate = reader.GetDateTime(11);
             processInstance.LastTransitionDate = reader[12] as DateTime?;
@@ -453,7 +454,7 @@ namespace RenvoVio.Workflow.Oracle
             {
                 items.Add(new ProcessHistoryItem
                 {
-                    ProcessId = reader.GetGuid(0),
+                    ProcessId = ReadGuid(reader, 0),
                     ActorIdentityId = reader[1] as string,
                     ActorName = reader[2] as string,
                     ExecutorIdentityId = reader[3] as string,
@@ -467,7 +468,7 @@ namespace RenvoVio.Workflow.Oracle
                     StartTransitionTime = reader[11] as DateTime?,
                     TransitionTime = reader.GetDateTime(12),
                     TransitionDuration = reader[13] as long?,
-                    IsFinalised = reader.GetBoolean(14)
+                    IsFinalised = ReadBoolean(reader, 14)
                 });
             }
 
@@ -541,7 +542,7 @@ namespace RenvoVio.Workflow.Oracle
             return ExecuteProcessCommandAsync(connection, transaction,
                 $"INSERT INTO {WorkflowProcessTransitionHistory.ObjectName} (Id, {ProcessHistoryColumns}, TenantId) " +
                 "VALUES (:id, :processId, :actorIdentityId, :actorName, :executorIdentityId, :executorName, :fromActivityName, :fromStateName, " +
-                "@toActivityName, :toStateName, :transitionClassifier, :triggerName, :startTransitionTime, :transitionTime, :transitionDuration, :isFinalised, :tenantId)",
+                ":toActivityName, :toStateName, :transitionClassifier, :triggerName, :startTransitionTime, :transitionTime, :transitionDuration, :isFinalised, :tenantId)",
                 Parameter("id", Guid.NewGuid()),
                 Parameter("processId", item.ProcessId),
                 Parameter("actorIdentityId", item.ActorIdentityId),
@@ -632,7 +633,7 @@ namespace RenvoVio.Workflow.Oracle
             await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
             while (await reader.ReadAsync().ConfigureAwait(false))
             {
-                ids.Add(reader.GetGuid(0));
+                ids.Add(ReadGuid(reader, 0));
             }
 
             return ids;
@@ -725,11 +726,11 @@ namespace RenvoVio.Workflow.Oracle
                 : string.Empty;
 
             return ExecuteProcessCommandAsync(connection, null,
-                $"MERGE {WorkflowProcessInstanceStatus.ObjectName} WITH (HOLDLOCK) AS t " +
-                $"USING (SELECT p.Id, p.TenantId FROM {WorkflowProcessInstance.ObjectName} p WHERE p.Id = :id) AS s ON t.Id = s.Id " +
+                $"MERGE INTO {WorkflowProcessInstanceStatus.ObjectName} t " +
+                $"USING (SELECT p.Id, p.TenantId FROM {WorkflowProcessInstance.ObjectName} p WHERE p.Id = :id) s ON (t.Id = s.Id) " +
                 whenMatched +
                 "WHEN NOT MATCHED THEN INSERT (Id, Status, LOCKFLAG, RuntimeId, SetTime, TenantId) " +
-                "VALUES (s.Id, :status, :newLock, :runtimeId, :setTime, s.TenantId);",
+                "VALUES (s.Id, :status, :newLock, :runtimeId, :setTime, s.TenantId)",
                 Parameter("status", status.Id),
                 Parameter("newLock", Guid.NewGuid()),
                 Parameter("runtimeId", StatusRuntimeId),
@@ -740,10 +741,11 @@ namespace RenvoVio.Workflow.Oracle
         private async Task<bool> IsProcessRecordStoredAsync(OracleConnection connection, Guid processId)
         {
             await using var command = CreateProcessCommand(connection, null,
-                $"SELECT CASE WHEN EXISTS (SELECT 1 FROM {WorkflowProcessInstance.ObjectName} WHERE Id = :id) THEN CAST(1 AS bit) ELSE CAST(0 AS bit) END",
+                $"SELECT COUNT(*) FROM {WorkflowProcessInstance.ObjectName} WHERE Id = :id",
                 Parameter("id", processId));
 
-            return (bool) await command.ExecuteScalarAsync().ConfigureAwait(false);
+            // COUNT comes back as an Oracle NUMBER (decimal).
+            return Convert.ToInt32(await command.ExecuteScalarAsync().ConfigureAwait(false)) > 0;
         }
 
         private static Guid ProcessIdOf(ProcessInstance processInstance)

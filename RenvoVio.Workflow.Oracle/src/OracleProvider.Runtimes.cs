@@ -167,7 +167,7 @@ namespace RenvoVio.Workflow.Oracle
             return new WorkflowRuntimeModel
             {
                 RuntimeId = reader.GetString(0),
-                Lock = reader.GetGuid(1),
+                Lock = ReadGuid(reader, 1),
                 Status = (RuntimeStatus)reader.GetByte(2),
                 RestorerId = reader.IsDBNull(3) ? null : reader.GetString(3),
                 LastAliveSignal = reader.IsDBNull(4) ? null : reader.GetDateTime(4),

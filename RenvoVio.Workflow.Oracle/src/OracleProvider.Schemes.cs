@@ -52,7 +52,7 @@ namespace RenvoVio.Workflow.Oracle
 
             if (reader.IsDBNull(reader.GetOrdinal("StoredSchemeId")))
             {
-                var schemeId = reader.IsDBNull(reader.GetOrdinal("SchemeId")) ? null : reader.GetGuid(reader.GetOrdinal("SchemeId")).ToString("D");
+                var schemeId = reader.IsDBNull(reader.GetOrdinal("SchemeId")) ? null : ReadGuid(reader, reader.GetOrdinal("SchemeId")).ToString("D");
                 throw schemeId == null
                     ? SchemeNotFoundException.Create(processId.ToString("D"), SchemeLocation.WorkflowProcessInstance)
                     : SchemeNotFoundException.Create(schemeId, SchemeLocation.WorkflowProcessScheme);
@@ -72,7 +72,7 @@ namespace RenvoVio.Workflow.Oracle
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
             var scheme = await SelectProcessSchemeAsync(connection, null,
-                ProcessSchemeIdentityCondition + (ignoreObsolete ? " AND IsObsolete = 0" : string.Empty),
+                ProcessSchemeIdentityCondition + (ignoreObsolete ? " AND IsObsolete = '0'" : string.Empty),
                 ProcessSchemeIdentityParameters(schemeCode, rootSchemeId, tenantId)).ConfigureAwait(false);
             return scheme ?? throw SchemeNotFoundException.Create(schemeCode, SchemeLocation.WorkflowProcessScheme);
         }
@@ -91,7 +91,7 @@ namespace RenvoVio.Workflow.Oracle
 
             // An obsolete version is never returned: it is the one a new version replaces.
             var stored = await SelectProcessSchemeAsync(connection, transaction,
-                ProcessSchemeIdentityCondition + " AND IsObsolete = 0",
+                ProcessSchemeIdentityCondition + " AND IsObsolete = '0'",
                 ProcessSchemeIdentityParameters(scheme.SchemeCode, scheme.RootSchemeId, scheme.TenantId)).ConfigureAwait(false);
 
             if (stored == null)
@@ -115,13 +115,13 @@ namespace RenvoVio.Workflow.Oracle
 
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
             await using var command = CreateCommand(connection,
-                $"MERGE {WorkflowProcessScheme.ObjectName} WITH (HOLDLOCK) AS t USING (SELECT :id AS Id) AS s ON t.Id = s.Id " +
+                $"MERGE INTO {WorkflowProcessScheme.ObjectName} t USING (SELECT :id AS Id FROM DUAL) s ON (t.Id = s.Id) " +
                 "WHEN MATCHED THEN UPDATE SET SchemeCode = :schemeCode, Scheme = :scheme, IsObsolete = :isObsolete, " +
                 "RootSchemeCode = :rootSchemeCode, RootSchemeId = :rootSchemeId, AllowedActivities = :allowedActivities, " +
                 "StartingTransition = :startingTransition, TenantId = :tenantId, " +
                 "DefiningParameters = :definingParameters, DefiningParametersHash = :definingParametersHash " +
                 $"WHEN NOT MATCHED THEN INSERT ({ProcessSchemeColumns}, DefiningParameters, DefiningParametersHash) " +
-                "VALUES (:id, :schemeCode, :scheme, :isObsolete, :rootSchemeCode, :rootSchemeId, :allowedActivities, :startingTransition, :tenantId, :definingParameters, :definingParametersHash);",
+                "VALUES (:id, :schemeCode, :scheme, :isObsolete, :rootSchemeCode, :rootSchemeId, :allowedActivities, :startingTransition, :tenantId, :definingParameters, :definingParametersHash)",
                 ProcessSchemeRowParameters(scheme));
             await command.ExecuteNonQueryAsync().ConfigureAwait(false);
         }
@@ -130,7 +130,7 @@ namespace RenvoVio.Workflow.Oracle
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
             await using var command = CreateCommand(connection,
-                $"UPDATE {WorkflowProcessScheme.ObjectName} SET IsObsolete = 1 " +
+                $"UPDATE {WorkflowProcessScheme.ObjectName} SET IsObsolete = '1' " +
                 $"WHERE (SchemeCode = :schemeCode OR RootSchemeCode = :schemeCode) AND {NullSafeEquals("TenantId", "tenantId")}",
                 VarcharParameter("schemeCode", schemeCode),
                 VarcharParameter("tenantId", tenantId));
@@ -170,11 +170,11 @@ namespace RenvoVio.Workflow.Oracle
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
             await using var command = CreateCommand(connection,
-                $"MERGE {WorkflowScheme.ObjectName} WITH (HOLDLOCK) AS t USING (SELECT :code AS Code) AS s ON t.Code = s.Code " +
+                $"MERGE INTO {WorkflowScheme.ObjectName} t USING (SELECT :code AS Code FROM DUAL) s ON (t.Code = s.Code) " +
                 "WHEN MATCHED THEN UPDATE SET Scheme = :scheme, CanBeInlined = :canBeInlined, " +
                 "InlinedSchemes = :inlinedSchemes, Tags = :tags, TenantId = :tenantId " +
                 "WHEN NOT MATCHED THEN INSERT (Code, Scheme, CanBeInlined, InlinedSchemes, Tags, TenantId) " +
-                "VALUES (:code, :scheme, :canBeInlined, :inlinedSchemes, :tags, :tenantId);",
+                "VALUES (:code, :scheme, :canBeInlined, :inlinedSchemes, :tags, :tenantId)",
                 VarcharParameter("code", schemeCode),
                 TextParameter("scheme", scheme),
                 BooleanParameter("canBeInlined", canBeInlined),
@@ -198,7 +198,7 @@ namespace RenvoVio.Workflow.Oracle
                 {
                     Code = reader.GetString(0),
                     Scheme = reader.GetString(1),
-                    CanBeInlined = reader.GetBoolean(2),
+                    CanBeInlined = ReadBoolean(reader, 2),
                     InlinedSchemes = FromJsonList(reader.IsDBNull(3) ? null : reader.GetString(3)) ?? new List<string>(),
                     Tags = TagHelper.FromTagStringForDatabase(reader.IsDBNull(4) ? null : reader.GetString(4))
                 });
@@ -214,7 +214,7 @@ namespace RenvoVio.Workflow.Oracle
 
         public Task<List<string>> GetInlinedSchemeCodesAsync(string tenantId)
         {
-            return SelectSchemeCodesAsync("CanBeInlined = 1", VarcharParameter("tenantId", tenantId));
+            return SelectSchemeCodesAsync("CanBeInlined = '1'", VarcharParameter("tenantId", tenantId));
         }
 
         public Task<List<string>> GetRelatedByInliningSchemeCodesAsync(string schemeCode, string tenantId)
@@ -393,12 +393,12 @@ namespace RenvoVio.Workflow.Oracle
 
             var rootSchemeIdOrdinal = reader.GetOrdinal("RootSchemeId");
             return new SchemeDefinition<XElement>(
-                reader.GetGuid(reader.GetOrdinal(idColumn)),
-                reader.IsDBNull(rootSchemeIdOrdinal) ? null : reader.GetGuid(rootSchemeIdOrdinal),
+                ReadGuid(reader, reader.GetOrdinal(idColumn)),
+                reader.IsDBNull(rootSchemeIdOrdinal) ? null : ReadGuid(reader, rootSchemeIdOrdinal),
                 GetString("SchemeCode"),
                 GetString("RootSchemeCode"),
                 XElement.Parse(GetString("Scheme")),
-                reader.GetBoolean(reader.GetOrdinal("IsObsolete")),
+                ReadBoolean(reader, reader.GetOrdinal("IsObsolete")),
                 FromJsonList(GetString("AllowedActivities")),
                 GetString("StartingTransition"),
                 GetString("TenantId"));
@@ -434,13 +434,11 @@ namespace RenvoVio.Workflow.Oracle
             new OracleParameter(name, OracleDbType.NVarchar2, 1024) { Value = (object)value ?? DBNull.Value };
 
         private static OracleParameter TextParameter(string name, string value) =>
-            new OracleParameter(name, OracleDbType.NVarchar2, -1) { Value = (object)value ?? DBNull.Value };
+            new OracleParameter(name, OracleDbType.NClob) { Value = (object)value ?? DBNull.Value };
 
-        private static OracleParameter UuidParameter(string name, Guid? value) =>
-            new OracleParameter(name, OracleDbType.Raw) { Value = value.HasValue ? value.Value : DBNull.Value };
+        private static OracleParameter UuidParameter(string name, Guid? value) => Parameter(name, value);
 
-        private static OracleParameter BooleanParameter(string name, bool value) =>
-            new OracleParameter(name, OracleDbType.Char) { Value = value };
+        private static OracleParameter BooleanParameter(string name, bool value) => Parameter(name, (object)value);
 
         #endregion
     }

@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Oracle.ManagedDataAccess.Client;
 using System.Data;
+using System.Security.Cryptography;
+using System.Text;
 using Oracle.ManagedDataAccess.Client;
 using RenvoVio.Workflow.Core.Runtime;
 using RenvoVio.Workflow.Core.Runtime.Timers;
@@ -22,16 +23,16 @@ namespace RenvoVio.Workflow.Oracle
             // An existing timer of the name is moved to the new time and becomes active again.
             var whenMatched = notOverrideIfExists
                 ? string.Empty
-                : "WHEN MATCHED THEN UPDATE SET NextExecutionDateTime = :next, Ignore = 0 ";
+                : "WHEN MATCHED THEN UPDATE SET NextExecutionDateTime = :next, Ignore = '0' ";
 
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
 
-            // HOLDLOCK keeps the key range locked from the match to the insert, so two registrations race safely.
+            // Two registrations racing on one new timer meet at the unique index (ProcessId, Name).
             await ExecuteNonQueryAsync(connection,
-                $"MERGE {ObjectNameOf(TimerTable)} WITH (HOLDLOCK) AS t USING (SELECT :processId AS ProcessId, :name AS Name) AS s " +
-                "ON t.ProcessId = s.ProcessId AND t.Name = s.Name " + whenMatched +
+                $"MERGE INTO {ObjectNameOf(TimerTable)} t USING (SELECT :processId AS ProcessId, :name AS Name FROM DUAL) s " +
+                "ON (t.ProcessId = s.ProcessId AND t.Name = s.Name) " + whenMatched +
                 "WHEN NOT MATCHED THEN INSERT (Id, ProcessId, RootProcessId, Name, NextExecutionDateTime, Ignore, TenantId) " +
-                "VALUES (:id, :processId, :rootProcessId, :name, :next, 0, :tenantId);",
+                "VALUES (:id, :processId, :rootProcessId, :name, :next, '0', :tenantId)",
                 Parameter("id", Guid.NewGuid()),
                 Parameter("processId", processId),
                 Parameter("rootProcessId", rootProcessId),
@@ -68,7 +69,7 @@ namespace RenvoVio.Workflow.Oracle
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
 
             await ExecuteNonQueryAsync(connection,
-                $"DELETE FROM {ObjectNameOf(TimerTable)} WHERE ProcessId = :processId AND Ignore = 1",
+                $"DELETE FROM {ObjectNameOf(TimerTable)} WHERE ProcessId = :processId AND Ignore = '1'",
                 Parameter("processId", processId)).ConfigureAwait(false);
         }
 
@@ -78,7 +79,7 @@ namespace RenvoVio.Workflow.Oracle
 
             // Only an active timer is taken, so of two runtimes racing for it one gets 0.
             return await ExecuteNonQueryAsync(connection,
-                $"UPDATE {ObjectNameOf(TimerTable)} SET Ignore = 1 WHERE Id = :id AND Ignore = 0",
+                $"UPDATE {ObjectNameOf(TimerTable)} SET Ignore = '1' WHERE Id = :id AND Ignore = '0'",
                 Parameter("id", timerId)).ConfigureAwait(false);
         }
 
@@ -107,8 +108,8 @@ namespace RenvoVio.Workflow.Oracle
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
             await using var command = CreateCommand(connection,
-                $"SELECT TOP (:maxCount) Id, Name, ProcessId, RootProcessId, NextExecutionDateTime FROM {ObjectNameOf(TimerTable)} " +
-                "WHERE Ignore = 0 AND NextExecutionDateTime <= :now ORDER BY NextExecutionDateTime, Id",
+                $"SELECT Id, Name, ProcessId, RootProcessId, NextExecutionDateTime FROM {ObjectNameOf(TimerTable)} " +
+                "WHERE Ignore = '0' AND NextExecutionDateTime <= :now ORDER BY NextExecutionDateTime, Id FETCH FIRST :maxCount ROWS ONLY",
                 Parameter("now", RuntimeNow),
                 Parameter("maxCount", Math.Max(maxCount, 0)));
 
@@ -118,10 +119,10 @@ namespace RenvoVio.Workflow.Oracle
             {
                 timers.Add(new Core.Model.WorkflowTimer
                 {
-                    TimerId = reader.GetGuid(0),
+                    TimerId = ReadGuid(reader, 0),
                     Name = reader.GetString(1),
-                    ProcessId = reader.GetGuid(2),
-                    RootProcessId = reader.GetGuid(3),
+                    ProcessId = ReadGuid(reader, 2),
+                    RootProcessId = ReadGuid(reader, 3),
                     NextExecutionDateTime = reader.GetDateTime(4)
                 });
             }
@@ -152,7 +153,7 @@ namespace RenvoVio.Workflow.Oracle
 
             var slots = new List<(string RuntimeId, DateTime? Time)>();
             await using (var command = CreateCommand(connection,
-                             $"SELECT RuntimeId, [{column}] FROM {table} WITH (UPDLOCK, HOLDLOCK) WHERE Status NOT IN (:dead, :terminated, :single) OR RuntimeId = :runtimeId ORDER BY RuntimeId",
+                             $"SELECT RuntimeId, {column} FROM {table} WHERE Status NOT IN (:dead, :terminated, :single) OR RuntimeId = :runtimeId ORDER BY RuntimeId FOR UPDATE",
                              Parameter("dead", (byte)Core.Model.RuntimeStatus.Dead),
                              Parameter("terminated", (byte)Core.Model.RuntimeStatus.Terminated),
                              Parameter("single", (byte)Core.Model.RuntimeStatus.Single),
@@ -182,7 +183,7 @@ namespace RenvoVio.Workflow.Oracle
 
             // The time returned is the one stored: datetime2 keeps every tick.
             await using (var command = CreateCommand(connection,
-                             $"UPDATE {table} SET [{column}] = :next WHERE RuntimeId = :runtimeId",
+                             $"UPDATE {table} SET {column} = :next WHERE RuntimeId = :runtimeId",
                              Parameter("next", next),
                              Parameter("runtimeId", runtimeId)))
             {
@@ -197,7 +198,7 @@ namespace RenvoVio.Workflow.Oracle
         #region Command helpers
 
         /// <summary>
-        /// The most parameters one IN list is given; SQL Server takes at most 2100 parameters a command.
+        /// The most parameters one IN list is given; Oracle takes at most 1000 expressions in a list.
         /// </summary>
         private const int MaxInListSize = 1000;
 
@@ -238,22 +239,38 @@ namespace RenvoVio.Workflow.Oracle
         }
 
         /// <summary>
-        /// Takes an exclusive application lock owned by the transaction, so the callers of one key
-        /// wait for each other until the transaction ends. A key longer than the 255 characters
-        /// a lock resource takes is cut, which at worst makes two keys wait for each other.
+        /// Takes an exclusive user lock (DBMS_LOCK, which needs EXECUTE on it) released at the end
+        /// of the transaction, so the callers of one key wait for each other until then. The lock
+        /// id is a hash of the key, which at worst makes two keys wait for each other.
         /// </summary>
         private async Task AcquireTransactionLockAsync(OracleConnection connection, OracleTransaction transaction, string key)
         {
             await using var command = CreateCommand(connection,
-                "EXEC sp_getapplock :Resource = :lockKey, :LockMode = 'Exclusive', :LockOwner = 'Transaction', :LockTimeout = -1",
-                Parameter("lockKey", key.Length > 255 ? key.Substring(0, 255) : key));
+                "BEGIN :result := DBMS_LOCK.REQUEST(:lockId, DBMS_LOCK.X_MODE, DBMS_LOCK.MAXWAIT, TRUE); END;",
+                new OracleParameter("result", OracleDbType.Int32, ParameterDirection.Output),
+                new OracleParameter("lockId", OracleDbType.Int32) { Value = LockIdOf(key) });
             command.Transaction = transaction;
             await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+
+            // 0 is granted, 4 already held by this session; anything else (deadlock, error) is a failure.
+            var result = Convert.ToInt32(command.Parameters["result"].Value.ToString());
+            if (result != 0 && result != 4)
+                throw new InvalidOperationException($"DBMS_LOCK.REQUEST returned {result} for the lock of '{key}'.");
         }
 
         /// <summary>
-        /// A parameter of the value; null becomes DBNull, and times are datetime2, which keeps
-        /// every tick (SqlClient would send a DateTime as datetime).
+        /// A lock id of the key in the range DBMS_LOCK leaves to applications (0 to 1073741823),
+        /// the same in every process.
+        /// </summary>
+        internal static int LockIdOf(string key)
+        {
+            var hash = SHA256.HashData(Encoding.UTF8.GetBytes(key));
+            return BitConverter.ToInt32(hash, 0) & 0x3FFFFFFF;
+        }
+
+        /// <summary>
+        /// A parameter of the value; null becomes DBNull, times are TIMESTAMP (which keeps the
+        /// fraction DATE drops), Guids RAW(16) and flags CHAR(1) as the columns store them.
         /// </summary>
         internal static OracleParameter Parameter(string name, object value)
         {
@@ -262,18 +279,44 @@ namespace RenvoVio.Workflow.Oracle
                 null => new OracleParameter(name, DBNull.Value),
                 DateTime time => new OracleParameter(name, OracleDbType.TimeStamp) { Value = time },
                 string text => Parameter(name, text),
+                Guid guid => Parameter(name, (Guid?)guid),
+                bool flag => new OracleParameter(name, OracleDbType.Char, 1) { Value = flag ? "1" : "0" },
                 _ => new OracleParameter(name, value)
             };
         }
 
+        /// <summary>
+        /// NVARCHAR2 up to its 2000 characters, NCLOB beyond.
+        /// </summary>
         internal static OracleParameter Parameter(string name, string value)
         {
-            return new OracleParameter(name, OracleDbType.NVarchar2, value == null || value.Length > 4000 ? -1 : 4000) { Value = (object)value ?? DBNull.Value };
+            return value != null && value.Length > 2000
+                ? new OracleParameter(name, OracleDbType.NClob) { Value = value }
+                : new OracleParameter(name, OracleDbType.NVarchar2, 2000) { Value = (object)value ?? DBNull.Value };
         }
 
+        /// <summary>
+        /// A Guid as the RAW(16) of its ToByteArray bytes.
+        /// </summary>
         internal static OracleParameter Parameter(string name, Guid? value)
         {
-            return new OracleParameter(name, OracleDbType.Raw) { Value = value.HasValue ? value.Value : DBNull.Value };
+            return new OracleParameter(name, OracleDbType.Raw, 16) { Value = value.HasValue ? value.Value.ToByteArray() : DBNull.Value };
+        }
+
+        /// <summary>
+        /// The Guid of a RAW(16) column.
+        /// </summary>
+        internal static Guid ReadGuid(IDataRecord reader, int ordinal)
+        {
+            return new Guid((byte[])reader.GetValue(ordinal));
+        }
+
+        /// <summary>
+        /// The flag of a CHAR(1) '1'/'0' column (or a numeric one).
+        /// </summary>
+        internal static bool ReadBoolean(IDataRecord reader, int ordinal)
+        {
+            return Convert.ToString(reader.GetValue(ordinal)) == "1";
         }
 
         internal static OracleParameter Parameter(string name, DateTime? value)
@@ -290,12 +333,12 @@ namespace RenvoVio.Workflow.Oracle
         }
 
         /// <summary>
-        /// A condition that holds when the column equals the parameter, or both are NULL (what
-        /// IS NOT DISTINCT FROM says, which SQL Server before 2022 lacks).
+        /// A condition that holds when the column equals the parameter, or both are NULL (Oracle
+        /// has no IS NOT DISTINCT FROM; an empty string is NULL there too).
         /// </summary>
         internal static string NullSafeEquals(string column, string parameterName)
         {
-            return $"({column} = @{parameterName} OR ({column} IS NULL AND @{parameterName} IS NULL))";
+            return $"({column} = :{parameterName} OR ({column} IS NULL AND :{parameterName} IS NULL))";
         }
 
         /// <summary>
@@ -308,7 +351,7 @@ namespace RenvoVio.Workflow.Oracle
             {
                 var name = prefix + names.Count;
                 parameters.Add(value is Guid guid ? Parameter(name, guid) : Parameter(name, (object)value));
-                names.Add("@" + name);
+                names.Add(":" + name);
             }
 
             return string.Join(", ", names);
