@@ -181,7 +181,7 @@ namespace RenvoVio.Workflow.Oracle
                 next = now;
             }
 
-            // The time returned is the one stored: datetime2 keeps every tick.
+            // The time returned is the one stored: TIMESTAMP keeps the fraction of a second.
             await using (var command = CreateCommand(connection,
                              $"UPDATE {table} SET {column} = :next WHERE RuntimeId = :runtimeId",
                              Parameter("next", next),
