@@ -128,7 +128,7 @@ namespace RenvoVio.Workflow.Oracle
                     order.Add($"{column} {(sorting.SortDirection == SortDirection.Desc ? "DESC" : "ASC")}");
             }
 
-            order.AddRange(new[] { "DateCreation", "Id" }.Where(sorted.Add).Select(c => $"{c}"));
+            order.AddRange(new[] { "DateCreation", "Id" }.Where(sorted.Add));
 
             return $"SELECT {AssignmentColumns} FROM {ObjectNameOf(AssignmentTable)}" +
                    (conditions.Count > 0 ? " WHERE " + string.Join(" AND ", conditions) : string.Empty) +
@@ -151,7 +151,7 @@ namespace RenvoVio.Workflow.Oracle
 
             await ExecuteNonQueryAsync(connection,
                 $"INSERT INTO {ObjectNameOf(AssignmentTable)} ({AssignmentColumns}, DateCreation) " +
-                "VALUES (:id, :processId, :code, :name, :description, :status, :executor, :observers, :tags, :isActive, 0, :deadlineToStart, :deadlineToComplete, :dateCreation)",
+                "VALUES (:id, :processId, :code, :name, :description, :status, :executor, :observers, :tags, :isActive, '0', :deadlineToStart, :deadlineToComplete, :dateCreation)",
                 Parameter("id", form.Id == Guid.Empty ? Guid.NewGuid() : form.Id),
                 Parameter("processId", processId),
                 Parameter("code", form.AssignmentCode),

@@ -22,10 +22,14 @@ namespace RenvoVio.Workflow.Oracle
 
         public async Task<Form> GetFormAsync(string name, int? version = null, string tenantId = null)
         {
+            // A parameter bound by name must occur in the text, so :version is bound only when used.
+            var parameters = new List<OracleParameter> { Parameter("name", name), Parameter("tenantId", tenantId) };
+            if (version.HasValue)
+                parameters.Add(Parameter("version", version.Value));
             var forms = await SelectFormsAsync(
                 $"WHERE Name = :name AND {FormTenantCondition}" + (version.HasValue ? " AND Version = :version" : string.Empty) +
                 " ORDER BY Version DESC OFFSET 0 ROWS FETCH NEXT 1 ROWS ONLY",
-                Parameter("name", name), Parameter("tenantId", tenantId), Parameter("version", version ?? 0)).ConfigureAwait(false);
+                parameters.ToArray()).ConfigureAwait(false);
 
             return forms.Count > 0 ? forms[0] : null;
         }
@@ -96,7 +100,7 @@ namespace RenvoVio.Workflow.Oracle
             };
 
             await using (var command = CreateCommand(connection,
-                             $"INSERT INTO {ObjectNameOf(FormTable)} ({FormColumns}) SELECT :id, :name, :version, :creationDate, :updatedDate, :definition, :lock, :tenantId " +
+                             $"INSERT INTO {ObjectNameOf(FormTable)} ({FormColumns}) SELECT :id, :name, :version, :creationDate, :updatedDate, :definition, :lock, :tenantId FROM DUAL " +
                              $"WHERE NOT EXISTS (SELECT 1 FROM {ObjectNameOf(FormTable)} WHERE Name = :name AND Version = :version AND {FormTenantCondition})",
                              Parameter("id", form.Id), Parameter("name", form.Name), Parameter("version", form.Version),
                              Parameter("creationDate", form.CreationDate), Parameter("updatedDate", form.UpdatedDate),
@@ -190,7 +194,8 @@ namespace RenvoVio.Workflow.Oracle
                     Version = reader.GetInt32(2),
                     CreationDate = reader.GetDateTime(3),
                     UpdatedDate = reader.GetDateTime(4),
-                    Definition = reader.GetString(5),
+                    // Oracle stores an empty definition as NULL.
+                    Definition = reader.IsDBNull(5) ? string.Empty : reader.GetString(5),
                     Lock = reader.GetInt32(6),
                     TenantId = reader.IsDBNull(7) ? null : reader.GetString(7)
                 });

@@ -217,10 +217,10 @@ namespace RenvoVio.Workflow.Oracle
             await AcquireTransactionLockAsync(connection, transaction, $"{WorkflowGlobalParameter.ObjectName}.{type}.{name}").ConfigureAwait(false);
 
             await using (var upsert = CreateCommand(connection,
-                             $"UPDATE {WorkflowGlobalParameter.ObjectName} SET Value = :value " +
-                             $"WHERE Type = :type AND Name = :name AND {NullSafeEquals("TenantId", "tenantId")}; " +
-                             $"IF @@ROWCOUNT = 0 INSERT INTO {WorkflowGlobalParameter.ObjectName} (Id, Type, Name, Value, TenantId) " +
-                             "VALUES (:id, :type, :name, :value, :tenantId)",
+                             $"MERGE INTO {WorkflowGlobalParameter.ObjectName} t USING (SELECT :type AS Type, :name AS Name FROM DUAL) s " +
+                             $"ON (t.Type = s.Type AND t.Name = s.Name AND {NullSafeEquals("t.TenantId", "tenantId")}) " +
+                             "WHEN MATCHED THEN UPDATE SET Value = :value " +
+                             "WHEN NOT MATCHED THEN INSERT (Id, Type, Name, Value, TenantId) VALUES (:id, :type, :name, :value, :tenantId)",
                              UuidParameter("id", Guid.NewGuid()),
                              VarcharParameter("type", type),
                              VarcharParameter("name", name),
@@ -240,12 +240,14 @@ namespace RenvoVio.Workflow.Oracle
         private async Task DeleteGlobalParameterRowsAsync(string tenantId, string type, string name)
         {
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
+            // A parameter bound by name must occur in the text, so :name is bound only when used.
+            var parameters = new List<OracleParameter> { VarcharParameter("type", type), VarcharParameter("tenantId", tenantId) };
+            if (name != null)
+                parameters.Add(VarcharParameter("name", name));
             await using var command = CreateCommand(connection,
                 $"DELETE FROM {WorkflowGlobalParameter.ObjectName} WHERE Type = :type AND {NullSafeEquals("TenantId", "tenantId")}" +
                 (name == null ? string.Empty : " AND Name = :name"),
-                VarcharParameter("type", type),
-                VarcharParameter("tenantId", tenantId),
-                VarcharParameter("name", name));
+                parameters.ToArray());
             await command.ExecuteNonQueryAsync().ConfigureAwait(false);
         }
 

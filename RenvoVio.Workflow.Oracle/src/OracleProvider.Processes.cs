@@ -102,7 +102,7 @@ namespace RenvoVio.Workflow.Oracle
                 items.Add(new ProcessInstanceTreeItem
                 {
                     Id = ReadGuid(reader, 0),
-                    ParentProcessId = reader[1] as Guid?,
+                    ParentProcessId = ReadNullableGuid(reader, 1),
                     RootProcessId = ReadGuid(reader, 2),
                     SubprocessName = reader[3] as string,
                     StartingTransition = reader[4] as string
@@ -195,7 +195,7 @@ namespace RenvoVio.Workflow.Oracle
                 ParameterDefinition.Create(DefaultDefinitions.ParameterPreviousActivityForReverse, reader[7] as string)
             });
 
-            processInstance.ParentProcessId = reader[8] as Guid?;
+            processInstance.ParentProcessId = ReadNullableGuid(reader, 8);
             processInstance.RootProcessId = ReadGuid(reader, 9);
             processInstance.SubprocessName = reader[10] as string;
             processInstance.CreationDate = reader.GetDateTime(11);
@@ -467,7 +467,7 @@ namespace RenvoVio.Workflow.Oracle
                     TriggerName = reader[10] as string,
                     StartTransitionTime = reader[11] as DateTime?,
                     TransitionTime = reader.GetDateTime(12),
-                    TransitionDuration = reader[13] as long?,
+                    TransitionDuration = reader.IsDBNull(13) ? null : Convert.ToInt64(reader.GetValue(13)),
                     IsFinalised = ReadBoolean(reader, 14)
                 });
             }
@@ -660,7 +660,7 @@ namespace RenvoVio.Workflow.Oracle
                 if (await reader.ReadAsync().ConfigureAwait(false))
                 {
                     currentStatus = new ProcessStatus(Convert.ToByte(reader[0]), null);
-                    currentLock = reader[1] as Guid?;
+                    currentLock = ReadNullableGuid(reader, 1);
                 }
             }
 
@@ -770,7 +770,7 @@ namespace RenvoVio.Workflow.Oracle
 
         private OracleCommand CreateProcessCommand(OracleConnection connection, OracleTransaction transaction, string sql, params OracleParameter[] parameters)
         {
-            var command = new OracleCommand(sql, connection) { CommandTimeout = GlobalCommandTimeout, Transaction = transaction };
+            var command = new OracleCommand(sql, connection) { CommandTimeout = GlobalCommandTimeout, Transaction = transaction, BindByName = true };
             command.Parameters.AddRange(parameters);
             return command;
         }

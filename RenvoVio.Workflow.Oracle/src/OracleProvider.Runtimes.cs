@@ -18,8 +18,6 @@ namespace RenvoVio.Workflow.Oracle
 
         private const string RuntimeColumns = "RuntimeId, LOCKFLAG, Status, RestorerId, LastAliveSignal, NextTimerTime";
 
-        private const string RuntimeOutputColumns = "INSERTED.RuntimeId, INSERTED.LOCKFLAG, INSERTED.Status, INSERTED.RestorerId, INSERTED.LastAliveSignal, INSERTED.NextTimerTime";
-
         public async Task<WorkflowRuntimeModel> CreateWorkflowRuntimeAsync(string runtimeId, RuntimeStatus status)
         {
             // The record starts with an alive signal, so peers do not take a new runtime for a dead one.
@@ -112,8 +110,9 @@ namespace RenvoVio.Workflow.Oracle
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
 
             var count = await ExecuteCountAsync(connection,
-                $"SELECT COUNT(*) FROM {ObjectNameOf(RuntimeTable)} WHERE RuntimeId <> :runtimeId AND Status NOT IN (:single, :dead, :terminated)",
-                Parameter("runtimeId", currentRuntimeId ?? string.Empty),
+                $"SELECT COUNT(*) FROM {ObjectNameOf(RuntimeTable)} WHERE (:runtimeId IS NULL OR RuntimeId <> :runtimeId) AND Status NOT IN (:single, :dead, :terminated)",
+                // Oracle takes an empty string for NULL, which no id is unequal to: no current id excludes none.
+                Parameter("runtimeId", currentRuntimeId),
                 Parameter("single", (byte)RuntimeStatus.Single),
                 Parameter("dead", (byte)RuntimeStatus.Dead),
                 Parameter("terminated", (byte)RuntimeStatus.Terminated)).ConfigureAwait(false);
@@ -123,20 +122,25 @@ namespace RenvoVio.Workflow.Oracle
 
         /// <summary>
         /// Applies the change and a new Lock if the record still has the Lock of the model; returns
-        /// the changed record, or null when the Lock was stale or the record is gone.
+        /// the changed record, or null when the Lock was stale or the record is gone. The record is
+        /// read back by its new Lock, which only this change knows.
         /// </summary>
         private async Task<WorkflowRuntimeModel> UpdateLockedRuntimeAsync(WorkflowRuntimeModel runtime, string assignment, OracleParameter value)
         {
+            var newLock = Guid.NewGuid();
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
-            await using var command = CreateCommand(connection,
-                $"UPDATE {ObjectNameOf(RuntimeTable)} SET {assignment}, LOCKFLAG = :newLock OUTPUT {RuntimeOutputColumns} WHERE RuntimeId = :runtimeId AND LOCKFLAG = :oldLock",
+            var updated = await ExecuteNonQueryAsync(connection,
+                $"UPDATE {ObjectNameOf(RuntimeTable)} SET {assignment}, LOCKFLAG = :newLock WHERE RuntimeId = :runtimeId AND LOCKFLAG = :oldLock",
                 value,
-                Parameter("newLock", Guid.NewGuid()),
+                Parameter("newLock", newLock),
                 Parameter("runtimeId", runtime.RuntimeId),
-                Parameter("oldLock", runtime.Lock));
+                Parameter("oldLock", runtime.Lock)).ConfigureAwait(false);
+            if (updated == 0)
+                return null;
 
-            await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
-            return await reader.ReadAsync().ConfigureAwait(false) ? ReadRuntime(reader) : null;
+            var runtimes = await SelectRuntimesAsync("WHERE RuntimeId = :runtimeId AND LOCKFLAG = :newLock",
+                Parameter("runtimeId", runtime.RuntimeId), Parameter("newLock", newLock)).ConfigureAwait(false);
+            return runtimes.Count > 0 ? runtimes[0] : null;
         }
 
         private async Task<List<WorkflowRuntimeModel>> SelectRuntimesAsync(string clause, params OracleParameter[] parameters)
@@ -155,11 +159,11 @@ namespace RenvoVio.Workflow.Oracle
         }
 
         /// <summary>
-        /// A primary key (2627) or unique index (2601) violation.
+        /// A primary key or unique index violation (ORA-00001).
         /// </summary>
         private static bool IsDuplicateKey(OracleException exception)
         {
-            return exception.Number == 2627 || exception.Number == 2601;
+            return exception.Number == 1;
         }
 
         private static WorkflowRuntimeModel ReadRuntime(OracleDataReader reader)

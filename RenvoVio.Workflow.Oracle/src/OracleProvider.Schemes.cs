@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using Newtonsoft.Json;
 using Oracle.ManagedDataAccess.Client;
 using System.Data;
-using Oracle.ManagedDataAccess.Client;
 using RenvoVio.Workflow.Core.Fault;
 using RenvoVio.Workflow.Core.Model;
 using RenvoVio.Workflow.Core.Persistence;
@@ -50,9 +49,9 @@ namespace RenvoVio.Workflow.Oracle
                 throw new ProcessNotFoundException();
             }
 
-            if (reader.IsDBNull(reader.GetOrdinal("StoredSchemeId")))
+            if (reader.IsDBNull(reader.GetOrdinal("STOREDSCHEMEID")))
             {
-                var schemeId = reader.IsDBNull(reader.GetOrdinal("SchemeId")) ? null : ReadGuid(reader, reader.GetOrdinal("SchemeId")).ToString("D");
+                var schemeId = reader.IsDBNull(reader.GetOrdinal("SCHEMEID")) ? null : ReadGuid(reader, reader.GetOrdinal("SCHEMEID")).ToString("D");
                 throw schemeId == null
                     ? SchemeNotFoundException.Create(processId.ToString("D"), SchemeLocation.WorkflowProcessInstance)
                     : SchemeNotFoundException.Create(schemeId, SchemeLocation.WorkflowProcessScheme);
@@ -219,9 +218,9 @@ namespace RenvoVio.Workflow.Oracle
 
         public Task<List<string>> GetRelatedByInliningSchemeCodesAsync(string schemeCode, string tenantId)
         {
-            return SelectSchemeCodesAsync("EXISTS (SELECT 1 FROM OPENJSON(NULLIF(InlinedSchemes, '')) WHERE value = :schemeCode)",
+            return SelectSchemeCodesAsync($"EXISTS (SELECT 1 FROM {JsonListItems("InlinedSchemes")} WHERE j.item = :schemeCode)",
                 VarcharParameter("tenantId", tenantId),
-                TextParameter("schemeCode", schemeCode));
+                VarcharParameter("schemeCode", schemeCode));
         }
 
         #endregion
@@ -267,7 +266,7 @@ namespace RenvoVio.Workflow.Oracle
             }
 
             var parameters = new List<OracleParameter> { VarcharParameter("tenantId", tenantId) };
-            return await SelectSchemeCodesAsync($"EXISTS (SELECT 1 FROM OPENJSON(NULLIF(Tags, '')) WHERE value IN ({InList("tag", searched, parameters)}))",
+            return await SelectSchemeCodesAsync($"EXISTS (SELECT 1 FROM {JsonListItems("Tags")} WHERE j.item IN ({InList("tag", searched, parameters)}))",
                 parameters.ToArray()).ConfigureAwait(false);
         }
 
@@ -286,7 +285,7 @@ namespace RenvoVio.Workflow.Oracle
             string scheme;
             string storedTags;
             await using (var select = CreateCommand(connection,
-                             $"SELECT Scheme, Tags FROM {WorkflowScheme.ObjectName} WITH (UPDLOCK, ROWLOCK) WHERE Code = :code AND {NullSafeEquals("TenantId", "tenantId")}",
+                             $"SELECT Scheme, Tags FROM {WorkflowScheme.ObjectName} WHERE Code = :code AND {NullSafeEquals("TenantId", "tenantId")} FOR UPDATE",
                              VarcharParameter("code", schemeCode),
                              VarcharParameter("tenantId", tenantId)))
             {
@@ -327,7 +326,7 @@ namespace RenvoVio.Workflow.Oracle
         /// </summary>
         private static readonly string ProcessSchemeIdentityCondition =
             $"SchemeCode = :schemeCode AND {NullSafeEquals("RootSchemeId", "rootSchemeId")} AND DefiningParametersHash = :definingParametersHash " +
-            $"AND DefiningParameters = :definingParameters AND {NullSafeEquals("TenantId", "tenantId")}";
+            $"AND DBMS_LOB.COMPARE(DefiningParameters, :definingParameters) = 0 AND {NullSafeEquals("TenantId", "tenantId")}";
 
         private static OracleParameter[] ProcessSchemeIdentityParameters(string schemeCode, Guid? rootSchemeId, string tenantId)
         {
@@ -352,7 +351,7 @@ namespace RenvoVio.Workflow.Oracle
                 VarcharParameter("rootSchemeCode", scheme.RootSchemeCode),
                 UuidParameter("rootSchemeId", scheme.RootSchemeId),
                 TextParameter("allowedActivities", scheme.AllowedActivities == null ? null : JsonConvert.SerializeObject(scheme.AllowedActivities)),
-                TextParameter("startingTransition", scheme.StartingTransition),
+                Parameter("startingTransition", scheme.StartingTransition),
                 VarcharParameter("tenantId", scheme.TenantId),
                 TextParameter("definingParameters", EmptyDefiningParameters),
                 VarcharParameter("definingParametersHash", HashOfDefiningParameters(EmptyDefiningParameters))
@@ -375,7 +374,7 @@ namespace RenvoVio.Workflow.Oracle
             params OracleParameter[] parameters)
         {
             await using var command = CreateCommand(connection,
-                $"SELECT TOP 1 {ProcessSchemeColumns} FROM {WorkflowProcessScheme.ObjectName} WHERE {condition} ORDER BY IsObsolete",
+                $"SELECT {ProcessSchemeColumns} FROM {WorkflowProcessScheme.ObjectName} WHERE {condition} ORDER BY IsObsolete FETCH FIRST 1 ROWS ONLY",
                 parameters);
             command.Transaction = transaction;
             await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
@@ -387,18 +386,18 @@ namespace RenvoVio.Workflow.Oracle
         {
             string GetString(string column)
             {
-                var ordinal = reader.GetOrdinal(column);
+                var ordinal = reader.GetOrdinal(column.ToUpperInvariant());
                 return reader.IsDBNull(ordinal) ? null : reader.GetString(ordinal);
             }
 
-            var rootSchemeIdOrdinal = reader.GetOrdinal("RootSchemeId");
+            var rootSchemeIdOrdinal = reader.GetOrdinal("ROOTSCHEMEID");
             return new SchemeDefinition<XElement>(
-                ReadGuid(reader, reader.GetOrdinal(idColumn)),
+                ReadGuid(reader, reader.GetOrdinal(idColumn.ToUpperInvariant())),
                 reader.IsDBNull(rootSchemeIdOrdinal) ? null : ReadGuid(reader, rootSchemeIdOrdinal),
                 GetString("SchemeCode"),
                 GetString("RootSchemeCode"),
                 XElement.Parse(GetString("Scheme")),
-                ReadBoolean(reader, reader.GetOrdinal("IsObsolete")),
+                ReadBoolean(reader, reader.GetOrdinal("ISOBSOLETE")),
                 FromJsonList(GetString("AllowedActivities")),
                 GetString("StartingTransition"),
                 GetString("TenantId"));
@@ -424,6 +423,13 @@ namespace RenvoVio.Workflow.Oracle
 
             return codes;
         }
+
+        /// <summary>
+        /// The items of a JSON list column as the rows of j.item (Oracle has no OPENJSON); a NULL
+        /// column gives no rows.
+        /// </summary>
+        private static string JsonListItems(string column) =>
+            $"JSON_TABLE({column}, '$[*]' COLUMNS (item NVARCHAR2(2000) PATH '$')) j";
 
         private static List<string> FromJsonList(string value)
         {

@@ -221,7 +221,7 @@ namespace RenvoVio.Workflow.Oracle
 
         private OracleCommand CreateCommand(OracleConnection connection, string sql, params OracleParameter[] parameters)
         {
-            var command = new OracleCommand(sql, connection) { CommandTimeout = GlobalCommandTimeout };
+            var command = new OracleCommand(sql, connection) { CommandTimeout = GlobalCommandTimeout, BindByName = true };
             command.Parameters.AddRange(parameters);
             return command;
         }
@@ -309,6 +309,14 @@ namespace RenvoVio.Workflow.Oracle
         internal static Guid ReadGuid(IDataRecord reader, int ordinal)
         {
             return new Guid((byte[])reader.GetValue(ordinal));
+        }
+
+        /// <summary>
+        /// The Guid of a nullable RAW(16) column; null for NULL.
+        /// </summary>
+        internal static Guid? ReadNullableGuid(IDataRecord reader, int ordinal)
+        {
+            return reader.IsDBNull(ordinal) ? null : ReadGuid(reader, ordinal);
         }
 
         /// <summary>

@@ -20,13 +20,6 @@ namespace RenvoVio.Workflow.Oracle
     /// </summary>
     public partial class OracleProvider : IWorkflowProvider, IMigratable
     {
-        static OracleProvider()
-        {
-            // The provider's commands name a parameter more than once; ODP.NET binds by position
-            // unless told otherwise.
-            OracleConfiguration.BindByName = true;
-        }
-
         /// <param name="options">Connection string, schema, history settings and command timeout</param>
         public OracleProvider(PersistenceProviderOptions options)
         {

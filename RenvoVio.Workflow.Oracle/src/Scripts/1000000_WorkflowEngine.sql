@@ -2,7 +2,8 @@
 -- followed by a dot; put in by the migration). Names are unquoted, so Oracle stores them upper-case;
 -- names longer than 30 characters are shortened (WORKFLOWPROCESSINSTANCEP/S, WORKFLOWPROCESSTRANSITIONH)
 -- and Lock, a reserved word, is LOCKFLAG. Guids are RAW(16) in Guid.ToByteArray order, flags
--- CHAR(1) '1'/'0'. Each object is created only when missing: a block ignores ORA-00955 (name in use)
+-- CHAR(1) '1'/'0'. Oracle stores an empty string as NULL, so texts the engine may leave empty
+-- (a form definition, the states of an approval stage) are nullable. Each object is created only when missing: a block ignores ORA-00955 (name in use)
 -- and, for indexes, ORA-01408 (columns already indexed). FluentMigrator sends each block whole.
 
 BEGIN
@@ -287,8 +288,8 @@ BEGIN
             ALLOWEDTO NCLOB NULL,
             TRANSITIONTIME TIMESTAMP NULL,
             SORT NUMBER(19) NULL,
-            INITIALSTATE NVARCHAR2(2000) NOT NULL,
-            DESTINATIONSTATE NVARCHAR2(2000) NOT NULL,
+            INITIALSTATE NVARCHAR2(2000) NULL,
+            DESTINATIONSTATE NVARCHAR2(2000) NULL,
             TRIGGERNAME NVARCHAR2(2000) NULL,
             COMMENTARY NCLOB NULL,
             TENANTID NVARCHAR2(1024) NULL,
@@ -365,7 +366,7 @@ BEGIN
             VERSION NUMBER(10) NOT NULL,
             CREATIONDATE TIMESTAMP NOT NULL,
             UPDATEDDATE TIMESTAMP NOT NULL,
-            DEFINITION NCLOB NOT NULL,
+            DEFINITION NCLOB NULL,
             LOCKFLAG NUMBER(10) NOT NULL,
             TENANTID NVARCHAR2(1024) NULL,
             CONSTRAINT PK_WORKFLOWFORM PRIMARY KEY (ID)

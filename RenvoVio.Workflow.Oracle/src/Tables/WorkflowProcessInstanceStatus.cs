@@ -1,4 +1,3 @@
-using System.Data;
 using Oracle.ManagedDataAccess.Client;
 using RenvoVio.Workflow.Core.Entities;
 

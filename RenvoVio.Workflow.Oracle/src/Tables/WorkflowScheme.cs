@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Oracle.ManagedDataAccess.Client;
-using System.Data;
-using Oracle.ManagedDataAccess.Client;
 using RenvoVio.Workflow.Core.Builder;
 using RenvoVio.Workflow.Core.Entities;
 using RenvoVio.Workflow.Core.Model;
@@ -43,8 +41,8 @@ namespace RenvoVio.Workflow.Oracle.Tables
 
             string commandText = $"UPDATE {ObjectName} SET Tags = :tags, Scheme = :scheme WHERE Code = :code";
             int updated = await ExecuteCommandNonQueryAsync(connection, commandText,
-                new OracleParameter("tags", OracleDbType.NVarchar2, -1) { Value = (object)TagHelper.ToTagStringForDatabase(tagList) ?? System.DBNull.Value },
-                new OracleParameter("scheme", OracleDbType.NVarchar2, -1) { Value = builder.ReplaceTagsInScheme(scheme.Scheme, tagList) },
+                new OracleParameter("tags", OracleDbType.NClob) { Value = (object)TagHelper.ToTagStringForDatabase(tagList) ?? System.DBNull.Value },
+                new OracleParameter("scheme", OracleDbType.NClob) { Value = builder.ReplaceTagsInScheme(scheme.Scheme, tagList) },
                 new OracleParameter("code", OracleDbType.NVarchar2, 256) { Value = code }).ConfigureAwait(false);
             return updated > 0;
         }
