@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using FluentMigrator;
 using FluentMigrator.Infrastructure;
 using FluentMigrator.Runner;
@@ -56,6 +57,15 @@ public class EngineMigrationTests
         Assert.Contains("CREATE TABLE TENANT1.WORKFLOWPROCESSTRANSITIONH (", sql);
         Assert.Contains("LOCKFLAG RAW(16) NOT NULL", sql);
         Assert.DoesNotContain("$(schema)", sql);
+
+        // FluentMigrator's Oracle processor cuts the script at semicolons outside PL/SQL blocks;
+        // each piece it sends must be one whole block (a DECLARE before BEGIN would glue blocks).
+        var split = (List<string>)typeof(FluentMigrator.Runner.Processors.Oracle.OracleProcessorBase).Assembly
+            .GetType("FluentMigrator.Runner.Processors.Oracle.OracleSqlParser")!
+            .GetMethod("SplitOracleSqlStatements", BindingFlags.Static | BindingFlags.NonPublic)!
+            .Invoke(null, new object[] { sql })!;
+        Assert.Equal(Regex.Matches(sql, "EXECUTE IMMEDIATE").Count, split.Count);
+        Assert.All(split, block => Assert.Matches(@"^(--[^\n]*\n|\s)*BEGIN\s+EXECUTE IMMEDIATE '[^;]+';\s+EXCEPTION[\s\S]+END;$", block));
     }
 
     /// <summary>
