@@ -75,7 +75,7 @@ namespace RenvoVio.Workflow.Oracle
             await using var connection = await OpenConnectionAsync().ConfigureAwait(false);
             await using var transaction = (OracleTransaction)await connection.BeginTransactionAsync().ConfigureAwait(false);
 
-            // The form's versions are serialised by a transaction-owned application lock on its name.
+            // The form's versions are serialised by a transaction-owned user lock (DBMS_LOCK) on its name.
             await AcquireTransactionLockAsync(connection, transaction, $"{SchemaName}.{FormTable}.{tenantId}.{name}").ConfigureAwait(false);
 
             int latest;
