@@ -3,7 +3,7 @@ using RenvoVio.Workflow.Api.Models;
 namespace RenvoVio.Workflow.Api.Mongo.Entities;
 
 using System;
-using MongoDB.Bson.Serialization.Attributes;
+using global::MongoDB.Bson.Serialization.Attributes;
 
 /// <summary>
 /// Holds no process id, so callers supply one to ToModel. Value is kept as JSON text.

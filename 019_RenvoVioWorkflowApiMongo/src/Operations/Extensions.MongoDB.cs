@@ -101,7 +101,6 @@ namespace RenvoVio.Workflow.Api.Mongo.Operations
             // in the stage match what the driver would send for a Find.
             var args = new RenderArgs<TEntity>
             {
-                LinqProvider = LinqProvider.V3,
                 DocumentSerializer = BsonSerializer.SerializerRegistry.GetSerializer<TEntity>(),
                 SerializerRegistry = BsonSerializer.SerializerRegistry
             };
@@ -134,7 +133,6 @@ namespace RenvoVio.Workflow.Api.Mongo.Operations
             var result = Builders<TEntity>.Sort.Combine(sorts);
             var args = new RenderArgs<TEntity>()
             {
-                LinqProvider = LinqProvider.V3,
                 DocumentSerializer = BsonSerializer.SerializerRegistry.GetSerializer<TEntity>(),
                 SerializerRegistry = BsonSerializer.SerializerRegistry
             };
@@ -317,12 +315,12 @@ namespace RenvoVio.Workflow.Api.Mongo.Operations
             var value = valueConverter.Parse(filter.Field, filter.Value);
             return filter.Type switch
             {
-                FilterType.Eq => Builders<TEntity>.Filter.Eq(GetFieldName(filter.Field, parentField), value),
-                FilterType.Ne => Builders<TEntity>.Filter.Ne(GetFieldName(filter.Field, parentField), value),
-                FilterType.Gt => Builders<TEntity>.Filter.Gt(GetFieldName(filter.Field, parentField), value),
-                FilterType.Gte => Builders<TEntity>.Filter.Gte(GetFieldName(filter.Field, parentField), value),
-                FilterType.Lt => Builders<TEntity>.Filter.Lt(GetFieldName(filter.Field, parentField), value),
-                FilterType.Lte => Builders<TEntity>.Filter.Lte(GetFieldName(filter.Field, parentField), value),
+                FilterType.Equal => Builders<TEntity>.Filter.Eq(GetFieldName(filter.Field, parentField), value),
+                FilterType.NotEqual => Builders<TEntity>.Filter.Ne(GetFieldName(filter.Field, parentField), value),
+                FilterType.Greater => Builders<TEntity>.Filter.Gt(GetFieldName(filter.Field, parentField), value),
+                FilterType.GreaterEqual => Builders<TEntity>.Filter.Gte(GetFieldName(filter.Field, parentField), value),
+                FilterType.Less => Builders<TEntity>.Filter.Lt(GetFieldName(filter.Field, parentField), value),
+                FilterType.LessEqual => Builders<TEntity>.Filter.Lte(GetFieldName(filter.Field, parentField), value),
                 FilterType.Contains => Builders<TEntity>.Filter.Regex(GetFieldName(filter.Field, parentField), BsonRegularExpression.Create($".*{System.Text.RegularExpressions.Regex.Escape($"{value}")}.*")),
                 FilterType.StartsWith => Builders<TEntity>.Filter.Regex(GetFieldName(filter.Field, parentField), BsonRegularExpression.Create($"^{System.Text.RegularExpressions.Regex.Escape($"{value}")}.*")),
                 FilterType.EndsWith => Builders<TEntity>.Filter.Regex(GetFieldName(filter.Field, parentField), BsonRegularExpression.Create($".*{System.Text.RegularExpressions.Regex.Escape($"{value}")}$")),

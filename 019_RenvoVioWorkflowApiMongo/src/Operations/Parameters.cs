@@ -264,7 +264,6 @@ internal class Parameters(MongoConfiguration configuration) : IParameters
         new("$match",
             processFilter.Render(new RenderArgs<ProcessEntity>
             {
-                LinqProvider = LinqProvider.V3,
                 DocumentSerializer = BsonSerializer.SerializerRegistry.GetSerializer<ProcessEntity>(),
                 SerializerRegistry = BsonSerializer.SerializerRegistry
             })

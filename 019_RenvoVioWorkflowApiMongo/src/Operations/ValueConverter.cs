@@ -54,9 +54,9 @@ internal static class ValueConverters
 {
     public static readonly ValueConverter<ApprovalField> Approval = new(builder =>
     {
-        builder[ApprovalField.ApprovalId] = ParseGuid;
-        builder[ApprovalField.ActorIdentityId] = ParseGuid;
-        builder[ApprovalField.RedirectedFromActors] = ParseCommaSeparatedString;
+        builder[ApprovalField.Id] = ParseGuid;
+        builder[ApprovalField.ProcessId] = ParseGuid;
+        builder[ApprovalField.AllowedTo] = ParseCommaSeparatedString;
     });
 
     public static readonly ValueConverter<GlobalParameterField> GlobalParameter = new(builder =>
@@ -84,25 +84,23 @@ internal static class ValueConverters
         builder[ProcessField.Id] = ParseGuid;
         builder[ProcessField.RootProcessId] = ParseGuid;
         builder[ProcessField.ParentProcessId] = ParseGuid;
-        builder[ProcessField.CurrentActivityId] = ParseGuid;
+        builder[ProcessField.SchemeId] = ParseGuid;
     });
 
     public static readonly ValueConverter<RuntimeField> Runtime = new(builder =>
     {
-        builder[RuntimeField.Id] = ParseGuid;
     });
 
     public static readonly ValueConverter<SchemeField> Scheme = new(builder =>
     {
-        builder[SchemeField.Version] = ParseSchemaString;
+        builder[SchemeField.Scheme] = ParseSchemaString;
         builder[SchemeField.Tags] = ParseList;
-        builder[SchemeField.AdditionalTags] = ParseTagList;
     });
 
     public static readonly ValueConverter<StatusField> Status = new(builder =>
     {
         builder[StatusField.Id] = ParseGuid;
-        builder[StatusField.ActorIdentityId] = ParseGuid;
+        builder[StatusField.Lock] = ParseGuid;
     });
 
     public static readonly ValueConverter<TimerField> Timer = new(builder =>
@@ -115,7 +113,7 @@ internal static class ValueConverters
     public static readonly ValueConverter<TransitionField> Transition = new(builder =>
     {
         builder[TransitionField.Id] = ParseGuid;
-        builder[TransitionField.ActorIdentityId] = ParseGuid;
+        builder[TransitionField.ProcessId] = ParseGuid;
     });
 
     /// <summary>
