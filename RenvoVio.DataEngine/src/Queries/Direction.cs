@@ -1,0 +1,7 @@
+namespace RenvoVio.DataEngine.Queries;
+
+public enum Direction
+{
+    Ascending,
+    Descending
+}

@@ -1,0 +1,3 @@
+namespace RenvoVio.DataEngine.Queries.Filters;
+
+public class GreaterFilter(IFilter left, IFilter right) : ComparisonFilter(left, right, ">");
