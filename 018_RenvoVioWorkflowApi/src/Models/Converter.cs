@@ -1,8 +1,10 @@
 using System.Globalization;
 using System.Text.Json;
 using Newtonsoft.Json;
+using RenvoVio.Workflow.Core.Builder;
 using RenvoVio.Workflow.Core.Helpers.Serializers;
 using RenvoVio.Workflow.Core.Model;
+using RenvoVio.Workflow.Core.Parser;
 using RenvoVio.Workflow.Core.Runtime;
 
 namespace RenvoVio.Workflow.Api.Models;
@@ -156,6 +158,33 @@ internal static class Converter
     public static Scheme FromProcessDefinition(this ProcessDefinition processDefinition)
     {
         return System.Text.Json.JsonSerializer.Deserialize<Scheme>(JsonConvert.SerializeObject(processDefinition))!;
+    }
+
+    /// <summary>
+    /// The scheme in the form the engine stores it (its XML), so a scheme written through the data
+    /// API is one the runtime can load. The designer's JSON is read as the designer's is: each
+    /// transition is pointed at the scheme's own activities.
+    /// </summary>
+    public static string ToSchemaString(this Scheme scheme)
+    {
+        var processDefinition = JsonConvert.DeserializeObject<ProcessDefinition>(System.Text.Json.JsonSerializer.Serialize(scheme))
+                                ?? throw new ArgumentException("The scheme is empty.", nameof(scheme));
+        foreach (var transition in processDefinition.Transitions ?? [])
+        {
+            transition.From = processDefinition.Activities?.FirstOrDefault(a => a.Name == transition.From?.Name) ?? transition.From;
+            transition.To = processDefinition.Activities?.FirstOrDefault(a => a.Name == transition.To?.Name) ?? transition.To;
+        }
+
+        return processDefinition.Serialize();
+    }
+
+    /// <summary>
+    /// Reads a stored scheme (XML) back into the API's JSON form. Parsing is soft: there is no runtime
+    /// here to resolve the parameter types a scheme names.
+    /// </summary>
+    public static Scheme FromSchemaString(this string scheme)
+    {
+        return new XmlWorkflowParser().Parse(null, scheme, SchemeParsingType.Soft).FromProcessDefinition();
     }
 
     private static object? Normalize(object? value, Type? type)

@@ -1,14 +1,14 @@
-using RenvoVio.DataEngine;
-using RenvoVio.DataEngine.Queries;
-using RenvoVio.DataEngine.Queries.Filters;
-using RenvoVio.Workflow.Api.Models;
-
-using System.Linq.Expressions;
-
-using FilterType = RenvoVio.Workflow.Api.Models.FilterType;
-
 namespace RenvoVio.Workflow.Api.Sql.Operations
 {
+  using RenvoVio.DataEngine;
+  using RenvoVio.DataEngine.Queries;
+  using RenvoVio.DataEngine.Queries.Filters;
+  using RenvoVio.Workflow.Api.Models;
+
+  using System.Linq.Expressions;
+
+  using FilterType = RenvoVio.Workflow.Api.Models.FilterType;
+
   internal static class Extensions
   {
     public static Task<List<TEntity>> GetByQueryAsync<TEntity, TField>(this ICollection<TEntity> dataSet, Query<TField> query, TField[] searchFields, ValueConverter<TField> valueConverter, Expression<Predicate<TEntity>>? baseFilter = null) where TEntity : class where TField : Enum
@@ -63,7 +63,7 @@ namespace RenvoVio.Workflow.Api.Sql.Operations
       // Sorts are applied in request order, so the first sort is the primary key of the ordering.
       foreach (var sort in query.Sorts)
       {
-        select.OrderBy(sort.Field.ToString(), sort.Direction == Models.Direction.Descending ? DataEngine.Queries.Direction.Descending : DataEngine.Queries.Direction.Ascending);
+        select.OrderBy(sort.Field.ToString(), sort.Direction == Models.Direction.Desc ? DataEngine.Queries.Direction.Descending : DataEngine.Queries.Direction.Ascending);
       }
 
       // The base filter is added after the client filters and sorts and is always applied, so a
@@ -164,17 +164,17 @@ namespace RenvoVio.Workflow.Api.Sql.Operations
         return new InFilter(new PropertyFilter(filter.Field.ToString()), new ArrayFilter(values));
       }
 
-      // A null parsed value turns EqualTo into IS NULL and NotEqualTo into IS NOT NULL, since
+      // A null parsed value turns Equal into IS NULL and NotEqual into IS NOT NULL, since
       // comparing with null would never match.
       var value = valueConverter.Parse(filter.Field, filter.Value);
       return filter.Type switch
       {
-        FilterType.EqualTo              => value is not null ? new EqualFilter(new PropertyFilter(filter.Field.ToString()), new ConstantFilter(value)) : new IsNullFilter(new PropertyFilter(filter.Field.ToString())),
-        FilterType.NotEqualTo           => value is not null ? new NotEqualFilter(new PropertyFilter(filter.Field.ToString()), new ConstantFilter(value)) : new IsNotNullFilter(new PropertyFilter(filter.Field.ToString())),
-        FilterType.GreaterThan          => new GreaterFilter(new PropertyFilter(filter.Field.ToString()), new ConstantFilter(value)),
-        FilterType.GreaterThanOrEqualTo => new GreaterEqualFilter(new PropertyFilter(filter.Field.ToString()), new ConstantFilter(value)),
-        FilterType.LessThan             => new LessFilter(new PropertyFilter(filter.Field.ToString()), new ConstantFilter(value)),
-        FilterType.LessThanOrEqualTo    => new LessEqualFilter(new PropertyFilter(filter.Field.ToString()), new ConstantFilter(value)),
+        FilterType.Equal                => value is not null ? new EqualFilter(new PropertyFilter(filter.Field.ToString()), new ConstantFilter(value)) : new IsNullFilter(new PropertyFilter(filter.Field.ToString())),
+        FilterType.NotEqual             => value is not null ? new NotEqualFilter(new PropertyFilter(filter.Field.ToString()), new ConstantFilter(value)) : new IsNotNullFilter(new PropertyFilter(filter.Field.ToString())),
+        FilterType.Greater              => new GreaterFilter(new PropertyFilter(filter.Field.ToString()), new ConstantFilter(value)),
+        FilterType.GreaterEqual         => new GreaterEqualFilter(new PropertyFilter(filter.Field.ToString()), new ConstantFilter(value)),
+        FilterType.Less                 => new LessFilter(new PropertyFilter(filter.Field.ToString()), new ConstantFilter(value)),
+        FilterType.LessEqual            => new LessEqualFilter(new PropertyFilter(filter.Field.ToString()), new ConstantFilter(value)),
         FilterType.Contains             => new LikeFilter(new PropertyFilter(filter.Field.ToString()), new LikePatternFilter(new ConstantFilter(value), LikePatternType.Full)),
         FilterType.StartsWith           => new LikeFilter(new PropertyFilter(filter.Field.ToString()), new LikePatternFilter(new ConstantFilter(value), LikePatternType.Prefix)),
         FilterType.EndsWith             => new LikeFilter(new PropertyFilter(filter.Field.ToString()), new LikePatternFilter(new ConstantFilter(value), LikePatternType.Suffix)),

@@ -15,8 +15,8 @@ internal static class ValueConverters
     public static readonly ValueConverter<ApprovalField> Approval = new(builder =>
     {
         builder[ApprovalField.ProcessId].All(ParseGuid);
-        builder[ApprovalField.UserId].All(ParseGuid);
-        builder[ApprovalField.Identities].All(ParseCommaSeparatedString);
+        builder[ApprovalField.Id].All(ParseGuid);
+        builder[ApprovalField.AllowedTo].All(ParseCommaSeparatedString);
     });
 
     public static readonly ValueConverter<GlobalParameterField> GlobalParameter = new(builder =>
@@ -41,7 +41,7 @@ internal static class ValueConverters
 
     public static readonly ValueConverter<ProcessField> Process = new(builder =>
     {
-        builder[ProcessField.ProcessId].All(ParseGuid);
+        builder[ProcessField.Id].All(ParseGuid);
         builder[ProcessField.RootProcessId].All(ParseGuid);
         builder[ProcessField.SchemeId].All(ParseGuid);
         builder[ProcessField.ParentProcessId].All(ParseGuid);
@@ -49,7 +49,6 @@ internal static class ValueConverters
 
     public static readonly ValueConverter<RuntimeField> Runtime = new(builder =>
     {
-        builder[RuntimeField.Id].All(ParseGuid);
         // Enum values go through Newtonsoft.Json, which by default accepts either a member name or
         // its number.
         builder[RuntimeField.Status].All(ParseEnum<RuntimeStatus>);
@@ -77,8 +76,8 @@ internal static class ValueConverters
 
     public static readonly ValueConverter<TransitionField> Transition = new(builder =>
     {
-        builder[TransitionField.InputSchemeId].All(ParseGuid);
-        builder[TransitionField.OutputSchemeId].All(ParseGuid);
+        builder[TransitionField.Id].All(ParseGuid);
+        builder[TransitionField.ProcessId].All(ParseGuid);
     });
 
     /// <summary>
