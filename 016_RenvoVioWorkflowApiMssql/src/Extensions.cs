@@ -8,7 +8,7 @@ namespace RenvoVio.Workflow.Api.Mssql
         {
             // Registered as a singleton, so one factory instance serves every provider request; no
             // other registration is made here.
-            services.AddSingleton<Host.IProviderFactory, MssqlProviderFactory>();
+            services.AddSingleton<IProviderFactory, MssqlProviderFactory>();
             return services;
         }
     }

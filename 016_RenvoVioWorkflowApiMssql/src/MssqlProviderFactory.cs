@@ -8,7 +8,7 @@ using RenvoVio.Workflow.DbPersistence;
 
 namespace RenvoVio.Workflow.Api.Mssql
 {
-    internal class MssqlProviderFactory : Host.IProviderFactory
+    internal class MssqlProviderFactory : IProviderFactory
     {
         /// <summary>
         /// The persistence provider identifier "Mssql" is fixed for this factory.
