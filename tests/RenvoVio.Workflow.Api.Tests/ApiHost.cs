@@ -13,9 +13,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using RenvoVio.Workflow.Api.Options;
-using RenvoVio.Workflow.Core.Persistence;
+using RenvoVio.Workflow.Api.Postgres;
 using RenvoVio.Workflow.Core.Runtime;
-using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.Workflow.PostgreSQL.Tests;
 
 namespace RenvoVio.Workflow.Api.Tests;
@@ -52,7 +51,7 @@ internal sealed class ApiHost : IAsyncDisposable
         builder.WebHost.UseTestServer();
         builder.Logging.ClearProviders();
         builder.Services.AddWorkflowApi();
-        builder.Services.AddSingleton<IProviderFactory, PostgresEngineProviderFactory>();
+        builder.Services.AddWorkflowApiPostgres();
         builder.Services.AddWorkflowApiTenants(new WorkflowTenantCreationOptions
         {
             TenantIds = tenantIds ?? [""],
@@ -109,21 +108,6 @@ internal sealed class ApiHost : IAsyncDisposable
     {
         await _app.StopAsync();
         await _app.DisposeAsync();
-    }
-
-    /// <summary>
-    /// The engine side of a Postgres back end: the API data provider comes with the SQL data
-    /// layer (Api.Postgres), which the RPC operations do not use.
-    /// </summary>
-    private sealed class PostgresEngineProviderFactory : IProviderFactory
-    {
-        public string PersistenceProviderId => "Postgres";
-
-        public IDataProvider CreateDataProvider(string connectionString, DataProviderCreationOptions options) => new EngineOnlyDataProvider();
-
-        public IWorkflowProvider CreateWorkflowProvider(PersistenceProviderOptions options) => new PostgreSQLProvider(options);
-
-        private sealed class EngineOnlyDataProvider : IDataProvider;
     }
 
     /// <summary>
