@@ -52,7 +52,9 @@ CREATE TABLE IF NOT EXISTS `workflowscheme` (
     `CanBeInlined` boolean NOT NULL DEFAULT FALSE,
     `InlinedSchemes` longtext NULL,
     `Tags` longtext NULL,
-    `TenantId` varchar(1024) NULL
+    `TenantId` varchar(1024) NULL,
+    -- The scheme JSON's id for the Workflow API's data operations; the engine keys by Code.
+    `Id` binary(16) NOT NULL DEFAULT (UNHEX(REPLACE(UUID(), '-', '')))
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
 CREATE TABLE IF NOT EXISTS `workflowprocessscheme` (

@@ -49,7 +49,9 @@ CREATE TABLE IF NOT EXISTS "WorkflowScheme" (
     "CanBeInlined" boolean NOT NULL DEFAULT false,
     "InlinedSchemes" text NULL,
     "Tags" text NULL,
-    "TenantId" varchar(1024) NULL
+    "TenantId" varchar(1024) NULL,
+    -- The scheme JSON's id for the Workflow API's data operations; the engine keys by Code.
+    "Id" uuid NOT NULL DEFAULT gen_random_uuid()
 );
 
 CREATE TABLE IF NOT EXISTS "WorkflowProcessScheme" (
