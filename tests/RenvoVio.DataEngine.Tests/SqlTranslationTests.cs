@@ -3,7 +3,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using RenvoVio.DataEngine.Attributes;
 using RenvoVio.DataEngine.Mssql;
+using RenvoVio.DataEngine.Metadata;
 using RenvoVio.DataEngine.Mysql;
+using RenvoVio.DataEngine.Oracle;
 using RenvoVio.DataEngine.Postgres;
 using RenvoVio.DataEngine.Queries.Filters;
 using RenvoVio.DataEngine.Sql;
@@ -79,6 +81,30 @@ public class SqlTranslationTests
         // MySQL tables are lower case and OFFSET needs a LIMIT; SQL Server paging needs an ORDER BY.
         Assert.EndsWith("FROM `workflowinbox` LIMIT 18446744073709551615 OFFSET 20", mysql);
         Assert.EndsWith("FROM [WorkflowInbox] ORDER BY (SELECT NULL) OFFSET 20 ROWS FETCH NEXT 10 ROWS ONLY", mssql);
+    }
+
+    public class LockRow
+    {
+        [PrimaryKey]
+        public Guid Id { get; set; }
+
+        public Guid Lock { get; set; }
+    }
+
+    [Fact]
+    public void ColumnsRenamedForOneProviderAreReadBackUnderTheirPropertyNames()
+    {
+        MetadataPool<LockRow>.GetMetadata("Oracle").GetNameFn = _ => "LockRows";
+        MetadataPool<LockRow>.GetMetadata("Oracle").Columns.First(c => c.OriginalName == "Lock").GetNameFn = _ => "LOCKFLAG";
+
+        string oracle, postgres;
+        using (ProviderContext.Use(new OracleProviderBuilder("", false)))
+            oracle = new Collection<LockRow>().Select().Where(e => e.Lock == Guid.Empty).Take(1).ToSql(new SqlStatement<LockRow>());
+        using (ProviderContext.Use(new PostgresProviderBuilder("", false)))
+            postgres = new Collection<LockRow>().Select().ToSql(new SqlStatement<LockRow>());
+
+        Assert.Equal("SELECT \"ID\", \"LOCKFLAG\" AS \"LOCK\" FROM \"LOCKROWS\" WHERE \"LOCKFLAG\" = :p0 OFFSET 0 ROWS FETCH NEXT 1 ROWS ONLY", oracle);
+        Assert.Equal("SELECT \"Id\", \"Lock\" FROM \"LockRow\"", postgres);
     }
 
     [Fact]

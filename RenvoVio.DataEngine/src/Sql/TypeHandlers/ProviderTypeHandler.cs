@@ -26,7 +26,8 @@ internal sealed class ProviderTypeHandler<T> : SqlMapper.ITypeHandler
 
     public void SetValue(IDbDataParameter parameter, object value)
     {
-        if (!TypeHandlerRegistry.TrySetValue(parameter, value, ProviderContext.Current.Name))
+        var providerName = CurrentProviderName();
+        if (providerName == null || !TypeHandlerRegistry.TrySetValue(parameter, value, providerName))
             parameter.Value = value;
     }
 
@@ -47,13 +48,21 @@ internal sealed class ProviderTypeHandler<T> : SqlMapper.ITypeHandler
 
     private static SqlMapper.ITypeHandler? CurrentHandler()
     {
+        var providerName = CurrentProviderName();
+        return providerName != null && TypeHandlerRegistry.TryGet(typeof(T), providerName, out var handler) ? handler : null;
+    }
+
+    /// <summary>
+    /// Null outside a provider context: values other Dapper users read or write there convert plainly.
+    /// </summary>
+    private static string? CurrentProviderName()
+    {
         try
         {
-            return TypeHandlerRegistry.TryGet(typeof(T), ProviderContext.Current.Name, out var handler) ? handler : null;
+            return ProviderContext.Current.Name;
         }
         catch (InvalidOperationException)
         {
-            // Rows read outside a provider context (e.g. by other Dapper users) convert plainly.
             return null;
         }
     }
