@@ -3,11 +3,12 @@ using System.Data.Common;
 namespace RenvoVio.DataEngine;
 
 /// <summary>
-/// Owns its connection: the connection closes when the transaction ends, and the context forgets it.
+/// Owns its connection. A commit or a rollback ends it: the connection closes and the context's
+/// later statements run on connections of their own again. Ending it otherwise rolls it back.
 /// </summary>
 internal sealed class Transaction(ProviderContext context, DbConnection connection, DbTransaction transaction) : ITransaction, IDisposable
 {
-    private bool _completed;
+    private bool _ended;
 
     public DbConnection Connection { get; } = connection;
 
@@ -16,30 +17,42 @@ internal sealed class Transaction(ProviderContext context, DbConnection connecti
     public async Task CommitAsync()
     {
         await DbTransaction.CommitAsync();
-        _completed = true;
+        await EndAsync();
     }
 
     public async Task RollbackAsync()
     {
         await DbTransaction.RollbackAsync();
-        _completed = true;
+        await EndAsync();
     }
 
     public async ValueTask DisposeAsync()
     {
-        if (context.Transaction == this)
-            context.Transaction = null;
+        if (_ended)
+            return;
 
-        if (!_completed)
+        try
+        {
             await DbTransaction.RollbackAsync();
-
-        await DbTransaction.DisposeAsync();
-        await Connection.DisposeAsync();
-        _completed = true;
+        }
+        finally
+        {
+            await EndAsync();
+        }
     }
 
     public void Dispose()
     {
         DisposeAsync().AsTask().GetAwaiter().GetResult();
+    }
+
+    private async Task EndAsync()
+    {
+        _ended = true;
+        if (context.Transaction == this)
+            context.Transaction = null;
+
+        await DbTransaction.DisposeAsync();
+        await Connection.DisposeAsync();
     }
 }

@@ -5,8 +5,8 @@ using RenvoVio.DataEngine.Sql;
 namespace RenvoVio.DataEngine.Mysql;
 
 /// <summary>
-/// MySQL/MariaDB: back-quoted names, lower-case table names (as the engine creates them, and as a
-/// case-sensitive server needs them), LIMIT/OFFSET.
+/// MySQL/MariaDB: back-quoted names, lower-case table names in the connection's database (as the
+/// engine creates them, and as a case-sensitive server needs them), LIMIT/OFFSET.
 /// </summary>
 public class MysqlProviderBuilder(string connectionString, bool readOnly) : SqlProviderBuilder(connectionString, readOnly)
 {
@@ -16,7 +16,11 @@ public class MysqlProviderBuilder(string connectionString, bool readOnly) : SqlP
 
     public override string QuoteIdentifier(string name) => "`" + name.Replace("`", "``") + "`";
 
-    public override string TableName(string? schema, string table) => base.TableName(schema, table.ToLowerInvariant());
+    /// <summary>
+    /// The schema is not used: the engine's MySQL provider keeps its tables in the connection's
+    /// database, and the API must read the same ones.
+    /// </summary>
+    public override string TableName(string? schema, string table) => QuoteIdentifier(table.ToLowerInvariant());
 
     /// <summary>
     /// MySQL has no OFFSET without LIMIT; the largest LIMIT stands for "no limit".
