@@ -116,6 +116,8 @@ namespace RenvoVio.WorkflowServer
     public enum ConfigApiObjectState
     {
         Unchanged = 0,
+        // The name ConfigApi's change handling skips; the same value as Unchanged.
+        None = Unchanged,
         Inserted = 1,
         Updated = 2,
         Deleted = 3,

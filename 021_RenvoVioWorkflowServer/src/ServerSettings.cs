@@ -16,6 +16,8 @@ namespace RenvoVio.WorkflowServer
         public string Provider { get; set; }
         public string ConnectionString { get; set; }
         public string Url { get; set; }
+        public string AuthorityUrl { get; set; }
+        public string FrontendUrl { get; set; }
         public string Database { get; set; }
         public string DbUrl { get; set; }
         public bool NoStartWorkflow { get; set; }

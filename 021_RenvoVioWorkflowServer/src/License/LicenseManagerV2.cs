@@ -110,7 +110,7 @@ public static class LicenseManagerV2
 
         // Trial keys stay valid through their expiry day, because an expiry equal to today is not
         // earlier than today.
-        if (licenseKey is { LicenseExpiry.HasValue: true, LicenseType: LicenseType.Trial } &&
+        if (licenseKey is { LicenseExpiry: not null, LicenseType: LicenseType.Trial } &&
             licenseKey.LicenseExpiry.Value < DateTime.Today)
         {
             throw new LicenseException($"The license '{licenseKey.Ref}' is expired.");

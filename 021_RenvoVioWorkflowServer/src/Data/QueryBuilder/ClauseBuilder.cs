@@ -1,3 +1,4 @@
+using System.Text;
 using Glossary = RenvoVio.WorkflowServer.Data.QueryBuilder.Glossaries.Glossary;
 
 namespace RenvoVio.WorkflowServer.Data.QueryBuilder;

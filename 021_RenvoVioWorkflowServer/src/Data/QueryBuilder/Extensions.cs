@@ -1,3 +1,8 @@
+using Microsoft.Data.SqlClient;
+using MySqlConnector;
+using Npgsql;
+using Oracle.ManagedDataAccess.Client;
+
 namespace RenvoVio.WorkflowServer.Data.QueryBuilder;
 
 /// <summary>

@@ -108,6 +108,22 @@ public class WorkflowServerUserCredentialEntity : IEntity
     }
 
     /// <summary>
+    /// The same field copy as AddCredential, without a user.
+    /// </summary>
+    public static Credential GetModel(WorkflowServerUserCredentialEntity credential)
+    {
+        return new Credential
+        {
+            AuthType = credential.AuthType,
+            Id = credential.Id,
+            ExternalProviderName = credential.ExternalProviderName,
+            Login = credential.Login,
+            PasswordHash = credential.PasswordHash,
+            PasswordSalt = credential.PasswordSalt
+        };
+    }
+
+    /// <summary>
     /// Password and domain logins overwrite, so the last credential of each type wins. External
     /// logins append, and the stored Login becomes ExternalId. Other auth types are ignored.
     /// </summary>

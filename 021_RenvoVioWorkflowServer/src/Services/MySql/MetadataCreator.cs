@@ -1,4 +1,4 @@
-using MySql.Data.MySqlClient;
+using MySqlConnector;
 using System;
 
 namespace RenvoVio.WorkflowServer.Services.MySql
@@ -20,10 +20,10 @@ namespace RenvoVio.WorkflowServer.Services.MySql
 
         protected override void ExecuteScript(string script, MySqlConnection connection)
         {
-            // MySqlScript splits the text into statements by its delimiter, so a file may hold
+            // MySqlConnector runs a text of many statements in one command, so a file may hold
             // many statements.
-            var msc = new MySqlScript(connection, script);
-            msc.Execute();
+            using var command = new MySqlCommand(script, connection);
+            command.ExecuteNonQuery();
         }
     }
 }

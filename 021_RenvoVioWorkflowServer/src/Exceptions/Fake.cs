@@ -1,0 +1,9 @@
+namespace RenvoVio.WorkflowServer.Exceptions
+{
+    /// <summary>
+    /// Namespace anchor: files import this namespace, which holds no other type yet.
+    /// </summary>
+    internal class Fake
+    {
+    }
+}
