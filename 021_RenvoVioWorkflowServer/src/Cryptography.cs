@@ -39,7 +39,8 @@ namespace RenvoVio.WorkflowServer
         }
 
         /// <summary>
-        /// The inverse of EncryptAsync. A wrong Salt or altered text throws CryptographicException.
+        /// The inverse of EncryptAsync. With another Salt the text does not read back: most often the
+        /// padding check throws CryptographicException.
         /// </summary>
         public static async Task<string> DecryptAsync(string cipherText, string salt)
         {

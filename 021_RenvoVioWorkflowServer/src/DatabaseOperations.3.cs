@@ -33,13 +33,13 @@ public static partial class DatabaseOperations
 
         if (options.Schemes != null && options.Schemes.Count > 0)
         {
-            var items = options.Schemes.ToArray();
-            var paramNames = new string[items.Length];
-            for (var i = 0; i < items.Length; i++)
+            var schemes = options.Schemes.ToArray();
+            var paramNames = new string[schemes.Length];
+            for (var i = 0; i < schemes.Length; i++)
             {
                 paramNames[i] = $"code{i}";
                 parameters.Add(new NpgsqlParameter(paramNames[i], NpgsqlTypes.NpgsqlDbType.Varchar)
-                    {Value = items[i]});
+                    {Value = schemes[i]});
             }
 
             var ssid = string.Join(",", paramNames.Select(p => "@" + p).ToArray());

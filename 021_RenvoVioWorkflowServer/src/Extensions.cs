@@ -67,6 +67,14 @@ public static class Extensions
         return char.ToUpper(value[0]) + value[1..];
     }
 
+    /// <summary>
+    /// "/a//b/" gives "a", "b": empty segments are dropped.
+    /// </summary>
+    public static IEnumerable<string> GetPathSegments(this string path)
+    {
+        return (path ?? string.Empty).Split('/', StringSplitOptions.RemoveEmptyEntries);
+    }
+
     public static TEnum AsEnum<TEnum>(this string s) where TEnum : Enum
     {
         // Unknown or null input yields default(TEnum), the zero value, rather than throwing;

@@ -17,7 +17,7 @@ internal static class ParallelTaskExtensions
     /// <param name="maxDegreeOfParallelism">The maximum number of actions that can be executed in parallel. If null, all actions are started at once.</param>
     /// <returns>A task that represents the asynchronous parallel operation. The task completes when the action has executed on every element in the sequence.</returns>
     internal static Task ParallelForEachAsync<T>(
-        IEnumerable<T> source,
+        this IEnumerable<T> source,
         Func<T, Task> action,
         CancellationToken cancellationToken = default,
         int? maxDegreeOfParallelism = null)
@@ -44,7 +44,7 @@ internal static class ParallelTaskExtensions
     /// factories have completed.</returns>
     /// <exception cref="ArgumentOutOfRangeException">Thrown if maxDegreeOfParallelism is specified and is less than or equal to zero.</exception>
     internal static async Task ParallelAsync(
-        IEnumerable<Func<Task>> taskFactories,
+        this IEnumerable<Func<Task>> taskFactories,
         CancellationToken cancellationToken = default,
         int? maxDegreeOfParallelism = null)
     {

@@ -79,7 +79,7 @@ namespace RenvoVio.WorkflowServer.Model.MSSQL
         {
             var (sqlFilter, parameters) = BuildFilter(request.Filter);
 
-            var order = request.Sort.Direction == SortDirection.Asc ? "ASC" : "DESC";
+            var order = request.Sort.Direction == SortDirections.Asc ? "ASC" : "DESC";
             // Only known sort columns map to SQL text, so the ORDER BY clause never takes caller
             // text; an unknown column throws before any query runs.
             var orderBy = request.Sort.Column switch

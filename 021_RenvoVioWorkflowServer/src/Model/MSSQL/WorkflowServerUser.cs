@@ -1,6 +1,7 @@
 using System.Data;
 using Microsoft.Data.SqlClient;
 using Newtonsoft.Json;
+using RenvoVio.Workflow.Core.Persistence;
 using RenvoVio.Workflow.DbPersistence;
 using RenvoVio.WorkflowServer.Model.Users;
 using System.Collections.Generic;

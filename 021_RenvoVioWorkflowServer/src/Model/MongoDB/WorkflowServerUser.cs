@@ -91,7 +91,7 @@ public class WorkflowServerUser : DynamicEntity
         if (sort != null)
         {
             var field = sort.Column.CapitalizeFirst();
-            var sortFunc = sort.Direction == SortDirection.Ascending
+            var sortFunc = sort.Direction == RenvoVio.Workflow.Core.Persistence.SortDirection.Asc
                 ? Builders<WorkflowServerUser>.Sort.Ascending(field)
                 : Builders<WorkflowServerUser>.Sort.Descending(field);
             return sortFunc;

@@ -52,7 +52,7 @@ namespace RenvoVio.WorkflowServer.Model.MySQL
 		public async Task<WorkflowServerLogsEntity[]> GetLogsAsync(MySqlConnection connection, TableRequest request)
 		{
 			var (filter, parameters) = BuildFilter(request.Filter);
-			var direction = request.Sort.Direction == SortDirection.Asc ? "ASC" : "DESC";
+			var direction = request.Sort.Direction == SortDirections.Asc ? "ASC" : "DESC";
 			// Only whitelisted column names reach the SQL text; any other sort column throws
 			// before a query is built.
 			var sortField = request.Sort.Column switch

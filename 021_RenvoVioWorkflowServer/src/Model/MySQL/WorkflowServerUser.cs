@@ -1,5 +1,6 @@
 using MySqlConnector;
 using Newtonsoft.Json;
+using RenvoVio.Workflow.Core.Persistence;
 using RenvoVio.Workflow.MySQL;
 using RenvoVio.WorkflowServer.Model.Entity;
 using RenvoVio.WorkflowServer.Model.Users;
@@ -175,7 +176,7 @@ public class WorkflowServerUser : DbObject<WorkflowServerUserEntity>
         if (sort == null)
             return null;
 
-        var order = sort.Direction == ListSortDirection.Ascending ? "ASC" : "DESC";
+        var order = sort.Direction == SortDirection.Asc ? "ASC" : "DESC";
         // The column name cannot be a parameter; doubling backticks keeps it inside one quoted
         // identifier. The name is not checked against the known columns, so an unknown name fails
         // at execution.

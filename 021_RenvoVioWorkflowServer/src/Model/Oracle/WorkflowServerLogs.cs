@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using RenvoVio.Workflow.Oracle;
 using RenvoVio.WorkflowServer.Logging;
+using RenvoVio.WorkflowServer.Logging;
 using RenvoVio.WorkflowServer.Model.Entity;
 using Oracle.ManagedDataAccess.Client;
 

@@ -215,7 +215,7 @@ namespace RenvoVio.WorkflowServer.Model.PostgreSQL
 		public async Task<WorkflowServerLogsEntity[]> GetLogsAsync(NpgsqlConnection connection, TableRequest request)
 		{
 			var (text, list) = BuildFilter(request.Filter);
-			string text2 = (request.Sort.Direction == SortDirection.Ascending) ? "ASC" : "DESC";
+			string text2 = (request.Sort.Direction == SortDirections.Asc) ? "ASC" : "DESC";
 			string text3;
 			switch (request.Sort.Column)
 			{

@@ -1,4 +1,5 @@
 using NpgsqlTypes;
+using RenvoVio.Workflow.Core.Persistence;
 using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.WorkflowServer.Model.Entity;
 using RenvoVio.WorkflowServer.Model.Users;
