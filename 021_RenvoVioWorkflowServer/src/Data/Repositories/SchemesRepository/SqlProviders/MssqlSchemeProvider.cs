@@ -1,3 +1,10 @@
+using Microsoft.Data.SqlClient;
+using RenvoVio.Workflow.DbPersistence;
+using RenvoVio.WorkflowServer.Api;
+using RenvoVio.WorkflowServer.Data.QueryBuilder;
+using RenvoVio.WorkflowServer.Model.Entity;
+using RenvoVio.WorkflowServer.Model.MSSQL;
+
 namespace RenvoVio.WorkflowServer.Data.Repositories.SchemesRepository.SqlProviders;
 
 /// <summary>

@@ -1,3 +1,10 @@
+using MySqlConnector;
+using RenvoVio.Workflow.MySQL;
+using RenvoVio.WorkflowServer.Api;
+using RenvoVio.WorkflowServer.Data.QueryBuilder;
+using RenvoVio.WorkflowServer.Model.Entity;
+using RenvoVio.WorkflowServer.Model.MySQL;
+
 namespace RenvoVio.WorkflowServer.Data.Repositories.SchemesRepository.SqlProviders;
 
 /// <summary>

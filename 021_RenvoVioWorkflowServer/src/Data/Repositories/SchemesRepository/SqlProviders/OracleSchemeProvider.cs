@@ -1,3 +1,10 @@
+using Oracle.ManagedDataAccess.Client;
+using RenvoVio.Workflow.Oracle;
+using RenvoVio.WorkflowServer.Api;
+using RenvoVio.WorkflowServer.Data.QueryBuilder;
+using RenvoVio.WorkflowServer.Model.Entity;
+using RenvoVio.WorkflowServer.Model.Oracle;
+
 namespace RenvoVio.WorkflowServer.Data.Repositories.SchemesRepository.SqlProviders;
 
 /// <summary>

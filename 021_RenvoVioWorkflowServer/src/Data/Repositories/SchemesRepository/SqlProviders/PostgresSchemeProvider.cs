@@ -1,3 +1,10 @@
+using Npgsql;
+using RenvoVio.Workflow.PostgreSQL;
+using RenvoVio.WorkflowServer.Api;
+using RenvoVio.WorkflowServer.Data.QueryBuilder;
+using RenvoVio.WorkflowServer.Model.Entity;
+using RenvoVio.WorkflowServer.Model.PostgreSQL;
+
 namespace RenvoVio.WorkflowServer.Data.Repositories.SchemesRepository.SqlProviders;
 
 /// <summary>

@@ -1,3 +1,6 @@
+using RenvoVio.WorkflowServer.Api;
+using RenvoVio.WorkflowServer.Data.QueryBuilder;
+
 namespace RenvoVio.WorkflowServer.Data.Repositories.SchemesRepository.SqlProviders;
 
 /// <summary>
