@@ -17,7 +17,6 @@ using RenvoVio.Logging.Database;
 using RenvoVio.Logging.Filesystem;
 using RenvoVio.Workflow;
 using RenvoVio.Workflow.Api;
-using RenvoVio.Workflow.Api.Logging;
 using RenvoVio.Workflow.Core.CodeActions;
 using RenvoVio.Workflow.Core.Parser;
 using RenvoVio.Workflow.Core.Persistence;
@@ -315,7 +314,7 @@ namespace RenvoVio.WorkflowServer
             if (string.IsNullOrWhiteSpace(data)) 
                 return new FailResponse(new ArgumentException(nameof(data)));
 
-            var settings = JsonConvert.DeserializeObject<ConfigurationSettings>(data);
+            var settings = JsonConvert.DeserializeObject<Model.ConfigurationSettings>(data);
             if (settings == null) 
                 return new FailResponse(new ArgumentNullException(nameof(settings)));
 
@@ -1242,7 +1241,7 @@ namespace RenvoVio.WorkflowServer
                 OpenIddictServerSettings = workflowServerRuntime.ServerSettings.OpenIddictServerSettings,
                 MultiServerSettings = workflowServerRuntime.ServerSettings.IsMultiServer ? await workflowServerRuntime.MultiServerSettingsSource.GetSettingsAsync().ConfigureAwait(false) : null,
                 SingleServerSettings = !workflowServerRuntime.ServerSettings.IsMultiServer ? await workflowServerRuntime.SingleServerSettingsSource.GetSettingsAsync().ConfigureAwait(false) : null,
-                ConfigurationSettings = new ConfigurationSettings(workflowServerRuntime),
+                ConfigurationSettings = new Model.ConfigurationSettings(workflowServerRuntime),
                 ExternalLoginProviders = await workflowServerRuntime.ExternalLogonService.GetExternalProvidersAsync(httpContext).ConfigureAwait(false)
             };
         }

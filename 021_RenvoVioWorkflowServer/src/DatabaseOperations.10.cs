@@ -2,6 +2,7 @@ using Microsoft.Data.SqlClient;
 using Npgsql;
 using RenvoVio.WorkflowServer.Model.Entity;
 using RenvoVio.WorkflowServer.Model.MongoDB;
+using WorkflowServerProcessHistory = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowServerProcessHistory;
 using RenvoVio.WorkflowServer.Model.MSSQL;
 using RenvoVio.Workflow.Core.Persistence;
 using RenvoVio.Workflow.Core.Runtime;

@@ -18,6 +18,8 @@ using RenvoVio.Workflow.Oracle;
 using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.WorkflowServer.Model;
 using RenvoVio.WorkflowServer.Model.MongoDB;
+using WorkflowInbox = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowInbox;
+using WorkflowServerProcessHistory = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowServerProcessHistory;
 using RenvoVio.WorkflowServer.Model.MSSQL;
 using RenvoVio.WorkflowServer.Model.MySQL;
 using RenvoVio.WorkflowServer.Model.PostgreSQL;

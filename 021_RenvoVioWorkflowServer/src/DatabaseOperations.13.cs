@@ -9,7 +9,6 @@ using RenvoVio.Workflow.Core.Logging;
 using RenvoVio.Workflow.Core.Persistence;
 using RenvoVio.Workflow.Core.Runtime;
 using RenvoVio.Workflow.DbPersistence;
-using RenvoVio.Workflow.DbPersistence.RdbmsMultitenancy;
 using RenvoVio.Workflow.MongoDB;
 using RenvoVio.Workflow.MySQL;
 using RenvoVio.Workflow.Oracle;

@@ -4,7 +4,6 @@ using RenvoVio.Logging.Database;
 using RenvoVio.Workflow.Core.Logging;
 using RenvoVio.Workflow.Core.Runtime;
 using RenvoVio.Workflow.DbPersistence;
-using RenvoVio.Workflow.DomainModel;
 using RenvoVio.Workflow.MongoDB;
 using RenvoVio.Workflow.MySQL;
 using RenvoVio.Workflow.Oracle;

@@ -10,6 +10,8 @@ using RenvoVio.WorkflowServer.Model.Dapper;
 using RenvoVio.WorkflowServer.Model;
 using RenvoVio.WorkflowServer.Model.Users;
 using RenvoVio.WorkflowServer.Model.MongoDB;
+using WorkflowServerUser = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowServerUser;
+using WorkflowServerUserCredential = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowServerUserCredential;
 using MongoDB.Driver;
 using RenvoVio.Workflow.MongoDB;
 using System.Threading;

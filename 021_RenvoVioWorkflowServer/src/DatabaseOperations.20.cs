@@ -14,6 +14,8 @@ using RenvoVio.Workflow.Oracle;
 using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.WorkflowServer.Model;
 using RenvoVio.WorkflowServer.Model.MongoDB;
+using WorkflowServerUser = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowServerUser;
+using WorkflowServerUserCredential = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowServerUserCredential;
 using RenvoVio.WorkflowServer.Model.MSSQL;
 using RenvoVio.WorkflowServer.Model.MySQL;
 using RenvoVio.WorkflowServer.Model.Oracle;

@@ -18,6 +18,7 @@ using RenvoVio.Workflow.MySQL;
 using RenvoVio.Workflow.Oracle;
 using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.WorkflowServer.Model.MongoDB;
+using WorkflowProcessLogs = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowProcessLogs;
 using RenvoVio.WorkflowServer.Model.MSSQL;
 using RenvoVio.WorkflowServer.Model.MySQL;
 using RenvoVio.WorkflowServer.Model.Oracle;
@@ -30,6 +31,9 @@ namespace RenvoVio.WorkflowServer
     public static partial class DatabaseOperations
     {   
         #region LogMessages
+        // The columns SaveProcessLogMessagesAsync passes to SaveRowsToDb.
+        private static readonly string[] ProcessLogColumns = { "Id", "ProcessId", "Timestamp", "CreatedOn", "SchemeCode", "Message", "Properties", "Exception", "TenantId" };
+
         /// <summary>
         /// Picks the write routine from the runtime type of the provider object. Any provider type
         /// not listed here makes the call a no-op that completes at once, so the batch is dropped
@@ -40,13 +44,13 @@ namespace RenvoVio.WorkflowServer
             switch (provider)
             {
                 case MSSQLProvider mssqlProvider:
-                    return WriteLogMessagesAsync_MSSQL(messages, mssqlProvider);
+                    return ProcessLogTable.Value.SaveRowsToDb(messages, mssqlProvider, ProcessLogColumns);
                 case MySQLProvider mySqlProvider:
-                    return WriteLogMessagesAsync_MySQL(messages, mySqlProvider);
+                    return ProcessLogTable.Value.SaveRowsToDb(messages, mySqlProvider, ProcessLogColumns);
                 case PostgreSQLProvider pgSqlProvider:
-                    return WriteLogMessagesAsync_PgSQL(messages, pgSqlProvider);
+                    return ProcessLogTable.Value.SaveRowsToDb(messages, pgSqlProvider, ProcessLogColumns);
                 case OracleProvider oracleProvider:
-                    return WriteLogMessagesAsync_Oracle(messages, oracleProvider);
+                    return ProcessLogTable.Value.SaveRowsToDb(messages, oracleProvider, ProcessLogColumns);
                 case MongoDBProvider mongoDbProvider:
                     return WriteLogMessagesAsync_MongoDB(messages, mongoDbProvider);
                 default:
@@ -58,12 +62,10 @@ namespace RenvoVio.WorkflowServer
         /// Copies the batch into the shared ProcessLogTable DataTable, then bulk-copies that table
         /// to the server in one batch.
         /// </summary>
-        private static async Task WriteLogMessagesAsync_MSSQL(IEnumerable<ProcessLog> messages, MSSQLProvider provider)
+        private static async Task SaveRowsToDb(this DataTable logTable, IEnumerable<ProcessLog> messages, MSSQLProvider provider, string[] columns)
         {
             // The table's columns decide the bulk-copy mappings below, so each column name must
             // exist in the destination table and in the row assignments.
-            var logTable = ProcessLogTable.Value!;
-
             try
             {
                 foreach (var message in messages)
@@ -124,7 +126,7 @@ namespace RenvoVio.WorkflowServer
         /// Builds one multi-row INSERT with one parameter set per message and runs it as a single
         /// command.
         /// </summary>
-        private static async Task WriteLogMessagesAsync_MySQL(IEnumerable<ProcessLog> messages, MySQLProvider provider)
+        private static async Task SaveRowsToDb(this DataTable logTable, IEnumerable<ProcessLog> messages, MySQLProvider provider, string[] columns)
         {
             await using var connection = provider.OpenConnection();
             // OpenConnection may hand back a connection that is already open, so the connection is
@@ -177,7 +179,7 @@ namespace RenvoVio.WorkflowServer
         /// <summary>
         /// Streams the batch over PostgreSQL's binary COPY protocol.
         /// </summary>
-        private static async Task WriteLogMessagesAsync_PgSQL(IEnumerable<ProcessLog> messages, PostgreSQLProvider provider)
+        private static async Task SaveRowsToDb(this DataTable logTable, IEnumerable<ProcessLog> messages, PostgreSQLProvider provider, string[] columns)
         {
             await using var connection = provider.OpenConnection();
             if (connection.State != ConnectionState.Open)
@@ -218,7 +220,7 @@ namespace RenvoVio.WorkflowServer
         /// Uses Oracle array binding: one INSERT statement runs once for each element of the bound
         /// arrays.
         /// </summary>
-        private static async Task WriteLogMessagesAsync_Oracle(IEnumerable<ProcessLog> messages, OracleProvider provider)
+        private static async Task SaveRowsToDb(this DataTable logTable, IEnumerable<ProcessLog> messages, OracleProvider provider, string[] columns)
         {
             await using var connection = provider.OpenConnection();
             if (connection.State != ConnectionState.Open)

@@ -12,6 +12,7 @@ using RenvoVio.Workflow.Oracle;
 using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.Workflow.MySQL;
 using RenvoVio.WorkflowServer.Model.MongoDB;
+using WorkflowProcessLogs = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowProcessLogs;
 using MongoDB.Driver;
 
 
@@ -48,7 +49,7 @@ namespace RenvoVio.WorkflowServer
         /// earlier counterpart of GetLogAsync. The MySQL, PostgreSQL and Oracle overloads below
         /// repeat this mapping unchanged.
         /// </summary>
-        public static async Task<IEnumerable<ProcessLogEntry>> GetLogEarlyAsync(this MSSQLProvider provider, Guid processId, DateTime time, int count)
+        public static async Task<IEnumerable<ProcessLogEntry>> GetEarlyProcessLogsMsSqlAsync(this MSSQLProvider provider, Guid processId, DateTime time, int count)
         {
             using (var connection = provider.OpenConnection())
             {
@@ -65,7 +66,7 @@ namespace RenvoVio.WorkflowServer
             }
         }
 
-        public static async Task<IEnumerable<ProcessLogEntry>> GetLogEarlyAsync(this MySQLProvider provider, Guid processId, DateTime time, int count)
+        public static async Task<IEnumerable<ProcessLogEntry>> GetEarlyProcessLogsMySqlAsync(this MySQLProvider provider, Guid processId, DateTime time, int count)
         {
             using (var connection = provider.OpenConnection())
             {
@@ -82,7 +83,7 @@ namespace RenvoVio.WorkflowServer
             }
         }
 
-        public static async Task<IEnumerable<ProcessLogEntry>> GetLogEarlyAsync(this PostgreSQLProvider provider, Guid processId, DateTime time, int count)
+        public static async Task<IEnumerable<ProcessLogEntry>> GetEarlyProcessLogsPostgreSqlAsync(this PostgreSQLProvider provider, Guid processId, DateTime time, int count)
         {
             using (var connection = provider.OpenConnection())
             {
@@ -99,7 +100,7 @@ namespace RenvoVio.WorkflowServer
             }
         }
 
-        public static async Task<IEnumerable<ProcessLogEntry>> GetLogEarlyAsync(this OracleProvider provider, Guid processId, DateTime time, int count)
+        public static async Task<IEnumerable<ProcessLogEntry>> GetEarlyProcessLogsOracleAsync(this OracleProvider provider, Guid processId, DateTime time, int count)
         {
             using (var connection = provider.OpenConnection())
             {

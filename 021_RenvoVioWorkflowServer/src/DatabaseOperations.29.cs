@@ -27,7 +27,7 @@ namespace RenvoVio.WorkflowServer
         /// <summary>
         /// Count zero means no limit; any other count caps how many entries are returned.
         /// </summary>
-        public static async Task<IEnumerable<ProcessLogEntry>> GetMongoDBLogsAsync(RenvoVio.Workflow.MongoDB.MongoDBProvider provider, Guid processId, DateTime time, int count)
+        public static async Task<IEnumerable<ProcessLogEntry>> GetEarlyProcessLogsMongoAsync(RenvoVio.Workflow.MongoDB.MongoDBProvider provider, Guid processId, DateTime time, int count)
         {
             var result = new List<ProcessLogEntry>();
 

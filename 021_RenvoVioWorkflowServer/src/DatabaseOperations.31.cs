@@ -10,6 +10,7 @@ using Npgsql;
 using RenvoVio.WorkflowServer.Model;
 using RenvoVio.WorkflowServer.Model.Entity;
 using RenvoVio.WorkflowServer.Model.MongoDB;
+using WorkflowSchemeEx = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowSchemeEx;
 using RenvoVio.WorkflowServer.Model.MSSQL;
 using RenvoVio.WorkflowServer.Model.MySQL;
 using RenvoVio.WorkflowServer.Model.Oracle;

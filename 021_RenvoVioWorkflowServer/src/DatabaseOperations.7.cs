@@ -16,6 +16,7 @@ using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.WorkflowServer.Model;
 using RenvoVio.WorkflowServer.Model.Entity;
 using RenvoVio.WorkflowServer.Model.MongoDB;
+using WorkflowServerProcessHistory = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowServerProcessHistory;
 using RenvoVio.WorkflowServer.Model.MSSQL;
 using RenvoVio.WorkflowServer.Model.MySQL;
 using RenvoVio.WorkflowServer.Model.Oracle;

@@ -22,6 +22,7 @@ using RenvoVio.Workflow.Oracle;
 using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.WorkflowServer.Model.Entity;
 using RenvoVio.WorkflowServer.Model.MongoDB;
+using WorkflowOutbox = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowOutbox;
 using RenvoVio.WorkflowServer.Model.MSSQL;
 
 

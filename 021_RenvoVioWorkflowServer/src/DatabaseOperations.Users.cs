@@ -10,6 +10,8 @@ using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.WorkflowServer.Model;
 using RenvoVio.WorkflowServer.Model.Entity;
 using RenvoVio.WorkflowServer.Model.MongoDB;
+using WorkflowServerUser = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowServerUser;
+using WorkflowServerUserCredential = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowServerUserCredential;
 using RenvoVio.WorkflowServer.Model.MSSQL;
 using RenvoVio.WorkflowServer.Model.Users;
 
