@@ -1,5 +1,6 @@
 // A stand-in for Novell.Directory.Ldap's LdapConnection (package not served for net10.0): connect,
-// bind, search, add, delete and modify, each sent through System.DirectoryServices.Protocols.
+// bind, search (also paged), add, delete and modify, each sent through
+// System.DirectoryServices.Protocols; its failures are thrown as LdapException.
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
@@ -23,12 +24,24 @@ namespace Novell.Directory.Ldap
         public bool SecureSocketLayer { get; set; }
 
         /// <summary>
+        /// Limits of the searches sent on this connection; null sets none.
+        /// </summary>
+        public LdapSearchConstraints Constraints { get; set; }
+
+        /// <summary>
+        /// True once a request has gone through: the network connection is only made by the first
+        /// request (the bind).
+        /// </summary>
+        public bool Connected { get; private set; }
+
+        /// <summary>
         /// Sets up the connection to host:port with LDAP v3; the network connection itself is made
         /// by the first request, which is the bind.
         /// </summary>
         public void Connect(string host, int port)
         {
             _connection?.Dispose();
+            Connected = false;
             _connection = new ProtocolsConnection(new LdapDirectoryIdentifier(host, port));
             _connection.SessionOptions.ProtocolVersion = 3;
             _connection.SessionOptions.SecureSocketLayer = SecureSocketLayer;
@@ -40,15 +53,25 @@ namespace Novell.Directory.Ldap
         public void Bind(string dn, string passwd)
         {
             var connection = GetConnection();
-            if (string.IsNullOrEmpty(dn))
+            try
             {
-                connection.AuthType = AuthType.Anonymous;
-                connection.Bind();
-                return;
+                if (string.IsNullOrEmpty(dn))
+                {
+                    connection.AuthType = AuthType.Anonymous;
+                    connection.Bind();
+                }
+                else
+                {
+                    connection.AuthType = AuthType.Basic;
+                    connection.Bind(new NetworkCredential(dn, passwd));
+                }
+            }
+            catch (DirectoryException ex)
+            {
+                throw new LdapException(ex.Message, ex);
             }
 
-            connection.AuthType = AuthType.Basic;
-            connection.Bind(new NetworkCredential(dn, passwd));
+            Connected = true;
         }
 
         /// <summary>
@@ -56,22 +79,46 @@ namespace Novell.Directory.Ldap
         /// </summary>
         public IEnumerable<LdapEntry> Search(string @base, int scope, string filter, string[] attrs, bool typesOnly)
         {
-            var request = new SearchRequest(@base, filter, (SearchScope)scope, attrs) { TypesOnly = typesOnly };
-            var response = (SearchResponse)GetConnection().SendRequest(request);
+            var request = CreateSearchRequest(@base, scope, filter, attrs);
+            request.TypesOnly = typesOnly;
+            var response = (SearchResponse)Send(request);
 
             var result = new List<LdapEntry>();
             foreach (SearchResultEntry entry in response.Entries)
             {
-                var attributes = new LdapAttributeSet();
-                foreach (DirectoryAttribute attribute in entry.Attributes.Values)
-                {
-                    attributes.Add(new LdapAttribute(attribute.Name, GetStringValues(attribute)));
-                }
-
-                result.Add(new LdapEntry(entry.DistinguishedName, attributes));
+                result.Add(ToLdapEntry(entry));
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Reads the whole result page by page (the paged results control), so directories whose
+        /// server limits the entries of one response are read in full. Each entry is converted as
+        /// it arrives; the list is complete before the connection is closed.
+        /// </summary>
+        public List<T> SearchUsingSimplePaging<T>(Func<LdapEntry, T> converter, SearchOptions options, int pageSize)
+        {
+            var request = CreateSearchRequest(options.SearchBase, options.Scope, options.SearchFilter, options.TargetAttributes);
+            var pageControl = new PageResultRequestControl(pageSize);
+            request.Controls.Add(pageControl);
+
+            var result = new List<T>();
+            while (true)
+            {
+                var response = (SearchResponse)Send(request);
+                foreach (SearchResultEntry entry in response.Entries)
+                {
+                    result.Add(converter(ToLdapEntry(entry)));
+                }
+
+                // The server ends the paging with an empty cookie.
+                var pageResponse = response.Controls.OfType<PageResultResponseControl>().FirstOrDefault();
+                if (pageResponse == null || pageResponse.Cookie == null || pageResponse.Cookie.Length == 0)
+                    return result;
+
+                pageControl.Cookie = pageResponse.Cookie;
+            }
         }
 
         public void Add(LdapEntry entry)
@@ -79,12 +126,12 @@ namespace Novell.Directory.Ldap
             var attributes = entry.GetAttributeSet()
                 .Select(a => new DirectoryAttribute(a.Name, a.StringValueArray.Cast<object>().ToArray()))
                 .ToArray();
-            GetConnection().SendRequest(new AddRequest(entry.Dn, attributes));
+            Send(new AddRequest(entry.Dn, attributes));
         }
 
         public void Delete(string dn)
         {
-            GetConnection().SendRequest(new DeleteRequest(dn));
+            Send(new DeleteRequest(dn));
         }
 
         public void Modify(string dn, LdapModification[] mods)
@@ -103,18 +150,57 @@ namespace Novell.Directory.Ldap
 
                 return modification;
             }).ToArray();
-            GetConnection().SendRequest(new ModifyRequest(dn, modifications));
+            Send(new ModifyRequest(dn, modifications));
         }
 
         public void Dispose()
         {
             _connection?.Dispose();
             _connection = null;
+            Connected = false;
         }
 
         private ProtocolsConnection GetConnection()
         {
             return _connection ?? throw new InvalidOperationException("Connect must be called first");
+        }
+
+        private DirectoryResponse Send(DirectoryRequest request)
+        {
+            var connection = GetConnection();
+            try
+            {
+                var response = connection.SendRequest(request);
+                Connected = true;
+                return response;
+            }
+            catch (DirectoryException ex)
+            {
+                throw new LdapException(ex.Message, ex);
+            }
+        }
+
+        /// <summary>
+        /// Null or empty attrs returns every user attribute; MaxResults of the constraints is the
+        /// size limit (zero: none).
+        /// </summary>
+        private SearchRequest CreateSearchRequest(string @base, int scope, string filter, string[] attrs)
+        {
+            return new SearchRequest(@base, filter, (SearchScope)scope, attrs)
+            {
+                SizeLimit = Constraints?.MaxResults ?? 0
+            };
+        }
+
+        private static LdapEntry ToLdapEntry(SearchResultEntry entry)
+        {
+            var attributes = new LdapAttributeSet();
+            foreach (DirectoryAttribute attribute in entry.Attributes.Values)
+            {
+                attributes.Add(new LdapAttribute(attribute.Name, GetStringValues(attribute)));
+            }
+
+            return new LdapEntry(entry.DistinguishedName, attributes);
         }
 
         /// <summary>

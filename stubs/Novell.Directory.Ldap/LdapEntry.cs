@@ -27,7 +27,7 @@ namespace Novell.Directory.Ldap
             return attribute;
         }
 
-        internal LdapAttributeSet GetAttributeSet()
+        public LdapAttributeSet GetAttributeSet()
         {
             return _attributes;
         }
