@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using RenvoVio.WorkflowServer.OpenIddict.IdentityDataProvider;
 using Xunit;
 
-namespace RenvoVio.WorkflowServer.Ldap.Tests
+namespace RenvoVio.WorkflowServer.Tests
 {
     public class LdapDataProviderTests
     {
