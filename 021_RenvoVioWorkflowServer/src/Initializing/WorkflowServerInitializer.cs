@@ -19,10 +19,12 @@ using RenvoVio.Workflow.Migrator;
 using RenvoVio.Workflow.MongoDB;
 using RenvoVio.Workflow.MySQL;
 using RenvoVio.Workflow.Oracle;
+using RenvoVio.Workflow.Plugins;
 using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.Workflow.RealTimeTrackingPlugin;
 using RenvoVio.WorkflowServer.License;
 using RenvoVio.WorkflowServer.OpenIddict;
+using RenvoVio.WorkflowServer.RuleProviders;
 
 namespace RenvoVio.WorkflowServer.Initializing
 {
@@ -33,7 +35,6 @@ namespace RenvoVio.WorkflowServer.Initializing
     /// </summary>
     public class WorkflowServerInitializer
     {
-        public const string ConfigFileName = "config.json";
         public const string DefaultLicenseFileName = "license.key";
 
         private readonly bool _onStartLog;
@@ -72,14 +73,15 @@ namespace RenvoVio.WorkflowServer.Initializing
 
                 if (!WaitForDatabase(runtime, settings.DatabaseStartupRetry))
                 {
-                    _logger.Error("WorkflowServer could not connect to the database ({Provider}). Check the ConnectionString in {ConfigFileName}.",
-                        settings.Provider, ConfigFileName);
+                    _logger.Error("WorkflowServer could not connect to the database ({Provider}). Check the ConnectionString in {ConfigFile}.",
+                        settings.Provider, WorkflowServerRuntime.ConfigFilePath);
                     return (false, null);
                 }
 
                 RunMigrations(runtime);
 
                 WorkflowServer = new WorkflowServerRuntime(settings, runtime);
+                ConfigureWorkflowRuntime(WorkflowServer);
                 workflowServer?.Invoke(WorkflowServer);
 
                 var host = CreateWebHost(WorkflowServer, configureWebHost);
@@ -130,12 +132,12 @@ namespace RenvoVio.WorkflowServer.Initializing
 
         private static ServerSettings ReadSettings()
         {
-            var path = Path.Combine(Directory.GetCurrentDirectory(), ConfigFileName);
+            var path = WorkflowServerRuntime.ConfigFilePath;
             if (!File.Exists(path))
-                throw new FileNotFoundException($"The configuration file {ConfigFileName} is not found in {Directory.GetCurrentDirectory()}.", path);
+                throw new FileNotFoundException($"The configuration file {path} is not found in {Directory.GetCurrentDirectory()}.", path);
 
             var settings = JsonConvert.DeserializeObject<ServerSettings>(File.ReadAllText(path))
-                           ?? throw new InvalidDataException($"{ConfigFileName} is empty.");
+                           ?? throw new InvalidDataException($"{path} is empty.");
 
             // Every request reads its admin headers, so the section may not be missing.
             settings.OpenIddictServerSettings ??= new OpenIddictServerSettings();
@@ -162,21 +164,48 @@ namespace RenvoVio.WorkflowServer.Initializing
             }
         }
 
+        /// <summary>
+        /// The runtime over the configured database, with the initial logger until the server
+        /// runtime sets up its own.
+        /// </summary>
         private WorkflowRuntime CreateWorkflowRuntime(ServerSettings settings)
         {
-            var provider = CreatePersistenceProvider(settings);
-
             var runtime = new WorkflowRuntime(GetRuntimeId(settings))
-                .WithPersistenceProvider(provider)
-                .WithBuilder(new WorkflowBuilder<XElement>(provider, new XmlWorkflowParser(), provider).WithDefaultCache());
-
-            if (settings.IsMultiServer)
-                runtime.AsMultiServer();
-            else
-                runtime.AsSingleServer();
+                .WithPersistenceProvider(CreatePersistenceProvider(settings));
 
             runtime.Logger = _logger;
             return runtime;
+        }
+
+        /// <summary>
+        /// What the engine runtime takes from the server: schemes generated through the callback
+        /// servers, their rules, actions and parameters, the user and role rules, the plugins the
+        /// admin panel manages, and the server's stored single/multi-server settings.
+        /// </summary>
+        private static void ConfigureWorkflowRuntime(WorkflowServerRuntime server)
+        {
+            var settings = server.ServerSettings;
+            var runtime = server.WorkflowRuntime;
+            var provider = (IWorkflowProvider)runtime.PersistenceProvider;
+            var callbackProvider = server.CallbackProvider;
+
+            runtime.WithBuilder(new WorkflowBuilder<XElement>(callbackProvider, new XmlWorkflowParser(), provider).WithDefaultCache())
+                .WithRuleProvider(callbackProvider)
+                .WithActionProvider(callbackProvider)
+                .WithExternalParametersProvider(callbackProvider)
+                .WithRuleProvider(new IdentityRuleProvider())
+                .WithPlugin(new Plugins.BasicPlugin())
+                .WithPlugin(new LoopPlugin())
+                .WithPlugin(new FilePlugin())
+                .WithPlugin(new Plugins.BpmnPlugin());
+
+            if (settings.IsMultiServer)
+                runtime.AsMultiServer(server.MultiServerSettingsSource);
+            else
+                runtime.AsSingleServer(server.SingleServerSettingsSource);
+
+            if (settings.DisableTimeManager)
+                runtime.WithTimerManager(null);
         }
 
         /// <summary>
