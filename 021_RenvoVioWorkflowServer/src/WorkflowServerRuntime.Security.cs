@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Claims;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using RenvoVio.WorkflowServer.OpenIddict;
+using RenvoVio.WorkflowServer.Utils;
+
+namespace RenvoVio.WorkflowServer
+{
+    public partial class WorkflowServerRuntime
+    {
+        private const string SecurityParameterType = "Security";
+
+        /// <summary>
+        /// The admin account lives in global parameters (Security/AdminLogin, AdminPassword as a
+        /// hash, AuthEnabled); they are cached and read again by ResetSecuritySettings.
+        /// </summary>
+        private (string AdminLogin, string AdminPassword, bool AuthEnabled) _security;
+
+        public void ResetSecuritySettings()
+        {
+            var provider = WorkflowRuntime.PersistenceProvider;
+            _security = (
+                provider.LoadGlobalParameterAsync<string>(SecurityParameterType, "AdminLogin").GetAwaiter().GetResult(),
+                provider.LoadGlobalParameterAsync<string>(SecurityParameterType, "AdminPassword").GetAwaiter().GetResult(),
+                provider.LoadGlobalParameterAsync<bool>(SecurityParameterType, "AuthEnabled").GetAwaiter().GetResult());
+        }
+
+        public Task<bool> GetAuthEnabledAsync()
+        {
+            return Task.FromResult(_security.AuthEnabled);
+        }
+
+        /// <summary>
+        /// Returns null when the request may go on, else the response to send. While
+        /// authentication is off everything is allowed.
+        /// </summary>
+        public async Task<ServerResponse> CheckAuthorizationAsync(HttpRequest request, string policy)
+        {
+            if (!await GetAuthEnabledAsync().ConfigureAwait(false))
+            {
+                return null;
+            }
+
+            var user = request.HttpContext.User;
+            if (!(user?.Identity?.IsAuthenticated ?? false))
+            {
+                return new EmptyServerResponse(StatusCodes.Status401Unauthorized);
+            }
+
+            var authorizationService = request.HttpContext.RequestServices.GetRequiredService<IAuthorizationService>();
+            var result = await authorizationService.AuthorizeAsync(user, policy).ConfigureAwait(false);
+            return result.Succeeded ? null : new EmptyServerResponse(StatusCodes.Status403Forbidden);
+        }
+
+        /// <summary>
+        /// Checks a login and password, the admin account first and then the users' password
+        /// credentials, and signs the caller in with a cookie. The success message is the subject.
+        /// </summary>
+        public async Task<object> AuthenticateAsync(HttpContext httpContext, string login, string password, string tenantId, bool remember)
+        {
+            if (string.IsNullOrEmpty(login))
+            {
+                return new FailResponse("Login is required!");
+            }
+
+            List<Claim> claims;
+            string subject;
+
+            if (!string.IsNullOrEmpty(_security.AdminLogin) && login == _security.AdminLogin &&
+                _security.AdminPassword == HashHelper.GenerateStringHash(password ?? string.Empty))
+            {
+                subject = AdminAccount.Subject;
+                claims = new List<Claim>
+                {
+                    new Claim("sub", subject),
+                    new Claim("name", login),
+                    new Claim(WfsClaimTypes.AdminPanelAccess, true.ToString())
+                };
+            }
+            else
+            {
+                var user = await DatabaseOperations.GetUserByLoginAsync(WorkflowRuntime, login, tenantId).ConfigureAwait(false);
+                var credential = user?.Credentials.FirstOrDefault(c => c.AuthType == AuthTypes.Password && c.Login == login);
+                if (user == null || user.IsLocked || credential == null ||
+                    credential.PasswordHash != PasswordHelper.GeneratePasswordHash(password ?? string.Empty, credential.PasswordSalt))
+                {
+                    return new FailResponse("Invalid login or password!");
+                }
+
+                subject = user.Id.ToString();
+                claims = new List<Claim>
+                {
+                    new Claim("sub", subject),
+                    new Claim("name", user.Name ?? login),
+                    new Claim(WfsClaimTypes.UserId, subject),
+                    new Claim(WfsClaimTypes.Roles, JsonConvert.SerializeObject(user.Roles), "json")
+                };
+
+                if (user.HasAdminRole())
+                {
+                    claims.Add(new Claim(WfsClaimTypes.AdminPanelAccess, true.ToString()));
+                }
+            }
+
+            if (httpContext != null)
+            {
+                var identity = new ClaimsIdentity(claims, CookieAuthenticationDefaults.AuthenticationScheme, "name", "role");
+                await httpContext.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, new ClaimsPrincipal(identity),
+                    new AuthenticationProperties { IsPersistent = remember }).ConfigureAwait(false);
+            }
+
+            return new SuccessResponse(subject);
+        }
+
+        /// <summary>
+        /// Tells the login page how to sign in: "none" while authentication is off, "oidc" through
+        /// the built-in OpenIddict server, else "basic" (login form and cookie).
+        /// </summary>
+        public ServerResponse GetAuthInfo()
+        {
+            var type = !_security.AuthEnabled
+                ? SecurityTypes.None
+                : ServerSettings.DisableOpenIddictServer ? SecurityTypes.Basic : SecurityTypes.Oidc;
+
+            return new JsonServerResponse(JsonConvert.SerializeObject(new
+            {
+                authEnabled = _security.AuthEnabled,
+                type,
+                authority = GetServerUrl(),
+                clientId = Clients.Admin
+            }));
+        }
+    }
+}
