@@ -94,7 +94,9 @@ namespace RenvoVio.WorkflowServer.Initializing
 
                 if (!settings.NoStartWorkflow)
                 {
-                    runtime.StartAsync().GetAwaiter().GetResult();
+                    // A code action that does not compile is shown in the admin panel (CodeActionErrors)
+                    // rather than stopping the server, as on a restart.
+                    runtime.StartAsync(true).GetAwaiter().GetResult();
                 }
 
                 if (_onStartLog)
