@@ -36,6 +36,7 @@ using RenvoVio.WorkflowServer.Processes;
 using RenvoVio.WorkflowServer.Utils;
 using Metadata = RenvoVio.WorkflowServer.Persistence.Metadata;
 using User = RenvoVio.WorkflowServer.Persistence.User;
+using WorkflowRuntimeModel = RenvoVio.Workflow.Core.Model.WorkflowRuntimeModel;
 
 namespace RenvoVio.WorkflowServer
 {

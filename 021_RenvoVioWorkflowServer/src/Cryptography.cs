@@ -14,14 +14,14 @@ namespace RenvoVio.WorkflowServer
         private const int Iterations = 10000;
 
         /// <summary>
-        /// Returns Base64 of a fresh IV followed by the cipher text. Null or empty text is returned
-        /// as it is.
+        /// Returns a fresh IV followed by the cipher text (LDAPConf.PwdEncrypted keeps these bytes).
+        /// Null or empty text gives null.
         /// </summary>
-        public static async Task<string> EncryptAsync(string plainText, string salt)
+        public static async Task<byte[]> EncryptAsync(string plainText, string salt)
         {
             if (string.IsNullOrEmpty(plainText))
             {
-                return plainText;
+                return null;
             }
 
             using var aes = Aes.Create();
@@ -35,21 +35,19 @@ namespace RenvoVio.WorkflowServer
                 await cryptoStream.WriteAsync(Encoding.UTF8.GetBytes(plainText)).ConfigureAwait(false);
             }
 
-            return Convert.ToBase64String(result.ToArray());
+            return result.ToArray();
         }
 
         /// <summary>
         /// The inverse of EncryptAsync. With another Salt the text does not read back: most often the
         /// padding check throws CryptographicException.
         /// </summary>
-        public static async Task<string> DecryptAsync(string cipherText, string salt)
+        public static async Task<string> DecryptAsync(byte[] data, string salt)
         {
-            if (string.IsNullOrEmpty(cipherText))
+            if (data == null || data.Length == 0)
             {
-                return cipherText;
+                return null;
             }
-
-            var data = Convert.FromBase64String(cipherText);
 
             using var aes = Aes.Create();
             aes.Key = GetKey(salt);

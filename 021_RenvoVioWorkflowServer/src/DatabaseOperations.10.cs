@@ -19,6 +19,9 @@ using System.Threading.Tasks;
 using MongoDB.Driver;
 using MySqlConnector;
 using Oracle.ManagedDataAccess.Client;
+using RenvoVio.WorkflowServer.Model.PostgreSQL;
+using RenvoVio.WorkflowServer.Model.Oracle;
+using RenvoVio.WorkflowServer.Model.MySQL;
 
 namespace RenvoVio.WorkflowServer
 {

@@ -24,6 +24,7 @@ using RenvoVio.WorkflowServer.Model.MSSQL;
 using RenvoVio.WorkflowServer.Model.MySQL;
 using RenvoVio.WorkflowServer.Model.PostgreSQL;
 using Oracle.ManagedDataAccess.Client;
+using RenvoVio.WorkflowServer.Model.Oracle;
 
 namespace RenvoVio.WorkflowServer;
 

@@ -23,6 +23,10 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using MSSQL = RenvoVio.WorkflowServer.Model.MSSQL;
+using RenvoVio.WorkflowServer.Model.PostgreSQL;
+using RenvoVio.WorkflowServer.Model.Oracle;
+using RenvoVio.WorkflowServer.Model.MySQL;
+using WorkflowServerStats = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowServerStats;
 
 namespace RenvoVio.WorkflowServer
 {

@@ -16,6 +16,9 @@ using System.Data;
 using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
+using RenvoVio.WorkflowServer.Model.PostgreSQL;
+using RenvoVio.WorkflowServer.Model.Oracle;
+using RenvoVio.WorkflowServer.Model.MySQL;
 
 namespace RenvoVio.WorkflowServer
 {

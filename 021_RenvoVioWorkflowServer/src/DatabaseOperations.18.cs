@@ -7,6 +7,8 @@ using RenvoVio.WorkflowServer.OpenIddict;
 using RenvoVio.Workflow.MySQL;
 using RenvoVio.Workflow.Oracle;
 using RenvoVio.WorkflowServer.Model.Entity;
+using RenvoVio.WorkflowServer.Model.Oracle;
+using RenvoVio.WorkflowServer.Model.MySQL;
 
 namespace RenvoVio.WorkflowServer
 {

@@ -27,6 +27,7 @@ using Oracle.ManagedDataAccess.Client;
 using RenvoVio.WorkflowServer.OpenIddict;
 using RenvoVio.WorkflowServer.OpenIddict.Sync;
 using RenvoVio.Workflow.Core.Runtime;
+using RenvoVio.WorkflowServer.Model.PostgreSQL;
 
 namespace RenvoVio.WorkflowServer
 {

@@ -10,6 +10,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using RenvoVio.WorkflowServer.Model.PostgreSQL;
+using RenvoVio.WorkflowServer.Model.Oracle;
+using RenvoVio.WorkflowServer.Model.MySQL;
+using WorkflowSchemeEx = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowSchemeEx;
 
 namespace RenvoVio.WorkflowServer
 {
@@ -166,7 +170,7 @@ namespace RenvoVio.WorkflowServer
                 case OracleProvider oracle:
                     return await GetInstancesAsync(oracle, options, wfruntime).ConfigureAwait(false);
                 case MongoDBProvider mongo:
-                    return await GetInstancesAsync(mongo, options).ConfigureAwait(false);
+                    return await GetInstances(options, mongo).ConfigureAwait(false);
                 default:
                     // Any provider not listed here is rejected rather than queried.
                     throw new Exception("This provider is unsupported!");

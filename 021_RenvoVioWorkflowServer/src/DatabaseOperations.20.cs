@@ -160,7 +160,7 @@ public static partial class DatabaseOperations
 
     #region Users
 
-    internal static async Task AddCredentialAsync(
+    internal static async Task AddUserCredentialAsync(
         MSSQLProvider provider,
         User user,
         Credential credential)
@@ -171,7 +171,7 @@ public static partial class DatabaseOperations
         await AddUserCredentialAsync(provider, connection, user, credential, null).ConfigureAwait(false);
     }
 
-    internal static async Task AddCredentialAsync(
+    internal static async Task AddUserCredentialAsync(
         PostgreSQLProvider provider,
         User user,
         Credential credential)
@@ -181,7 +181,7 @@ public static partial class DatabaseOperations
             .ConfigureAwait(false);
     }
     
-    internal static async Task AddCredentialAsync(
+    internal static async Task AddUserCredentialAsync(
         MySQLProvider provider,
         User user,
         Credential credential)
@@ -191,7 +191,7 @@ public static partial class DatabaseOperations
             .ConfigureAwait(false);
     }
 
-    internal static async Task AddCredentialAsync(
+    internal static async Task AddUserCredentialAsync(
         OracleProvider provider,
         User user,
         Credential credential)
@@ -201,7 +201,7 @@ public static partial class DatabaseOperations
             .ConfigureAwait(false);
     }
 
-    internal static async Task AddCredentialAsync(
+    internal static async Task AddUserCredentialAsync(
         MongoDBProvider provider,
         User user,
         Credential credential)
@@ -284,7 +284,7 @@ public static partial class DatabaseOperations
     /// saved under an optimistic lock, and the updated user is returned. Each step throws on
     /// failure, so a returned user always reflects a saved change.
     /// </summary>
-    internal static async Task<User> AddUserRoleAsync(
+    internal static async Task<User> AddUserToRoleAsync(
         MSSQLProvider provider,
         Guid id,
         string roleName,
@@ -318,7 +318,7 @@ public static partial class DatabaseOperations
         return user;
     }
 
-    internal static async Task<User> AddUserRoleAsync(
+    internal static async Task<User> AddUserToRoleAsync(
         PostgreSQLProvider provider,
         Guid id,
         string roleName,
@@ -343,7 +343,7 @@ public static partial class DatabaseOperations
         return user;
     }
 
-    internal static async Task<User> AddUserRoleAsync(
+    internal static async Task<User> AddUserToRoleAsync(
         MySQLProvider provider,
         Guid id,
         string roleName,
@@ -367,7 +367,7 @@ public static partial class DatabaseOperations
         return user;
     }
 
-    internal static async Task<User> AddUserRoleAsync(
+    internal static async Task<User> AddUserToRoleAsync(
         OracleProvider provider,
         Guid id,
         string roleName,
@@ -392,7 +392,7 @@ public static partial class DatabaseOperations
         return user;
     }
 
-    internal static async Task<User> AddUserRoleAsync(
+    internal static async Task<User> AddUserToRoleAsync(
         MongoDBProvider provider,
         Guid id,
         string roleName,
@@ -432,10 +432,10 @@ public static partial class DatabaseOperations
     }
 
     /// <summary>
-    /// Mirrors AddUserRoleAsync. The method throws if the user is missing, belongs to another
+    /// Mirrors AddUserToRoleAsync. The method throws if the user is missing, belongs to another
     /// tenant, or does not have the role, and it throws if the row changed after it was read.
     /// </summary>
-    internal static async Task<User> RemoveUserRoleAsync(
+    internal static async Task<User> RemoveUserFromRoleAsync(
         MSSQLProvider provider,
         Guid id,
         string roleName,
@@ -462,7 +462,7 @@ public static partial class DatabaseOperations
         return user;
     }
 
-    internal static async Task<User> RemoveUserRoleAsync(
+    internal static async Task<User> RemoveUserFromRoleAsync(
         PostgreSQLProvider provider,
         Guid id,
         string roleName,
@@ -487,7 +487,7 @@ public static partial class DatabaseOperations
         return user;
     }
 
-    internal static async Task<User> RemoveUserRoleAsync(
+    internal static async Task<User> RemoveUserFromRoleAsync(
         MySQLProvider provider,
         Guid id,
         string roleName,
@@ -512,7 +512,7 @@ public static partial class DatabaseOperations
         return user;
     }
 
-    internal static async Task<User> RemoveUserRoleAsync(
+    internal static async Task<User> RemoveUserFromRoleAsync(
         OracleProvider provider,
         Guid id,
         string roleName,
@@ -537,7 +537,7 @@ public static partial class DatabaseOperations
         return user;
     }
 
-    internal static async Task<User> RemoveUserRoleAsync(
+    internal static async Task<User> RemoveUserFromRoleAsync(
         MongoDBProvider provider,
         Guid id,
         string roleName,

@@ -24,6 +24,7 @@ using Oracle.ManagedDataAccess.Client;
 using Npgsql;
 using RenvoVio.WorkflowServer.OpenIddict;
 using RenvoVio.WorkflowServer.OpenIddict.Sync;
+using RenvoVio.WorkflowServer.Model.PostgreSQL;
 
 namespace RenvoVio.WorkflowServer
 {

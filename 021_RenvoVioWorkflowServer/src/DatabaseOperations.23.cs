@@ -13,6 +13,8 @@ using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.WorkflowServer.Model;
 using RenvoVio.WorkflowServer.Model.MSSQL;
 using RenvoVio.WorkflowServer.OpenIddict.Sync;
+using RenvoVio.WorkflowServer.Model.Oracle;
+using RenvoVio.WorkflowServer.Model.MySQL;
 
 // ReSharper disable PossibleMultipleEnumeration
 namespace RenvoVio.WorkflowServer

@@ -8,6 +8,9 @@ using RenvoVio.Workflow.Oracle;
 using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.WorkflowServer.Model.Entity;
 using Oracle.ManagedDataAccess.Client;
+using RenvoVio.WorkflowServer.Model.PostgreSQL;
+using RenvoVio.WorkflowServer.Model.Oracle;
+using RenvoVio.WorkflowServer.Model.MySQL;
 
 namespace RenvoVio.WorkflowServer
 {

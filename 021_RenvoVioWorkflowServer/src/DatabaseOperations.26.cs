@@ -23,6 +23,7 @@ using RenvoVio.WorkflowServer.Model.MongoDB;
 using RenvoVio.WorkflowServer.Model.Users;
 using RenvoVio.WorkflowServer.OpenIddict;
 using RenvoVio.WorkflowServer.OpenIddict.Sync;
+using RenvoVio.WorkflowServer.Model.PostgreSQL;
 
 
 namespace RenvoVio.WorkflowServer

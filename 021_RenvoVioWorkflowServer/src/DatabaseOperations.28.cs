@@ -14,6 +14,9 @@ using RenvoVio.Workflow.MySQL;
 using RenvoVio.WorkflowServer.Model.MongoDB;
 using WorkflowProcessLogs = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowProcessLogs;
 using MongoDB.Driver;
+using RenvoVio.WorkflowServer.Model.PostgreSQL;
+using RenvoVio.WorkflowServer.Model.Oracle;
+using RenvoVio.WorkflowServer.Model.MySQL;
 
 
 namespace RenvoVio.WorkflowServer

@@ -73,7 +73,7 @@ namespace RenvoVio.WorkflowServer
         /// user has that id. The PostgreSQL, MySQL and Oracle overloads follow the same steps and
         /// release rules.
         /// </summary>
-        public static async Task<User> GetUser(MSSQLProvider provider, Guid id, bool loadCredentials = false)
+        public static async Task<User> GetUserAsync(MSSQLProvider provider, Guid id, bool loadCredentials = false)
         {
             SqlConnection connection = null;
             User result = null;
@@ -122,7 +122,7 @@ namespace RenvoVio.WorkflowServer
             return result;
         }
 
-        public static async Task<User> GetUser(PostgreSQLProvider provider, Guid id, bool loadCredentials = false)
+        public static async Task<User> GetUserAsync(PostgreSQLProvider provider, Guid id, bool loadCredentials = false)
         {
             NpgsqlConnection connection = null;
             User result = null;
@@ -158,7 +158,7 @@ namespace RenvoVio.WorkflowServer
             return result;
         }
 
-        public static async Task<User> GetUser(MySQLProvider provider, Guid id, bool loadCredentials = false)
+        public static async Task<User> GetUserAsync(MySQLProvider provider, Guid id, bool loadCredentials = false)
         {
             MySqlConnection connection = null;
             User result = null;
@@ -194,7 +194,7 @@ namespace RenvoVio.WorkflowServer
             return result;
         }
 
-        public static async Task<User> GetUser(OracleProvider provider, Guid id, bool loadCredentials = false)
+        public static async Task<User> GetUserAsync(OracleProvider provider, Guid id, bool loadCredentials = false)
         {
             OracleConnection connection = null;
             User result = null;

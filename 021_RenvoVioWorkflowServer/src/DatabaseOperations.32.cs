@@ -18,6 +18,9 @@ using RenvoVio.Workflow.Oracle;
 using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.WorkflowServer.Model;
 using RenvoVio.WorkflowServer.Model.Entity;
+using RenvoVio.WorkflowServer.Model.PostgreSQL;
+using RenvoVio.WorkflowServer.Model.Oracle;
+using RenvoVio.WorkflowServer.Model.MySQL;
 
 namespace RenvoVio.WorkflowServer;
 #nullable enable

@@ -24,6 +24,7 @@ using RenvoVio.Workflow.Oracle;
 using RenvoVio.Workflow.PostgreSQL;
 using RenvoVio.WorkflowServer.Model;
 using Oracle.ManagedDataAccess.Client;
+using WorkflowProcessInstance = RenvoVio.WorkflowServer.Model.WorkflowProcessInstance;
 
 namespace RenvoVio.WorkflowServer
 {

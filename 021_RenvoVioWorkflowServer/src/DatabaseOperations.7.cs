@@ -186,7 +186,7 @@ namespace RenvoVio.WorkflowServer
             var builder = new XmlWorkflowParser();
             // The stored scheme text is parsed as XML into a full process definition on every
             // call, and nothing is cached here.
-            var processDef = builder.Parse(wfruntime, scheme.Scheme, SchemeParsingType.ProcessDefinition);
+            var processDef = builder.Parse(wfruntime, scheme.Scheme, SchemeParsingType.Strict);
             return processDef;
         }
 

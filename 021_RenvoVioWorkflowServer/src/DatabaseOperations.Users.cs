@@ -14,6 +14,9 @@ using WorkflowServerUser = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowServerU
 using WorkflowServerUserCredential = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowServerUserCredential;
 using RenvoVio.WorkflowServer.Model.MSSQL;
 using RenvoVio.WorkflowServer.Model.Users;
+using RenvoVio.WorkflowServer.Model.PostgreSQL;
+using RenvoVio.WorkflowServer.Model.Oracle;
+using RenvoVio.WorkflowServer.Model.MySQL;
 
 namespace RenvoVio.WorkflowServer
 {

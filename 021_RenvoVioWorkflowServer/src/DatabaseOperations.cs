@@ -14,6 +14,9 @@ using RenvoVio.Workflow.MongoDB;
 using RenvoVio.Workflow.MySQL;
 using RenvoVio.Workflow.PostgreSQL;
 using WorkflowSchemeEx = RenvoVio.WorkflowServer.Model.MongoDB.WorkflowSchemeEx;
+using RenvoVio.WorkflowServer.Model.PostgreSQL;
+using RenvoVio.WorkflowServer.Model.Oracle;
+using RenvoVio.WorkflowServer.Model.MySQL;
 
 namespace RenvoVio.WorkflowServer
 {
@@ -42,7 +45,7 @@ namespace RenvoVio.WorkflowServer
                     result = await GetSchemesAsync(oracleProvider).ConfigureAwait(false);
                     break;
                 case MongoDBProvider mongoDbProvider:
-                    result = await GetSchemesAsync(mongoDbProvider).ConfigureAwait(false);
+                    result = await GetSchemes4MongoAsync(mongoDbProvider).ConfigureAwait(false);
                     break;
                 default:
                     throw new Exception("This provider is unsupported!");

@@ -11,9 +11,6 @@ using OpenIddict.Client;
 using RenvoVio.Logging;
 using RenvoVio.Workflow.Core.Runtime;
 using RenvoVio.Workflow.Core.Runtime.Settings;
-using RenvoVio.Workflow.Plugins;
-using RenvoVio.WorkflowServer.OpenIddict;
-using RenvoVio.WorkflowServer.OpenIddict.Sync;
 using RenvoVio.WorkflowServer.Services.Cors;
 
 using LoggerFactory = RenvoVio.Logging.LoggerFactory;
@@ -44,13 +41,7 @@ namespace RenvoVio.WorkflowServer
 
         public CorsManager CorsManager { get; set; }
 
-        public DirectoryAccessSync DirectoryAccessSync { get; set; }
-
         public Callback.CallbackProvider CallbackProvider { get; set; }
-
-        public IExternalLogonService ExternalLogonService { get; set; }
-
-        public IExternalCredentialsProcessor ExternalCredentialsProcessor { get; set; }
 
         public IMultiServerSettingsSource MultiServerSettingsSource { get; set; }
 
@@ -77,7 +68,27 @@ namespace RenvoVio.WorkflowServer
 
             SchemeSettings = new SchemeSettings(serverSettings);
             InitWiring();
+            InitLogging();
+            InitIdentity();
+            SubscribeToRuntimeEvents();
         }
+
+        /// <summary>
+        /// Logger and process logger over the server's log tables (WorkflowServerRuntime.Logging.cs).
+        /// </summary>
+        partial void InitLogging();
+
+        /// <summary>
+        /// Directory sync, external logins and the stored OpenIddict and public URL settings
+        /// (WorkflowServerRuntime.Identity.cs).
+        /// </summary>
+        partial void InitIdentity();
+
+        /// <summary>
+        /// Inbox, statistics and callback notifications on process changes
+        /// (WorkflowServerRuntime.Events.cs).
+        /// </summary>
+        partial void SubscribeToRuntimeEvents();
 
         public void LogException(Exception ex)
         {
@@ -89,44 +100,6 @@ namespace RenvoVio.WorkflowServer
             {
                 Console.WriteLine($"WorkflowServer exception {ex.GetType()}: {ex.Message}{Environment.NewLine}{ex.StackTrace}");
             }
-        }
-
-        /// <summary>
-        /// Applies saved plugin settings to the running plugin of the same name; unknown names are
-        /// ignored.
-        /// </summary>
-        public void UpdatePluginSettings(Model.Plugin settings)
-        {
-            var plugin = WorkflowRuntime.Plugins?.FirstOrDefault(p => p.Name == settings.Name);
-            if (plugin == null)
-            {
-                return;
-            }
-
-            plugin.Disabled = !settings.Enabled;
-
-            var pluginSettings = GetPluginSettings(plugin);
-            if (pluginSettings != null && settings.Parameters != null)
-            {
-                foreach (var parameter in settings.Parameters)
-                {
-                    pluginSettings[parameter.Key] = parameter.Value;
-                }
-            }
-
-            if (plugin is BasicPlugin basicPlugin && settings.RequestHeaders != null)
-            {
-                basicPlugin.RequestHeaders.Clear();
-                foreach (var header in settings.RequestHeaders)
-                {
-                    basicPlugin.RequestHeaders[header.Key] = header.Value;
-                }
-            }
-        }
-
-        private static Dictionary<string, string> GetPluginSettings(IWorkflowPlugin plugin)
-        {
-            return plugin.GetType().GetProperty("PluginSettings")?.GetValue(plugin) as Dictionary<string, string>;
         }
 
         /// <summary>

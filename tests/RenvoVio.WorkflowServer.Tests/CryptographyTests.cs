@@ -10,13 +10,13 @@ public class CryptographyTests
     {
         var stored = await Cryptography.EncryptAsync("ldap-secret", "salt-one");
 
-        Assert.DoesNotContain("ldap-secret", stored);
+        Assert.DoesNotContain("ldap-secret", System.Text.Encoding.UTF8.GetString(stored));
         Assert.Equal("ldap-secret", await Cryptography.DecryptAsync(stored, "salt-one"));
         Assert.NotEqual("ldap-secret", await ReadWithOtherSaltAsync(stored));
     }
 
     // Another salt gives another key: the text fails its padding check or reads as other bytes.
-    private static async Task<string> ReadWithOtherSaltAsync(string stored)
+    private static async Task<string> ReadWithOtherSaltAsync(byte[] stored)
     {
         try
         {

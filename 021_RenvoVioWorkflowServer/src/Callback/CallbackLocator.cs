@@ -221,12 +221,12 @@ namespace RenvoVio.WorkflowServer.Callback
             Func<Task<List<CallbackEndpoint>>> locate = eventType switch
             {
                 CallbackEventType.Generate => async () => (await _callbackServerConfiguration.GetAllEndpointsByMethodAsync(CallbackMethod.Generate)
-                    .ConfigureAwait(false)).Select(r => r.Endpoint).ToList(),
-                CallbackEventType.ProcessLog => async () => (await _callbackServerConfiguration.GetAllEndpointsByMethodAsync(CallbackMethod.ProcessLog).ConfigureAwait(false)).Select(r => r.Endpoint).ToList(),
+                    .ConfigureAwait(false)).Select(r => r.endpoint).ToList(),
+                CallbackEventType.ProcessLog => async () => (await _callbackServerConfiguration.GetAllEndpointsByMethodAsync(CallbackMethod.ProcessLog).ConfigureAwait(false)).Select(r => r.endpoint).ToList(),
                 CallbackEventType.ProcessActivityChanged => async () => (await _callbackServerConfiguration.GetAllEndpointsByMethodAsync(CallbackMethod.ProcessActivityChanged)
-                    .ConfigureAwait(false)).Select(r => r.Endpoint).ToList(),
+                    .ConfigureAwait(false)).Select(r => r.endpoint).ToList(),
                 CallbackEventType.ProcessStatusChanged => async () => (await _callbackServerConfiguration.GetAllEndpointsByMethodAsync(CallbackMethod.ProcessStatusChanged)
-                    .ConfigureAwait(false)).Select(r => r.Endpoint).ToList(),
+                    .ConfigureAwait(false)).Select(r => r.endpoint).ToList(),
                 _ => throw new Exception("Unknown callback event type")
             };
             return await locate().ConfigureAwait(false);

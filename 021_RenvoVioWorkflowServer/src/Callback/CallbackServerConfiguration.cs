@@ -25,27 +25,27 @@ public sealed class CallbackServerConfiguration
             () => Task.FromResult(LifetimeCacheRetrySettings.FromCacheSetting(settings.SettingsCache)));
     }
 
-    public async Task<List<(string Key, CallbackEndpoint Endpoint)>> GetAllEndpointsByMethodAsync(
+    public async Task<List<(string name, CallbackEndpoint endpoint)>> GetAllEndpointsByMethodAsync(
         CallbackMethod method)
     {
         await FillAsync().ConfigureAwait(false);
         using var _ = await _lock.ReaderLockAsync().ConfigureAwait(false);
         return _searchByMethod.ContainsKey(method)
             ? _searchByMethod[method].Select(kvp => (kvp.Key, kvp.Value)).ToList()
-            : new List<(string Key, CallbackEndpoint Endpoint)>();
+            : new List<(string name, CallbackEndpoint endpoint)>();
     }
 
-    public async Task<Dictionary<CallbackMethod, List<(string Key, CallbackEndpoint Endpoint)>>>
+    public async Task<Dictionary<CallbackMethod, List<(string name, CallbackEndpoint endpoint)>>>
         GetAllEndpointsByMethodsAsync(List<CallbackMethod> methods)
     {
         await FillAsync().ConfigureAwait(false);
         using var _ = await _lock.ReaderLockAsync().ConfigureAwait(false);
-        var dict = new Dictionary<CallbackMethod, List<(string Key, CallbackEndpoint Endpoint)>>();
+        var dict = new Dictionary<CallbackMethod, List<(string name, CallbackEndpoint endpoint)>>();
         foreach (var method in methods)
         {
             dict[method] = _searchByMethod.ContainsKey(method)
                 ? _searchByMethod[method].Select(kvp => (kvp.Key, kvp.Value)).ToList()
-                : new List<(string Key, CallbackEndpoint Endpoint)>();
+                : new List<(string name, CallbackEndpoint endpoint)>();
         }
 
         return dict;

@@ -76,7 +76,7 @@ namespace RenvoVio.WorkflowServer.Model.Oracle
 
             List<OracleParameter> parameters = new List<OracleParameter>
             {
-                new OracleParameter("authType", OracleDbType.Int16, (short)AuthTypes.ExternalProviderAccount, System.Data.ParameterDirection.Input),
+                new OracleParameter("authType", OracleDbType.Int16, (short)AuthTypes.External, System.Data.ParameterDirection.Input),
                 new OracleParameter("externalProvider", OracleDbType.NVarchar2, externalProviderName, System.Data.ParameterDirection.Input),
                 new OracleParameter("login", OracleDbType.NVarchar2, login, System.Data.ParameterDirection.Input)
             };
