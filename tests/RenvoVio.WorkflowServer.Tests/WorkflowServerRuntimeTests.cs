@@ -1,6 +1,11 @@
 using System.IO;
 using System.Text;
+using System.Xml.Linq;
 using Microsoft.AspNetCore.Http;
+using RenvoVio.Workflow.Core.Builder;
+using RenvoVio.Workflow.Core.Parser;
+using RenvoVio.Workflow.Core.Runtime;
+using RenvoVio.Workflow.Migrator;
 using RenvoVio.Workflow.PostgreSQL.Tests;
 using WorkflowServer.Migrator.PostgreSQL.Migrations;
 using Xunit;
@@ -20,7 +25,10 @@ public class WorkflowServerRuntimeTests : IClassFixture<PostgresFixture>
     {
         _fixture = fixture;
         _fixture.Runtime.RunCustomMigration(typeof(Migration2000010WorkflowServer).Assembly);
-        _server = new WorkflowServerRuntime(new ServerSettings { Url = "http://localhost:8077/" }, _fixture.Runtime);
+        var provider = _fixture.CreateProvider();
+        var runtime = new WorkflowRuntime(Guid.NewGuid()).WithPersistenceProvider(provider)
+            .WithBuilder(new WorkflowBuilder<XElement>(provider, new XmlWorkflowParser(), provider));
+        _server = new WorkflowServerRuntime(new ServerSettings { Url = "http://localhost:8077/" }, runtime);
     }
 
     [Fact]
@@ -40,13 +48,46 @@ public class WorkflowServerRuntimeTests : IClassFixture<PostgresFixture>
     [Fact]
     public async Task DesignerRequestGetsTheEngineAnswer()
     {
+        var code = await SaveSchemeAsync();
         var context = new DefaultHttpContext();
-        context.Request.QueryString = new QueryString("?operation=exists&schemecode=NoSuchScheme");
+        context.Request.QueryString = new QueryString("?operation=exists&schemecode=" + code);
 
         var response = await _server.DesignerApiProcessingAsync(context.Request);
 
         Assert.Equal(StatusCodes.Status200OK, response.StatusCode);
-        Assert.Equal("false", await ReadBodyAsync(response));
+        Assert.Equal("true", await ReadBodyAsync(response));
+    }
+
+    [Fact]
+    public async Task ClientApplicationCreatesAProcessThroughTheWorkflowApi()
+    {
+        var code = await SaveSchemeAsync();
+        var processId = Guid.NewGuid();
+        var context = new DefaultHttpContext();
+        context.Request.QueryString = new QueryString("?scheme=" + code + "&identityid=user1");
+
+        await _server.WorkflowRuntime.StartAsync();
+        try
+        {
+            var response = await _server.WorkflowApiProcessingAsync(context.Request, "createinstance", processId.ToString());
+
+            Assert.Contains("\"Success\":true", await ReadBodyAsync(response));
+            Assert.True(await _server.WorkflowRuntime.IsProcessExistsAsync(processId));
+            var unknown = await _server.WorkflowApiProcessingAsync(context.Request, "nosuchoperation", null);
+            Assert.Contains("\"Success\":false", await ReadBodyAsync(unknown));
+        }
+        finally
+        {
+            await _server.WorkflowRuntime.ShutdownAsync(-1);
+        }
+    }
+
+    private async Task<string> SaveSchemeAsync()
+    {
+        var code = "Doc" + Guid.NewGuid().ToString("N");
+        await _fixture.Provider.SaveSchemeAsync(code, false, null,
+            $"<Process Name=\"{code}\"><Activities><Activity Name=\"Start\" State=\"Start\" IsInitial=\"true\" IsFinal=\"true\" /></Activities><Transitions /></Process>", null, null);
+        return code;
     }
 
     [Fact]
