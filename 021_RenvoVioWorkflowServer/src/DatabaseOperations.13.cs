@@ -448,7 +448,7 @@ namespace RenvoVio.WorkflowServer
                     {
                         // MongoDB does not use the table layout and inserts the messages as
                         // documents.
-                        return mongoDB.InsertLogsAsync(messages);
+                        return WriteLogMessages(messages, mongoDB);
                     }
                 default:
                     throw new Exception("This provider is unsupported!");
@@ -465,23 +465,23 @@ namespace RenvoVio.WorkflowServer
             {
                 case MSSQLProvider mssql:
                     {
-                        return mssql.GetProcessLogsAsync(processId);
+                        return LoadLogMessages(processId, mssql);
                     }
                 case MySQLProvider mysql:
                     {
-                        return mysql.GetProcessLogsAsync(processId);
+                        return LoadLogMessages(processId, mysql);
                     }
                 case PostgreSQLProvider pgsql:
                     {
-                        return pgsql.GetProcessLogsAsync(processId);
+                        return LoadLogMessages(processId, pgsql);
                     }
                 case OracleProvider oracle:
                     {
-                        return oracle.GetProcessLogsAsync(processId);
+                        return LoadLogMessages(processId, oracle);
                     }
                 case MongoDBProvider mongoDB:
                     {
-                        return mongoDB.GetProcessLogsAsync(processId);
+                        return LoadLogMessages(processId, mongoDB);
                     }
                 default:
                     throw new Exception("This provider is unsupported!");
@@ -504,23 +504,23 @@ namespace RenvoVio.WorkflowServer
             {
                 case MSSQLProvider mssql:
                     {
-                        return mssql.GetLastProcessLogsAsync(processId, time, count);
+                        return LoadLastLogMessages(processId, count, time, mssql);
                     }
                 case MySQLProvider mysql:
                     {
-                        return mysql.GetLastProcessLogsAsync(processId, time, count);
+                        return LoadLastLogMessages(processId, count, time, mysql);
                     }
                 case PostgreSQLProvider pgsql:
                     {
-                        return pgsql.GetLastProcessLogsAsync(processId, time, count);
+                        return LoadLastLogMessages(processId, count, time, pgsql);
                     }
                 case OracleProvider oracle:
                     {
-                        return oracle.GetLastProcessLogsAsync(processId, time, count);
+                        return LoadLastLogMessages(processId, count, time, oracle);
                     }
                 case MongoDBProvider mongoDB:
                     {
-                        return mongoDB.GetLastProcessLogsAsync(processId, time, count);
+                        return LoadLastLogMessages(processId, count, time, mongoDB);
                     }
                 default:
                     throw new Exception("This provider is unsupported!");

@@ -137,7 +137,7 @@ namespace RenvoVio.WorkflowServer
 			await using var command = connection.CreateCommand();
 			command.CommandText =
 				$"INSERT INTO {provider.WorkflowServerLogs().ObjectName} (ID, MESSAGE, MESSAGETEMPLATE, " +
-				"TIMESTAMP, EXCEPTION, PROPERTIESJSON, LOGLEVEL, RUNTIMEID) " +
+				"TIMESTAMP, EXCEPTION, PROPERTIESJSON, Level, RUNTIMEID) " +
 				"VALUES (@id, @message, @messagetemplate, @timestamp, @exception, @propertiesjson, " +
 				"@loglevel, @runtimeid)";
 			command.CommandType = System.Data.CommandType.Text;
@@ -178,13 +178,13 @@ namespace RenvoVio.WorkflowServer
 				await connection.OpenAsync().ConfigureAwait(false);
 			await using var command = connection.CreateCommand();
 			command.CommandText =
-				$"INSERT INTO \"{provider.WorkflowServerLogs().ObjectName}\" (\"{nameof(Model.Entity.WorkflowServerLogsEntity.Id)}\", \"{nameof(Model.Entity.WorkflowServerLogsEntity.Message)}\", \"{nameof(Model.Entity.WorkflowServerLogsEntity.MessageTemplate)}\", " +
+				$"INSERT INTO {provider.WorkflowServerLogs().ObjectName} (\"{nameof(Model.Entity.WorkflowServerLogsEntity.Id)}\", \"{nameof(Model.Entity.WorkflowServerLogsEntity.Message)}\", \"{nameof(Model.Entity.WorkflowServerLogsEntity.MessageTemplate)}\", " +
 				$"\"{nameof(Model.Entity.WorkflowServerLogsEntity.Timestamp)}\", \"{nameof(Model.Entity.WorkflowServerLogsEntity.Exception)}\", \"{nameof(Model.Entity.WorkflowServerLogsEntity.PropertiesJson)}\", \"{nameof(Model.Entity.WorkflowServerLogsEntity.Level)}\", " +
 				$"\"{nameof(Model.Entity.WorkflowServerLogsEntity.RuntimeId)}\") " +
 				"SELECT * FROM unnest(@id, @message, @messagetemplate, @timestamp, @exception, @propertiesjson, @loglevel, @runtimeid)";
 			command.CommandType = CommandType.Text;
 
-			command.Parameters.Add("@id", NpgsqlTypes.NpgsqlDbType.Array | NpgsqlTypes.NpgsqlDbType.Bytea);
+			command.Parameters.Add("@id", NpgsqlTypes.NpgsqlDbType.Array | NpgsqlTypes.NpgsqlDbType.Uuid);
 			command.Parameters.Add("@message", NpgsqlTypes.NpgsqlDbType.Array | NpgsqlTypes.NpgsqlDbType.Text);
 			command.Parameters.Add("@messagetemplate", NpgsqlTypes.NpgsqlDbType.Array | NpgsqlTypes.NpgsqlDbType.Text);
 			command.Parameters.Add("@timestamp", NpgsqlTypes.NpgsqlDbType.Array | NpgsqlTypes.NpgsqlDbType.Timestamp);

@@ -31,16 +31,16 @@ namespace RenvoVio.WorkflowServer
             switch (wfruntime.PersistenceProvider as IPersistenceProvider)
             {
                 case MSSQLProvider provider:
-                    return GetUserByLoginAsync(provider, login, tenantId);
+                    return GetUserByCredentialLoginFromMSSQL(provider, login, tenantId);
 
                 case PostgreSQLProvider provider:
-                    return GetUserByLoginAsync(provider, login, tenantId);
+                    return GetUserByCredentialLoginFromPostgreSQL(provider, login, tenantId);
 
                 case MySQLProvider provider:
-                    return GetUserByLoginAsync(provider, login, tenantId);
+                    return GetUserByCredentialLoginFromMySQL(provider, login, tenantId);
 
                 case OracleProvider provider:
-                    return GetUserByLoginAsync(provider, login, tenantId);
+                    return GetUserByCredentialLoginFromOracle(provider, login, tenantId);
 
                 case MongoDBProvider provider:
                     // MongoDB has no user-by-login query of its own, so the login and tenant are
@@ -96,16 +96,16 @@ namespace RenvoVio.WorkflowServer
             switch (wfruntime.PersistenceProvider as IPersistenceProvider)
             {
                 case MSSQLProvider provider:
-                    return GetUserByExternalLoginAsync(provider, login, externalProviderName, tenantId);
+                    return GetUserByCredentialExternalNameFromMSSQL(provider, login, externalProviderName, tenantId);
 
                 case PostgreSQLProvider provider:
-                    return GetUserByExternalLoginAsync(provider, login, externalProviderName, tenantId);
+                    return GetUserByCredentialExternalNameFromPostgreSQL(provider, login, externalProviderName, tenantId);
 
                 case MySQLProvider provider:
-                    return GetUserByExternalLoginAsync(provider, login, externalProviderName, tenantId);
+                    return GetUserByCredentialExternalNameFromMySQL(provider, login, externalProviderName, tenantId);
 
                 case OracleProvider provider:
-                    return GetUserByExternalLoginAsync(provider, login, externalProviderName, tenantId);
+                    return GetUserByCredentialExternalNameFromOracle(provider, login, externalProviderName, tenantId);
 
                 case MongoDBProvider provider:
                     // The external provider name is part of the match, so the same login under two
@@ -126,16 +126,16 @@ namespace RenvoVio.WorkflowServer
             switch (wfruntime.PersistenceProvider as IPersistenceProvider)
             {
                 case MSSQLProvider provider:
-                    return GetUserByEmailAsync(provider, email, tenantId);
+                    return FindUserByEmailFromMSSQL(provider, email, tenantId);
 
                 case PostgreSQLProvider provider:
-                    return GetUserByEmailAsync(provider, email, tenantId);
+                    return FindUserByEmailFromPostgreSQL(provider, email, tenantId);
 
                 case MySQLProvider provider:
-                    return GetUserByEmailAsync(provider, email, tenantId);
+                    return FindUserByEmailFromMySQL(provider, email, tenantId);
 
                 case OracleProvider provider:
-                    return GetUserByEmailAsync(provider, email, tenantId);
+                    return FindUserByEmailFromOracle(provider, email, tenantId);
 
                 case MongoDBProvider provider:
                     // Email lives on the user document, so MongoDB queries users directly rather
@@ -157,19 +157,19 @@ namespace RenvoVio.WorkflowServer
             switch (wfruntime.PersistenceProvider as IPersistenceProvider)
             {
                 case MSSQLProvider provider:
-                    return GetUsersForAdminAsync(provider, userRequest);
+                    return GetUsersPageFromMSSQL(provider, userRequest);
 
                 case PostgreSQLProvider provider:
-                    return GetUsersForAdminAsync(provider, userRequest);
+                    return GetUsersPageFromPostgreSQL(provider, userRequest);
 
                 case MySQLProvider provider:
-                    return GetUsersForAdminAsync(provider, userRequest);
+                    return GetUsersPageFromMySQL(provider, userRequest);
 
                 case OracleProvider provider:
-                    return GetUsersForAdminAsync(provider, userRequest);
+                    return GetUserEditModelsAsync(provider, userRequest);
 
                 case MongoDBProvider provider:
-                    return GetUsersForAdminAsync(provider, userRequest);
+                    return GetUserEditModelsAsync(provider, userRequest);
 
                 default:
                     throw new Exception("This provider is unsupported!");
