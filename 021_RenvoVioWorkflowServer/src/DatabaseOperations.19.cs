@@ -288,15 +288,15 @@ namespace RenvoVio.WorkflowServer
             switch (wfruntime.PersistenceProvider)
             {
                 case MSSQLProvider provider:
-                    return GetAllUsersAsync(provider);
+                    return GetUsersAsync(provider);
                 case PostgreSQLProvider provider:
-                    return GetAllUsersAsync(provider);
+                    return GetUsersAsync(provider);
                 case MySQLProvider provider:
-                    return GetAllUsersAsync(provider);
+                    return GetUsersAsync(provider);
                 case OracleProvider provider:
-                    return GetAllUsersAsync(provider);
+                    return GetUsersAsync(provider);
                 case MongoDBProvider provider:
-                    return GetAllUsersAsync(provider);
+                    return GetUsersAsync(provider);
                 default:
                     throw new Exception("This provider is unsupported!");
             }
@@ -307,15 +307,15 @@ namespace RenvoVio.WorkflowServer
             switch (wfruntime.PersistenceProvider)
             {
                 case MSSQLProvider provider:
-                    return SyncUsersAsync(provider, userSync);
+                    return SyncUsersMSSQLAsync(provider, userSync);
                 case PostgreSQLProvider provider:
-                    return SyncUsersAsync(provider, userSync);
+                    return SyncUsersAndCredentialsPostgreSQL(provider, userSync);
                 case MySQLProvider provider:
-                    return SyncUsersAsync(provider, userSync);
+                    return SyncUsersMySQLAsync(provider, userSync);
                 case OracleProvider provider:
-                    return SyncUsersAsync(provider, userSync);
+                    return SyncUsersAndCredentialsOracle(provider, userSync);
                 case MongoDBProvider provider:
-                    return SyncUsersAsync(provider, userSync);
+                    return ApplyUserSyncAsync(provider, userSync);
                 default:
                     throw new Exception("This provider is unsupported!");
             }

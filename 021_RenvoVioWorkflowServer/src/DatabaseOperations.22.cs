@@ -195,21 +195,20 @@ namespace RenvoVio.WorkflowServer
         internal static async Task<IEnumerable<User>> GetUsersAsync(MSSQLProvider provider)
         {
             await using var connection = provider.OpenConnection();
-            var userEntities = await provider.WorkflowServerUser().GetUsersAsync(connection).ConfigureAwait(false);
+            var userEntities = await provider.WorkflowServerUser().SelectAllAsync(connection).ConfigureAwait(false);
             var users = userEntities.Select(WorkflowServerUserEntity.GetModel).ToList();
 
             // All credentials are read in one query and matched to users in memory, so each lookup
             // scans the user list: cost grows with users times credentials.
-            var credentialEntities = await provider.WorkflowServerUserCredential().GetCredentialsAsync(connection).ConfigureAwait(false);
-            var credentialModels = credentialEntities.Select(WorkflowServerUserCredentialEntity.GetModel);
+            var credentialEntities = await provider.WorkflowServerUserCredential().SelectAllAsync(connection).ConfigureAwait(false);
 
-            foreach (var credential in credentialModels)
+            foreach (var credential in credentialEntities)
             {
                 var user = users.FirstOrDefault(u => u.Id == credential.UserId);
                 // Credentials whose UserId has no loaded user are skipped, so such credentials are
                 // left out of the result.
                 if (user != null)
-                    WorkflowServerUserCredential.AddCredential(user, credential,false);
+                    WorkflowServerUserCredentialEntity.AddCredential(user, credential);
             }
 
             return users;
@@ -217,17 +216,16 @@ namespace RenvoVio.WorkflowServer
         internal static async Task<IEnumerable<User>> GetUsersAsync(PostgreSQLProvider provider)
         {
             await using var connection = provider.OpenConnection();
-            var userEntities = await provider.WorkflowServerUser().GetUsersAsync(connection).ConfigureAwait(false);
+            var userEntities = await provider.WorkflowServerUser().SelectAllAsync(connection).ConfigureAwait(false);
             var users = userEntities.Select(WorkflowServerUserEntity.GetModel).ToList();
 
-            var credentialEntities = await provider.WorkflowServerUserCredential().GetCredentialsAsync(connection).ConfigureAwait(false);
-            var credentialModels = credentialEntities.Select(WorkflowServerUserCredentialEntity.GetModel);
+            var credentialEntities = await provider.WorkflowServerUserCredential().SelectAllAsync(connection).ConfigureAwait(false);
 
-            foreach (var credential in credentialModels)
+            foreach (var credential in credentialEntities)
             {
                 var user = users.FirstOrDefault(u => u.Id == credential.UserId);
                 if (user != null)
-                    WorkflowServerUserCredential.AddCredential(user, credential,false);
+                    WorkflowServerUserCredentialEntity.AddCredential(user, credential);
             }
 
             return users;
@@ -235,17 +233,16 @@ namespace RenvoVio.WorkflowServer
         internal static async Task<IEnumerable<User>> GetUsersAsync(MySQLProvider provider)
         {
             await using var connection = provider.OpenConnection();
-            var userEntities = await provider.WorkflowServerUser().GetUsersAsync(connection).ConfigureAwait(false);
+            var userEntities = await provider.WorkflowServerUser().SelectAllAsync(connection).ConfigureAwait(false);
             var users = userEntities.Select(WorkflowServerUserEntity.GetModel).ToList();
 
-            var credentialEntities = await provider.WorkflowServerUserCredential().GetCredentialsAsync(connection).ConfigureAwait(false);
-            var credentialModels = credentialEntities.Select(WorkflowServerUserCredentialEntity.GetModel);
+            var credentialEntities = await provider.WorkflowServerUserCredential().SelectAllAsync(connection).ConfigureAwait(false);
 
-            foreach (var credential in credentialModels)
+            foreach (var credential in credentialEntities)
             {
                 var user = users.FirstOrDefault(u => u.Id == credential.UserId);
                 if (user != null)
-                    WorkflowServerUserCredential.AddCredential(user, credential,false);
+                    WorkflowServerUserCredentialEntity.AddCredential(user, credential);
             }
 
             return users;
@@ -253,17 +250,16 @@ namespace RenvoVio.WorkflowServer
         internal static async Task<IEnumerable<User>> GetUsersAsync(OracleProvider provider)
         {
             await using var connection = provider.OpenConnection();
-            var userEntities = await provider.WorkflowServerUser().GetUsersAsync(connection).ConfigureAwait(false);
+            var userEntities = await provider.WorkflowServerUser().SelectAllAsync(connection).ConfigureAwait(false);
             var users = userEntities.Select(WorkflowServerUserEntity.GetModel).ToList();
 
-            var credentialEntities = await provider.WorkflowServerUserCredential().GetCredentialsAsync(connection).ConfigureAwait(false);
-            var credentialModels = credentialEntities.Select(WorkflowServerUserCredentialEntity.GetModel);
+            var credentialEntities = await provider.WorkflowServerUserCredential().SelectAllAsync(connection).ConfigureAwait(false);
 
-            foreach (var credential in credentialModels)
+            foreach (var credential in credentialEntities)
             {
                 var user = users.FirstOrDefault(u => u.Id == credential.UserId);
                 if (user != null)
-                    WorkflowServerUserCredential.AddCredential(user, credential,false);
+                    WorkflowServerUserCredentialEntity.AddCredential(user, credential);
             }
 
             return users;
@@ -293,17 +289,17 @@ namespace RenvoVio.WorkflowServer
             
             // Both temporary tables are dropped first, so the method can run again after an
             // earlier sync left them behind.
-            await connection.CreateCommand(@"DROP TABLE IF EXISTS " + provider.Settings.TablesPrefix + "WorkflowServerUserTmp;").ExecuteNonQueryAsync().ConfigureAwait(false);
-            await connection.CreateCommand(@"DROP TABLE IF EXISTS " + provider.Settings.TablesPrefix + "WorkflowServerUserCredentialTmp;").ExecuteNonQueryAsync().ConfigureAwait(false);
+            await connection.CreateCommand(@"DROP TABLE IF EXISTS " + (provider.SchemaName + ".") + "WorkflowServerUserTmp;").ExecuteNonQueryAsync().ConfigureAwait(false);
+            await connection.CreateCommand(@"DROP TABLE IF EXISTS " + (provider.SchemaName + ".") + "WorkflowServerUserCredentialTmp;").ExecuteNonQueryAsync().ConfigureAwait(false);
             
             // The tenant column name comes from settings, and the table name from TablesPrefix, so
             // both are joined into the SQL text rather than passed as parameters. Every column
             // except Id accepts null.
-            await connection.CreateCommand(@"CREATE TABLE "+ provider.Settings.TablesPrefix + "WorkflowServerUserTmp ( Id uniqueidentifier, Name nvarchar(250) null, Email nvarchar(250) null, EmailConfirmed bit null, IsAdministrator bit null, Password nvarchar(250) null, SecurityStamp nvarchar(250) null, Localization nvarchar(250) null, LastModificationDateTimeUtc datetime2(7) null, "+ provider.Settings.MultiTenantTable.Name+" int null);").ExecuteNonQueryAsync().ConfigureAwait(false);
+            await connection.CreateCommand(@"CREATE TABLE "+ (provider.SchemaName + ".") + "WorkflowServerUserTmp ( Id uniqueidentifier, Name nvarchar(250) null, Email nvarchar(250) null, EmailConfirmed bit null, IsAdministrator bit null, Password nvarchar(250) null, SecurityStamp nvarchar(250) null, Localization nvarchar(250) null, LastModificationDateTimeUtc datetime2(7) null, "+ "TenantId"+" int null);").ExecuteNonQueryAsync().ConfigureAwait(false);
 
             // The column widths here match the PostgreSQL version below: 100 for type and account,
             // 1000 for the hash, 2000 for each token.
-            var sql = @"CREATE TABLE "+ provider.Settings.TablesPrefix + @"WorkflowServerUserCredentialTmp
+            var sql = @"CREATE TABLE "+ (provider.SchemaName + ".") + @"WorkflowServerUserCredentialTmp
             (
                 Id uniqueidentifier,
                 UserId uniqueidentifier,
@@ -322,16 +318,16 @@ namespace RenvoVio.WorkflowServer
             await using var connection = provider.OpenConnection();
             
             //Identifiers that are part of the SQL query must be enclosed in double quotes (") when they contain case-sensitive characters as unquoted identifiers are always interpreted as lowercase. Alternatively, you can turn this behavior off on the connection level with UseSnakeCaseNames=true.
-            var sql = @"CREATE TABLE  " + provider.Settings.TablesPrefix + @"""WorkflowServerUserTmp""(""Id"" uuid, ""Name"" character varying(250) null,""Email"" character varying(250) null,""EmailConfirmed"" bool null ,""IsAdministrator"" bool null,""Password"" character varying(250) null,""SecurityStamp"" character varying(250) null,""Localization"" character varying(250) null,""LastModificationDateTimeUtc"" timestamp null," + provider.Settings.MultiTenantTable.Name + @" int null);";
+            var sql = @"CREATE TABLE  " + ("\"" + provider.SchemaName + "\".") + @"""WorkflowServerUserTmp""(""Id"" uuid, ""Name"" character varying(250) null,""Email"" character varying(250) null,""EmailConfirmed"" bool null ,""IsAdministrator"" bool null,""Password"" character varying(250) null,""SecurityStamp"" character varying(250) null,""Localization"" character varying(250) null,""LastModificationDateTimeUtc"" timestamp null," + "TenantId" + @" int null);";
             // The prefix sits outside the quotes and is folded to lowercase, while the quoted part
             // keeps its case. The tenant column name in the create statement is unquoted as well,
             // so it is also stored in lowercase.
-            await connection.CreateCommand(@"DROP TABLE IF EXISTS  " + provider.Settings.TablesPrefix + @"""WorkflowServerUserTmp"";").ExecuteNonQueryAsync().ConfigureAwait(false);
-            await connection.CreateCommand(@"DROP TABLE IF EXISTS  " + provider.Settings.TablesPrefix + @"""WorkflowServerUserCredentialTmp"";").ExecuteNonQueryAsync().ConfigureAwait(false);
+            await connection.CreateCommand(@"DROP TABLE IF EXISTS  " + ("\"" + provider.SchemaName + "\".") + @"""WorkflowServerUserTmp"";").ExecuteNonQueryAsync().ConfigureAwait(false);
+            await connection.CreateCommand(@"DROP TABLE IF EXISTS  " + ("\"" + provider.SchemaName + "\".") + @"""WorkflowServerUserCredentialTmp"";").ExecuteNonQueryAsync().ConfigureAwait(false);
             await connection.CreateCommand(sql).ExecuteNonQueryAsync().ConfigureAwait(false);
 
             //Identifiers that are part of the SQL query must be enclosed in double quotes (") when they contain case-sensitive characters as unquoted identifiers are always interpreted as lowercase. Alternatively, you can turn this behavior off on the connection level with UseSnakeCaseNames=true.
-            sql = @"CREATE TABLE " + provider.Settings.TablesPrefix + @"""WorkflowServerUserCredentialTmp""
+            sql = @"CREATE TABLE " + ("\"" + provider.SchemaName + "\".") + @"""WorkflowServerUserCredentialTmp""
             (
                 ""Id"" uuid,
                 ""UserId"" uuid,

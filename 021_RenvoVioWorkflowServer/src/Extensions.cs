@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.Data.Common;
 using Newtonsoft.Json;
 
 namespace RenvoVio.WorkflowServer;
@@ -108,5 +109,16 @@ public static class Extensions
     public static T FromJson<T>(this NameValueCollection form)
     {
         return JsonConvert.DeserializeObject<T>(form.ToJson());
+    }
+
+    /// <summary>
+    /// A command on the connection with the given text, for the SQL the user sync tables are
+    /// built with.
+    /// </summary>
+    public static DbCommand CreateCommand(this DbConnection connection, string commandText)
+    {
+        var command = connection.CreateCommand();
+        command.CommandText = commandText;
+        return command;
     }
 }
