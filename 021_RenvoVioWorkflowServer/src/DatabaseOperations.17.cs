@@ -34,7 +34,6 @@ namespace RenvoVio.WorkflowServer
             bool forceCreate = false)
         {
             await using var connection = provider.OpenConnection();
-            await connection.OpenAsync().ConfigureAwait(false);
 
             if (!string.IsNullOrEmpty(form.Login))
             {
@@ -237,7 +236,6 @@ namespace RenvoVio.WorkflowServer
             bool forceCreate = false)
         {
             await using var connection = provider.OpenConnection();
-            await connection.OpenAsync().ConfigureAwait(false);
 
             if (!string.IsNullOrEmpty(form.Login))
             {

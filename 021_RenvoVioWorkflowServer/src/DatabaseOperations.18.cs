@@ -22,7 +22,6 @@ namespace RenvoVio.WorkflowServer
         private static async Task<User> UpdateUserAsync(MySQLProvider provider, UserEditModel form, bool forceCreate = false)
         {
             await using var connection = provider.OpenConnection();
-            await connection.OpenAsync().ConfigureAwait(false);
             WorkflowServerUserCredentialEntity? login;
             if (!string.IsNullOrEmpty(form.Login))
             {
@@ -225,7 +224,6 @@ namespace RenvoVio.WorkflowServer
         private static async Task<User> UpdateUserAsync(OracleProvider provider, UserEditModel form, bool forceCreate = false)
         {
             await using var connection = provider.OpenConnection();
-            await connection.OpenAsync().ConfigureAwait(false);
 
             WorkflowServerUserCredentialEntity? login;
             if (!string.IsNullOrEmpty(form.Login))

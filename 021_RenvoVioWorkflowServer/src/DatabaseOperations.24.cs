@@ -52,9 +52,6 @@ namespace RenvoVio.WorkflowServer
         public static async Task SyncUsersMSSQLAsync(MSSQLProvider provider, UserSync userSync)
         {
             await using var connection = provider.OpenConnection();
-            // The connection from OpenConnection is opened here explicitly before
-            // BeginTransaction.
-            await connection.OpenAsync().ConfigureAwait(false);
 
             await using var transaction = connection.BeginTransaction();
             foreach (var user in userSync.UsersToUpdate)
@@ -128,7 +125,6 @@ namespace RenvoVio.WorkflowServer
         public static async Task SyncUsersMySQLAsync(MySQLProvider provider, UserSync userSync)
         {
             await using var connection = provider.OpenConnection();
-            await connection.OpenAsync().ConfigureAwait(false);
             await using var transaction = connection.BeginTransaction();
             foreach (var user in userSync.UsersToUpdate)
             {

@@ -25,7 +25,6 @@ namespace RenvoVio.WorkflowServer
         {
             await using (var connection = provider.OpenConnection())
             {
-                await connection.OpenAsync().ConfigureAwait(false);
                 await using (var transaction = connection.BeginTransaction())
                 {
                     foreach (var user in userSync.UsersToUpdate)
@@ -111,7 +110,6 @@ namespace RenvoVio.WorkflowServer
         {
             await using (var connection = provider.OpenConnection())
             {
-                await connection.OpenAsync().ConfigureAwait(false);
                 await using (var transaction = connection.BeginTransaction())
                 {
                     foreach (var user in userSync.UsersToUpdate)
@@ -190,7 +188,6 @@ namespace RenvoVio.WorkflowServer
         {
             await using (var connection = provider.OpenConnection())
             {
-                await connection.OpenAsync().ConfigureAwait(false);
                 await using (var transaction = connection.BeginTransaction())
                 {
                     foreach (var user in userSync.UsersToUpdate)

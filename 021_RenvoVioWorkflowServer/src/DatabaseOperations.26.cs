@@ -38,7 +38,6 @@ namespace RenvoVio.WorkflowServer
         private static async Task PostgreSQLUserSyncApplyAsync(this PostgreSQLProvider provider, UserSync userSync)
         {
             await using var connection = provider.OpenConnection();
-            await connection.OpenAsync().ConfigureAwait(false);
             await using var transaction = connection.BeginTransaction();
 
             foreach (var user in userSync.UsersToUpdate)

@@ -7,6 +7,7 @@ using RenvoVio.Workflow.Core.Parser;
 using RenvoVio.Workflow.Core.Runtime;
 using RenvoVio.Workflow.Migrator;
 using RenvoVio.Workflow.PostgreSQL.Tests;
+using RenvoVio.WorkflowServer.Model.Users;
 using WorkflowServer.Migrator.PostgreSQL.Migrations;
 using Xunit;
 
@@ -110,6 +111,17 @@ public class WorkflowServerRuntimeTests : IClassFixture<PostgresFixture>
         {
             File.Delete(path);
         }
+    }
+
+    [Fact]
+    public async Task UserSignsInWithThePasswordItWasCreatedWith()
+    {
+        var login = "user" + Guid.NewGuid().ToString("N");
+        var user = await _server.WorkflowRuntime.CreateUserAsync(new UserEditModel { Login = login, Password = "secret", Name = "Ann" });
+
+        var good = Assert.IsType<SuccessResponse>(await _server.AuthenticateAsync(null, login, "secret", null, false));
+        Assert.Equal(user.Id.ToString(), good.Message);
+        Assert.IsType<FailResponse>(await _server.AuthenticateAsync(null, login, "wrong", null, false));
     }
 
     private static async Task<string> ReadBodyAsync(ServerResponse response)

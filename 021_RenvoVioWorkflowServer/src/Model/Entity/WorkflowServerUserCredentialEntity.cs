@@ -69,7 +69,7 @@ public class WorkflowServerUserCredentialEntity : IEntity
 
                 break;
             case "AuthType":
-                AuthType = (AuthTypes)value;
+                AuthType = (AuthTypes)Convert.ToByte(value);
 
                 break;
             case "PasswordSalt":
