@@ -7,7 +7,9 @@ using RenvoVio.Workflow.Core.Parser;
 using RenvoVio.Workflow.Core.Runtime;
 using RenvoVio.Workflow.Migrator;
 using RenvoVio.Workflow.PostgreSQL.Tests;
+using RenvoVio.WorkflowServer.Model;
 using RenvoVio.WorkflowServer.Model.Users;
+using RenvoVio.WorkflowServer.OpenIddict;
 using WorkflowServer.Migrator.PostgreSQL.Migrations;
 using Xunit;
 
@@ -122,6 +124,24 @@ public class WorkflowServerRuntimeTests : IClassFixture<PostgresFixture>
         var good = Assert.IsType<SuccessResponse>(await _server.AuthenticateAsync(null, login, "secret", null, false));
         Assert.Equal(user.Id.ToString(), good.Message);
         Assert.IsType<FailResponse>(await _server.AuthenticateAsync(null, login, "wrong", null, false));
+    }
+
+    [Fact]
+    public async Task SavedUserListIsWrittenBackToTheDatabase()
+    {
+        var ann = await _server.WorkflowRuntime.CreateUserAsync(new UserEditModel { Login = "ann" + Guid.NewGuid().ToString("N"), Password = "secret", Name = "Ann" });
+        var stored = (await DatabaseOperations.GetAllUsersAsync(_server.WorkflowRuntime)).Single(u => u.Id == ann.Id);
+        stored.Name = "Anna";
+        var login = "bob" + Guid.NewGuid().ToString("N");
+        var salt = PasswordHelper.GenerateSalt();
+        var bob = new User { Id = Guid.NewGuid(), Name = "Bob", Credentials = { new Credential { Id = Guid.NewGuid(), AuthType = AuthTypes.Password, Login = login, PasswordSalt = salt, PasswordHash = PasswordHelper.GeneratePasswordHash("pw", salt) } } };
+
+        _server.ServerSettings.MetadataFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        await new Persistence.User(_server).UpdateDatabaseAsync(new[] { stored, bob });
+        Directory.Delete(_server.ServerSettings.MetadataFolder);
+
+        Assert.Equal("Anna", (await DatabaseOperations.GetUserAsync(_server.WorkflowRuntime, ann.Id))!.Name);
+        Assert.IsType<SuccessResponse>(await _server.AuthenticateAsync(null, login, "pw", null, false));
     }
 
     private static async Task<string> ReadBodyAsync(ServerResponse response)
