@@ -37,11 +37,10 @@ public static partial class DatabaseOperations
     {
         try
         {
-            // OpenConnection is followed by OpenAsync here, while the other methods in this class
-            // use the connection without calling OpenAsync. The await using disposes the
-            // connection and the command on every path, including the catch.
+            // OpenConnection hands back an open connection, as the other methods in this class
+            // use it. The await using disposes the connection and the command on every path,
+            // including the catch.
             await using var connection = provider.OpenConnection();
-            await connection.OpenAsync().ConfigureAwait(false);
             await using var command = connection.CreateCommand();
             command.CommandText = "SELECT 1";
             await command.ExecuteScalarAsync().ConfigureAwait(false);
@@ -61,7 +60,6 @@ public static partial class DatabaseOperations
         try
         {
             await using var connection = provider.OpenConnection();
-            await connection.OpenAsync().ConfigureAwait(false);
             await using var command = connection.CreateCommand();
             command.CommandText = "SELECT 1";
             await command.ExecuteScalarAsync().ConfigureAwait(false);
@@ -81,7 +79,6 @@ public static partial class DatabaseOperations
         try
         {
             await using var connection = provider.OpenConnection();
-            await connection.OpenAsync().ConfigureAwait(false);
             await using var command = connection.CreateCommand();
             command.CommandText = "SELECT 1";
             await command.ExecuteScalarAsync().ConfigureAwait(false);
@@ -101,7 +98,6 @@ public static partial class DatabaseOperations
         try
         {
             await using var connection = provider.OpenConnection();
-            await connection.OpenAsync().ConfigureAwait(false);
             await using var command = connection.CreateCommand();
             // Oracle needs a FROM clause, so the constant select runs against DUAL instead of the
             // bare SELECT 1 used for the other databases.
