@@ -62,6 +62,16 @@ public class WorkflowServerRuntimeTests : IClassFixture<PostgresFixture>
     }
 
     [Fact]
+    public async Task SchemeListOfTheAdminPanelReadsTheStoredSchemes()
+    {
+        var code = await SaveSchemeAsync();
+
+        var schemes = await DatabaseOperations.GetSchemesAsync(_server.WorkflowRuntime);
+
+        Assert.Contains(schemes, s => s.Code == code);
+    }
+
+    [Fact]
     public async Task ClientApplicationCreatesAProcessThroughTheWorkflowApi()
     {
         var code = await SaveSchemeAsync();

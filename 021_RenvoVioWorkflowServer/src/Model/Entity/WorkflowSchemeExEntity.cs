@@ -84,6 +84,10 @@ public class WorkflowSchemeExEntity : IEntity
             case "AutoStart":
                 AutoStart = DataModelUtils.GetBool(value);
                 break;
+            case "CanBeInlined":
+            case "InlinedSchemes":
+                // Columns of the engine's table that the server's view of a scheme does not keep.
+                break;
             default:
                 throw new ColumnIsNotExistsException(key);
         }
