@@ -168,34 +168,6 @@ public class FormManager
         return builder.Build();
     }
 
-    public static Action<KestrelServerOptions> GetKestrelOptionsForHttps(ServerSettings wsparams, UrlInfo info)
-    {
-        if (!info.IsHttps)
-            return option =>
-            {
-            };
-
-        return options =>
-        {
-            if (info.ForAllIPs)
-            {
-                options.Listen(IPAddress.Any, info.Port,
-                    listenOptions => { listenOptions.UseHttps(wsparams.CertificateFile, wsparams.CertificatePassword); });
-                
-            }
-            else if (info.IsLocalhost)
-            {
-                options.Listen(IPAddress.Loopback, info.Port,
-                    listenOptions => { listenOptions.UseHttps(wsparams.CertificateFile, wsparams.CertificatePassword); });
-            }
-            else
-            {
-                options.Listen(info.Address, info.Port,
-                    listenOptions => { listenOptions.UseHttps(wsparams.CertificateFile, wsparams.CertificatePassword); });
-            }
-        };
-    }
-
     public async Task<StringServerResponse> GetResultFormAsync(
         Form form, bool embedded, Dictionary<string, object> data = null, string extraContent = null)
     {
