@@ -13,6 +13,9 @@ using RenvoVio.WorkflowServer.OpenIddict;
 using WorkflowServer.Migrator.PostgreSQL.Migrations;
 using Xunit;
 
+// The server tests share process-wide state (current folder, config file path, static settings).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RenvoVio.WorkflowServer.Tests;
 
 /// <summary>

@@ -11,6 +11,9 @@ using RenvoVio.Workflow.PostgreSQL.Tests;
 using RenvoVio.WorkflowServer.Initializing;
 using Xunit;
 
+// The server tests share process-wide state (current folder, config file path, static settings).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace WorkflowServer.Tests;
 
 /// <summary>
