@@ -37,6 +37,8 @@ namespace RenvoVio.WorkflowServer
                     return serverResponse;
                 case StreamResponse streamResponse:
                     return new StreamFileServerResponse(streamResponse.Stream, streamResponse.FileName);
+                case Api.Result apiResult:
+                    return new JsonServerResponse(apiResult.ToString());
                 default:
                     return new JsonServerResponse(JsonConvert.SerializeObject(result));
             }
