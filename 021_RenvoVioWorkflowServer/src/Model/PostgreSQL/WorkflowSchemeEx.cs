@@ -40,17 +40,17 @@ namespace RenvoVio.WorkflowServer.Model.PostgreSQL
                         new ColumnInfo
                         {
                             Name = "DeleteFinalized",
-                            Type = NpgsqlDbType.Boolean
+                            Type = NpgsqlDbType.Bit
                         },
                         new ColumnInfo
                         {
                             Name = "DontFillIndox",
-                            Type = NpgsqlDbType.Boolean
+                            Type = NpgsqlDbType.Bit
                         },
                         new ColumnInfo
                         {
                             Name = "DontPreExecute",
-                            Type = NpgsqlDbType.Boolean
+                            Type = NpgsqlDbType.Bit
                         },
                         new ColumnInfo
                         {
@@ -60,7 +60,7 @@ namespace RenvoVio.WorkflowServer.Model.PostgreSQL
                         new ColumnInfo
                         {
                             Name = "AutoStart",
-                            Type = NpgsqlDbType.Boolean
+                            Type = NpgsqlDbType.Bit
                         },
                         new ColumnInfo
                         {
