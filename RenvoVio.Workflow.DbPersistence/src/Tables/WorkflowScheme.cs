@@ -36,7 +36,9 @@ namespace RenvoVio.Workflow.DbPersistence.Tables
             IEnumerable<string> tags, IWorkflowBuilder builder)
         {
             var tagList = TagHelper.PrepareTagsList(tags?.ToList() ?? new List<string>());
-            var scheme = await SelectByKeyAsync(connection, code).ConfigureAwait(false);
+            // Only the columns used: the table holds more than the entity keeps (Id, the server's columns).
+            var scheme = (await SelectAsync(connection, $"SELECT [Scheme], [TenantId] FROM {ObjectName} WHERE [Code] = @code",
+                new SqlParameter("code", SqlDbType.NVarChar, 256) { Value = code }).ConfigureAwait(false)).FirstOrDefault();
             if (scheme == null || (tenantId != null && scheme.TenantId != tenantId))
                 return false;
 

@@ -35,7 +35,9 @@ namespace RenvoVio.Workflow.Oracle.Tables
             IEnumerable<string> tags, IWorkflowBuilder builder)
         {
             var tagList = TagHelper.PrepareTagsList(tags?.ToList() ?? new List<string>());
-            var scheme = await SelectByKeyAsync(connection, code).ConfigureAwait(false);
+            // Only the columns used: the table holds more than the entity keeps (Id, the server's columns).
+            var scheme = (await SelectAsync(connection, $"SELECT Scheme, TenantId FROM {ObjectName} WHERE Code = :code",
+                new OracleParameter("code", OracleDbType.NVarchar2, 256) { Value = code }).ConfigureAwait(false)).FirstOrDefault();
             if (scheme == null || (tenantId != null && scheme.TenantId != tenantId))
                 return false;
 
