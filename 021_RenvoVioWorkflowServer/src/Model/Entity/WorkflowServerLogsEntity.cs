@@ -66,9 +66,8 @@ public class WorkflowServerLogsEntity : IEntity
                 break;
             case "LOGLEVEL":
             case "Level":
-                // Unboxing cast: the value must already be a LogLevels, so a boxed short or int
-                // throws here.
-                Level = (LogLevels)value;
+                // PostgreSQL reads the column as a short, MySQL as a byte.
+                Level = (LogLevels)Convert.ToByte(value);
                 break;
             case "RuntimeId" :
                 RuntimeId = value as string;
