@@ -21,6 +21,8 @@ public static class CallbackTest
             return new FailResponse("Parameter 'method' is required!");
         }
 
+        CallbackMethod? callbackMethod = method.TryParseCallbackMethod(out var parsedMethod) ? parsedMethod : null;
+
         var callbackEndpoint = JsonConvert.DeserializeObject<CallbackEndpoint>(form["server"] ?? "");
         if (callbackEndpoint == null)
         {
@@ -49,7 +51,7 @@ public static class CallbackTest
                 SchemeCode = "Scheme"
             };
 
-            return method.ParseCallbackMethod() switch
+            return callbackMethod switch
             {
                 CallbackMethod.ExecuteAction => new CallbackParcel(processInstance, name, parameter, callbackEndpoint.Token,
                     identityId),
@@ -124,7 +126,7 @@ public static class CallbackTest
 
         async Task<object> PostAsync()
         {
-            switch (method.ParseCallbackMethod())
+            switch (callbackMethod)
             {
                 case CallbackMethod.ExecuteAction:
                     return await callbackCommunication.SendPostAsync<Dictionary<string, string>>(callbackEndpoint.Url, parameters)
