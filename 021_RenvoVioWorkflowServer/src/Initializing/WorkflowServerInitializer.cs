@@ -92,6 +92,10 @@ namespace RenvoVio.WorkflowServer.Initializing
                 // the host is built, before the runtime starts.
                 runtime.WithPlugin(new RealTimeTrackingPlugin(host.Services));
 
+                // The plugin settings saved in the admin panel replace the plugins' defaults.
+                foreach (var plugin in runtime.PersistenceProvider.LoadGlobalParametersAsync<Model.Plugin>("Plugin").GetAwaiter().GetResult())
+                    WorkflowServer.UpdatePluginSettings(plugin);
+
                 if (!settings.NoStartWorkflow)
                 {
                     // A code action that does not compile is shown in the admin panel (CodeActionErrors)
