@@ -72,11 +72,7 @@ namespace RenvoVio.WorkflowServer.Initializing
                 var runtime = CreateWorkflowRuntime(settings);
 
                 if (!WaitForDatabase(runtime, settings.DatabaseStartupRetry))
-                {
-                    _logger.Error("WorkflowServer could not connect to the database ({Provider}). Check the ConnectionString in {ConfigFile}.",
-                        settings.Provider, WorkflowServerRuntime.ConfigFilePath);
-                    return (false, null);
-                }
+                    throw new InvalidOperationException($"WorkflowServer could not connect to the database ({settings.Provider}). Check the ConnectionString in {WorkflowServerRuntime.ConfigFilePath}.");
 
                 RunMigrations(runtime);
 
@@ -114,8 +110,7 @@ namespace RenvoVio.WorkflowServer.Initializing
             {
                 if (_logger != null)
                     _logger.Error(ex, "WorkflowServer initialization failed.");
-                else
-                    Console.WriteLine($"WorkflowServer initialization failed: {ex}");
+                Console.WriteLine($"WorkflowServer initialization failed: {ex}");
                 return (false, null);
             }
         }
