@@ -139,9 +139,11 @@ namespace RenvoVio.WorkflowServer.OpenIddict
                         logging.AddConsole();
                     });
 
+            // The store is the host's own: a name alone is shared by every host of the process.
+            var databaseRoot = new Microsoft.EntityFrameworkCore.Storage.InMemoryDatabaseRoot();
             services.AddDbContext<OpenIddictDbContext>(options =>
                               {
-                                  options.UseInMemoryDatabase("WorkflowServer");
+                                  options.UseInMemoryDatabase("WorkflowServer", databaseRoot);
                                   options.UseOpenIddict();
                               },
                               ServiceLifetime.Scoped,
