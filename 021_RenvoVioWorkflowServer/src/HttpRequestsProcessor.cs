@@ -125,6 +125,7 @@ namespace RenvoVio.WorkflowServer
 
                             var ticket = new ClaimsPrincipal(identity);
                             ticket.SetScopes(request.GetScopes());
+                            ticket.SetAudiences("WorkflowServer");
 
                             await context.SignInAsync(OpenIddictServerAspNetCoreDefaults.AuthenticationScheme, ticket);
 

@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Cors.Infrastructure;
 using Microsoft.AspNetCore.Hosting;
@@ -79,8 +81,9 @@ namespace RenvoVio.WorkflowServer
         }
 
         /// <summary>
-        /// OpenIddict refuses to start without signing and encryption keys; when no certificate is
-        /// configured, ephemeral keys (lost on restart) are used, as for a missing certificate file.
+        /// OpenIddict refuses to start without signing and encryption keys; when OpenIddict has no
+        /// certificate of its own, it signs with the server's HTTPS certificate, which the bearer check
+        /// validates with, and with ephemeral keys (lost on restart) where there is none.
         /// </summary>
         public static IWebHostBuilder ConfigureOpenIddictKeys(this IWebHostBuilder builder, WorkflowServerRuntime runtime)
         {
@@ -90,6 +93,13 @@ namespace RenvoVio.WorkflowServer
 
             return builder.ConfigureServices(services => services.AddOpenIddict().AddServer(options =>
             {
+                if (!string.IsNullOrWhiteSpace(settings.CertificateFile) && File.Exists(settings.CertificateFile))
+                {
+                    var certificate = new X509Certificate2(settings.CertificateFile, settings.CertificatePassword);
+                    options.AddSigningCertificate(certificate).AddEncryptionCertificate(certificate).DisableAccessTokenEncryption();
+                    return;
+                }
+
                 options.AddEphemeralEncryptionKey();
                 options.AddEphemeralSigningKey().DisableAccessTokenEncryption();
             }));
