@@ -81,8 +81,8 @@ public abstract class ActivityBase : FormBase
         // A null function means the activity is never disabled.
         GetDisabled = getDisabled ?? (() => false);
         // Replaces the empty default list, so every activity starts with a required Name and an
-        // optional State.
-        Parameters = new List<CodeActionParameterDefinition>
+        // optional State. The base property is set, since subclasses may compute Parameters from it.
+        base.Parameters = new List<CodeActionParameterDefinition>
         {
             new()
             {

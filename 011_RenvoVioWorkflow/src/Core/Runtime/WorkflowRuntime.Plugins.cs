@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RenvoVio.Workflow.Core.Designer;
+using RenvoVio.Workflow.Plugins.CustomWorkflowProviders;
 
 namespace RenvoVio.Workflow.Core.Runtime
 {
@@ -40,7 +41,7 @@ namespace RenvoVio.Workflow.Core.Runtime
         /// Adds a plugin. OnPluginAdd runs first, so when a plugin refuses to be added (for
         /// example, for lack of a licence) neither the plugin nor its provider roles are
         /// registered. Then every provider role the plugin implements is registered for the given
-        /// schemes (null or empty: all schemes).
+        /// schemes (null or empty: all schemes), and the activities it offers are added.
         /// </summary>
         public WorkflowRuntime WithPlugin(IWorkflowPlugin plugin, List<string> schemes = null)
         {
@@ -63,6 +64,9 @@ namespace RenvoVio.Workflow.Core.Runtime
 
             if (plugin is IDesignerAutocompleteProvider designerAutocompleteProvider)
                 DesignerAutocompleteProvider.RegisterProvider(designerAutocompleteProvider, schemes);
+
+            if (plugin is ICustomActivityProvider customActivityProvider)
+                WithCustomActivities(customActivityProvider.GetCustomActivities());
 
             lock (_pluginsLock)
             {

@@ -1,4 +1,5 @@
 using RenvoVio.Workflow.Core;
+using RenvoVio.Workflow.Core.Helpers;
 using RenvoVio.Workflow.Core.Runtime;
 using RenvoVio.Workflow.Plugins.Activity;
 
@@ -32,10 +33,10 @@ public abstract class CustomMixProvider<EnumActions, EnumActionsAsync, EnumCondi
 
         foreach (var actionEnum in GetActions(NamesSearchType.NotExcluded))
         {
-            // Every non-excluded action must have an entry in the action, format and description
-            // dictionaries, or the indexers throw KeyNotFoundException.
+            // Every non-excluded action must have an entry in the action and format dictionaries,
+            // or the indexers throw KeyNotFoundException; without a description its name stands in.
             result.Add(ActivityBaseFromAction.Create(actionEnum, Actions[actionEnum], ActionsFormats[actionEnum],
-                ActionsDescriptions[actionEnum], this));
+                ActionsDescriptions.GetValueOrDefault(actionEnum, HelperEnum.GetName(actionEnum)), this));
         }
 
         foreach (var actionEnumAsync in GetActionsAsync(NamesSearchType.NotExcluded))
@@ -48,7 +49,7 @@ public abstract class CustomMixProvider<EnumActions, EnumActionsAsync, EnumCondi
                 template,
                 ActionsAsync[actionEnumAsync],
                 ActionsAsyncFormats[actionEnumAsync],
-                ActionsAsyncDescriptions[actionEnumAsync],
+                ActionsAsyncDescriptions.GetValueOrDefault(actionEnumAsync, HelperEnum.GetName(actionEnumAsync)),
                 this)
             );
         }

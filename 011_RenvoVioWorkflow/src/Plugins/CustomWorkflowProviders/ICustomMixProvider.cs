@@ -7,11 +7,7 @@ namespace RenvoVio.Workflow.Plugins.CustomWorkflowProviders
     /// Provider of actions, conditions and their formats that also offers them to the designer as
     /// ready-made activities and condition forms.
     /// </summary>
-    public interface ICustomMixProvider : ICustomWorkflowActionProvider, ICustomDesignerParameterFormatProvider, ICustomConditionProvider
+    public interface ICustomMixProvider : ICustomWorkflowActionProvider, ICustomDesignerParameterFormatProvider, ICustomConditionProvider, ICustomActivityProvider
     {
-        /// <summary>
-        /// One activity per action that is not excluded; empty, never null, while disabled.
-        /// </summary>
-        List<ActivityBase> GetCustomActivities();
     }
 }

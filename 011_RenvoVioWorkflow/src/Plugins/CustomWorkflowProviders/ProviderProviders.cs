@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using RenvoVio.Workflow.Core;
 using RenvoVio.Workflow.Core.Model;
 using RenvoVio.Workflow.Core.Runtime;
 
@@ -13,7 +14,7 @@ namespace RenvoVio.Workflow.Plugins.CustomWorkflowProviders
     /// names of all of them and hands every call to the first provider, in registration order,
     /// that lists the name. A child can itself be a ProviderProviders.
     /// </summary>
-    public class ProviderProviders<TEnum> : IWorkflowActionProvider, IDesignerParameterFormatProvider, IDisableProvider
+    public class ProviderProviders<TEnum> : IWorkflowActionProvider, IDesignerParameterFormatProvider, IDisableProvider, ICustomActivityProvider
         where TEnum : struct
     {
         /// <summary>
@@ -48,6 +49,17 @@ namespace RenvoVio.Workflow.Plugins.CustomWorkflowProviders
                 return new List<string>();
 
             return Providers.Values.SelectMany(p => p.GetConditions(schemeCode, namesSearchType)).Distinct().ToList();
+        }
+
+        /// <summary>
+        /// Activities of all children that offer them, nested ones included, in registration order.
+        /// </summary>
+        public virtual List<ActivityBase> GetCustomActivities()
+        {
+            if (Disabled)
+                return new List<ActivityBase>();
+
+            return Providers.Values.OfType<ICustomActivityProvider>().SelectMany(p => p.GetCustomActivities()).ToList();
         }
 
         public virtual void ExecuteAction(string name, ProcessInstance processInstance, WorkflowRuntime runtime, string actionParameter)
