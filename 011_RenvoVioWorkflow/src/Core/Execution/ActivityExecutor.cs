@@ -78,6 +78,12 @@ namespace RenvoVio.Workflow.Core.Execution
                         : processInstance.ProcessScheme.FindTransition(selected.TransitionName);
                 }
 
+                // A request whose actions were stripped (null) runs no custom activity either.
+                if (selected.Methods != null && !IsConditionsCheckOnly(selected))
+                {
+                    await ExecuteCustomActivityAsync(selected).ConfigureAwait(false);
+                }
+
                 if (selected.Methods != null && selected.Methods.Length > 0)
                 {
                     await ExecuteImplementationAsync(selected).ConfigureAwait(false);
@@ -241,6 +247,38 @@ namespace RenvoVio.Workflow.Core.Execution
         #endregion
 
         #region Actions
+
+        /// <summary>
+        /// Runs the added custom activity whose type the activity has, before its actions, with the
+        /// activity's annotations (substituted) as its parameters, as the designer saves its form.
+        /// An ordinary activity, or one of a type no added activity has, runs nothing here.
+        /// </summary>
+        private async Task ExecuteCustomActivityAsync(ExecutionRequestParameters parameters)
+        {
+            var activity = parameters.Activity;
+            var customActivity = activity?.CustomType == null ? null : _runtime.CustomActivities.FirstOrDefault(a => a.Type == activity.CustomType);
+            if (customActivity == null)
+            {
+                return;
+            }
+
+            var values = new Dictionary<string, string>();
+            foreach (var annotation in activity.Annotations)
+            {
+                values[annotation.Name] = (await SubstitutionsProcessor.SubstituteAsync(annotation.JsonValue, ProcessInstance).ConfigureAwait(false)).Item1;
+            }
+
+            Log($"Execute the `{activity.CustomType}` custom activity.", ActivityExecutionEventType.ExecuteCustomActivity, parameters);
+
+            if (IsPreExecution)
+            {
+                await customActivity.PreExecutionAsync(_runtime, ProcessInstance, values, _token).ConfigureAwait(false);
+            }
+            else
+            {
+                await customActivity.ExecutionAsync(_runtime, ProcessInstance, values, _token).ConfigureAwait(false);
+            }
+        }
 
         /// <summary>
         /// Runs the actions of the entry, under the execution timeout of its activity when one is

@@ -42,7 +42,7 @@ namespace RenvoVio.Workflow.Core.Execution
             }
 
             var parameters = ExecutionRequestParameters.Create(transitionDefinition);
-            parameters.Methods = new ActionDefinitionReference[0]; //we don't need actions even if they are defined
+            parameters.Methods = null; //we don't need actions even if they are defined, nor a custom activity
 
             var request = ExecutionRequest.CreateExecutionRequest(processInstance, parameters);
             
@@ -1178,7 +1178,7 @@ namespace RenvoVio.Workflow.Core.Execution
             {
                 var parameters = new List<ExecutionRequestParameters>();
                 parameters.AddRange(autoTransitions.Select(ExecutionRequestParameters.Create));
-                parameters.ForEach(p => p.Methods = new ActionDefinitionReference[0]); //we don't need actions even if they are defined
+                parameters.ForEach(p => p.Methods = null); //we don't need actions even if they are defined, nor a custom activity
 
                 var request = ExecutionRequest.CreateExecutionRequest(processInstance, parameters);
 
