@@ -41,7 +41,8 @@ public class PaletteTests : IClassFixture<PostgresFixture>, IDisposable
             Provider = "Postgres",
             ConnectionString = _fixture.ConnectionString,
             SchemaName = _fixture.SchemaName,
-            Url = $"http://localhost:{port}/"
+            Url = $"http://localhost:{port}/",
+            DisableOpenIddictServer = true // its in-memory store outlives another test's server in this process
         }));
 
         var initializer = new WorkflowServerInitializer(true, false, false);
