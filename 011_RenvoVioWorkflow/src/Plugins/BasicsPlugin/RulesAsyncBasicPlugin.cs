@@ -26,6 +26,12 @@ namespace RenvoVio.Workflow.Plugins.BasicsPlugin
         /// Not registered by the BasicPlugin: its name is the key of the role rule of the
         /// Workflow Server's identity rule provider.
         /// </summary>
-        AWF_CHECK_ROLE
+        AWF_CHECK_ROLE,
+
+        /// <summary>
+        /// Not registered by the BasicPlugin: the Workflow Server's BasicPlugin answers it
+        /// asynchronously (one user by e-mail or login).
+        /// </summary>
+        CheckUser
     }
 }
