@@ -39,6 +39,7 @@ namespace RenvoVio.WorkflowServer
                 else if (e.NewStatus != ProcessStatus.Running &&
                          (e.SchemeCode == null || !await SchemeSettings.GetDontFillInboxAsync(WorkflowRuntime, e.SchemeCode).ConfigureAwait(false)))
                 {
+                    await DatabaseOperations.DropWorkflowInboxAsync(WorkflowRuntime, e.ProcessId).ConfigureAwait(false);
                     await DatabaseOperations.FillInboxAsync(WorkflowRuntime, e).ConfigureAwait(false);
                 }
 

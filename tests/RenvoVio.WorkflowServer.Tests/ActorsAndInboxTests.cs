@@ -25,4 +25,23 @@ public class ActorsAndInboxTests
         Assert.Equal("Submit", Assert.Single(forAnn.GetProperty("availableCommands").EnumerateArray()).GetProperty("name").GetString());
         Assert.Empty(forBob.GetProperty("availableCommands").EnumerateArray());
     }
+
+    [Fact]
+    public async Task InboxHoldsTheCurrentActorsAfterEachCommand()
+    {
+        using var fixture = new PostgresFixture();
+        await using var server = await ServerOnDatabase.StartAsync("Postgres", fixture.ConnectionString, fixture.SchemaName);
+        var ann = await server.CreateUserAsync("ann");
+        var bob = await server.CreateUserAsync("bob", "Reviewer");
+        var carl = await server.CreateUserAsync("carl", "Reviewer");
+        var processId = Guid.NewGuid();
+        await server.LegacyApiAsync($"createinstance/{processId}?scheme={ServerOnDatabase.SchemeCode}&identityid={ann}");
+        var reviewers = new[] { bob, carl }.Order().ToArray();
+
+        Assert.Equal(new[] { ann }, await server.InboxAsync(processId));
+        await server.LegacyApiAsync($"executecommand/{processId}?command=Submit&identityid={ann}");
+        Assert.Equal(reviewers, await server.InboxAsync(processId));
+        await server.LegacyApiAsync($"executecommand/{processId}?command=Approve&identityid={bob}");
+        Assert.Empty(await server.InboxAsync(processId));
+    }
 }
