@@ -52,6 +52,7 @@ internal sealed class ServerOnDatabase : IAsyncDisposable
         """;
 
     private readonly string _previousFolder = Directory.GetCurrentDirectory();
+    private readonly string _previousConfigFile = WorkflowServerRuntime.ConfigFilePath;
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "wfs_" + Guid.NewGuid().ToString("N"));
     private IWebHost _host;
 
@@ -71,6 +72,7 @@ internal sealed class ServerOnDatabase : IAsyncDisposable
             port = ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
+        WorkflowServerRuntime.ConfigFilePath = "config.json";
         File.WriteAllText("config.json", JsonConvert.SerializeObject(new
         {
             Provider = provider, ConnectionString = connectionString, SchemaName = schemaName,
@@ -144,6 +146,7 @@ internal sealed class ServerOnDatabase : IAsyncDisposable
         }
         finally
         {
+            WorkflowServerRuntime.ConfigFilePath = _previousConfigFile;
             Directory.SetCurrentDirectory(_previousFolder);
             Directory.Delete(_folder, true);
         }
