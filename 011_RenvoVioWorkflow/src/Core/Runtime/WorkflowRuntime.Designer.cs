@@ -5,8 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using RenvoVio.Workflow.Core.CodeActions;
 using RenvoVio.Workflow.Core.Designer;
+using RenvoVio.Workflow.Core.Fault;
 using RenvoVio.Workflow.Core.Helpers;
 using RenvoVio.Workflow.Core.Model;
 using RenvoVio.Workflow.Core.Persistence;
@@ -109,14 +111,22 @@ namespace RenvoVio.Workflow.Core.Runtime
             if (string.IsNullOrEmpty(schemeCode))
                 throw new ArgumentException("The 'schemecode' parameter is not set.");
 
-            return await Builder.GetProcessSchemeForDesignerAsync(schemeCode, tenantId).ConfigureAwait(false) != null;
+            try
+            {
+                return await Builder.GetProcessSchemeForDesignerAsync(schemeCode, tenantId).ConfigureAwait(false) != null;
+            }
+            catch (SchemeNotFoundException)
+            {
+                return false;
+            }
         }
 
         /// <summary>
-        /// With a process id, the scheme the process runs on; otherwise the designer scheme of the
-        /// code, or a new empty scheme of that name when none is stored.
+        /// With a process id, the scheme the process runs on with the process's displayed state
+        /// (ProcessDisplayedState); otherwise the designer scheme of the code, or a new empty scheme
+        /// of that name when none is stored.
         /// </summary>
-        private async Task<ProcessDefinition> DesignerLoadAsync(NameValueCollection parameters, string schemeCode, string tenantId)
+        private async Task<object> DesignerLoadAsync(NameValueCollection parameters, string schemeCode, string tenantId)
         {
             var processIdValue = parameters[RequestElements.processid.ToString()];
             if (!string.IsNullOrEmpty(processIdValue))
@@ -124,24 +134,31 @@ namespace RenvoVio.Workflow.Core.Runtime
                 if (!Guid.TryParse(processIdValue, out var processId))
                     throw new ArgumentException($"The 'processid' parameter '{processIdValue}' is not a Guid.");
 
-                var processInstance = await Builder.GetProcessInstanceAsync(processId).ConfigureAwait(false);
-                return processInstance.ProcessScheme;
+                var processInstance = await GetProcessInstanceAndFillProcessParametersAsync(processId).ConfigureAwait(false);
+                var displayedState = await ProcessDisplayedStateGenerator.GenerateAsync(this, processInstance).ConfigureAwait(false);
+                var scheme = JObject.FromObject(processInstance.ProcessScheme);
+                scheme["ProcessDisplayedState"] = JToken.Parse(displayedState.GetSerializedValue());
+                return scheme;
             }
 
             if (string.IsNullOrEmpty(schemeCode))
                 throw new ArgumentException("The 'schemecode' parameter is not set.");
 
-            var processDefinition = await Builder.GetProcessSchemeForDesignerAsync(schemeCode, tenantId).ConfigureAwait(false);
-            if (processDefinition != null)
-                return processDefinition;
-
-            return new ProcessDefinition { Name = schemeCode, TenantId = tenantId };
+            try
+            {
+                return await Builder.GetProcessSchemeForDesignerAsync(schemeCode, tenantId).ConfigureAwait(false);
+            }
+            catch (SchemeNotFoundException)
+            {
+                return new ProcessDefinition { Name = schemeCode, TenantId = tenantId };
+            }
         }
 
         /// <summary>
         /// Saves the scheme sent in "data" under the code (the name of the scheme when no code is
         /// given) after the build steps pass, and answers with the outcome; a saved scheme is
-        /// returned as stored.
+        /// returned as stored. The process schemes of the code become obsolete, so new processes
+        /// get the saved version and running ones are updated to it.
         /// </summary>
         private async Task<object> DesignerSaveAsync(NameValueCollection parameters, string schemeCode, string tenantId)
         {
@@ -156,6 +173,8 @@ namespace RenvoVio.Workflow.Core.Runtime
             {
                 return new { IsSuccess = false, Errors = errors ?? new List<string>(), FailedStep = failedStep };
             }
+
+            await Builder.SetSchemeIsObsoleteAsync(schemeCode, processDefinition.TenantId).ConfigureAwait(false);
 
             var saved = await Builder.GetProcessSchemeForDesignerAsync(schemeCode, tenantId).ConfigureAwait(false);
             return new { IsSuccess = true, Scheme = saved ?? processDefinition };
