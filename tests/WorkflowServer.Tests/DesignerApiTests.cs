@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Hosting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RenvoVio.Workflow.Core.Runtime;
+using RenvoVio.Workflow.Core.Runtime.Calendars;
 using RenvoVio.Workflow.PostgreSQL.Tests;
 using RenvoVio.WorkflowServer;
 using RenvoVio.WorkflowServer.Initializing;
@@ -34,7 +35,7 @@ public class DesignerApiTests : IClassFixture<DesignerApiTests.StartedServer>
 
     /// <summary>
     /// The server of the class: config.json in a temporary current folder, a schema of its own, a
-    /// free loopback port.
+    /// free loopback port; the start hook registers a calendar and an autocomplete provider.
     /// </summary>
     public sealed class StartedServer : IDisposable
     {
@@ -56,7 +57,9 @@ public class DesignerApiTests : IClassFixture<DesignerApiTests.StartedServer>
                 Provider = "Postgres", Database.ConnectionString, Database.SchemaName, Url = $"http://localhost:{port}/"
             }));
 
-            var (success, host) = _initializer.BuildWebHost(server => { });
+            var (success, host) = _initializer.BuildWebHost(server => server.WorkflowRuntime
+                .WithCalendar(Calendar.Create("Office"))
+                .WithDesignerAutocompleteProvider(new RoleSuggestions()));
             Assert.True(success);
             _host = host;
             _host.StartAsync().GetAwaiter().GetResult();
@@ -81,6 +84,12 @@ public class DesignerApiTests : IClassFixture<DesignerApiTests.StartedServer>
             Directory.Delete(_folder, true);
             Database.Dispose();
         }
+    }
+
+    private sealed class RoleSuggestions : IDesignerAutocompleteProvider
+    {
+        public List<string> GetAutocompleteSuggestions(SuggestionCategory category, string value, string schemeCode) =>
+            new() { $"{value}Manager@{schemeCode}" };
     }
 
     private async Task<string> DesignerAsync(params (string Key, string Value)[] values)
@@ -125,6 +134,22 @@ public class DesignerApiTests : IClassFixture<DesignerApiTests.StartedServer>
         return processId;
     }
 
+    /// <summary>
+    /// Polls the designer API until the answer passes, for what the server does in the background.
+    /// </summary>
+    private async Task<JToken> EventuallyAsync(Func<JToken, bool> passes, params (string, string)[] values)
+    {
+        var answer = JToken.Parse(await DesignerAsync(values));
+        for (var i = 0; i < 120 && !passes(answer); i++)
+        {
+            await Task.Delay(500);
+            answer = JToken.Parse(await DesignerAsync(values));
+        }
+
+        Assert.True(passes(answer), answer.ToString());
+        return answer;
+    }
+
     [Fact]
     public async Task CodeNotYetSavedDoesNotExistAndLoadsAsANewEmptyScheme()
     {
@@ -160,5 +185,63 @@ public class DesignerApiTests : IClassFixture<DesignerApiTests.StartedServer>
         Assert.Equal(processId, (Guid)state["ProcessId"]!);
         Assert.Equal(1, (int)state["ProcessHistoryCount"]!);
         Assert.Equal("Done", (string)state["ProcessHistory"]![0]!["ToActivityName"]);
+    }
+
+    [Fact]
+    public async Task ProcessLogsAreReadFromTheServerLogTable()
+    {
+        await SaveDocAsync("Draft");
+        var processId = await CreateProcessAsync(go: true);
+
+        await EventuallyAsync(logs => logs.Any(), ("operation", "getprocesslogs"), ("processid", processId.ToString()));
+    }
+
+    [Fact]
+    public async Task AutocompleteSuggestionsComeFromTheRegisteredProviders()
+    {
+        var suggestions = await DesignerAsync(("operation", "getautocompletesuggestions"), ("category", "CodeActionParameter"),
+            ("value", "Sales"), ("schemecode", Code));
+
+        Assert.Equal(new[] { "SalesManager@Doc" }, JArray.Parse(suggestions).Values<string>());
+    }
+
+    [Fact]
+    public async Task CodeActionParameterFormatComesFromThePlugins()
+    {
+        var format = JArray.Parse(await DesignerAsync(("operation", "getcodeactionparameter"), ("type", "Action"), ("name", "SetState"),
+            ("schemecode", Code)));
+
+        Assert.NotEmpty(format);
+    }
+
+    [Fact]
+    public async Task CodeAutocompleteAnswersAsTheAutocompleteHub()
+    {
+        var request = JsonConvert.SerializeObject(new { pattern = "System.Strin", usings = new string[0], id = 7 });
+
+        var answer = await EventuallyAsync(a => a["data"]!.Any(), ("operation", "getcodeautocomplete"), ("data", request));
+
+        Assert.Equal(7, (int)answer["id"]!);
+        Assert.Contains(answer["data"]!, item => (string)item["fullName"] == "System.String");
+    }
+
+    [Fact]
+    public async Task CalendarsAreListedByName()
+    {
+        Assert.Equal("[\"Office\"]", await DesignerAsync(("operation", "getcalendars")));
+    }
+
+    [Fact]
+    public async Task DeletedGlobalCodeActionIsGoneAndRecompiled()
+    {
+        await _server.Database.Provider.SaveGlobalParameterAsync("CodeAction", "Broken",
+            new { Name = "Broken", Type = "Action", IsGlobal = true, ActionCode = "not C#" });
+        await _server.Runtime.CompileGlobalCodeActionsAsync(true);
+        Assert.Contains("Broken", _server.Server.CodeActionErrors.Keys);
+
+        await DesignerAsync(("operation", "deleteglobalcodeaction"), ("name", "Broken"), ("type", "Action"));
+
+        Assert.Empty(await _server.Database.Provider.LoadGlobalParametersAsync<object>("CodeAction"));
+        Assert.DoesNotContain("Broken", _server.Server.CodeActionErrors.Keys);
     }
 }

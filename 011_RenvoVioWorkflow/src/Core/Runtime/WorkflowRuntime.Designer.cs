@@ -10,8 +10,10 @@ using RenvoVio.Workflow.Core.CodeActions;
 using RenvoVio.Workflow.Core.Designer;
 using RenvoVio.Workflow.Core.Fault;
 using RenvoVio.Workflow.Core.Helpers;
+using RenvoVio.Workflow.Core.Logging;
 using RenvoVio.Workflow.Core.Model;
 using RenvoVio.Workflow.Core.Persistence;
+using RenvoVio.Workflow.Core.Runtime.CodeAutocomplete;
 
 namespace RenvoVio.Workflow.Core.Runtime
 {
@@ -101,6 +103,24 @@ namespace RenvoVio.Workflow.Core.Runtime
                     return JsonConvert.SerializeObject(CustomActivities.Where(a => !a.Disabled).ToList());
                 case Operations.getprocesshistorypage:
                     return JsonConvert.SerializeObject(await DesignerProcessHistoryPageAsync(parameters).ConfigureAwait(false));
+                case Operations.getprocesslogs:
+                    return JsonConvert.SerializeObject(ProcessLogger == null
+                        ? new List<ProcessLogEntry>()
+                        : await ProcessLogger.ReadAllAsync(Guid.Parse(parameters[RequestElements.processid.ToString()])).ConfigureAwait(false));
+                case Operations.getautocompletesuggestions:
+                    return JsonConvert.SerializeObject(DesignerAutocompleteProvider.GetAutocompleteSuggestions(
+                        Enum.Parse<SuggestionCategory>(parameters[RequestElements.category.ToString()], true), parameters[RequestElements.value.ToString()], schemeCode));
+                case Operations.getcodeactionparameter:
+                    return JsonConvert.SerializeObject(DesignerParameterFormatProvider.GetFormat(
+                        Enum.Parse<CodeActionType>(parameters[RequestElements.type.ToString()], true), parameters[RequestElements.name.ToString()], schemeCode));
+                case Operations.getcodeautocomplete:
+                    return JsonConvert.SerializeObject(DesignerCodeAutocomplete(parameters));
+                case Operations.getcalendars:
+                    return JsonConvert.SerializeObject(_calendars.Keys.ToList());
+                case Operations.deleteglobalcodeaction:
+                    await PersistenceProvider.DeleteGlobalParametersAsync(GlobalCodeActionsParameterType, parameters[RequestElements.name.ToString()]).ConfigureAwait(false);
+                    await CompileGlobalCodeActionsAsync(true).ConfigureAwait(false);
+                    return JsonConvert.SerializeObject(true);
                 default:
                     throw new NotSupportedException($"Designer operation '{operation}' is not served by this runtime.");
             }
@@ -239,6 +259,17 @@ namespace RenvoVio.Workflow.Core.Runtime
             var history = await GetProcessHistoryAsync(processId, new Paging(pageIndex, pageSize)).ConfigureAwait(false);
             var count = await GetProcessHistoryCountAsync(processId).ConfigureAwait(false);
             return new { ProcessHistory = history, ProcessHistoryCount = count };
+        }
+
+        /// <summary>
+        /// The script editor's completion of the AutocompleteRequest sent as JSON in "data", answered
+        /// as the autocomplete hub answers it.
+        /// </summary>
+        private object DesignerCodeAutocomplete(NameValueCollection parameters)
+        {
+            var request = JsonConvert.DeserializeObject<AutocompleteRequest>(parameters[RequestElements.data.ToString()] ?? "{}");
+            CodeAutocompleteProvider.RunInitTask();
+            return new { id = request.Id, data = CodeAutocompleteProvider.Get(request.Pattern, request.Usings, request.Variables) };
         }
 
         /// <summary>
