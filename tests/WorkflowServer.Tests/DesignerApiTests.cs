@@ -48,22 +48,32 @@ public class DesignerApiTests : IClassFixture<DesignerApiTests.StartedServer>
         {
             Directory.CreateDirectory(_folder);
             Directory.SetCurrentDirectory(_folder);
-            using var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            File.WriteAllText("config.json", JsonConvert.SerializeObject(new
+            try
             {
-                Provider = "Postgres", Database.ConnectionString, Database.SchemaName, Url = $"http://localhost:{port}/"
-            }));
+                using var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                // The sign-in server is off: its clients are seeded into an in-memory store that the
+                // process shares, and a second server of the process could not seed them again.
+                File.WriteAllText("config.json", JsonConvert.SerializeObject(new
+                {
+                    Provider = "Postgres", Database.ConnectionString, Database.SchemaName, Url = $"http://localhost:{port}/",
+                    DisableOpenIddictServer = true
+                }));
 
-            var (success, host) = _initializer.BuildWebHost(server => server.WorkflowRuntime
-                .WithCalendar(Calendar.Create("Office"))
-                .WithDesignerAutocompleteProvider(new RoleSuggestions()));
-            Assert.True(success);
-            _host = host;
-            _host.StartAsync().GetAwaiter().GetResult();
-            Client = new HttpClient { BaseAddress = new Uri($"http://localhost:{port}/") };
+                var (success, host) = _initializer.BuildWebHost(server => server.WorkflowRuntime
+                    .WithCalendar(Calendar.Create("Office"))
+                    .WithDesignerAutocompleteProvider(new RoleSuggestions()));
+                Assert.True(success);
+                _host = host;
+                _host.StartAsync().GetAwaiter().GetResult();
+                Client = new HttpClient { BaseAddress = new Uri($"http://localhost:{port}/") };
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(_previousFolder);
+            }
         }
 
         public PostgresFixture Database { get; } = new();
@@ -80,7 +90,6 @@ public class DesignerApiTests : IClassFixture<DesignerApiTests.StartedServer>
             _host.StopAsync().GetAwaiter().GetResult();
             Runtime.ShutdownAsync(-1).GetAwaiter().GetResult();
             _host.Dispose();
-            Directory.SetCurrentDirectory(_previousFolder);
             Directory.Delete(_folder, true);
             Database.Dispose();
         }
