@@ -5,11 +5,15 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using RenvoVio.Workflow.Core.CodeActions;
 using RenvoVio.Workflow.Core.Designer;
+using RenvoVio.Workflow.Core.Fault;
 using RenvoVio.Workflow.Core.Helpers;
+using RenvoVio.Workflow.Core.Logging;
 using RenvoVio.Workflow.Core.Model;
 using RenvoVio.Workflow.Core.Persistence;
+using RenvoVio.Workflow.Core.Runtime.CodeAutocomplete;
 
 namespace RenvoVio.Workflow.Core.Runtime
 {
@@ -99,6 +103,24 @@ namespace RenvoVio.Workflow.Core.Runtime
                     return JsonConvert.SerializeObject(CustomActivities.Where(a => !a.Disabled).ToList());
                 case Operations.getprocesshistorypage:
                     return JsonConvert.SerializeObject(await DesignerProcessHistoryPageAsync(parameters).ConfigureAwait(false));
+                case Operations.getprocesslogs:
+                    return JsonConvert.SerializeObject(ProcessLogger == null
+                        ? new List<ProcessLogEntry>()
+                        : await ProcessLogger.ReadAllAsync(Guid.Parse(parameters[RequestElements.processid.ToString()])).ConfigureAwait(false));
+                case Operations.getautocompletesuggestions:
+                    return JsonConvert.SerializeObject(DesignerAutocompleteProvider.GetAutocompleteSuggestions(
+                        Enum.Parse<SuggestionCategory>(parameters[RequestElements.category.ToString()], true), parameters[RequestElements.value.ToString()], schemeCode));
+                case Operations.getcodeactionparameter:
+                    return JsonConvert.SerializeObject(DesignerParameterFormatProvider.GetFormat(
+                        Enum.Parse<CodeActionType>(parameters[RequestElements.type.ToString()], true), parameters[RequestElements.name.ToString()], schemeCode));
+                case Operations.getcodeautocomplete:
+                    return JsonConvert.SerializeObject(DesignerCodeAutocomplete(parameters));
+                case Operations.getcalendars:
+                    return JsonConvert.SerializeObject(_calendars.Keys.ToList());
+                case Operations.deleteglobalcodeaction:
+                    await PersistenceProvider.DeleteGlobalParametersAsync(GlobalCodeActionsParameterType, parameters[RequestElements.name.ToString()]).ConfigureAwait(false);
+                    await CompileGlobalCodeActionsAsync(true).ConfigureAwait(false);
+                    return JsonConvert.SerializeObject(true);
                 default:
                     throw new NotSupportedException($"Designer operation '{operation}' is not served by this runtime.");
             }
@@ -109,14 +131,22 @@ namespace RenvoVio.Workflow.Core.Runtime
             if (string.IsNullOrEmpty(schemeCode))
                 throw new ArgumentException("The 'schemecode' parameter is not set.");
 
-            return await Builder.GetProcessSchemeForDesignerAsync(schemeCode, tenantId).ConfigureAwait(false) != null;
+            try
+            {
+                return await Builder.GetProcessSchemeForDesignerAsync(schemeCode, tenantId).ConfigureAwait(false) != null;
+            }
+            catch (SchemeNotFoundException)
+            {
+                return false;
+            }
         }
 
         /// <summary>
-        /// With a process id, the scheme the process runs on; otherwise the designer scheme of the
-        /// code, or a new empty scheme of that name when none is stored.
+        /// With a process id, the scheme the process runs on with the process's displayed state
+        /// (ProcessDisplayedState); otherwise the designer scheme of the code, or a new empty scheme
+        /// of that name when none is stored.
         /// </summary>
-        private async Task<ProcessDefinition> DesignerLoadAsync(NameValueCollection parameters, string schemeCode, string tenantId)
+        private async Task<object> DesignerLoadAsync(NameValueCollection parameters, string schemeCode, string tenantId)
         {
             var processIdValue = parameters[RequestElements.processid.ToString()];
             if (!string.IsNullOrEmpty(processIdValue))
@@ -124,24 +154,31 @@ namespace RenvoVio.Workflow.Core.Runtime
                 if (!Guid.TryParse(processIdValue, out var processId))
                     throw new ArgumentException($"The 'processid' parameter '{processIdValue}' is not a Guid.");
 
-                var processInstance = await Builder.GetProcessInstanceAsync(processId).ConfigureAwait(false);
-                return processInstance.ProcessScheme;
+                var processInstance = await GetProcessInstanceAndFillProcessParametersAsync(processId).ConfigureAwait(false);
+                var displayedState = await ProcessDisplayedStateGenerator.GenerateAsync(this, processInstance).ConfigureAwait(false);
+                var scheme = JObject.FromObject(processInstance.ProcessScheme);
+                scheme["ProcessDisplayedState"] = JToken.Parse(displayedState.GetSerializedValue());
+                return scheme;
             }
 
             if (string.IsNullOrEmpty(schemeCode))
                 throw new ArgumentException("The 'schemecode' parameter is not set.");
 
-            var processDefinition = await Builder.GetProcessSchemeForDesignerAsync(schemeCode, tenantId).ConfigureAwait(false);
-            if (processDefinition != null)
-                return processDefinition;
-
-            return new ProcessDefinition { Name = schemeCode, TenantId = tenantId };
+            try
+            {
+                return await Builder.GetProcessSchemeForDesignerAsync(schemeCode, tenantId).ConfigureAwait(false);
+            }
+            catch (SchemeNotFoundException)
+            {
+                return new ProcessDefinition { Name = schemeCode, TenantId = tenantId };
+            }
         }
 
         /// <summary>
         /// Saves the scheme sent in "data" under the code (the name of the scheme when no code is
         /// given) after the build steps pass, and answers with the outcome; a saved scheme is
-        /// returned as stored.
+        /// returned as stored. The process schemes of the code become obsolete, so new processes
+        /// get the saved version and running ones are updated to it.
         /// </summary>
         private async Task<object> DesignerSaveAsync(NameValueCollection parameters, string schemeCode, string tenantId)
         {
@@ -156,6 +193,8 @@ namespace RenvoVio.Workflow.Core.Runtime
             {
                 return new { IsSuccess = false, Errors = errors ?? new List<string>(), FailedStep = failedStep };
             }
+
+            await Builder.SetSchemeIsObsoleteAsync(schemeCode, processDefinition.TenantId).ConfigureAwait(false);
 
             var saved = await Builder.GetProcessSchemeForDesignerAsync(schemeCode, tenantId).ConfigureAwait(false);
             return new { IsSuccess = true, Scheme = saved ?? processDefinition };
@@ -220,6 +259,17 @@ namespace RenvoVio.Workflow.Core.Runtime
             var history = await GetProcessHistoryAsync(processId, new Paging(pageIndex, pageSize)).ConfigureAwait(false);
             var count = await GetProcessHistoryCountAsync(processId).ConfigureAwait(false);
             return new { ProcessHistory = history, ProcessHistoryCount = count };
+        }
+
+        /// <summary>
+        /// The script editor's completion of the AutocompleteRequest sent as JSON in "data", answered
+        /// as the autocomplete hub answers it.
+        /// </summary>
+        private object DesignerCodeAutocomplete(NameValueCollection parameters)
+        {
+            var request = JsonConvert.DeserializeObject<AutocompleteRequest>(parameters[RequestElements.data.ToString()] ?? "{}");
+            CodeAutocompleteProvider.RunInitTask();
+            return new { id = request.Id, data = CodeAutocompleteProvider.Get(request.Pattern, request.Usings, request.Variables) };
         }
 
         /// <summary>
