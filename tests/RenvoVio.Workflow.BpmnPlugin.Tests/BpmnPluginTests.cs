@@ -17,16 +17,15 @@ using Xunit;
 namespace RenvoVio.Workflow.BpmnPlugin.Tests;
 
 /// <summary>
-/// A BPMN document uploaded through the plugin's designer action on a runtime over PostgreSQL.
+/// A BPMN document uploaded through the plugin's designer action on a runtime over PostgreSQL; each
+/// test has a schema of its own, as the licence stores one scheme code in each.
 /// </summary>
-public class BpmnPluginTests : IClassFixture<PostgresFixture>
+public class BpmnPluginTests
 {
-    private readonly PostgresFixture _fixture;
-    public BpmnPluginTests(PostgresFixture fixture) => _fixture = fixture;
-
-    private async Task RunAsync(Func<WorkflowRuntime, Task> test)
+    private static async Task RunAsync(Func<WorkflowRuntime, Task> test)
     {
-        var provider = _fixture.CreateProvider();
+        using var fixture = new PostgresFixture();
+        var provider = fixture.CreateProvider();
         var runtime = new WorkflowRuntime(Guid.NewGuid()).WithPersistenceProvider(provider)
             .WithBuilder(new WorkflowBuilder<XElement>(provider, new XmlWorkflowParser(), provider));
         runtime.WithPlugin(new BpmnPlugin(null));

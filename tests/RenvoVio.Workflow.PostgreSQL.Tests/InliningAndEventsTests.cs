@@ -99,10 +99,17 @@ public class InliningAndEventsTests : IClassFixture<PostgresFixture>, IAsyncLife
         return await _runtime.ExecuteCommandAsync(commands.Single(c => c.CommandName == command), "anyone", checkRestrictions: true);
     }
 
+    /// <summary>
+    /// Stores the scheme through the data layer with the inlined codes the builder finds in it (the
+    /// licence's one scheme code leaves no room for a template and its host saved through the
+    /// runtime), and returns it as built.
+    /// </summary>
     private async Task<ProcessDefinition> SaveAndGetAsync(string code, string xml)
     {
-        var (saved, errors, step) = await _builder.SaveProcessSchemeAsync(code, _builder.Parse(xml));
-        Assert.True(saved, $"{step}: {string.Join("; ", errors ?? new List<string>())}");
+        var pd = _builder.Parse(xml);
+        var (inlined, errors, step) = await _builder.GetInlineSchemesAsync(pd);
+        Assert.True(errors == null, $"{step}: {string.Join("; ", errors ?? new List<string>())}");
+        await _provider.SaveSchemeAsync(code, pd.CanBeInlined, inlined, xml, null, null);
         return await _builder.GetProcessSchemeAsync(code);
     }
 

@@ -518,6 +518,9 @@ namespace RenvoVio.Workflow.Core.Builder
 
             // The parser refuses a scheme over the licence limits, so one is not stored either.
             License.Licensing.CheckSchemeRestrictions(pd);
+            // A new code is refused once the tenant's stored codes reach the licence's number of schemes.
+            License.Licensing.CheckNumberOfSchemes(schemeCode,
+                await GetRuntimeOrThrow().PersistenceProvider.GetSchemeCodesAsync(tenantId).ConfigureAwait(false));
 
             // A null inlined list is replaced with an empty one so the provider always receives a
             // list.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -133,6 +134,20 @@ namespace RenvoVio.Workflow.Core.License
             CheckLimit(processDefinition.Name, "activities", processDefinition.Activities?.Count ?? 0, restrictions.MaxNumberOfActivities);
             CheckLimit(processDefinition.Name, "transitions", processDefinition.Transitions?.Count ?? 0, restrictions.MaxNumberOfTransitions);
             CheckLimit(processDefinition.Name, "commands", processDefinition.Commands?.Count ?? 0, restrictions.MaxNumberOfCommands);
+        }
+
+        /// <summary>
+        /// Throws LicenseException when the scheme code is not among the stored codes and they
+        /// already number as many schemes as the licence in force allows. A negative limit means
+        /// no limit.
+        /// </summary>
+        internal static void CheckNumberOfSchemes(string schemeCode, ICollection<string> storedSchemeCodes)
+        {
+            var max = CurrentRestrictions.MaxNumberOfSchemes;
+            if (max >= 0 && storedSchemeCodes.Count >= max && !storedSchemeCodes.Contains(schemeCode))
+            {
+                throw new LicenseException($"The scheme '{schemeCode}' can't be saved. Maximum number of schemes for your license is {max}.");
+            }
         }
 
         private static void CheckLimit(string schemeName, string items, int count, int max)
