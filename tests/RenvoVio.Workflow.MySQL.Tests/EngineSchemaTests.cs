@@ -78,6 +78,29 @@ public class EngineSchemaTests : IClassFixture<MySqlFixture>
         Assert.Null(await table.SelectByKeyAsync(connection, row.Id));
     }
 
+    /// <summary>
+    /// MySqlConnector refuses a command that is not given the connection's open transaction, so
+    /// this fails if the table object drops the transaction it is handed.
+    /// </summary>
+    [Fact]
+    public async Task CommandsRunWithParametersInTheTransactionTheyAreGiven()
+    {
+        var table = _fixture.Provider.WorkflowProcessInstance;
+        var row = new WorkflowProcessInstanceEntity { Id = Guid.NewGuid(), StateName = "Draft", ActivityName = "Draft", RootProcessId = Guid.NewGuid(), CreationDate = DateTime.Now };
+        await using var connection = _fixture.Provider.OpenConnection();
+        await table.InsertAsync(connection, row);
+        MySqlParameter Id() => new("id", MySqlDbType.Binary) { Value = row.Id };
+
+        await using (var transaction = await connection.BeginTransactionAsync())
+        {
+            Assert.Equal(1, await table.ExecuteCommandNonQueryAsync(connection,
+                $"UPDATE {table.DbTableName} SET `StateName` = 'RolledBack' WHERE `Id` = @id", transaction, Id()));
+            await transaction.RollbackAsync();
+        }
+
+        Assert.Equal("Draft", await table.ExecuteCommandScalarAsync(connection, $"SELECT `StateName` FROM {table.DbTableName} WHERE `Id` = @id", Id()));
+    }
+
     private async Task<List<string>> DescribeDatabaseAsync()
     {
         await using var connection = _fixture.Provider.OpenConnection();

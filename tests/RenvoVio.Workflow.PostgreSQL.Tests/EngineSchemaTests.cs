@@ -119,27 +119,6 @@ public class EngineSchemaTests : IClassFixture<PostgresFixture>
         Assert.Equal("u2", (await _fixture.Provider.WorkflowInbox.SelectByKeyAsync(connection, row.Id)).IdentityId);
     }
 
-    [Fact]
-    public async Task CommandsRunWithParametersAndInTransactions()
-    {
-        var table = _fixture.Provider.WorkflowProcessInstance;
-        var row = NewProcessInstance();
-        await using var connection = _fixture.Provider.OpenConnection();
-        await table.InsertAsync(connection, row);
-        var id = new NpgsqlParameter("id", NpgsqlDbType.Uuid) { Value = row.Id };
-
-        await using (var transaction = await connection.BeginTransactionAsync())
-        {
-            Assert.Equal(1, await table.ExecuteCommandNonQueryAsync(connection,
-                $"UPDATE {table.ObjectName} SET \"StateName\" = 'RolledBack' WHERE \"Id\" = @id", transaction, id));
-            await transaction.RollbackAsync();
-        }
-
-        Assert.Equal(row.StateName, await table.ExecuteCommandScalarAsync(connection,
-            $"SELECT \"StateName\" FROM {table.ObjectName} WHERE \"Id\" = @id",
-            new NpgsqlParameter("id", NpgsqlDbType.Uuid) { Value = row.Id }));
-    }
-
     private static WorkflowProcessInstanceEntity NewProcessInstance()
     {
         var now = DateTime.Now;
