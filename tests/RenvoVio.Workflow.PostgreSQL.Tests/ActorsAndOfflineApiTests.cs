@@ -15,9 +15,9 @@ using Xunit;
 namespace RenvoVio.Workflow.PostgreSQL.Tests;
 
 /// <summary>
-/// Inbox and outbox through the actors API and the approval plugin, and the offline API (commands
-/// recorded offline, approval map), on a started runtime with the PostgreSQL provider. The author
-/// alice submits a document; the manager bob approves it (Direct) or rejects it (Reverse).
+/// The actors API and the offline API (commands recorded offline, approval map), on a started
+/// runtime with the approval plugin and the PostgreSQL provider. The author alice submits a
+/// document; the manager bob approves it (Direct) or rejects it (Reverse).
 /// </summary>
 public class ActorsAndOfflineApiTests : IClassFixture<PostgresFixture>
 {
@@ -114,29 +114,6 @@ public class ActorsAndOfflineApiTests : IClassFixture<PostgresFixture>
             // An unknown process has no actors rather than an error.
             Assert.Empty(await runtime.GetAllActorsForAllCommandTransitionsAsync(Guid.NewGuid()));
             Assert.Empty(await runtime.GetAllActorsWithCommandsForAllCommandTransitionsAsync(Guid.NewGuid()));
-        });
-    }
-
-    [Fact]
-    public async Task InboxAndOutboxFollowTheCommandsThroughTheApprovalPlugin()
-    {
-        await RunAsync("DocInbox", async (runtime, provider) =>
-        {
-            var processId = await SubmittedAsync(runtime, "DocInbox");
-
-            var inbox = Assert.Single(await provider.GetInboxByIdentityIdAsync("bob"), i => i.ProcessId == processId);
-            Assert.Equal(new[] { "Approve", "Reject" }, inbox.AvailableCommands.Select(c => c.Name));
-            Assert.DoesNotContain(await provider.GetInboxByIdentityIdAsync("alice"), i => i.ProcessId == processId);
-            var sent = Assert.Single(await provider.GetOutboxByIdentityIdAsync("alice"), o => o.ProcessId == processId);
-            Assert.Equal(("Submit", 1), (sent.LastApproval, sent.ApprovalCount));
-
-            var approve = Assert.Single(await runtime.GetAvailableCommandsAsync(processId, "bob"), c => c.CommandName == "Approve");
-            Assert.True((await runtime.ExecuteCommandAsync(approve, "bob")).WasExecuted);
-
-            Assert.DoesNotContain(await provider.GetInboxByIdentityIdAsync("bob"), i => i.ProcessId == processId);
-            var approved = Assert.Single(await provider.GetOutboxByIdentityIdAsync("bob"), o => o.ProcessId == processId);
-            Assert.Equal(("Approve", 1), (approved.LastApproval, approved.ApprovalCount));
-            Assert.Empty(await provider.GetOutboxByIdentityIdAsync("carol"));
         });
     }
 

@@ -116,7 +116,7 @@ public class BuiltInPluginsTests : IClassFixture<PostgresFixture>
     }
 
     [Fact]
-    public async Task ApprovalPluginWritesHistoryAndInboxOnTransitionsAndGetInboxReadsThem()
+    public async Task ApprovalPluginWritesHistoryInboxAndOutboxOnTransitionsAndGetInboxReadsThem()
     {
         var scheme = $"""
             <Process Name="Approval">
@@ -140,6 +140,8 @@ public class BuiltInPluginsTests : IClassFixture<PostgresFixture>
                 (planned.InitialState, planned.DestinationState, planned.TriggerName, Assert.Single(planned.AllowedTo), planned.TransitionTime));
             var inbox = Assert.Single(await runtime.PersistenceProvider.GetInboxByProcessIdAsync(processId));
             Assert.Equal(("boss", "Approve"), (inbox.IdentityId, Assert.Single(inbox.AvailableCommands).Name));
+            Assert.Equal(new[] { "Draft", "Approved" }, (await runtime.PreExecuteFromInitialActivityAsync(processId)).Select(a => a.Activity));
+            Assert.Equal("Draft", await runtime.GetCurrentActivityNameAsync(processId));
             var command = Assert.Single(await runtime.GetAvailableCommandsAsync(processId, "boss"));
             command.SetParameter("Comment", "fine", true);
             await runtime.ExecuteCommandAsync(command, "boss");
@@ -148,6 +150,8 @@ public class BuiltInPluginsTests : IClassFixture<PostgresFixture>
                 (done.InitialState, done.DestinationState, done.TriggerName, done.IdentityId, done.Commentary));
             Assert.NotNull(done.TransitionTime);
             Assert.Empty(await runtime.PersistenceProvider.GetInboxByProcessIdAsync(processId));
+            var sent = Assert.Single(await runtime.PersistenceProvider.GetOutboxByIdentityIdAsync("boss"), o => o.ProcessId == processId);
+            Assert.Equal(("Approve", 1), (sent.LastApproval, sent.ApprovalCount));
             var instance = await runtime.GetProcessInstanceAndFillProcessParametersAsync(processId);
             var read = Assert.Single(instance.GetParameter<List<InboxItem>>("BossInbox"));
             Assert.Equal((processId, "boss", "Approve"), (read.ProcessId, read.IdentityId, Assert.Single(read.AvailableCommands).Name));

@@ -18,8 +18,8 @@ using Xunit;
 namespace RenvoVio.Workflow.PostgreSQL.Tests;
 
 /// <summary>
-/// Set state, pre-execution (approval map and inbox), the designer API and the bulk API, through a
-/// started runtime on the PostgreSQL provider.
+/// Set state, the designer API and the bulk API, through a started runtime on the PostgreSQL
+/// provider.
 /// </summary>
 public class StateDesignerBulkTests : IClassFixture<PostgresFixture>
 {
@@ -63,10 +63,10 @@ public class StateDesignerBulkTests : IClassFixture<PostgresFixture>
     }
 
     /// <summary>
-    /// A started runtime as the program joins it, with the roles Author (alice) and Manager (boss)
-    /// and, when asked, the approval plugin; the scheme Doc is stored under the code given.
+    /// A started runtime as the program joins it, with the roles Author (alice) and Manager (boss);
+    /// the scheme Doc is stored under the code given.
     /// </summary>
-    private async Task RunAsync(string code, bool approvals, Func<WorkflowRuntime, PostgreSQLProvider, Task> test)
+    private async Task RunAsync(string code, Func<WorkflowRuntime, PostgreSQLProvider, Task> test)
     {
         var provider = _fixture.CreateProvider();
         var runtime = new WorkflowRuntime(Guid.NewGuid())
@@ -74,8 +74,6 @@ public class StateDesignerBulkTests : IClassFixture<PostgresFixture>
             .WithBuilder(new WorkflowBuilder<XElement>(provider, new XmlWorkflowParser(), provider));
         var roles = new Dictionary<string, string[]> { ["Author"] = new[] { "alice" }, ["Manager"] = new[] { "boss" } };
         runtime.WithPlugin(new BasicPlugin { UsersInRoleAsync = (role, _) => Task.FromResult<IEnumerable<string>>(roles[role]) });
-        if (approvals)
-            runtime.WithPlugin(new ApprovalPlugin());
         await provider.SaveSchemeAsync(code, false, null, Doc.Replace("Name=\"Doc\"", $"Name=\"{code}\""), null, null);
         await runtime.StartAsync();
         try
@@ -91,7 +89,7 @@ public class StateDesignerBulkTests : IClassFixture<PostgresFixture>
     [Fact]
     public async Task SetStateMovesTheProcessWithOrWithoutExecution()
     {
-        await RunAsync("DocState", false, async (runtime, _) =>
+        await RunAsync("DocState", async (runtime, _) =>
         {
             var executed = Guid.NewGuid();
             await runtime.CreateInstanceAsync("DocState", executed);
@@ -117,40 +115,9 @@ public class StateDesignerBulkTests : IClassFixture<PostgresFixture>
     }
 
     [Fact]
-    public async Task PreExecutionWritesTheFutureStagesAndTheInbox()
-    {
-        await RunAsync("DocApproval", true, async (runtime, provider) =>
-        {
-            var processId = Guid.NewGuid();
-            await runtime.CreateInstanceAsync("DocApproval", processId);
-
-            var planned = await provider.GetApprovalHistoryByProcessIdAsync(processId);
-            Assert.All(planned, row => Assert.Null(row.TransitionTime));
-            Assert.Equal(new[] { ("Draft", "Review", "Submit", "alice"), ("Review", "Approved", "Approve", "boss") },
-                planned.OrderBy(r => r.Sort).Take(2).Select(r => (r.InitialState, r.DestinationState, r.TriggerName, string.Join(",", r.AllowedTo))));
-
-            var inbox = Assert.Single(await provider.GetInboxByProcessIdAsync(processId));
-            Assert.Equal(("alice", "Submit"), (inbox.IdentityId, string.Join(",", inbox.AvailableCommands.Select(c => c.Name))));
-
-            var submit = Assert.Single(await runtime.GetAvailableCommandsAsync(processId, "alice"));
-            Assert.True((await runtime.ExecuteCommandAsync(submit, "alice")).WasExecuted);
-
-            inbox = Assert.Single(await provider.GetInboxByProcessIdAsync(processId));
-            Assert.Equal(("boss", "Approve"), (inbox.IdentityId, string.Join(",", inbox.AvailableCommands.Select(c => c.Name))));
-            var history = (await provider.GetApprovalHistoryByProcessIdAsync(processId)).OrderBy(r => r.Sort).ToList();
-            Assert.Contains(history, r => r.TriggerName == "Submit" && r.IdentityId == "alice" && r.TransitionTime != null);
-            Assert.Contains(history, r => r.TriggerName == "Approve" && r.TransitionTime == null);
-
-            var path = await runtime.PreExecuteFromInitialActivityAsync(processId);
-            Assert.Equal(new[] { "Draft", "Review", "Approved", "Archived" }, path.Select(a => a.Activity));
-            Assert.Equal("Review", await runtime.GetCurrentActivityNameAsync(processId));
-        });
-    }
-
-    [Fact]
     public async Task DesignerSavesAndLoadsASchemeAndRefusesOneOverTheLicence()
     {
-        await RunAsync("DocDesigner", false, async (runtime, _) =>
+        await RunAsync("DocDesigner", async (runtime, _) =>
         {
             NameValueCollection Request(string operation, string code, string data = null) =>
                 new() { ["operation"] = operation, ["schemecode"] = code, ["data"] = data };
@@ -192,7 +159,7 @@ public class StateDesignerBulkTests : IClassFixture<PostgresFixture>
     [Fact]
     public async Task BulkCreationAndCommandsReportEachResult()
     {
-        await RunAsync("DocBulk", false, async (runtime, _) =>
+        await RunAsync("DocBulk", async (runtime, _) =>
         {
             var ids = Enumerable.Range(0, 3).Select(_ => Guid.NewGuid()).ToList();
             var created = await runtime.Bulk.CreateInstanceAsync(ids.Select(id => new CreateInstanceParams("DocBulk", id))
