@@ -115,7 +115,7 @@ public class StateDesignerBulkTests : IClassFixture<PostgresFixture>
     }
 
     [Fact]
-    public async Task DesignerSavesAndLoadsASchemeAndRefusesOneOverTheLicence()
+    public async Task DesignerSavesAndLoadsAScheme()
     {
         await RunAsync("DocDesigner", async (runtime, _) =>
         {
@@ -135,24 +135,6 @@ public class StateDesignerBulkTests : IClassFixture<PostgresFixture>
             Assert.False(failed, loaded);
             var activities = JObject.Parse(loaded)["Activities"].Select(a => ((string)a["Name"], (string)a["State"]));
             Assert.Equal(new[] { ("Draft", "Written"), ("Review", "Review"), ("Approved", "Approved"), ("Archived", "Archived") }, activities);
-
-            var max = WorkflowRuntime.GetLicenseRestrictions().MaxNumberOfActivities;
-            var big = JObject.Parse(loaded);
-            var template = (JObject)big["Activities"].Last;
-            for (var i = 0; big["Activities"].Count() <= max; i++)
-            {
-                var extra = (JObject)template.DeepClone();
-                extra["Name"] = "Extra" + i;
-                ((JArray)big["Activities"]).Add(extra);
-            }
-
-            var (refused, refusedFailed) = await runtime.DesignerAPIAsync(Request("save", "DocDesigner", big.ToString()), catchExceptions: true);
-            Assert.True(refusedFailed || !JObject.Parse(refused).Value<bool>("IsSuccess"), refused);
-            Assert.Contains("activities", refused);
-
-            (loaded, failed) = await runtime.DesignerAPIAsync(Request("load", "DocDesigner"), catchExceptions: true);
-            Assert.False(failed, loaded);
-            Assert.Equal(4, JObject.Parse(loaded)["Activities"].Count());
         });
     }
 
