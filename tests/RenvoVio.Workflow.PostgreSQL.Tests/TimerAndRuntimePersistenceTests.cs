@@ -30,7 +30,7 @@ public class TimerAndRuntimePersistenceTests : IClassFixture<PostgresFixture>
     #region Timers
 
     [Fact]
-    public async Task RegisteredTimerIsMovedUnlessItMustNotBeOverridden()
+    public async Task RegisteredTimerIsMovedUnlessItMustNotBeOverriddenAndAnIgnoredOneIsActiveAgain()
     {
         var processId = Guid.NewGuid();
 
@@ -42,6 +42,13 @@ public class TimerAndRuntimePersistenceTests : IClassFixture<PostgresFixture>
         var timers = await _provider.GetTimersForProcessAsync(processId);
 
         Assert.Equal(new[] { ("Expire", At(5)), ("Remind", At(10)) }, timers.Select(t => (t.Name, t.NextExecutionDateTime)));
+
+        var remind = (await _provider.GetTopTimersToExecuteAsync(10_000)).Single(t => t.ProcessId == processId && t.Name == "Remind");
+        await _provider.SetTimerIgnoreAsync(remind.TimerId);
+        await _provider.RegisterTimerAsync(processId, processId, "Remind", At(30), null, false);
+
+        var active = (await _provider.GetTopTimersToExecuteAsync(10_000)).Single(t => t.ProcessId == processId && t.Name == "Remind");
+        Assert.Equal((remind.TimerId, At(30)), (active.TimerId, active.NextExecutionDateTime));
     }
 
     [Fact]
@@ -92,20 +99,6 @@ public class TimerAndRuntimePersistenceTests : IClassFixture<PostgresFixture>
         await _provider.DeleteInactiveTimersByProcessIdAsync(processId);
 
         Assert.Equal(new[] { "Free" }, (await _provider.GetTimersForProcessAsync(processId)).Select(t => t.Name));
-    }
-
-    [Fact]
-    public async Task RegisteringAnIgnoredTimerAgainMakesItActive()
-    {
-        var processId = Guid.NewGuid();
-        await _provider.RegisterTimerAsync(processId, processId, "Again", At(1), null, false);
-        var timer = (await _provider.GetTopTimersToExecuteAsync(10_000)).Single(t => t.ProcessId == processId);
-        await _provider.SetTimerIgnoreAsync(timer.TimerId);
-
-        await _provider.RegisterTimerAsync(processId, processId, "Again", At(3), null, false);
-
-        var active = (await _provider.GetTopTimersToExecuteAsync(10_000)).Single(t => t.ProcessId == processId);
-        Assert.Equal((timer.TimerId, At(3)), (active.TimerId, active.NextExecutionDateTime));
     }
 
     #endregion
