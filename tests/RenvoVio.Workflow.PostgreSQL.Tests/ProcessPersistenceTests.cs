@@ -134,15 +134,20 @@ public class ProcessPersistenceTests : IClassFixture<PostgresFixture>
     }
 
     [Fact]
-    public async Task SavingAgainUpdatesAndANullValueDeletes()
+    public async Task SavingAgainUpdatesEvenFromAnUnfilledInstanceAndANullValueDeletes()
     {
         var created = await CreateProcessAsync();
         await created.SetParameterAsync("Amount", 5, ParameterPurpose.Persistence);
         await created.SetParameterAsync("Note", "first", ParameterPurpose.Persistence);
         await _provider.SavePersistenceParametersAsync(created);
 
+        var other = NewInstance(created.ProcessId);
+        await other.SetParameterAsync("Amount", 9, ParameterPurpose.Persistence);
+        await _provider.SavePersistenceParametersAsync(other);
+
         var loaded = NewInstance(created.ProcessId);
         await _provider.FillPersistedProcessParametersAsync(loaded);
+        Assert.Equal(9L, loaded.GetParameter<long>("Amount"));
         await loaded.SetParameterAsync("Amount", 7);
         loaded.RemoveParameter("Note");
         await _provider.SavePersistenceParameterAsync(loaded, "Amount");
@@ -154,23 +159,6 @@ public class ProcessPersistenceTests : IClassFixture<PostgresFixture>
 
         Assert.Equal(7L, reloaded.GetParameter<long>("Amount"));
         Assert.Null(reloaded.GetParameter("Note"));
-        Assert.Equal(1, await CountRowsAsync("WorkflowProcessInstancePersistence", "ProcessId", created.ProcessId));
-    }
-
-    [Fact]
-    public async Task ParameterSetBeforeTheInstanceWasFilledReplacesTheStoredRow()
-    {
-        var created = await CreateProcessAsync();
-        await created.SetParameterAsync("Amount", 5, ParameterPurpose.Persistence);
-        await _provider.SavePersistenceParametersAsync(created);
-
-        var other = NewInstance(created.ProcessId);
-        await other.SetParameterAsync("Amount", 9, ParameterPurpose.Persistence);
-        await _provider.SavePersistenceParametersAsync(other);
-
-        var loaded = NewInstance(created.ProcessId);
-        await _provider.FillPersistedProcessParametersAsync(loaded);
-        Assert.Equal(9L, loaded.GetParameter<long>("Amount"));
         Assert.Equal(1, await CountRowsAsync("WorkflowProcessInstancePersistence", "ProcessId", created.ProcessId));
     }
 
