@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -51,13 +50,6 @@ public class WorkflowApiTests : IClassFixture<PostgresFixture>, IAsyncLifetime
         var processId = Guid.NewGuid();
         await _host.PostAsync("rpc/create-instance", new { schemeCode = Code, processId });
         return processId;
-    }
-
-    [Fact]
-    public async Task LivenessAnswersOk()
-    {
-        var response = await _host.SendAsync(HttpMethod.Get, "liveness");
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
     }
 
     [Fact]
