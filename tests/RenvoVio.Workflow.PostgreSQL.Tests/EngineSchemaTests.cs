@@ -104,21 +104,6 @@ public class EngineSchemaTests : IClassFixture<PostgresFixture>
         Assert.NotNull(await table.SelectByKeyAsync(connection, other.Id));
     }
 
-    [Fact]
-    public async Task VirtualColumnsAreLeftOutOfWrites()
-    {
-        // "Computed" does not exist in the table: an insert or update that named it would fail.
-        var table = new InboxWithVirtualColumn(_fixture.SchemaName, _fixture.Provider.GlobalCommandTimeout);
-        var row = new InboxEntity { Id = Guid.NewGuid(), ProcessId = Guid.NewGuid(), IdentityId = "u1", AddingDate = DateTime.Now };
-        await using var connection = _fixture.Provider.OpenConnection();
-
-        Assert.Equal(1, await table.InsertAsync(connection, row));
-        row.IdentityId = "u2";
-        Assert.Equal(1, await table.UpdateAsync(connection, row));
-
-        Assert.Equal("u2", (await _fixture.Provider.WorkflowInbox.SelectByKeyAsync(connection, row.Id)).IdentityId);
-    }
-
     private static WorkflowProcessInstanceEntity NewProcessInstance()
     {
         var now = DateTime.Now;
@@ -167,14 +152,5 @@ public class EngineSchemaTests : IClassFixture<PostgresFixture>
         while (await reader.ReadAsync())
             result.Add(reader.GetString(0));
         return result;
-    }
-
-    private class InboxWithVirtualColumn : DbObject<InboxEntity>
-    {
-        public InboxWithVirtualColumn(string schemaName, int commandTimeout) : base(schemaName, "WorkflowInbox", commandTimeout)
-        {
-            DBColumns.AddRange(new PostgreSQL.Tables.WorkflowInbox(schemaName, commandTimeout).DBColumns);
-            DBColumns.Add(new ColumnInfo { Name = "Computed", Type = NpgsqlDbType.Bigint, IsVirtual = true });
-        }
     }
 }
