@@ -44,11 +44,17 @@ public class WorkflowServerRuntimeTests : IClassFixture<PostgresFixture>
         Assert.Null(await _server.CheckAuthorizationAsync(new DefaultHttpContext().Request, "AdminPalenAccessRequired"));
 
         await _fixture.Provider.SaveGlobalParameterAsync("Security", "AuthEnabled", true);
-        _server.ResetSecuritySettings();
+        try
+        {
+            _server.ResetSecuritySettings();
 
-        var refused = await _server.CheckAuthorizationAsync(new DefaultHttpContext().Request, "AdminPalenAccessRequired");
-        Assert.Equal(StatusCodes.Status401Unauthorized, refused.StatusCode);
-        await _fixture.Provider.SaveGlobalParameterAsync("Security", "AuthEnabled", false);
+            var refused = await _server.CheckAuthorizationAsync(new DefaultHttpContext().Request, "AdminPalenAccessRequired");
+            Assert.Equal(StatusCodes.Status401Unauthorized, refused.StatusCode);
+        }
+        finally
+        {
+            await _fixture.Provider.SaveGlobalParameterAsync("Security", "AuthEnabled", false);
+        }
     }
 
     [Fact]
@@ -111,6 +117,7 @@ public class WorkflowServerRuntimeTests : IClassFixture<PostgresFixture>
     {
         var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         File.WriteAllText(path, "{\n  \"Url\": \"http://localhost:8077/\",\n  \"DeveloperMode\": false\n}");
+        var configFilePath = WorkflowServerRuntime.ConfigFilePath;
         WorkflowServerRuntime.ConfigFilePath = path;
         try
         {
@@ -124,6 +131,7 @@ public class WorkflowServerRuntimeTests : IClassFixture<PostgresFixture>
         }
         finally
         {
+            WorkflowServerRuntime.ConfigFilePath = configFilePath;
             File.Delete(path);
         }
     }
@@ -150,8 +158,15 @@ public class WorkflowServerRuntimeTests : IClassFixture<PostgresFixture>
         var bob = new User { Id = Guid.NewGuid(), Name = "Bob", Credentials = { new Credential { Id = Guid.NewGuid(), AuthType = AuthTypes.Password, Login = login, PasswordSalt = salt, PasswordHash = PasswordHelper.GeneratePasswordHash("pw", salt) } } };
 
         _server.ServerSettings.MetadataFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        await new Persistence.User(_server).UpdateDatabaseAsync(new[] { stored, bob });
-        Directory.Delete(_server.ServerSettings.MetadataFolder);
+        try
+        {
+            await new Persistence.User(_server).UpdateDatabaseAsync(new[] { stored, bob });
+        }
+        finally
+        {
+            if (Directory.Exists(_server.ServerSettings.MetadataFolder))
+                Directory.Delete(_server.ServerSettings.MetadataFolder, true);
+        }
 
         Assert.Equal("Anna", (await DatabaseOperations.GetUserAsync(_server.WorkflowRuntime, ann.Id))!.Name);
         Assert.IsType<SuccessResponse>(await _server.AuthenticateAsync(null, login, "pw", null, false));
