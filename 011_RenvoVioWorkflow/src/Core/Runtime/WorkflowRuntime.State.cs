@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using RenvoVio.Workflow.Core.Execution;
@@ -7,6 +9,7 @@ using RenvoVio.Workflow.Core.Fault;
 using RenvoVio.Workflow.Core.Model;
 using RenvoVio.Workflow.Core.Model.ApprovalMap;
 using RenvoVio.Workflow.Core.Persistence;
+using RenvoVio.Workflow.Core.Utils;
 
 namespace RenvoVio.Workflow.Core.Runtime
 {
@@ -243,6 +246,109 @@ namespace RenvoVio.Workflow.Core.Runtime
             }
 
             await InvokeProcessActivityChangedAsync(new ProcessActivityChangedEventArgs(processInstance, true), token).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Moves the process to the set-state activity of the state and executes it, as
+        /// SetActivityWithExecutionAsync does. Throws ActivityNotFoundException when the scheme
+        /// has no such activity.
+        /// </summary>
+        public Task SetStateWithExecutionAsync(string identityId, string impersonatedIdentityId, Dictionary<string, object> parameters,
+            string stateToSet, ProcessInstance processInstance, bool doNotSetRunningStatus = false, CancellationToken token = default)
+        {
+            if (processInstance == null)
+                throw new ArgumentNullException(nameof(processInstance));
+
+            return SetActivityWithExecutionAsync(identityId, impersonatedIdentityId, parameters, processInstance.ProcessScheme.FindSetStateActivity(stateToSet),
+                processInstance, doNotSetRunningStatus, token);
+        }
+
+        /// <summary>
+        /// Moves the process to the set-state activity of the state without executing anything, as
+        /// SetActivityWithoutExecutionAsync does. Throws ActivityNotFoundException when the scheme
+        /// has no such activity.
+        /// </summary>
+        public Task SetStateWithoutExecutionAsync(string stateToSet, ProcessInstance processInstance, bool doNotSetRunningStatus = false,
+            CancellationToken token = default)
+        {
+            if (processInstance == null)
+                throw new ArgumentNullException(nameof(processInstance));
+
+            return SetActivityWithoutExecutionAsync(processInstance.ProcessScheme.FindSetStateActivity(stateToSet), processInstance, doNotSetRunningStatus, token);
+        }
+
+        /// <summary>
+        /// Runs the automatic transitions from the activity (the current one when activityName is
+        /// null) with the process locked as Running; true when a transition was executed.
+        /// </summary>
+        public async Task<bool> ResumeAsync(Guid processId, string activityName = null, CancellationToken token = default)
+        {
+            var processInstance = await Builder.GetProcessInstanceAsync(processId).ConfigureAwait(false);
+            await PersistenceProvider.FillProcessParametersAsync(processInstance).ConfigureAwait(false);
+            var activity = activityName == null ? processInstance.CurrentActivity : processInstance.ProcessScheme.FindActivity(activityName);
+
+            await SetProcessNewStatusAsync(processInstance, ProcessStatus.Running).ConfigureAwait(false);
+            return await ProcessExecutor.ResumeAsync(processInstance, activity, token).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// The states the process can be set to: those of the set-state activities of its scheme,
+        /// each once, named for the culture (null: the current culture).
+        /// </summary>
+        public async Task<List<WorkflowState>> GetAvailableStatesToSetAsync(Guid processId, CultureInfo culture = null)
+        {
+            var processInstance = await Builder.GetProcessInstanceAsync(processId).ConfigureAwait(false);
+            return GetAvailableStatesToSet(processInstance.ProcessScheme, culture);
+        }
+
+        /// <summary>
+        /// The states of the set-state activities of the current scheme with the code.
+        /// </summary>
+        public async Task<List<WorkflowState>> GetAvailableStatesToSetAsync(string schemeCode, CultureInfo culture = null, string tenantId = null)
+        {
+            var scheme = await Builder.GetProcessSchemeAsync(schemeCode, tenantId).ConfigureAwait(false);
+            return GetAvailableStatesToSet(scheme, culture);
+        }
+
+        /// <summary>
+        /// Name of the state the process stands in.
+        /// </summary>
+        public async Task<string> GetCurrentStateNameAsync(Guid processId)
+        {
+            var processInstance = await Builder.GetProcessInstanceAsync(processId).ConfigureAwait(false);
+            await PersistenceProvider.FillSystemProcessParametersAsync(processInstance).ConfigureAwait(false);
+            return processInstance.CurrentState;
+        }
+
+        /// <summary>
+        /// The state the process stands in, named for the culture; null when it has none.
+        /// </summary>
+        public async Task<WorkflowState> GetCurrentStateAsync(Guid processId, CultureInfo culture = null)
+        {
+            var processInstance = await Builder.GetProcessInstanceAsync(processId).ConfigureAwait(false);
+            await PersistenceProvider.FillSystemProcessParametersAsync(processInstance).ConfigureAwait(false);
+            return string.IsNullOrEmpty(processInstance.CurrentState) ? null : GetWorkflowState(processInstance.ProcessScheme, processInstance.CurrentState, culture);
+        }
+
+        /// <summary>
+        /// The state of the initial activity of the current scheme with the code.
+        /// </summary>
+        public async Task<WorkflowState> GetInitialStateAsync(string schemeCode, CultureInfo culture = null, string tenantId = null)
+        {
+            var scheme = await Builder.GetProcessSchemeAsync(schemeCode, tenantId).ConfigureAwait(false);
+            var initialActivity = scheme.InitialActivity ?? throw new InitialActivityNotFoundException();
+            return GetWorkflowState(scheme, initialActivity.State, culture);
+        }
+
+        private List<WorkflowState> GetAvailableStatesToSet(ProcessDefinition scheme, CultureInfo culture)
+        {
+            return scheme.Activities.Where(a => a.IsForSetState && !string.IsNullOrEmpty(a.State)).Select(a => a.State).Distinct()
+                .Select(state => GetWorkflowState(scheme, state, culture)).ToList();
+        }
+
+        private WorkflowState GetWorkflowState(ProcessDefinition scheme, string state, CultureInfo culture)
+        {
+            return new WorkflowState { Name = state, VisibleName = GetLocalizer(scheme).GetLocalizedName(state, LocalizeType.State, culture), SchemeCode = scheme.Name };
         }
 
         /// <summary>
