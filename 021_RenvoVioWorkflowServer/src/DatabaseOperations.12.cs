@@ -63,7 +63,7 @@ namespace RenvoVio.WorkflowServer
 
                 // The function name is quoted because it was created with mixed case, and
                 // PostgreSQL folds unquoted identifiers to lower case.
-                using (var command = new NpgsqlCommand($"SELECT * FROM \"WorkflowReportBySchemes\"()", connection))
+                using (var command = new NpgsqlCommand($"SELECT * FROM \"{provider.SchemaName}\".\"WorkflowReportBySchemes\"()", connection))
                 using (var reader = await command.ExecuteReaderAsync().ConfigureAwait(false))
                 {
                     while (await reader.ReadAsync().ConfigureAwait(false))
@@ -316,7 +316,7 @@ namespace RenvoVio.WorkflowServer
                 if (connection.State != ConnectionState.Open)
                     await connection.OpenAsync().ConfigureAwait(false);
 
-                using (var command = new NpgsqlCommand($"SELECT * FROM \"WorkflowReportByTransitions\"(@datefrom, @dateto, @period)", connection))
+                using (var command = new NpgsqlCommand($"SELECT * FROM \"{provider.SchemaName}\".\"WorkflowReportByTransitions\"(@datefrom, @dateto, @period)", connection))
                 {
                     // The PostgreSQL parameter names must match the placeholders in the command
                     // text, not the SQL Server names, because the function is called with

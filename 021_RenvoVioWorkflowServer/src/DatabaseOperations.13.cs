@@ -48,7 +48,7 @@ namespace RenvoVio.WorkflowServer
 
             // The function name is quoted because PostgreSQL folds unquoted identifiers to lower
             // case, and this function is stored in mixed case.
-            using var command = new NpgsqlCommand("SELECT * FROM \"WorkflowReportByStats\"(@datefrom, @dateto, @period)", connection);
+            using var command = new NpgsqlCommand($"SELECT * FROM \"{provider.SchemaName}\".\"WorkflowReportByStats\"(@datefrom, @dateto, @period)", connection);
             var parameterDateFrom = new NpgsqlParameter("datefrom", NpgsqlTypes.NpgsqlDbType.Timestamp)
             {
                 Value = from

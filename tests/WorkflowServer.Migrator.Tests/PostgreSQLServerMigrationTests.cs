@@ -116,8 +116,8 @@ public class PostgreSQLServerMigrationTests : IClassFixture<PostgresFixture>
     }
 
     /// <summary>
-    /// A connection whose search path is the fixture's schema, as the server's connection string
-    /// must give for the unqualified report functions it calls.
+    /// A connection whose search path is the fixture's schema, so that the report functions and
+    /// tables are named unqualified here.
     /// </summary>
     private async Task<NpgsqlConnection> OpenSchemaConnectionAsync()
     {
