@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using FluentMigrator;
 
 namespace RenvoVio.Workflow.Migrator
@@ -12,8 +13,9 @@ namespace RenvoVio.Workflow.Migrator
         /// Extended FluentMigrator Execute method
         /// </summary>
         /// <param name="migration">Migration</param>
+        /// <param name="parameters">Values of the script's $(name) tokens, if it has any</param>
         /// <exception cref="ArgumentNullException"></exception>
-        public static void EmbeddedScript(this Migration migration)
+        public static void EmbeddedScript(this Migration migration, IDictionary<string, string>? parameters = null)
         {
             // The script name comes from the WorkflowEngineMigrationAttribute on the concrete
             // migration type, so one Up method can serve every migration class that carries the
@@ -30,7 +32,7 @@ namespace RenvoVio.Workflow.Migrator
 
             // The name must match a manifest resource name in the migration's assembly for
             // FluentMigrator to find the embedded script.
-            migration.Execute.EmbeddedScript(script);
+            migration.Execute.EmbeddedScript(script, parameters);
         }
     }
 }

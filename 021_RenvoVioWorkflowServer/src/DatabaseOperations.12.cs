@@ -34,7 +34,7 @@ namespace RenvoVio.WorkflowServer
                 if (connection.State != ConnectionState.Open)
                     await connection.OpenAsync().ConfigureAwait(false);
 
-                using (var command = new SqlCommand { Connection = connection, CommandText = "WorkflowReportBySchemes", CommandType = CommandType.StoredProcedure })
+                using (var command = new SqlCommand { Connection = connection, CommandText = $"[{provider.SchemaName}].[WorkflowReportBySchemes]", CommandType = CommandType.StoredProcedure })
                 using (var reader = await command.ExecuteReaderAsync().ConfigureAwait(false))
                 {
                     while (await reader.ReadAsync().ConfigureAwait(false))
@@ -276,7 +276,7 @@ namespace RenvoVio.WorkflowServer
                 if (connection.State != ConnectionState.Open)
                     await connection.OpenAsync().ConfigureAwait(false);
 
-                using (var command = new SqlCommand("WorkflowReportByTransitions", connection) { CommandType = CommandType.StoredProcedure })
+                using (var command = new SqlCommand($"[{provider.SchemaName}].[WorkflowReportByTransitions]", connection) { CommandType = CommandType.StoredProcedure })
                 {
                     // SqlDbType.DateTime has a narrower range than .NET DateTime, starting at
                     // 1753. An earlier value, including DateTime.MinValue, fails when the command
@@ -470,7 +470,7 @@ namespace RenvoVio.WorkflowServer
                 if (connection.State != ConnectionState.Open)
                     await connection.OpenAsync().ConfigureAwait(false);
 
-                using (var command = new SqlCommand("WorkflowReportByStats", connection) { CommandType = CommandType.StoredProcedure })
+                using (var command = new SqlCommand($"[{provider.SchemaName}].[WorkflowReportByStats]", connection) { CommandType = CommandType.StoredProcedure })
                 {
                     var param1 = new SqlParameter("from", SqlDbType.DateTime) { Value = from };
                     command.Parameters.Add(param1);

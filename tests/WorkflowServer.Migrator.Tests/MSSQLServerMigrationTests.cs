@@ -34,7 +34,7 @@ public class MSSQLServerMigrationTests
         var runtime = new WorkflowRuntime(Guid.NewGuid()).WithPersistenceProvider(provider);
         var migration = runtime.GetMigrations(ServerMigrations).Last();
         Assert.Equal(("WorkflowServer.Migrations.Updates.WorkflowServer.sql", 2000010L), (migration.Name, migration.MigrationVersion));
-        Assert.Contains("CREATE OR ALTER PROCEDURE [WorkflowReportBySchemes]", migration.SqlScript);
+        Assert.Contains("CREATE OR ALTER PROCEDURE [$(schema)].[WorkflowReportBySchemes]", migration.SqlScript);
 
         // The runner is configured by the provider for the server assembly, as RunCustomMigration
         // does, and the migration's script is handed to a processor that keeps the SQL.
@@ -51,7 +51,7 @@ public class MSSQLServerMigrationTests
         foreach (var expression in context.Expressions)
             expression.ExecuteWith(processor);
 
-        Assert.Equal(migration.SqlScript, Assert.Single(((CapturingProcessor)(object)processor).Executed));
+        Assert.Equal(migration.SqlScript.Replace("$(schema)", "dbo"), Assert.Single(((CapturingProcessor)(object)processor).Executed));
     }
 
     /// <summary>
