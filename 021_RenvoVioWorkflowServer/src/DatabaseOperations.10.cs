@@ -418,7 +418,7 @@ namespace RenvoVio.WorkflowServer
             
             var parameters = new List<OracleParameter>();
             // The process id is bound as Raw, so the ProcessId column is compared as raw bytes.
-            var idParam = new OracleParameter("processId", OracleDbType.Raw) { Value = processInstance.ProcessId };
+            var idParam = new OracleParameter("processId", OracleDbType.Raw) { Value = processInstance.ProcessId.ToByteArray() };
             parameters.Add(idParam);
             parameters.Add(new OracleParameter("initialState", currentstate));
             parameters.Add(new OracleParameter("destinationState", nextState));

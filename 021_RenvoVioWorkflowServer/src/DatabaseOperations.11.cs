@@ -354,7 +354,7 @@ public static partial class DatabaseOperations
             connection);
         // Oracle has no Guid type here, so the id is passed as Raw and must match how ProcessId is
         // stored.
-        var parameter = new OracleParameter("processId", OracleDbType.Raw) { Value = processId };
+        var parameter = new OracleParameter("processId", OracleDbType.Raw) { Value = processId.ToByteArray() };
         command.Parameters.Add(parameter);
         await command.ExecuteNonQueryAsync().ConfigureAwait(false);
     }
@@ -459,7 +459,7 @@ public static partial class DatabaseOperations
         // The parameter uses Oracle's ':' prefix, not '@'.
         await using var command = new OracleCommand($"DELETE FROM {provider.WorkflowServerProcessHistory().ObjectName} WHERE ProcessId = :processId AND TransitionTime IS NULL",
             connection);
-        var parameter = new OracleParameter("processId", OracleDbType.Raw) { Value = processId };
+        var parameter = new OracleParameter("processId", OracleDbType.Raw) { Value = processId.ToByteArray() };
         command.Parameters.Add(parameter);
         await command.ExecuteNonQueryAsync().ConfigureAwait(false);
     }

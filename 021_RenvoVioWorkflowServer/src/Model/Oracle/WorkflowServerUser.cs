@@ -40,7 +40,7 @@ namespace RenvoVio.WorkflowServer.Model.Oracle
                 new ColumnInfo {Name = nameof(WorkflowServerUserEntity.Email)},
                 new ColumnInfo {Name = nameof(WorkflowServerUserEntity.Phone)},
                 new ColumnInfo {Name = nameof(WorkflowServerUserEntity.ExternalId)},
-                new ColumnInfo {Name = "LOCKFLAG", Type = OracleDbType.Raw},
+                new ColumnInfo {Name = nameof(WorkflowServerUserEntity.Lock), Type = OracleDbType.Raw},
                 new ColumnInfo {Name = nameof(WorkflowServerUserEntity.TenantId)},
                 new ColumnInfo {Name = nameof(WorkflowServerUserEntity.Roles), Type = OracleDbType.NClob},
                 new ColumnInfo {Name = nameof(WorkflowServerUserEntity.Extensions), Type = OracleDbType.NClob},
