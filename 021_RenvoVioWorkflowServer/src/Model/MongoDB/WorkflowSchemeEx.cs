@@ -1,18 +1,15 @@
 using System.Collections.Generic;
-using MongoDB.Bson.Serialization.Attributes;
 using RenvoVio.Workflow.MongoDB;
 
 namespace RenvoVio.WorkflowServer.Model.MongoDB
 {
     /// <summary>
-    /// Scheme settings. Code is left out of the stored document by BsonIgnore and must be set by
-    /// the caller.
+    /// Scheme settings, kept in the engine's scheme documents and found by their Code.
     /// </summary>
     public class WorkflowSchemeEx : DynamicEntity
     {
         public const string CollectionName = "WorkflowScheme";
 
-        [BsonIgnore]
         public string Code { get; set; }
 
         public bool DeleteFinalized { get; set; }
