@@ -80,7 +80,7 @@ internal class Parameters(MongoConfiguration configuration) : IParameters
         session.StartTransaction();
 
         var processFilter = CreateProcessFilter(processId, tenantId);
-        var processEntity = await Collection.Find(processFilter).FirstOrDefaultAsync();
+        var processEntity = await Collection.Find(session, processFilter).FirstOrDefaultAsync();
         if (processEntity is null)
             return TypedResults.BadRequest(Error.NotFound($"Process instance with process id {processId} not found"));
 
@@ -89,7 +89,7 @@ internal class Parameters(MongoConfiguration configuration) : IParameters
 
         // The whole process document is written back, so the parameter list stored is exactly the
         // in-memory list after AddRange.
-        await Collection.ReplaceOneAsync(processFilter, processEntity);
+        await Collection.ReplaceOneAsync(session, processFilter, processEntity);
         await session.CommitTransactionAsync();
 
         return TypedResults.Ok(new CreateCollectionResponse(entities.Length));
@@ -105,14 +105,14 @@ internal class Parameters(MongoConfiguration configuration) : IParameters
         // selected for removal.
         var query = new Query<ParameterField>(null, filters);
         var processFilter = CreateProcessFilter(processId, tenantId);
-        var processEntity = await Collection.Find(processFilter).FirstOrDefaultAsync();
+        var processEntity = await Collection.Find(session, processFilter).FirstOrDefaultAsync();
         // An unknown process counts as zero deletions rather than an error, unlike the create
         // paths, which return BadRequest.
         if (processEntity is null)
             return TypedResults.Ok(new DeleteCollectionResponse(0));
 
         var entities = await Collection
-            .Aggregate<ParameterAggregationEntity>(CreateProjectParametersPipeline(processFilter)
+            .Aggregate<ParameterAggregationEntity>(session, CreateProjectParametersPipeline(processFilter)
                 .Concat(query.AggregateGet<ParameterAggregationEntity, ParameterField>(SearchFields.Parameter, ValueConverters.Parameter)).ToArray())
             .ToListAsync();
 
@@ -121,7 +121,7 @@ internal class Parameters(MongoConfiguration configuration) : IParameters
         foreach (var entity in entities)
             processEntity.Persistence.RemoveAll(x => x.ParameterName == entity.ParameterName);
 
-        await Collection.ReplaceOneAsync(processFilter, processEntity);
+        await Collection.ReplaceOneAsync(session, processFilter, processEntity);
         await session.CommitTransactionAsync();
 
         return TypedResults.Ok(new DeleteCollectionResponse(entities.Count));
@@ -152,7 +152,7 @@ internal class Parameters(MongoConfiguration configuration) : IParameters
         session.StartTransaction();
 
         var processFilter = CreateProcessFilter(processId, tenantId);
-        var processEntity = await Collection.Find(processFilter).FirstOrDefaultAsync();
+        var processEntity = await Collection.Find(session, processFilter).FirstOrDefaultAsync();
         if (processEntity is null)
             return TypedResults.BadRequest(Error.NotFound($"Process instance with process id {processId} not found"));
 
@@ -161,7 +161,7 @@ internal class Parameters(MongoConfiguration configuration) : IParameters
         // with the same name. Update and delete act on every one of them.
         processEntity.Persistence.Add(entity);
 
-        await Collection.ReplaceOneAsync(processFilter, processEntity);
+        await Collection.ReplaceOneAsync(session, processFilter, processEntity);
         await session.CommitTransactionAsync();
 
         return TypedResults.Ok(new CreateResponse());
@@ -177,7 +177,7 @@ internal class Parameters(MongoConfiguration configuration) : IParameters
         session.StartTransaction();
 
         var processFilter = CreateProcessFilter(processId, tenantId);
-        var processEntity = await Collection.Find(processFilter).FirstOrDefaultAsync();
+        var processEntity = await Collection.Find(session, processFilter).FirstOrDefaultAsync();
         if (processEntity is null)
             return TypedResults.Ok(new UpdateResponse(0));
 
@@ -200,7 +200,7 @@ internal class Parameters(MongoConfiguration configuration) : IParameters
                 parameter.Value = request.Value.ToJsonString();
         }
 
-        await Collection.ReplaceOneAsync(processFilter, processEntity);
+        await Collection.ReplaceOneAsync(session, processFilter, processEntity);
         await session.CommitTransactionAsync();
 
         return TypedResults.Ok(new UpdateResponse(parameters.Count));
@@ -215,7 +215,7 @@ internal class Parameters(MongoConfiguration configuration) : IParameters
         session.StartTransaction();
 
         var processFilter = CreateProcessFilter(processId, tenantId);
-        var processEntity = await Collection.Find(processFilter).FirstOrDefaultAsync();
+        var processEntity = await Collection.Find(session, processFilter).FirstOrDefaultAsync();
         if (processEntity is null)
             return TypedResults.Ok(new DeleteResponse(0));
 
@@ -228,7 +228,7 @@ internal class Parameters(MongoConfiguration configuration) : IParameters
         foreach (var parameter in parameters)
             processEntity.Persistence.Remove(parameter);
 
-        await Collection.ReplaceOneAsync(processFilter, processEntity);
+        await Collection.ReplaceOneAsync(session, processFilter, processEntity);
         await session.CommitTransactionAsync();
 
         return TypedResults.Ok(new DeleteResponse(parameters.Count));

@@ -127,7 +127,7 @@ internal class Schemes : ISchemes
             if (request.Tags != null && request.Scheme == null)
             {
                 updates.Add(Builders<SchemeEntity>.Update.Set(s => s.Tags, request.Tags.SimplifyTags()));
-                var entity = await Collection.Find(schemeFilter).FirstOrDefaultAsync();
+                var entity = await Collection.Find(session, schemeFilter).FirstOrDefaultAsync();
                 // A missing scheme here aborts any open transaction before returning, so no
                 // session is left with a transaction still open.
                 if (entity == null)
@@ -158,7 +158,9 @@ internal class Schemes : ISchemes
             var combinedUpdate = Builders<SchemeEntity>.Update.Combine(updates);
             // All chosen fields are set in one combined update, so they are applied together to
             // every document matching code and tenant.
-            var result = await Collection.UpdateManyAsync(schemeFilter, combinedUpdate);
+            var result = session == null
+                ? await Collection.UpdateManyAsync(schemeFilter, combinedUpdate)
+                : await Collection.UpdateManyAsync(session, schemeFilter, combinedUpdate);
             if (session != null)
             {
                 await session.CommitTransactionAsync();
