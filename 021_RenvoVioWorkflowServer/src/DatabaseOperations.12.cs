@@ -34,7 +34,7 @@ namespace RenvoVio.WorkflowServer
                 if (connection.State != ConnectionState.Open)
                     await connection.OpenAsync().ConfigureAwait(false);
 
-                using (var command = new SqlCommand { Connection = connection, CommandText = "WorkflowReportBySchemes", CommandType = CommandType.StoredProcedure })
+                using (var command = new SqlCommand { Connection = connection, CommandText = $"[{provider.SchemaName}].[WorkflowReportBySchemes]", CommandType = CommandType.StoredProcedure })
                 using (var reader = await command.ExecuteReaderAsync().ConfigureAwait(false))
                 {
                     while (await reader.ReadAsync().ConfigureAwait(false))
@@ -63,7 +63,7 @@ namespace RenvoVio.WorkflowServer
 
                 // The function name is quoted because it was created with mixed case, and
                 // PostgreSQL folds unquoted identifiers to lower case.
-                using (var command = new NpgsqlCommand($"SELECT * FROM \"WorkflowReportBySchemes\"()", connection))
+                using (var command = new NpgsqlCommand($"SELECT * FROM \"{provider.SchemaName}\".\"WorkflowReportBySchemes\"()", connection))
                 using (var reader = await command.ExecuteReaderAsync().ConfigureAwait(false))
                 {
                     while (await reader.ReadAsync().ConfigureAwait(false))
@@ -276,7 +276,7 @@ namespace RenvoVio.WorkflowServer
                 if (connection.State != ConnectionState.Open)
                     await connection.OpenAsync().ConfigureAwait(false);
 
-                using (var command = new SqlCommand("WorkflowReportByTransitions", connection) { CommandType = CommandType.StoredProcedure })
+                using (var command = new SqlCommand($"[{provider.SchemaName}].[WorkflowReportByTransitions]", connection) { CommandType = CommandType.StoredProcedure })
                 {
                     // SqlDbType.DateTime has a narrower range than .NET DateTime, starting at
                     // 1753. An earlier value, including DateTime.MinValue, fails when the command
@@ -316,7 +316,7 @@ namespace RenvoVio.WorkflowServer
                 if (connection.State != ConnectionState.Open)
                     await connection.OpenAsync().ConfigureAwait(false);
 
-                using (var command = new NpgsqlCommand($"SELECT * FROM \"WorkflowReportByTransitions\"(@datefrom, @dateto, @period)", connection))
+                using (var command = new NpgsqlCommand($"SELECT * FROM \"{provider.SchemaName}\".\"WorkflowReportByTransitions\"(@datefrom, @dateto, @period)", connection))
                 {
                     // The PostgreSQL parameter names must match the placeholders in the command
                     // text, not the SQL Server names, because the function is called with
@@ -470,7 +470,7 @@ namespace RenvoVio.WorkflowServer
                 if (connection.State != ConnectionState.Open)
                     await connection.OpenAsync().ConfigureAwait(false);
 
-                using (var command = new SqlCommand("WorkflowReportByStats", connection) { CommandType = CommandType.StoredProcedure })
+                using (var command = new SqlCommand($"[{provider.SchemaName}].[WorkflowReportByStats]", connection) { CommandType = CommandType.StoredProcedure })
                 {
                     var param1 = new SqlParameter("from", SqlDbType.DateTime) { Value = from };
                     command.Parameters.Add(param1);
