@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
-# Builds and tests the solution: installs what is missing (PostgreSQL, MariaDB) with apt-get, starts
-# them on loopback, creates the test databases and users, exports their connection strings and runs
-# the tests.
+# Builds and tests the solution: installs what is missing (PostgreSQL, MariaDB, OpenSSH's server)
+# with apt-get, starts the databases on loopback, creates the test databases and users, exports their
+# connection strings and runs the tests.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export DEBIAN_FRONTEND=noninteractive DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
@@ -9,6 +9,7 @@ export DEBIAN_FRONTEND=noninteractive DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOG
 missing=()
 ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1 || missing+=(postgresql)
 [ -x /usr/sbin/mariadbd ] || missing+=(mariadb-server)
+[ -x /usr/sbin/sshd ] || missing+=(openssh-server)
 if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -qq
   apt-get install -y -qq "${missing[@]}" >/dev/null
@@ -61,6 +62,12 @@ GRANT ALL PRIVILEGES ON `workflow\_test%`.* TO 'workflow_test'@'localhost';
 SQL
 
 export WORKFLOW_TEST_MYSQL="Server=127.0.0.1;Port=3306;Database=workflow_test;User ID=workflow_test;Password=workflow_test"
+
+# SFTP: the Files plugin's tests start sshd themselves on a loopback port (own config and host key)
+# and log in as this local user with its password.
+id -u workflow_test >/dev/null 2>&1 || useradd -m workflow_test
+echo 'workflow_test:workflow_test' | chpasswd
+install -d -m 755 /run/sshd
 
 dotnet build RenvoVio.Workflow.sln -nologo -v q -clp:NoSummary
 dotnet test RenvoVio.Workflow.sln -nologo --no-build

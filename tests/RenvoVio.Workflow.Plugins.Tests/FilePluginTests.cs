@@ -25,7 +25,7 @@ namespace RenvoVio.Workflow.Plugins.Tests;
 /// The FilePlugin, added with WithPlugin, run by the runtime from a test scheme on PostgreSQL,
 /// working in a temporary folder of its own.
 /// </summary>
-public class FilePluginTests : IClassFixture<PostgresFixture>, IDisposable
+public partial class FilePluginTests : IClassFixture<PostgresFixture>, IDisposable
 {
     private readonly PostgresFixture _fixture;
     private readonly string _root = Directory.CreateTempSubdirectory("fileplugin_").FullName;

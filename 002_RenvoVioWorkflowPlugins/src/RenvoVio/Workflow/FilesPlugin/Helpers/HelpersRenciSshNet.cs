@@ -12,6 +12,7 @@ namespace RenvoVio.Workflow.FilesPlugin.Helpers
     {
         public static void DownloadDirectory(SftpClient client, string remotePath, string localPath)
         {
+            Directory.CreateDirectory(localPath);
             // The listing includes the "." and ".." entries, which the second branch filters out
             // so the recursion does not loop back to the same or the parent folder.
             foreach (var file in client.ListDirectory(remotePath))
@@ -54,9 +55,7 @@ namespace RenvoVio.Workflow.FilesPlugin.Helpers
 
         public static void DownloadFile(SftpClient sftpClient, string remotePath, string localPath)
         {
-            // OpenWrite does not truncate, so overwriting a longer existing file leaves its old
-            // trailing bytes in place.
-            using (Stream fileStream = File.OpenWrite(localPath))
+            using (Stream fileStream = File.Create(localPath))
             {
                 sftpClient.DownloadFile(remotePath, fileStream);
             }
@@ -72,6 +71,11 @@ namespace RenvoVio.Workflow.FilesPlugin.Helpers
 
         public static void UploadDirectory(SftpClient client, string remotePath, string localPath)
         {
+            // The folder is created only when missing, so uploading again into an existing tree
+            // does not fail.
+            if (!client.Exists(remotePath))
+                client.CreateDirectory(remotePath);
+
             // Upload names are built with "/" joins and are not checked the way download names
             // are.
             var filesAndDirectories = new DirectoryInfo(localPath).EnumerateFileSystemInfos();
@@ -80,11 +84,6 @@ namespace RenvoVio.Workflow.FilesPlugin.Helpers
                 if (fileOrDirectory.Attributes.HasFlag(FileAttributes.Directory))
                 {
                     string remoteDirPath = remotePath + "/" + fileOrDirectory.Name;
-                    // The folder is created only when missing, so uploading again into an existing
-                    // tree does not fail.
-                    if (!client.Exists(remoteDirPath))
-                        client.CreateDirectory(remoteDirPath);
-
                     UploadDirectory(client, remoteDirPath, fileOrDirectory.FullName);
                 }
                 else
