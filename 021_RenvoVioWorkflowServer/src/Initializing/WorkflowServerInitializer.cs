@@ -207,7 +207,7 @@ namespace RenvoVio.WorkflowServer.Initializing
                 runtime.AsSingleServer(server.SingleServerSettingsSource);
 
             if (settings.DisableTimeManager)
-                runtime.WithTimerManager(null);
+                runtime.WithTimerManager(new StoreOnlyTimerManager(runtime.TimerManager));
         }
 
         /// <summary>

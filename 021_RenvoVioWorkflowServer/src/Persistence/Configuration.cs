@@ -59,6 +59,7 @@ public static class Configuration
                            Metadata.UpdateAsync(wsRuntime, true),
                            User.UpdateAsync(wsRuntime, true)
         ).ConfigureAwait(false);
+        await wsRuntime.WorkflowRuntime.CompileGlobalCodeActionsAsync(true).ConfigureAwait(false);
 
         wsRuntime.WorkflowRuntime.LogInfoIfLoggerExists("Configuration in database has been updated");
 
@@ -71,6 +72,7 @@ public static class Configuration
                            Metadata.UpdateAsync(wsRuntime, false),
                            User.UpdateAsync(wsRuntime, false)
         ).ConfigureAwait(false);
+        await wsRuntime.WorkflowRuntime.CompileGlobalCodeActionsAsync(true).ConfigureAwait(false);
 
         wsRuntime.WorkflowRuntime.LogInfoIfLoggerExists("Configuration in database has been added");
 
@@ -240,6 +242,10 @@ public static class Configuration
         }
 
         await Task.WhenAll(tasks).ConfigureAwait(false);
+        if (hasMetadata)
+        {
+            await wsRuntime.WorkflowRuntime.CompileGlobalCodeActionsAsync(true).ConfigureAwait(false);
+        }
 
         wsRuntime.WorkflowRuntime.LogInfoIfLoggerExists("Configuration has been imported");
 
