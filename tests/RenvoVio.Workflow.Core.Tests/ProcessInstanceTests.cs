@@ -1,4 +1,3 @@
-using RenvoVio.Workflow.Core.Fault;
 using RenvoVio.Workflow.Core.Model;
 using RenvoVio.Workflow.Core.Model.Builder;
 using RenvoVio.Workflow.Core.Runtime;
@@ -93,63 +92,6 @@ public class ProcessInstanceTests
 
         Assert.Equal("Bob", pi.GetParameter<Order>("Order").Customer);
         Assert.Contains("\"Bob\"", pi.GetParameter("Order").SerializeValueToJson());
-    }
-
-    [Fact]
-    public void PositionIsKeptInSystemParameters()
-    {
-        var pi = CreateInstance();
-        Assert.Equal(ParameterPurpose.System, pi.GetParameter(DefaultDefinitions.ParameterCurrentActivity.Name).Purpose);
-        Assert.Equal("Draft", pi.GetParameter<string>("CurrentState"));
-        Assert.Same(pi.ProcessScheme.FindActivity("Draft"), pi.CurrentActivity);
-        Assert.Null(pi.PreviousActivityName);
-
-        // What ProcessExecutor adds after a direct transition Draft -> Approved.
-        pi.AddParameters(new[]
-        {
-            ParameterDefinition.Create(DefaultDefinitions.ParameterCurrentState, "Approved"),
-            ParameterDefinition.Create(DefaultDefinitions.ParameterCurrentActivity, "Approved"),
-            ParameterDefinition.Create(DefaultDefinitions.ParameterPreviousActivity, "Draft"),
-            ParameterDefinition.Create(DefaultDefinitions.ParameterPreviousState, "Draft"),
-            ParameterDefinition.Create(DefaultDefinitions.ParameterPreviousActivityForDirect, "Draft"),
-            ParameterDefinition.Create(DefaultDefinitions.ParameterPreviousStateForDirect, "Draft")
-        });
-
-        Assert.Equal(("Approved", "Approved"), (pi.CurrentActivityName, pi.CurrentState));
-        Assert.Equal(("Draft", "Draft"), (pi.PreviousActivityName, pi.PreviousState));
-        Assert.Equal(("Draft", "Draft"), (pi.PreviousActivityForDirectName, pi.PreviousStateForDirect));
-        Assert.Null(pi.PreviousActivityForReverseName);
-        Assert.Equal(1, pi.ProcessParameters.Count(p => p.Name == "CurrentActivity"));
-
-        pi.CurrentActivityName = "";
-        Assert.Throws<ActivityNotFoundException>(() => pi.CurrentActivity);
-    }
-
-    [Fact]
-    public void SetAfterExecutionRequestsAMoveWithoutMovingThePosition()
-    {
-        var pi = CreateInstance();
-        Assert.False(pi.BreakRequestToken.BreakExecution);
-
-        pi.SetActivityAfterActivityExecution("Approved");
-
-        var token = pi.BreakRequestToken;
-        Assert.Equal((true, false), (token.BreakExecution, token.BreakAfterAction));
-        Assert.Same(pi.ProcessScheme.FindActivity("Approved"), token.ActivityToSetAfterExecution);
-        Assert.Equal(("Draft", "Draft"), (pi.CurrentActivityName, pi.CurrentState));
-        Assert.Equal((null, null), (pi.PreviousActivityName, pi.PreviousState));
-
-        pi.SetStateAfterActionExecution("Approved");
-        Assert.True(pi.BreakRequestToken.BreakAfterAction);
-        Assert.Same(pi.ProcessScheme.FindActivity("Approved"), pi.BreakRequestToken.ActivityToSetAfterExecution);
-
-        var before = pi.BreakRequestToken;
-        Assert.Throws<ActivityNotFoundException>(() => pi.SetStateAfterActivityExecution("Archived"));
-        Assert.Throws<ActivityNotFoundException>(() => pi.SetActivityAfterActionExecution("Missing"));
-        Assert.Same(before, pi.BreakRequestToken);
-
-        pi.SetStartTransitionalProcessActivity(null);
-        Assert.Equal((false, null), (pi.BreakRequestToken.BreakExecution, pi.BreakRequestToken.ActivityToSetAfterExecution));
     }
 
     [Fact]

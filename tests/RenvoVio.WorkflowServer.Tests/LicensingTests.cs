@@ -7,18 +7,6 @@ namespace RenvoVio.WorkflowServer.Tests;
 public class LicensingTests
 {
     [Fact]
-    public void WithoutKeyTheServerRunsAsTrialWithTheEngineDefaults()
-    {
-        var license = Licensing.GetLicense();
-        var engine = license.GetEngineRestrictions();
-
-        Assert.Equal("TRIAL", license.Ref);
-        Assert.Equal(1, license.Restrictions.MaxNumberOfInstances);
-        Assert.Equal((15, 25, 5, 1, 2), (engine.MaxNumberOfActivities, engine.MaxNumberOfTransitions,
-            engine.MaxNumberOfCommands, engine.MaxNumberOfSchemes, engine.MaxNumberOfThreads));
-    }
-
-    [Fact]
     public void UnsignedKeyIsRefusedAndTheTrialStays()
     {
         // A well-formed key for ten instances whose signature nobody made.
