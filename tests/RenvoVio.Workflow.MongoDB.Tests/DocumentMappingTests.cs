@@ -5,6 +5,7 @@ using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using RenvoVio.Workflow.Core.Entities;
 using RenvoVio.Workflow.Core.Persistence;
+using RenvoVio.WorkflowServer.Model.MongoDB;
 using Xunit;
 
 namespace RenvoVio.Workflow.MongoDB.Tests;
@@ -74,20 +75,10 @@ public class DocumentMappingTests
             { "ToStateName", "Approved" }
         };
 
-        var outbox = BsonSerializer.Deserialize<Outbox>(stored);
+        var outbox = BsonSerializer.Deserialize<WorkflowOutbox>(stored);
         Assert.Equal("u1", outbox.ExecutorIdentityId);
 
         // The extra fields are written after the declared ones.
         Assert.Equal(stored.OrderBy(e => e.Name), outbox.ToBsonDocument().OrderBy(e => e.Name));
-    }
-
-    /// <summary>
-    /// A server model of the transition history that declares two of its fields.
-    /// </summary>
-    private class Outbox : DynamicEntity
-    {
-        public Guid ProcessId { get; set; }
-
-        public string ExecutorIdentityId { get; set; }
     }
 }
