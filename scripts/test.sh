@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
-# Builds and tests the solution: installs what is missing (PostgreSQL, MariaDB, OpenSSH's server)
-# with apt-get, starts the databases on loopback, creates the test databases and users, exports their
-# connection strings and runs the tests.
+# Builds and tests the solution: installs what is missing (PostgreSQL, MariaDB, OpenSSH's and
+# OpenLDAP's servers) with apt-get, starts the databases on loopback, creates the test databases and
+# users, exports their connection strings and runs the tests.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export DEBIAN_FRONTEND=noninteractive DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
@@ -10,6 +10,7 @@ missing=()
 ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1 || missing+=(postgresql)
 [ -x /usr/sbin/mariadbd ] || missing+=(mariadb-server)
 [ -x /usr/sbin/sshd ] || missing+=(openssh-server)
+[ -x /usr/sbin/slapd ] || missing+=(slapd)
 if [ ${#missing[@]} -gt 0 ]; then
   apt-get update -qq
   apt-get install -y -qq "${missing[@]}" >/dev/null
