@@ -1,26 +1,20 @@
-using System.IO;
-using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
-using Microsoft.AspNetCore.Hosting;
-using Newtonsoft.Json;
 using RenvoVio.Workflow.Core.Persistence;
-using RenvoVio.WorkflowServer.Initializing;
 using RenvoVio.WorkflowServer.Model.Users;
+using WorkflowServer.Tests;
 using Xunit;
 
 namespace RenvoVio.WorkflowServer.Tests;
 
 /// <summary>
-/// The server as the program starts it: WorkflowServerInitializer reads config.json (the given
-/// database; neither the sign-in server, whose in-memory client store one process shares, nor the
-/// Workflow API's security) from a temporary current folder and serves on a free loopback port.
-/// Holds the document scheme: Draft (Submit by the CheckUser actor ann) to Review (Approve by the
-/// CheckRole actor Reviewer) to Done.
+/// The server (TestServer) on the given database; neither the sign-in server, whose in-memory
+/// client store one process shares, nor the Workflow API's security. Holds the document scheme:
+/// Draft (Submit by the CheckUser actor ann) to Review (Approve by the CheckRole actor Reviewer) to
+/// Done.
 /// </summary>
-internal sealed class ServerOnDatabase : IAsyncDisposable
+internal sealed class ServerOnDatabase : TestServer
 {
     public const string SchemeCode = "Document";
 
@@ -51,46 +45,22 @@ internal sealed class ServerOnDatabase : IAsyncDisposable
         </Process>
         """;
 
-    private readonly string _previousFolder = Directory.GetCurrentDirectory();
-    private readonly string _previousConfigFile = WorkflowServerRuntime.ConfigFilePath;
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "wfs_" + Guid.NewGuid().ToString("N"));
-    private IWebHost _host;
-
-    public WorkflowServerRuntime Server { get; private set; }
-
-    public HttpClient Client { get; private set; }
+    public WorkflowServerRuntime Server => Initializer.WorkflowServer;
 
     public static async Task<ServerOnDatabase> StartAsync(string provider, string connectionString, string schemaName = null)
     {
         var server = new ServerOnDatabase();
-        Directory.CreateDirectory(server._folder);
-        Directory.SetCurrentDirectory(server._folder);
-        int port;
-        using (var listener = new TcpListener(IPAddress.Loopback, 0))
+        try
         {
-            listener.Start();
-            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            await server.StartAsync(new { Provider = provider, ConnectionString = connectionString, SchemaName = schemaName, DisableOpenIddictServer = true, WorkflowApi = new { DisableSecurity = true } });
         }
-
-        WorkflowServerRuntime.ConfigFilePath = "config.json";
-        File.WriteAllText("config.json", JsonConvert.SerializeObject(new
-        {
-            Provider = provider, ConnectionString = connectionString, SchemaName = schemaName,
-            Url = $"http://localhost:{port}/", DisableOpenIddictServer = true, WorkflowApi = new { DisableSecurity = true }
-        }));
-        var initializer = new WorkflowServerInitializer(false, false);
-        var (success, host) = initializer.BuildWebHost(_ => { });
-        server.Server = initializer.WorkflowServer;
-        server._host = host;
-        if (!success)
+        catch
         {
             await server.DisposeAsync();
-            throw new InvalidOperationException("The server did not start.");
+            throw;
         }
 
-        await host.StartAsync();
-        server.Client = new HttpClient { BaseAddress = new Uri($"http://localhost:{port}/") };
-        await ((IWorkflowProvider)server.Server.WorkflowRuntime.PersistenceProvider).SaveSchemeAsync(SchemeCode, false, null, Scheme, null, null);
+        await ((IWorkflowProvider)server.Runtime.PersistenceProvider).SaveSchemeAsync(SchemeCode, false, null, Scheme, null, null);
         return server;
     }
 
@@ -130,25 +100,5 @@ internal sealed class ServerOnDatabase : IAsyncDisposable
         var entries = (await WorkflowApiAsync($"data/processes/{processId}/inbox-entries")).GetProperty("items").EnumerateArray().Select(e => e.GetProperty("identityId").GetString());
         Assert.Equal(legacy.Order(), entries.Order());
         return legacy.Order().ToArray();
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        try
-        {
-            if (_host != null)
-            {
-                await _host.StopAsync();
-                await Server.WorkflowRuntime.ShutdownAsync(-1);
-                _host.Dispose();
-            }
-            Client?.Dispose();
-        }
-        finally
-        {
-            WorkflowServerRuntime.ConfigFilePath = _previousConfigFile;
-            Directory.SetCurrentDirectory(_previousFolder);
-            Directory.Delete(_folder, true);
-        }
     }
 }

@@ -4,15 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Hosting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RenvoVio.Logging;
 using RenvoVio.Logging.Database;
 using RenvoVio.Workflow.Core.Persistence;
-using RenvoVio.Workflow.Core.Runtime;
 using RenvoVio.Workflow.MySQL.Tests;
 using RenvoVio.Workflow.PostgreSQL.Tests;
 using RenvoVio.WorkflowServer;
@@ -25,24 +22,16 @@ namespace WorkflowServer.Tests;
 /// The admin panel's /configapi on a server started as the program starts it (config.json in a
 /// temporary current folder), each test on a storage of its own in the test PostgreSQL or MariaDB.
 /// </summary>
-public class AdminPanelTests : IDisposable
+public class AdminPanelTests
 {
-    private readonly string _previousFolder = Directory.GetCurrentDirectory();
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "wfs_" + Guid.NewGuid().ToString("N"));
-
-    public AdminPanelTests()
-    {
-        Directory.CreateDirectory(_folder);
-        Directory.SetCurrentDirectory(_folder);
-    }
-
     [Theory]
     [InlineData("Postgres")]
     [InlineData("Mysql")]
     public async Task SchemeListAnswersUpdateDeleteAndUnknownsInTheResultForm(string provider)
     {
         using var storage = NewStorage(provider);
-        await using var server = await StartAsync(storage);
+        await using var server = new Server();
+        await server.StartAsync(storage);
 
         var missing = await server.ConfigApiAsync(("operation", "scheme"), ("suboperation", "update"), ("Code", "NoSuchScheme"));
         Assert.False((bool)missing["success"]);
@@ -62,7 +51,8 @@ public class AdminPanelTests : IDisposable
     public async Task SchemeListStoresTheSchemeSettings(string provider)
     {
         using var storage = NewStorage(provider);
-        await using var server = await StartAsync(storage);
+        await using var server = new Server();
+        await server.StartAsync(storage);
         await ((IWorkflowProvider)server.Runtime.PersistenceProvider).SaveSchemeAsync("Invoice", false, null,
             "<Process Name=\"Invoice\"><Activities><Activity Name=\"Start\" State=\"Start\" IsInitial=\"true\" IsFinal=\"true\" /></Activities><Transitions /></Process>", null, null);
 
@@ -83,7 +73,8 @@ public class AdminPanelTests : IDisposable
     public async Task DatabaseLogShowsTheStoredEntries(string provider)
     {
         using var storage = NewStorage(provider);
-        await using var server = await StartAsync(storage);
+        await using var server = new Server();
+        await server.StartAsync(storage);
         await DatabaseOperations.SaveLogMessagesAsync(server.Runtime,
             new[] { new LogEntry { Message = "Disk full", MessageTemplate = "Disk full", Level = LogLevels.Error, Timestamp = DateTime.Now, RuntimeId = "r1" } });
 
@@ -104,10 +95,14 @@ public class AdminPanelTests : IDisposable
             Parameters = new Dictionary<string, string> { ["MailServerPort"] = "2525" },
             RequestHeaders = new Dictionary<string, string> { ["X-Tenant"] = "north" }
         };
-        await using (var server = await StartAsync(storage))
+        await using (var server = new Server())
+        {
+            await server.StartAsync(storage);
             Assert.True((bool)(await server.ConfigApiAsync(("operation", "updatepluginssettings"), ("data", JsonConvert.SerializeObject(new[] { basic }))))["Success"]);
+        }
 
-        await using var restarted = await StartAsync(storage);
+        await using var restarted = new Server();
+        await restarted.StartAsync(storage);
         var plugins = (await restarted.ConfigApiAsync(("operation", "load")))["Item"]["PluginsSettings"];
 
         var stored = Assert.Single(plugins, p => (string)p["Name"] == "BasicPlugin");
@@ -117,10 +112,11 @@ public class AdminPanelTests : IDisposable
     }
 
     [Fact]
-    public void ServerThatCannotStartSaysWhyOnTheConsole()
+    public async Task ServerThatCannotStartSaysWhyOnTheConsole()
     {
+        await using var server = new TestServer();
         // Nothing listens on port 1 of the loopback.
-        WriteConfig(new { Provider = "Postgres", ConnectionString = "Host=127.0.0.1;Port=1;Database=workflow_test;Username=workflow_test;Password=workflow_test;Timeout=2",
+        server.WriteConfig(new { Provider = "Postgres", ConnectionString = "Host=127.0.0.1;Port=1;Database=workflow_test;Username=workflow_test;Password=workflow_test;Timeout=2",
             DatabaseStartupRetry = new { Enabled = false } });
         var console = Console.Out;
         using var output = new StringWriter();
@@ -141,7 +137,8 @@ public class AdminPanelTests : IDisposable
     public async Task CallbackTestAnswersAnUnknownMethod()
     {
         using var storage = NewStorage("Postgres");
-        await using var server = await StartAsync(storage);
+        await using var server = new Server();
+        await server.StartAsync(storage);
 
         var answer = await server.ConfigApiAsync(("operation", "testcallback"), ("method", "NoSuchMethod"),
             ("server", "{\"Url\":\"http://localhost:1/\"}"), ("parameters", "{}"));
@@ -152,38 +149,13 @@ public class AdminPanelTests : IDisposable
 
     private static IDisposable NewStorage(string provider) => provider == "Postgres" ? new PostgresFixture() : new MySqlFixture();
 
-    private int WriteConfig(object settings)
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var config = JObject.FromObject(settings);
-        config["Url"] = $"http://localhost:{port}/";
-        File.WriteAllText(Path.Combine(_folder, "config.json"), config.ToString());
-        return port;
-    }
-
-    private async Task<Server> StartAsync(IDisposable storage)
+    private sealed class Server : TestServer
     {
         // The sign-in server is off: its clients, kept in a store of the process, are not seeded
         // twice in one process.
-        var port = WriteConfig(storage is PostgresFixture postgres
+        public Task StartAsync(IDisposable storage) => StartAsync(storage is PostgresFixture postgres
             ? new { Provider = "Postgres", postgres.ConnectionString, postgres.SchemaName, DisableOpenIddictServer = true }
             : new { Provider = "Mysql", ((MySqlFixture)storage).ConnectionString, SchemaName = (string)null, DisableOpenIddictServer = true });
-        var server = new Server();
-        (var success, server.Host) = server.Initializer.BuildWebHost(_ => { });
-        Assert.True(success);
-        await server.Host.StartAsync();
-        server.Client = new HttpClient { BaseAddress = new Uri($"http://localhost:{port}/") };
-        return server;
-    }
-
-    private sealed class Server : IAsyncDisposable
-    {
-        public WorkflowServerInitializer Initializer { get; } = new(false, false);
-        public IWebHost Host;
-        public HttpClient Client;
-        public WorkflowRuntime Runtime => Initializer.WorkflowServer.WorkflowRuntime;
 
         public async Task<JObject> ConfigApiAsync(params (string Key, string Value)[] form)
         {
@@ -192,19 +164,5 @@ public class AdminPanelTests : IDisposable
             Assert.True(response.StatusCode == HttpStatusCode.OK, body);
             return JObject.Parse(body);
         }
-
-        public async ValueTask DisposeAsync()
-        {
-            Client?.Dispose();
-            await Host.StopAsync();
-            await Runtime.ShutdownAsync(-1);
-            Host.Dispose();
-        }
-    }
-
-    public void Dispose()
-    {
-        Directory.SetCurrentDirectory(_previousFolder);
-        Directory.Delete(_folder, true);
     }
 }

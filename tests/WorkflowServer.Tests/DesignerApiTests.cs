@@ -1,19 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Hosting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RenvoVio.Workflow.Core.Runtime;
 using RenvoVio.Workflow.Core.Runtime.Calendars;
 using RenvoVio.Workflow.PostgreSQL.Tests;
 using RenvoVio.WorkflowServer;
-using RenvoVio.WorkflowServer.Initializing;
 using Xunit;
 
 namespace WorkflowServer.Tests;
@@ -34,63 +29,31 @@ public class DesignerApiTests : IClassFixture<DesignerApiTests.StartedServer>
     }
 
     /// <summary>
-    /// The server of the class: config.json in a temporary current folder, a schema of its own, a
-    /// free loopback port; the start hook registers a calendar and an autocomplete provider.
+    /// The server of the class, on a schema of its own; the start hook registers a calendar and an
+    /// autocomplete provider.
     /// </summary>
-    public sealed class StartedServer : IDisposable
+    public sealed class StartedServer : IAsyncLifetime
     {
-        private readonly string _previousFolder = Directory.GetCurrentDirectory();
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "wfs_" + Guid.NewGuid().ToString("N"));
-        private readonly WorkflowServerInitializer _initializer = new(false, false);
-        private readonly IWebHost _host;
-
-        public StartedServer()
-        {
-            Directory.CreateDirectory(_folder);
-            Directory.SetCurrentDirectory(_folder);
-            try
-            {
-                using var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                // The sign-in server is off: its clients are seeded into an in-memory store that the
-                // process shares, and a second server of the process could not seed them again.
-                File.WriteAllText("config.json", JsonConvert.SerializeObject(new
-                {
-                    Provider = "Postgres", Database.ConnectionString, Database.SchemaName, Url = $"http://localhost:{port}/",
-                    DisableOpenIddictServer = true
-                }));
-
-                var (success, host) = _initializer.BuildWebHost(server => server.WorkflowRuntime
-                    .WithCalendar(Calendar.Create("Office"))
-                    .WithDesignerAutocompleteProvider(new RoleSuggestions()));
-                Assert.True(success);
-                _host = host;
-                _host.StartAsync().GetAwaiter().GetResult();
-                Client = new HttpClient { BaseAddress = new Uri($"http://localhost:{port}/") };
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(_previousFolder);
-            }
-        }
+        private readonly TestServer _server = new();
 
         public PostgresFixture Database { get; } = new();
 
-        public HttpClient Client { get; }
+        public HttpClient Client => _server.Client;
 
-        public WorkflowServerRuntime Server => _initializer.WorkflowServer;
+        public WorkflowServerRuntime Server => _server.Initializer.WorkflowServer;
 
         public WorkflowRuntime Runtime => Server.WorkflowRuntime;
 
-        public void Dispose()
+        // The sign-in server is off: its clients are seeded into an in-memory store that the
+        // process shares, and a second server of the process could not seed them again.
+        public Task InitializeAsync() => _server.StartAsync(new { Provider = "Postgres", Database.ConnectionString, Database.SchemaName, DisableOpenIddictServer = true },
+            workflowServer: server => server.WorkflowRuntime
+                .WithCalendar(Calendar.Create("Office"))
+                .WithDesignerAutocompleteProvider(new RoleSuggestions()));
+
+        public async Task DisposeAsync()
         {
-            Client.Dispose();
-            _host.StopAsync().GetAwaiter().GetResult();
-            Runtime.ShutdownAsync(-1).GetAwaiter().GetResult();
-            _host.Dispose();
-            Directory.Delete(_folder, true);
+            await _server.DisposeAsync();
             Database.Dispose();
         }
     }
