@@ -9,10 +9,9 @@ using Xunit;
 namespace RenvoVio.WorkflowServer.Tests;
 
 /// <summary>
-/// The server (TestServer) on the given database; neither the sign-in server, whose in-memory
-/// client store one process shares, nor the Workflow API's security. Holds the document scheme:
-/// Draft (Submit by the CheckUser actor ann) to Review (Approve by the CheckRole actor Reviewer) to
-/// Done.
+/// The server (TestServer) on the given database, the Workflow API's security off. Holds the
+/// document scheme: Draft (Submit by the CheckUser actor ann) to Review (Approve by the CheckRole
+/// actor Reviewer) to Done.
 /// </summary>
 internal sealed class ServerOnDatabase : TestServer
 {
@@ -52,7 +51,7 @@ internal sealed class ServerOnDatabase : TestServer
         var server = new ServerOnDatabase();
         try
         {
-            await server.StartAsync(new { Provider = provider, ConnectionString = connectionString, SchemaName = schemaName, DisableOpenIddictServer = true, WorkflowApi = new { DisableSecurity = true } });
+            await server.StartAsync(new { Provider = provider, ConnectionString = connectionString, SchemaName = schemaName, WorkflowApi = new { DisableSecurity = true } });
         }
         catch
         {

@@ -151,11 +151,9 @@ public class AdminPanelTests
 
     private sealed class Server : TestServer
     {
-        // The sign-in server is off: its clients, kept in a store of the process, are not seeded
-        // twice in one process.
         public Task StartAsync(IDisposable storage) => StartAsync(storage is PostgresFixture postgres
-            ? new { Provider = "Postgres", postgres.ConnectionString, postgres.SchemaName, DisableOpenIddictServer = true }
-            : new { Provider = "Mysql", ((MySqlFixture)storage).ConnectionString, SchemaName = (string)null, DisableOpenIddictServer = true });
+            ? new { Provider = "Postgres", postgres.ConnectionString, postgres.SchemaName }
+            : new { Provider = "Mysql", ((MySqlFixture)storage).ConnectionString, SchemaName = (string)null });
 
         public async Task<JObject> ConfigApiAsync(params (string Key, string Value)[] form)
         {

@@ -44,9 +44,7 @@ public class DesignerApiTests : IClassFixture<DesignerApiTests.StartedServer>
 
         public WorkflowRuntime Runtime => Server.WorkflowRuntime;
 
-        // The sign-in server is off: its clients are seeded into an in-memory store that the
-        // process shares, and a second server of the process could not seed them again.
-        public Task InitializeAsync() => _server.StartAsync(new { Provider = "Postgres", Database.ConnectionString, Database.SchemaName, DisableOpenIddictServer = true },
+        public Task InitializeAsync() => _server.StartAsync(new { Provider = "Postgres", Database.ConnectionString, Database.SchemaName },
             workflowServer: server => server.WorkflowRuntime
                 .WithCalendar(Calendar.Create("Office"))
                 .WithDesignerAutocompleteProvider(new RoleSuggestions()));

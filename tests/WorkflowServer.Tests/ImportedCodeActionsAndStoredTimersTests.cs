@@ -31,7 +31,7 @@ public class ImportedCodeActionsAndStoredTimersTests
                 IsGlobal = true, Usings = "", ActionCode = "processInstance.SetParameter(\"Stamp\", parameter, ParameterPurpose.Persistence);" } } }));
 
         await using var server = new TestServer();
-        await server.StartAsync(new { Provider = "Postgres", fixture.ConnectionString, fixture.SchemaName, MetadataFolder = "metadata", DisableOpenIddictServer = true });
+        await server.StartAsync(new { Provider = "Postgres", fixture.ConnectionString, fixture.SchemaName, MetadataFolder = "metadata" });
 
         var form = new MultipartFormDataContent
         {
@@ -59,7 +59,7 @@ public class ImportedCodeActionsAndStoredTimersTests
             + "<Conditions><Condition Type=\"Always\" /></Conditions></Transition></Transitions></Process>", null, null);
 
         await using var server = new TestServer();
-        await server.StartAsync(new { Provider = "Postgres", fixture.ConnectionString, fixture.SchemaName, MetadataFolder = "metadata", DisableTimeManager = true, DisableOpenIddictServer = true });
+        await server.StartAsync(new { Provider = "Postgres", fixture.ConnectionString, fixture.SchemaName, MetadataFolder = "metadata", DisableTimeManager = true });
 
         var runtime = server.Runtime;
         var processId = Guid.NewGuid();

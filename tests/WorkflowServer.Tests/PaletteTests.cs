@@ -24,9 +24,7 @@ public class PaletteTests : IClassFixture<PostgresFixture>
     public async Task GetCustomActivitiesListsTheActivitiesOfTheBasicLoopFilesAndBpmnPlugins()
     {
         await using var server = new TestServer();
-        // The sign-in server is off: its in-memory store outlives another test's server in this process.
-        await server.StartAsync(new { Provider = "Postgres", _fixture.ConnectionString, _fixture.SchemaName, DisableOpenIddictServer = true },
-            new WorkflowServerInitializer(true, false, false));
+        await server.StartAsync(new { Provider = "Postgres", _fixture.ConnectionString, _fixture.SchemaName }, new WorkflowServerInitializer(true, false, false));
 
         var response = await server.Client.GetAsync("designerapi?operation=getcustomactivities");
         var body = await response.Content.ReadAsStringAsync();
