@@ -283,8 +283,7 @@ namespace RenvoVio.Workflow.Core.Runtime
         /// </summary>
         public async Task<bool> ResumeAsync(Guid processId, string activityName = null, CancellationToken token = default)
         {
-            var processInstance = await Builder.GetProcessInstanceAsync(processId).ConfigureAwait(false);
-            await PersistenceProvider.FillProcessParametersAsync(processInstance).ConfigureAwait(false);
+            var processInstance = await GetProcessInstanceAndFillProcessParametersAsync(processId).ConfigureAwait(false);
             var activity = activityName == null ? processInstance.CurrentActivity : processInstance.ProcessScheme.FindActivity(activityName);
 
             await SetProcessNewStatusAsync(processInstance, ProcessStatus.Running).ConfigureAwait(false);
