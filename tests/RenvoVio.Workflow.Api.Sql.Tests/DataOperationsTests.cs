@@ -98,6 +98,8 @@ public class DataOperationsTests : IClassFixture<PostgresFixture>, IAsyncLifetim
     public async Task SchemeReadFromTheEngineIsStoredUnderANewCodeRetaggedAndDeleted()
     {
         var stored = await GetAsync($"data/schemes/{Code}");
+        // Without a licence one scheme code is stored, so the new code takes the old one's place.
+        await SendAsync(HttpMethod.Delete, $"data/schemes/{Code}");
 
         await SendAsync(HttpMethod.Post, "data/schemes/Order2",
             new { scheme = stored.GetProperty("scheme"), canBeInlined = false, inlinedSchemes = Array.Empty<string>(), tags = new[] { "a" } });

@@ -82,6 +82,8 @@ public class MariaDbDataOperationsTests : IClassFixture<MySqlFixture>, IAsyncLif
         await SendAsync(HttpMethod.Post, timers + "/Reminder", new { rootProcessId = processId, nextExecutionDateTime = "2030-01-02T03:04:05", ignore = true });
         var timer = await SendAsync(HttpMethod.Post, "search/processes/timers", new { filters = new[] { new { type = "Equal", field = "Ignore", value = (object)true } } });
         var scheme = await SendAsync(HttpMethod.Get, "data/schemes/Order");
+        // Without a licence one scheme code is stored, so the new code takes the old one's place.
+        await SendAsync(HttpMethod.Delete, "data/schemes/Order");
         await SendAsync(HttpMethod.Post, "data/schemes/Order2", new { scheme = scheme.GetProperty("scheme"), canBeInlined = true, inlinedSchemes = Array.Empty<string>(), tags = new[] { "x" } });
         var copy = await SendAsync(HttpMethod.Get, "data/schemes/Order2");
 

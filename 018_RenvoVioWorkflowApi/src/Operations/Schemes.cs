@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using RenvoVio.Workflow.Api.Builder;
 using RenvoVio.Workflow.Api.Models;
 using RenvoVio.Workflow.Api.Services;
+using RenvoVio.Workflow.Core.License;
 
 namespace RenvoVio.Workflow.Api.Operations;
 
@@ -50,11 +51,17 @@ internal class Schemes(IServiceProvider services) : IOperationGroup
     [OperationAttribute("workflow-api.data.schemes.create-collection")]
     [PostEndpoint("data/schemes")]
     [EndpointSummary("Create multiple schemes from an array of creation requests.")]
-    public Task<Results<Ok<CreateCollectionResponse>, BadRequest<Error>>> CreateCollectionAsync(SchemeCreateRequestWithCode[] requests)
+    public async Task<Results<Ok<CreateCollectionResponse>, BadRequest<Error>>> CreateCollectionAsync(SchemeCreateRequestWithCode[] requests)
     {
+        var refused = await CheckNumberOfSchemesAsync(requests.Select(r => r.Code));
+        if (refused != null)
+        {
+            return refused;
+        }
+
         // Each request carries its own code, unlike the single create, which takes the code from
         // the route.
-        return DataProvider.Schemes.CreateCollectionAsync(requests, TenantId);
+        return await DataProvider.Schemes.CreateCollectionAsync(requests, TenantId);
     }
 
     [OperationAttribute("workflow-api.data.schemes.delete-collection")]
@@ -81,9 +88,15 @@ internal class Schemes(IServiceProvider services) : IOperationGroup
     [OperationAttribute("workflow-api.data.schemes.create")]
     [PostEndpoint("data/schemes/{code}")]
     [EndpointSummary("Create a single scheme using code and creation request.")]
-    public Task<Results<Ok<CreateResponse>, BadRequest<Error>>> CreateAsync(string code, [FromBody] SchemeCreateRequest request)
+    public async Task<Results<Ok<CreateResponse>, BadRequest<Error>>> CreateAsync(string code, [FromBody] SchemeCreateRequest request)
     {
-        return DataProvider.Schemes.CreateAsync(code, request, TenantId);
+        var refused = await CheckNumberOfSchemesAsync([code]);
+        if (refused != null)
+        {
+            return refused;
+        }
+
+        return await DataProvider.Schemes.CreateAsync(code, request, TenantId);
     }
 
     [OperationAttribute("workflow-api.data.schemes.update")]
@@ -102,5 +115,32 @@ internal class Schemes(IServiceProvider services) : IOperationGroup
     public Task<Results<Ok<DeleteResponse>, BadRequest<Error>>> DeleteAsync(string code)
     {
         return DataProvider.Schemes.DeleteAsync(code, TenantId);
+    }
+
+    /// <summary>
+    /// The licence's number of schemes, as the builder keeps it when it saves: each code not yet
+    /// stored for the tenant counts with the stored codes and the request's other new codes.
+    /// Null when all may be stored.
+    /// </summary>
+    private async Task<BadRequest<Error>?> CheckNumberOfSchemesAsync(IEnumerable<string> codes)
+    {
+        var storedCodes = await services.GetHttpContextWorkflowRuntime().PersistenceProvider.GetSchemeCodesAsync(TenantId);
+        try
+        {
+            foreach (var code in codes)
+            {
+                Licensing.CheckNumberOfSchemes(code, storedCodes);
+                if (!storedCodes.Contains(code))
+                {
+                    storedCodes.Add(code);
+                }
+            }
+        }
+        catch (LicenseException e)
+        {
+            return TypedResults.BadRequest(Error.BadRequest(e.Message));
+        }
+
+        return null;
     }
 }
