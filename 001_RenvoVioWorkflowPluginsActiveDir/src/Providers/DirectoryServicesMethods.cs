@@ -59,18 +59,20 @@ namespace RenvoVio.Workflow.Plugins.ActiveDirectoryPlugin.Providers
             var all = new List<ActiveDirectoryGroup>();
             using (var baseEntry = GetDirectoryEntry(source.GroupSource.SearchBaseDn, source))
             {
-                var searcher = new DirectorySearcher(baseEntry)
+                using (var searcher = new DirectorySearcher(baseEntry)
                 {
                     Filter = source.GroupSource.SearchFilter,
-                };
-
-                var groupResults = searcher.FindAll();
+                    PageSize = 1000,
+                })
+                using (var groupResults = searcher.FindAll())
+                {
 
                 // Each result is converted with its members loaded, so every group costs one extra
                 // directory read per member DN.
                 foreach (SearchResult result in groupResults)
                 {
                     all.Add(ConvertDirectoryEntryToGroup(result.GetDirectoryEntry(), source));
+                }
                 }
                 return all;
             }
