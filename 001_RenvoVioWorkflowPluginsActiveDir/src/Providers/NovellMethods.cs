@@ -99,10 +99,7 @@ namespace RenvoVio.Workflow.Plugins.ActiveDirectoryPlugin.Providers
             var source = GetSourceByName(sourceName);
 
             var ldapAttributes = new LdapAttributeSet();
-            foreach (var objectClass in source.GroupSource.ObjectClasses)
-            {
-                ldapAttributes.Add(new LdapAttribute(ObjectClassAttributeName, objectClass));
-            }
+            ldapAttributes.Add(new LdapAttribute(ObjectClassAttributeName, source.GroupSource.ObjectClasses.ToArray()));
 
             if (attributes != null)
             {
@@ -130,8 +127,11 @@ namespace RenvoVio.Workflow.Plugins.ActiveDirectoryPlugin.Providers
                 }
             }
 
-            // The member attribute is always written, even when no requested user exists.
-            ldapAttributes.Add(new LdapAttribute(source.GroupSource.MemberAttribute, userNamesList.ToArray()));
+            // The member attribute is written only when at least one requested user exists.
+            if (userNamesList.Count > 0)
+            {
+                ldapAttributes.Add(new LdapAttribute(source.GroupSource.MemberAttribute, userNamesList.ToArray()));
+            }
             ldapAttributes.Add(new LdapAttribute(source.GroupSource.CommonNameAttribute, groupName));
 
             var group = new LdapEntry(DnUtils.GetGroupDn(groupName, source), ldapAttributes);
@@ -166,10 +166,7 @@ namespace RenvoVio.Workflow.Plugins.ActiveDirectoryPlugin.Providers
             var source = GetSourceByName(sourceName);
 
             var ldapAttributes = new LdapAttributeSet();
-            foreach (var objectClass in source.UsersSource.ObjectClasses)
-            {
-                ldapAttributes.Add(new LdapAttribute(ObjectClassAttributeName, objectClass));
-            }
+            ldapAttributes.Add(new LdapAttribute(ObjectClassAttributeName, source.UsersSource.ObjectClasses.ToArray()));
 
             if (attributes != null)
             {
@@ -361,7 +358,7 @@ namespace RenvoVio.Workflow.Plugins.ActiveDirectoryPlugin.Providers
         /// </summary>
         private static string RemoveBasePartFromDn(string dn, string baseDn)
         {
-            var result = dn.Replace(baseDn, string.Empty);
+            var result = dn.Replace(baseDn, string.Empty, StringComparison.OrdinalIgnoreCase);
             while (result[result.Length - 1].Equals(' ') || result[result.Length - 1].Equals(','))
             {
                 result = result.Remove(result.Length-1);
@@ -394,6 +391,22 @@ namespace RenvoVio.Workflow.Plugins.ActiveDirectoryPlugin.Providers
                     case '(': builder.Append("\\28"); break;
                     case ')': builder.Append("\\29"); break;
                     case '\0': builder.Append("\\00"); break;
+                    // A DN escape is turned into the matching filter form.
+                    case '\\' when i + 2 < filter.Length && Uri.IsHexDigit(filter[i + 1]) && Uri.IsHexDigit(filter[i + 2]):
+                        builder.Append(c); break;
+                    case '\\' when i + 1 < filter.Length:
+                        i++;
+                        builder.Append(filter[i] switch
+                        {
+                            '*' => "\\2a",
+                            '(' => "\\28",
+                            ')' => "\\29",
+                            '\\' => "\\5c",
+                            '\0' => "\\00",
+                            _ => filter[i].ToString()
+                        });
+                        break;
+                    case '\\': builder.Append("\\5c"); break;
                     default: builder.Append(c); break;
                 }
             }
