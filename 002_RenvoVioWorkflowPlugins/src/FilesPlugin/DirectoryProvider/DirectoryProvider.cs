@@ -121,9 +121,9 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.DirectoryProvider
             var res = new Dictionary<string, List<string>>();
             foreach (var dir in directories)
             {
-                // The same dictionary is reused for every group and is emptied first, so keys from
-                // one group never carry into the next.
-                res.Clear();
+                // Each group gets a fresh dictionary, so keys from one group never carry into the
+                // next.
+                res = new Dictionary<string, List<string>>();
                 foreach (var path in dir.Item1)
                 {
                     // Path.GetDirectoryName returns the parent, so "C:\data\in" is keyed as
@@ -156,8 +156,8 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.DirectoryProvider
             var res = new Dictionary<string, List<string>>();
             foreach (var dir in directories)
             {
-                // Emptied for each group so that keys do not leak between groups.
-                res.Clear();
+                // A fresh dictionary for each group so that keys do not leak between groups.
+                res = new Dictionary<string, List<string>>();
                 foreach (var path in dir.Item1)
                 {
                     // Parent-folder keys collide when two paths share a parent, and they are null
