@@ -105,6 +105,10 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.FileProvider
             using (var writer = new FileStream(path, fileMode, fileAccess, shareMode, Math.Max(content.Length, 1), true))
             {
                await  writer.WriteAsync(content, 0, content.Length, token).ConfigureAwait(false);
+                if (writer.CanSeek)
+                {
+                    writer.SetLength(writer.Position);
+                }
             }
             
         }
