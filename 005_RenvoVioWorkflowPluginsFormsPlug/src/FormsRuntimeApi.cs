@@ -339,7 +339,10 @@ namespace RenvoVio.Workflow.Plugins.FormsPlugin
                         var knownData = parameters.FormData is DynamicParameter dp ? dp.DeepClone() : parameters.FormData;
                         var newFormData = DynamicParameter.ConvertFrom(knownData) as DynamicParameter;
                         if (newFormData is null)
+                        {
+                            unlockContext.SetProcessStatus(ProcessStatusToSet.Unlock);
                             return new SystemError("New form data is null for form '" + parameters.FormKey.FullName + "'.");
+                        }
 
                         // Validate form data.
                         var validationResult =
