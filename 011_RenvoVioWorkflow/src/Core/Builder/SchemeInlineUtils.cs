@@ -428,8 +428,8 @@ namespace RenvoVio.Workflow.Core.Builder
                 string newName = inlinedActor.WasInlined ? inlinedActor.Name : $"{schemeFrom.Name}_{inlinedActor.Name}";
                 string oldName = inlinedActor.Name;
                 // This mapping is recorded before the conflict check. A reused or conflicting
-                // actor can therefore be in the map but missing from allActors, and a transition
-                // that reaches allActors with that name would throw KeyNotFoundException.
+                // actor can therefore be in the map but missing from allActors, so transitions
+                // look such an actor up in schemeTo.
                 if (!newName.Equals(oldName, StringComparison.Ordinal) && !actorNameConversion.ContainsKey(oldName))
                     actorNameConversion.Add(oldName, newName);
 
@@ -745,10 +745,12 @@ namespace RenvoVio.Workflow.Core.Builder
                     
                     foreach (var restriction in newTransition.Restrictions)
                     {
-                        // A restriction's actor is swapped only for actors that were renamed. This
-                        // assumes the new name is in allActors.
+                        // A restriction's actor is swapped only for actors that were renamed. A
+                        // renamed actor not in allActors is taken from the inlined actors of schemeTo.
                         if (actorNameConversions.TryGetValue(restriction.Actor.Name, out var newActorName))
-                            restriction.Actor = allActors[newActorName];
+                            restriction.Actor = allActors.TryGetValue(newActorName, out var newActor)
+                                ? newActor
+                                : schemeTo.Actors.FirstOrDefault(a => a.Name.Equals(newActorName) && a.WasInlined) ?? restriction.Actor;
                     }
                     
                     // Only conditions of type Action name a code action, so only those are
