@@ -22,14 +22,14 @@ public sealed class ExpressionManager
     {
         // Boxes the typed result so functions of any result type share one dictionary; a faulted
         // task rethrows as AggregateException from t.Result.
-        _expressions[(expressionString, typeof(TResult))] = (pr) => expression(pr).ContinueWith(t => (object)t.Result);
+        _expressions[(expressionString, typeof(TResult))] = expression == null ? null : (Func<ProcessInstance, Task<object>>)((pr) => expression(pr).ContinueWith(t => (object)t.Result));
     }
 
     private async Task<TResult> InvokeExpressionAsync<TResult>(string expressionString, ProcessInstance processInstance, bool ignoreNotFoundException)
     {
         Type key = typeof(TResult);
         
-        if (_expressions.TryGetValue((expressionString, key), out Func<ProcessInstance, Task<object>> value))
+        if (_expressions.TryGetValue((expressionString, key), out Func<ProcessInstance, Task<object>> value) && value != null)
         {
             // The cast back to TResult holds because the key already pinned the type the function
             // was registered with.
@@ -37,7 +37,7 @@ public sealed class ExpressionManager
         }
         
         // When CompilationEnable is false the compiler returns null, so the cached delegate is
-        // null and invoking it throws a NullReferenceException, not this branch.
+        // null and the call falls through to this branch.
         if (ignoreNotFoundException)
         {
             return default(TResult);
