@@ -125,9 +125,8 @@ public static class ExpressionsCompiler
         // with the same name throw ArgumentException from Add or AddRange.
         ImmutableDictionary<string, Func<ProcessInstance, Task<TResult>>> immutableDictionary = transitions.AsParallel().WithDegreeOfParallelism(Options.DegreeOfParallelism).Aggregate(ImmutableDictionary<string, Func<ProcessInstance, Task<TResult>>>.Empty, delegate(ImmutableDictionary<string, Func<ProcessInstance, Task<TResult>>> compiledFunctions, TransitionDefinition transition)
         {
-            string functionString = functionStringGetter(transition).Trim();
-            // Transitions whose text is empty after trimming get no function; a null text from
-            // GetExpressionString throws at Trim first.
+            string functionString = functionStringGetter(transition)?.Trim();
+            // Transitions whose text is null or empty after trimming get no function.
             if (string.IsNullOrEmpty(functionString))
             {
                 return compiledFunctions;
