@@ -307,7 +307,7 @@ namespace RenvoVio.Workflow.Core.Execution
             List<string> implicitParameters = new List<string>();
             foreach (var parameter in subprocess.ProcessParameters.Where(subprocessParametersFilter))
             {
-                if (!parent.IsParameterExisting(parameter.Name))
+                if (!parent.IsParameterExisting(parameter.Name) || parent.GetParameter(parameter.Name).Value is null)
                 {
                     if (parameter.Purpose == ParameterPurpose.Persistence)
                     {
