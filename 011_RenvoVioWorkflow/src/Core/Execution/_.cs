@@ -386,14 +386,14 @@ namespace RenvoVio.Workflow.Core.Execution
             }
             else
             {
-                var restricted = new List<string>();
+                List<string> restricted = null;
                 foreach (var r in transition.Restrictions.Where(r => r.Type == RestrictionType.Restrict))
                 {
-                    allowed = restricted;
-                    allowed.AddRange(await GetActorIdentitiesAsync(processInstance, r.Actor, token).ConfigureAwait(false));
+                    allowed = (await GetActorIdentitiesAsync(processInstance, r.Actor, token).ConfigureAwait(false)).ToList();
+                    restricted = restricted == null ? allowed : restricted.Intersect(allowed).ToList();
                 }
 
-                result.RemoveAll(p => restricted.Contains(p));
+                if (restricted != null) result.RemoveAll(p => restricted.Contains(p));
             }
 
             return result;
