@@ -251,9 +251,9 @@ namespace RenvoVio.Workflow.Core.Helpers
         {
             var enumType = typeof(TEnum);
 
-            // This is a case-sensitive pre-check, so ignoreCase never widens a match. "open" fails
-            // when the member is "Open".
-            if (!Contains<TEnum>(value, Exeption))
+            // The pre-check follows ignoreCase, so "open" matches the member "Open" only when
+            // ignoreCase is set.
+            if (!(ignoreCase ? ContainsIgnoreCase(enumType, value, Exeption) : Contains<TEnum>(value, Exeption)))
             {
                 return default(TEnum);
             }
@@ -267,12 +267,27 @@ namespace RenvoVio.Workflow.Core.Helpers
             var enumType = typeof(TEnum);
             result = default(TEnum);
 
-            if (!Contains(enumType, value, Exeption))
+            if (!(ignoreCase ? ContainsIgnoreCase(enumType, value, Exeption) : Contains(enumType, value, Exeption)))
             {
                 return false;
             }
 
             return Enum.TryParse<TEnum>(value, ignoreCase, out result);
+        }
+
+        private static bool ContainsIgnoreCase(Type enumType, string value, bool Exeption)
+        {
+            if (!Exeption && !IsEnumType(enumType))
+            {
+                return false;
+            }
+
+            if (string.IsNullOrEmpty(value))
+            {
+                return false;
+            }
+
+            return Enum.GetNames(enumType).Any(n => string.Equals(n, value, StringComparison.OrdinalIgnoreCase));
         }
 
         public static List<DropdownValue> ToDropdownList<TEnum>(bool withoutDefault, TEnum defaultValue = default)
@@ -294,7 +309,12 @@ namespace RenvoVio.Workflow.Core.Helpers
             TEnum defaultValue = default)
             where TEnum : struct
         {
-            return GetNamesWithout(excludedElements, withoutDefault).Select(x => new DropdownValue(x)).ToList();
+            if (withoutDefault && !excludedElements.Contains(defaultValue))
+            {
+                excludedElements.Add(defaultValue);
+            }
+
+            return GetNamesWithout(excludedElements, false).Select(x => new DropdownValue(x)).ToList();
         }
 
         public static Dictionary<string, TEnum> ToDictionary<TEnum>(bool withoutDefault, TEnum defaultValue = default)
