@@ -26,9 +26,9 @@ namespace RenvoVio.Workflow.Core.Logging
 
         public void Write(ProcessLogEntry entry)
         {
-            // Once Capacity processes are tracked, entries are dropped even for processes already
-            // logged, not only new ones.
-            if (ProcessLogs.Count >= Capacity)
+            // Once Capacity processes are tracked, entries for processes not yet logged are
+            // dropped.
+            if (ProcessLogs.Count >= Capacity && !ProcessLogs.ContainsKey(entry.ProcessId))
                 return;
 
             InitQueue();
