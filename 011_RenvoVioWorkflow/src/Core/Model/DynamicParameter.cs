@@ -604,6 +604,10 @@ namespace RenvoVio.Workflow.Core.Model
                 isNotExists = true;
                 current = New();
             }
+            else if (!(dictionary[property] is DynamicParameter))
+            {
+                isNotExists = true;
+            }
 
             return current;
         }
