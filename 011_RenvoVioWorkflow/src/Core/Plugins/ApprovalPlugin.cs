@@ -49,8 +49,8 @@ namespace RenvoVio.Workflow.Core.Plugins
         }
 
         /// <summary>
-        /// Static, so every plugin instance reads the runtime from the last OnPluginAdd call, not
-        /// the runtime passed to the action.
+        /// Static, so it holds the runtime from the last OnPluginAdd call; it is used only when
+        /// the event sender is not a runtime.
         /// </summary>
         private static volatile WorkflowRuntime _runtime;
 
@@ -72,7 +72,7 @@ namespace RenvoVio.Workflow.Core.Plugins
             // higher order even if the process is not saved in between.
             long order = await GetNextOrderForApprovalHistoryAsync(processInstance, runtime, true).ConfigureAwait(false);
 
-            var provider = _runtime.PersistenceProvider.GetIApprovalProvider();
+            var provider = runtime.PersistenceProvider.GetIApprovalProvider();
             // Example: ids ["a","b"] with no name mapping give "a,b".
             var identityNames = string.Join(",", GetUserNamesByIds != null ? GetUserNamesByIds(processInstance.IdentityIds) : processInstance.IdentityIds);
             await provider.WriteApprovalHistoryAsync(processInstance.ProcessId, currentstate, nextState, command, identityNames, order).ConfigureAwait(false);
@@ -104,7 +104,7 @@ namespace RenvoVio.Workflow.Core.Plugins
                 long order = await GetNextOrderForApprovalHistoryAsync(processInstance, runtime).ConfigureAwait(false);
 
                 var commandComment = await processInstance.GetParameterAsync<string>(NameParameterForComment).ConfigureAwait(false);
-                var provider = _runtime.PersistenceProvider.GetIApprovalProvider();
+                var provider = runtime.PersistenceProvider.GetIApprovalProvider();
                 var identityId = processInstance.IdentityId;
                 await provider.UpdateApprovalHistoryAsync(processInstance.ProcessId, currentState, nextState, command, identityId, order,
                     commandComment).ConfigureAwait(false);
@@ -279,17 +279,18 @@ namespace RenvoVio.Workflow.Core.Plugins
             if (string.IsNullOrEmpty(e.SchemeCode))
                return;
 
-            var approvalProvider = _runtime.PersistenceProvider.GetIApprovalProvider();
+            var runtime = sender as WorkflowRuntime ?? _runtime;
+            var approvalProvider = runtime.PersistenceProvider.GetIApprovalProvider();
             // Empty history rows are dropped before pre-execution, which then writes the rows for
             // the new current activity.
             await approvalProvider.DropEmptyApprovalHistoryAsync(e.ProcessId).ConfigureAwait(false);
 
-            await _runtime.PreExecuteFromCurrentActivityAsync(e.ProcessId).ConfigureAwait(false);
+            await runtime.PreExecuteFromCurrentActivityAsync(e.ProcessId).ConfigureAwait(false);
 
             // The inbox is cleared and rebuilt in full, so actors who can no longer act from the
             // new state lose their entries.
             await approvalProvider.DropWorkflowInboxAsync(e.ProcessId).ConfigureAwait(false);
-            var actorIds = (await _runtime.GetAllActorsForDirectCommandTransitionsAsync(e.ProcessId, false, token: token).ConfigureAwait(false)).ToList();
+            var actorIds = (await runtime.GetAllActorsForDirectCommandTransitionsAsync(e.ProcessId, false, token: token).ConfigureAwait(false)).ToList();
             await approvalProvider.InsertInboxAsync(e.ProcessId, actorIds).ConfigureAwait(false);
         }
 
