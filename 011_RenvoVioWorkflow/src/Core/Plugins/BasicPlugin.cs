@@ -57,15 +57,15 @@ namespace RenvoVio.Workflow.Core.Plugins
 
         protected virtual void InitialExclude()
         {
-            // The exclude rules hide role-based approval while UsersInRoleAsync is unset, and hide
-            // role-based filling while ApproversInStageAsync is unset. These delegates are fields
+            // The exclude rules hide role-based approval and role-based filling while
+            // UsersInRoleAsync is unset. These delegates are fields
             // and can be assigned after construction, so the rules are lambdas that are
             // re-evaluated each time, not values fixed at startup.
             ConditionsAsyncExcludeRule.Add(ConditionsAsyncBasicPlugin.IsApprovedByRoles,
                 new ExcludeRule(() => UsersInRoleAsync == null));
 
             ActionsAsyncExcludeRule.Add(ActionsAsyncBasicPlugin.FillApproversRoles,
-                new ExcludeRule(() => ApproversInStageAsync == null));
+                new ExcludeRule(() => UsersInRoleAsync == null));
         }
 
         protected virtual void InitialSettings()
@@ -987,7 +987,7 @@ namespace RenvoVio.Workflow.Core.Plugins
                     {
                         // The pairs are converted to form fields. Any duplicate key throws, both
                         // from ToDictionary and from the Add calls below.
-                        var dict = parametersString.Parse2xNList("=", ";").ToDictionary(x => x.Item1, x => x.Item2);
+                        var dict = parametersString.Parse2xNList(";", "=").ToDictionary(x => x.Item1, x => x.Item2);
                         if (addProcessInstanceParameters)
                         {
                             dict.Add("processId", processInstance.ProcessId.ToString());
