@@ -140,9 +140,10 @@ namespace RenvoVio.Workflow.Core.Plugins.FilesPlugin.CompressProvider
             string directoryPath = GetParameter<ParametersForCompress>(parameters, ParametersForCompress.DirectoryPath);
             HelperSharpZIPLib.ArchiveType archiveType = HelperEnum.GetValue<HelperSharpZIPLib.ArchiveType>(GetParameter<ParametersForCompress>(parameters, ParametersForCompress.ArchiveType), true, true);
 
-            // The archive path is rewritten here too, so the file read must carry the extension of
-            // the chosen type, not the one the user typed.
-            archivePath = Path.ChangeExtension(HelperFiles.GetFilePathWithoutExtension(archivePath), HelperSharpZIPLib.FilesExtensions[archiveType]);
+            // The archive path is rewritten to the extension of the chosen type only when no file
+            // exists at the path the user typed.
+            if (!File.Exists(archivePath))
+                archivePath = Path.ChangeExtension(HelperFiles.GetFilePathWithoutExtension(archivePath), HelperSharpZIPLib.FilesExtensions[archiveType]);
             if (archiveType == HelperSharpZIPLib.ArchiveType.ZIP)
             {
                 HelperSharpZIPLib.UnCompressZIP(
