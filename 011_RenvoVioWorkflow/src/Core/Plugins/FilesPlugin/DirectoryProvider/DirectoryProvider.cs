@@ -171,11 +171,11 @@ namespace RenvoVio.Workflow.Core.Plugins.FilesPlugin.DirectoryProvider
 
                 foreach (var path in PnV.Item1)
                 {
-                    // With IdentifyByFullName off, the key is the parent folder of the listed
-                    // path, so two paths under the same parent map to the same key and
+                    // With IdentifyByFullName off, the key is the simple name of the listed
+                    // path, so two paths with the same name map to the same key and
                     // Dictionary.Add throws an ArgumentException. The same happens when the same
                     // path is listed twice in one group, whatever the flag.
-                    keyPath = identifyByFullName ? path : Path.GetDirectoryName(path);
+                    keyPath = identifyByFullName ? path : Path.GetFileName(path);
                     // Each value is the list of full paths that GetAllFiles returns for this
                     // folder, filtered by the two masks.
                     viewPath.Add(keyPath, HelperFiles.GetAllFiles(path, subDirectory, maskSubDirectories, maskFiles).Select(x => x.FullName).ToList());
@@ -219,12 +219,11 @@ namespace RenvoVio.Workflow.Core.Plugins.FilesPlugin.DirectoryProvider
 
                 foreach (var path in PnV.Item1)
                 {
-                    // With IdentifyByFullName off, the key is the parent folder of the listed
-                    // path, so two paths under the same parent map to the same key and
-                    // Dictionary.Add throws. For "C:\a\b" the key is "C:\a". For a root such as
-                    // "C:\", Path.GetDirectoryName returns null and Add throws an
-                    // ArgumentNullException.
-                    keyPath = identifyByFullName ? path : Path.GetDirectoryName(path);
+                    // With IdentifyByFullName off, the key is the simple name of the listed
+                    // path, so two paths with the same name map to the same key and
+                    // Dictionary.Add throws. For "C:\a\b" the key is "b". For a root such as
+                    // "C:\", Path.GetFileName returns an empty string.
+                    keyPath = identifyByFullName ? path : Path.GetFileName(path);
                     viewPath.Add(keyPath,
                         HelperFiles.GetAllDirectories(path, subDirectory, maskSubDirectories)
                             .Select(x => x.FullName).ToList());
