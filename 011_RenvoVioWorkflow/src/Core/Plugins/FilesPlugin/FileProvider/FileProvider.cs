@@ -132,7 +132,9 @@ namespace RenvoVio.Workflow.Core.Plugins.FilesPlugin.FileProvider
                 // The array is sized from the file length when it is opened, so an empty file
                 // yields a zero-length array and an empty string or byte parameter.
                 byte[] bytes = new byte[sourceStream.Length];
-                await sourceStream.ReadAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
+                int offset = 0, read;
+                while (offset < bytes.Length && (read = await sourceStream.ReadAsync(bytes, offset, bytes.Length - offset).ConfigureAwait(false)) > 0)
+                    offset += read;
 
                 // Only Byte and String set the parameter; any other FileTypeForRead value reads
                 // the file but leaves the process parameter untouched.
