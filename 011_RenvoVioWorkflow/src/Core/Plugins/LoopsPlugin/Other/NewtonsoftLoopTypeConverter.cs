@@ -19,6 +19,9 @@ public class NewtonsoftLoopTypeConverter : JsonConverter
     public override object ReadJson(JsonReader reader, Type objectType, object existingValue,
         JsonSerializer serializer)
     {
+        if (reader.TokenType == JsonToken.Null)
+            return null;
+
         // The whole object is loaded first so "LoopType" can be read wherever it sits in the JSON.
         JObject jObject = JObject.Load(reader);
         if (jObject["LoopType"].Value<string>() == "LoopForInt")
