@@ -64,7 +64,7 @@ namespace RenvoVio.Workflow.Core
                     await Task.Delay(delay, cancellationToken).ConfigureAwait(false);
                     var newdelay = progressiveDelay ? TimeSpan.FromTicks(delay.Ticks * 2) : delay;
                     
-                    var result = await taskFactory.RetryAsync(retries - 1, newdelay, cancellationToken, isRetryAllowed)
+                    var result = await taskFactory.RetryAsync(retries - 1, newdelay, cancellationToken, isRetryAllowed, progressiveDelay)
                         .ConfigureAwait(false);
                     return result;
                 }
@@ -114,8 +114,12 @@ namespace RenvoVio.Workflow.Core
                     await Task.Delay(delay, cancellationToken).ConfigureAwait(false);
                     var newdelay = progressiveDelay ? TimeSpan.FromTicks(delay.Ticks * 2) : delay;
                     
-                    await taskFactory.RetryAsync(retries - 1, newdelay, cancellationToken, isRetryAllowed)
+                    await taskFactory.RetryAsync(retries - 1, newdelay, cancellationToken, isRetryAllowed, progressiveDelay)
                         .ConfigureAwait(false);
+                }
+                else
+                {
+                    await t.ConfigureAwait(false);
                 }
             }).ConfigureAwait(false)).ConfigureAwait(false);
         }
