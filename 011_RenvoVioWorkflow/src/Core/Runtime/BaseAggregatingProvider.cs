@@ -47,7 +47,7 @@ namespace RenvoVio.Workflow.Core.Runtime
                 }
                 else
                 {
-                    return _providers[UniversalName].Values;
+                    return _providers[UniversalName].Values.ToList();
                 }
             }
             finally
