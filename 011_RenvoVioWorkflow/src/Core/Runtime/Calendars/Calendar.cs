@@ -57,9 +57,8 @@ namespace RenvoVio.Workflow.Core.Runtime.Calendars
             }
 
             var timeLeft = GetRestOfWorkday(datetime);
-            // The end of the day itself still counts as work time; the start time is not checked,
-            // so any time before the end on a workday returns true.
-            return timeLeft.Ticks >= 0;
+            // The start and the end of the day themselves still count as work time.
+            return datetime.TimeOfDay >= GetStartOfWorkday(datetime) && timeLeft.Ticks >= 0;
         }
 
         private TimeSpan GetDayTime(DateTime day)
@@ -228,10 +227,9 @@ namespace RenvoVio.Workflow.Core.Runtime.Calendars
                 var hashCode = Name != null ? Name.GetHashCode() : 0;
                 hashCode = (hashCode * 397) ^ WorkingHours.GetHashCode();
                 hashCode = (hashCode * 397) ^ StartOfWork.GetHashCode();
-                // Uses the list and dictionary reference hashes while Equals compares contents, so
-                // equal calendars can hash differently.
-                hashCode = (hashCode * 397) ^ (Weekends != null ? Weekends.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (Years != null ? Years.GetHashCode() : 0);
+                // Uses the weekend days and year keys in order, matching the sequence comparison in Equals.
+                hashCode = (hashCode * 397) ^ (Weekends != null ? Weekends.Aggregate(0, (h, d) => (h * 397) ^ d.GetHashCode()) : 0);
+                hashCode = (hashCode * 397) ^ (Years != null ? Years.Keys.Aggregate(0, (h, k) => (h * 397) ^ k) : 0);
                 return hashCode;
             }
         }
