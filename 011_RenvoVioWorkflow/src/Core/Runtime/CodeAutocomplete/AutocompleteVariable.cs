@@ -21,6 +21,7 @@ namespace RenvoVio.Workflow.Core.Runtime.CodeAutocomplete
         public bool IsGeneric => TypeArguments?.Count > 0;
         [JsonProperty("typeArguments")]
         [JsonPropertyName("typeArguments")]
+        [JsonInclude]
         public List<string> TypeArguments { get; private set; } = new List<string>();
     }
 }
