@@ -137,12 +137,12 @@ namespace RenvoVio.Workflow.Core.Runtime.Timers
             List<TransitionDefinition> possiblyIgnoredTransitions)
         {
             var ignoredTransitionNames = new List<string>();
-            // The name getter is built only when a fork start is present; once built, every
-            // transition in the list is checked, not only fork starts.
+            // The name getter is built only when a fork start is present; once built, only fork
+            // start transitions in the list are checked.
             if (possiblyIgnoredTransitions.Any(t => t.ForkType == TransitionForkType.ForkStart))
             {
                 var subprocessNameGetter = await ExpressionsUtils.GeSubprocessNameGetterInvokerAsync(_runtime, processInstance.ProcessScheme).ConfigureAwait(false);
-                foreach (var transition in possiblyIgnoredTransitions)
+                foreach (var transition in possiblyIgnoredTransitions.Where(t => t.ForkType == TransitionForkType.ForkStart))
                 {
                     var subprocessName = await subprocessNameGetter.GetSubprocessNameAsync(transition, processInstance).ConfigureAwait(false);
                     if (tree.HaveChildWithName(subprocessName))
