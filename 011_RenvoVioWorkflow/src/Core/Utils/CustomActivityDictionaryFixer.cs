@@ -18,7 +18,7 @@ namespace RenvoVio.Workflow.Core.Utils
         
         /// <summary>
         /// Builds JSON for T from string values. For example {"Count":"5","Name":"a"}, with Count
-        /// an int and Name a string, gives {Count: 5,Name: "a"}.
+        /// an int and Name a string, gives {"Count": 5,"Name": "a"}.
         /// </summary>
         public static string ConvertToValidJsonOfType<T>(this Dictionary<string, string> dictionary)
         {
@@ -63,8 +63,8 @@ namespace RenvoVio.Workflow.Core.Utils
                         _ when propertyType == typeof(string) => JsonConvert.ToString(item.Value),
                         _ => JsonConvert.SerializeObject(JsonConvert.DeserializeObject(item.Value, propertyType)) ?? ""
                     };
-                    // Names are written without quotes, which Json.NET accepts when reading.
-                    staff.Add(item.Key + ": " + value);
+                    // Names are written as quoted JSON strings.
+                    staff.Add(JsonConvert.ToString(item.Key) + ": " + value);
                 }
             }
 
