@@ -25,7 +25,7 @@ namespace RenvoVio.Workflow.Core.Utils
                 // call.
                 while (Count > Size)
                 {
-                    TryDequeue(out var _);
+                    if (!TryDequeue(out var _)) break;
                 }
             }
         }
