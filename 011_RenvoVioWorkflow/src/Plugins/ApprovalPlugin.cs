@@ -152,7 +152,7 @@ namespace RenvoVio.Workflow.Plugins
             // instead of being required.
             var parameterName = GetParameterOrDefault<ParametersApprovalPlugin>(parameters, ParametersApprovalPlugin.ParameterName, string.Empty);
             ParameterPurpose parameterPurpose = HelperEnum.GetValue<ParameterPurpose>(GetParameterOrDefault<ParametersApprovalPlugin>(parameters, ParametersApprovalPlugin.ParameterPurpose, ParameterPurpose.Persistence.Name()));
-            string parameterIdentityId = GetParameter<ParametersApprovalPlugin>(parameters, ParametersApprovalPlugin.GetParameterValue);
+            string parameterIdentityId = GetParameter<ParametersApprovalPlugin>(parameters, ParametersApprovalPlugin.IdentityId);
             int pageIndex = int.Parse(GetParameterOrFromSettingsOrDefault<ParametersApprovalPlugin>(parameters, ParametersApprovalPlugin.PageIndex, (-1).ToString()));
             int pageSize = int.Parse(GetParameterOrFromSettingsOrDefault<ParametersApprovalPlugin>(parameters, ParametersApprovalPlugin.PageSize, (-1).ToString()));
             // Paging applies only when both values are greater than zero, and otherwise all
