@@ -197,8 +197,8 @@ namespace RenvoVio.Workflow.Plugins
                     AssignmentCode = assignmentCode,
                     Executor = identity,
                     IsActive = isActive,
-                    DeadlineToStart = deadlineToStart != null ? (DateTime?)DateTime.Now.Add(HelperDateTime.GetInterval(deadlineToStart)) : null,
-                    DeadlineToComplete = deadlineToComplete != null ? (DateTime?)DateTime.Now.Add(HelperDateTime.GetInterval(deadlineToComplete)) : null,
+                    DeadlineToStart = deadlineToStart != null ? (DateTime?)runtime.RuntimeDateTimeNow.Add(HelperDateTime.GetInterval(deadlineToStart)) : null,
+                    DeadlineToComplete = deadlineToComplete != null ? (DateTime?)runtime.RuntimeDateTimeNow.Add(HelperDateTime.GetInterval(deadlineToComplete)) : null,
                     Name = assignmentName,
                     Observers = observers.Select(observer => observer.Identity).ToList(),
                     Tags = tags
@@ -386,12 +386,12 @@ namespace RenvoVio.Workflow.Plugins
             {
                 if (replacementExecutor.OldExecutor.IsActor)
                 {
-                    // Old actor executors are matched against the actor's Value. The rule is then
-                    // evaluated with the executor's value, not with the definition's Value.
-                    var actorDefinition = actors.FirstOrDefault(a => a.Value == replacementExecutor.OldExecutor.Value);
+                    // Old actor executors are matched against the actor's Name. The rule is then
+                    // evaluated with the definition's Value.
+                    var actorDefinition = actors.FirstOrDefault(a => a.Name == replacementExecutor.OldExecutor.Value);
                     if (actorDefinition != null)
                     {
-                        var actorIdentities = await runtime.AuthorizationRuleExecutor.GetIdentitiesAsync(processInstance, actorDefinition.Rule, replacementExecutor.OldExecutor.Value, token).ConfigureAwait(false);
+                        var actorIdentities = await runtime.AuthorizationRuleExecutor.GetIdentitiesAsync(processInstance, actorDefinition.Rule, actorDefinition.Value, token).ConfigureAwait(false);
                         foreach (var actorIdentity in actorIdentities)
                         {
                             // Every user the old actor's rule yields is redirected to the single
