@@ -163,9 +163,9 @@ namespace RenvoVio.Workflow.Plugins
                         {
                             if (addParameters)
                             {
-                                // The body must be a JSON object when addParameters is true. With
-                                // the default empty body, JObject.Parse throws.
-                                dynamic result = JObject.Parse(postData);
+                                // The body must be a JSON object when addParameters is true. An
+                                // empty body is treated as an empty JSON object.
+                                dynamic result = JObject.Parse(IsNullOrWhiteSpace(postData) ? "{}" : postData);
                                 result.processId = processInstance.ProcessId.ToString();
                                 result.scheme = processInstance.SchemeCode;
                                 postData = JsonConvert.SerializeObject(result);
