@@ -184,9 +184,9 @@ namespace RenvoVio.Workflow.Plugins
 
                         if (contentTypeEnum == ContentTypeHeaderHTTP.Urlencoded)
                         {
-                            // Urlencoded parameters are parsed with the "=" and ";" separators in
-                            // the opposite order to the headers. A repeated key throws.
-                            var postParamsDict = postParams.Parse2xNList("=", ";").ToDictionary(x => x.Item1, x => x.Item2);
+                            // Urlencoded parameters use the same "Name=Value;Name2=Value2" form as
+                            // the headers. A repeated key throws.
+                            var postParamsDict = postParams.Parse2xNList(";", "=").ToDictionary(x => x.Item1, x => x.Item2);
                             // If Parameters already contains processId or scheme, Dictionary.Add
                             // throws ArgumentException.
                             if (addProcessInstanceParameters)
