@@ -7,7 +7,7 @@ namespace RenvoVio.Workflow.Plugins
     {
         public static string ToLongStringDateTime(this DateTime dateTime)
         {
-            return dateTime.ToString("yyyy-MM-dd HH:mm:ss.fff");
+            return dateTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
         }
 
         public static DateTime ToLongDateTime(this string dateTime)
