@@ -73,7 +73,7 @@ public abstract class Loop
         }
 
         // DoStep mutates the cloned counter, so the stored parameter stays as it was.
-        return DoStep(counter, StepsType.Decrement);
+        return DoStep(counter, StepType == StepsType.Decrement ? StepsType.Increment : StepsType.Decrement);
     }
 
     /// <returns>Null if no current</returns>
