@@ -39,7 +39,7 @@ public class LoopForeach : Loop
         bool isNext = stepType == StepsType.Increment;
         // Index is 1-based, so the element after the current one sits at list position Index, e.g.
         // Index 1 takes Values[1], the second element.
-        int nextIndex = isNext ? counter.Index : counter.Index - 1;
+        int nextIndex = isNext ? counter.Index : counter.Index - 2;
 
         if (nextIndex >= Values.Count || nextIndex < 0)
         {
