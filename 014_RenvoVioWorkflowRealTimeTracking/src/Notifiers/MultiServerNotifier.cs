@@ -60,22 +60,24 @@ namespace RenvoVio.Workflow.RealTimeTrackingPlugin.Notifiers
             await EnterLockAsync().ConfigureAwait(false);
             try
             {
-                // A connection is assumed to belong to at most one group; only the first match is
-                // removed.
-                var group = _groups.FirstOrDefault(c => c.Value.Contains(connectionId));
+                // A connection may belong to several groups, and more than once to one group; every
+                // entry is removed.
+                var groups = _groups.Where(c => c.Value.Contains(connectionId)).ToList();
 
-                if (group.Value == null)
-                    return;
+                foreach (var group in groups)
+                {
+                    while (group.Value.Remove(connectionId))
+                    {
+                    }
 
-                group.Value.Remove(connectionId);
+                    if (group.Value.Count != 0)
+                        continue;
 
-                if (group.Value.Count != 0)
-                    return;
-
-                // The tracker is cancelled before the group is dropped, both under the lock, so a
-                // concurrent connect cannot see a group without a tracker.
-                StopTracking(Guid.Parse(group.Key));
-                _groups.TryRemove(group.Key, out _);
+                    // The tracker is cancelled before the group is dropped, both under the lock, so a
+                    // concurrent connect cannot see a group without a tracker.
+                    StopTracking(Guid.Parse(group.Key));
+                    _groups.TryRemove(group.Key, out _);
+                }
             }
             finally
             {
