@@ -21,6 +21,7 @@ namespace RenvoVio.Logging
         public LoggerFactory(IPersistenceProvider persistenceProvider, string loggerName, DefaultLoggerConfig defaultConfig = null) : this(persistenceProvider, defaultConfig)
         {
             LoggerName = loggerName;
+            Config = _persistenceProvider.LoadGlobalParameterAsync<LoggerConfig>(LoggerConfig.GlobalParameterName, LoggerName).Result ?? LoggerConfig.ThisOrDefault(defaultConfig);
         }
 
         /// <summary>
