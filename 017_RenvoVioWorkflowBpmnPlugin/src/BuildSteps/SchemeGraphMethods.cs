@@ -99,6 +99,9 @@ namespace RenvoVio.Workflow.BpmnPlugin.BuildSteps
         {
             foreach (SchemeGraphNode joinGateway in schemeGraph.EndGateways)
             {
+                if (joinGateway.OutgoingEdges.Skip(1).Any())
+                    continue;
+
                 SchemeGraphNode dest = joinGateway.OutgoingEdges.SingleOrDefault()?.To;
 
                 SchemeGraphNode splitGateway = joinGateway.IncomingEdges
