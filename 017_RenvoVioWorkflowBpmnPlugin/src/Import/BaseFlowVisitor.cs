@@ -99,6 +99,22 @@ public class BaseFlowVisitor : BaseVisitor
         return;
       }
 
+      try
+      {
+        if (timer.Type == BpmnTimerType.DateTime)
+          XmlConvert.ToDateTime(timer.Value, XmlDateTimeSerializationMode.RoundtripKind);
+        else if (timer.Type == BpmnTimerType.Interval)
+          XmlConvert.ToTimeSpan(timer.Value);
+      }
+      catch (FormatException)
+      {
+        string msg =
+            $"{catchEvent.GetReadableName()} '{catchEvent.Id}' has invalid timer event definition. Timer value '{timer.Value}' is not valid. Timer will be ignored.";
+        context.LogIssue(msg);
+        transitionBuilder.AppendCommentary(msg);
+        return;
+      }
+
       var timerBuilder = context.Builder.CreateOrUpdateTimer(timer.Name);
 
       if (timer.Type == BpmnTimerType.DateTime)
@@ -113,8 +129,8 @@ public class BaseFlowVisitor : BaseVisitor
             _ => throw new ArgumentOutOfRangeException()
         };
 
-        // XmlConvert throws FormatException on a value that is not valid xs:dateTime, and this is
-        // not caught here.
+        // XmlConvert throws FormatException on a value that is not valid xs:dateTime; such values
+        // are rejected above.
         timerBuilder.DateTime(XmlConvert.ToDateTime(timer.Value, specificationMode));
       }
       else if (timer.Type == BpmnTimerType.Interval)
