@@ -59,7 +59,7 @@ namespace RenvoVio.Workflow.BpmnPlugin.Import
                 // definitions does not create the initial activity here. It falls through and
                 // returns with nothing created, because the plain one will create it. Otherwise
                 // the first start event with definitions creates a generic initial activity.
-                if (context.FlowElements.Any(f => f is TStartEvent fe && !(fe.EventDefinition?.Any() ?? false)))
+                if (!context.FlowElements.Any(f => f is TStartEvent fe && !(fe.EventDefinition?.Any() ?? false)))
                 {
                     var commentary = $"Event definitions are not fully supported for {startEvent.GetReadableName()}s. Generic start event will be created for {startEvent.GetReadableName()} '{startEvent.Id}'.";
                     context.LogIssue(commentary);
