@@ -38,9 +38,10 @@ namespace RenvoVio.Workflow.Api.Models
             JsonSerializerOptions options)
         {
             var jsonValue = JsonConvert.SerializeObject(value);
-            // Output is a JSON string holding serialized text, so an object {"a":1} is sent as
-            // "{\"a\":1}".
-            writer.WriteStringValue(jsonValue);
+            // Output is the serialized JSON written as a value, so an object {"a":1} is sent as
+            // {"a":1}.
+            using JsonDocument document = JsonDocument.Parse(jsonValue);
+            document.RootElement.WriteTo(writer);
         }
     }
 }
