@@ -303,7 +303,7 @@ namespace RenvoVio.Workflow.Api.Mongo.Operations
                 // Each element of the list is sent through JSON and back so that Parse receives a
                 // plain value, the same shape it gets from a single filter value. A value that is
                 // not enumerable becomes a one-element $in list.
-                var values = filter.Value is IEnumerable enumerable
+                var values = filter.Value is IEnumerable enumerable and not string
                     ? enumerable.Cast<object>().Select((v) => valueConverter.Parse(filter.Field, JsonConvert.DeserializeObject(JsonConvert.SerializeObject(v)))).ToArray()
                     : [valueConverter.Parse(filter.Field, filter.Value)];
                 
