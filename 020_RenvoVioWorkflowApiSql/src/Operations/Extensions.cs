@@ -156,10 +156,10 @@ namespace RenvoVio.Workflow.Api.Sql.Operations
 
       if (filter.Type == FilterType.In)
       {
-        var filterValue = filter.Value as System.Collections.IEnumerable;
+        var filterValue = filter.Value is string ? null : filter.Value as System.Collections.IEnumerable;
         // Each element is round-tripped through JSON so the converter always gets the same kind of
-        // value it gets for a single filter value; a non-enumerable value becomes a one-element
-        // list.
+        // value it gets for a single filter value; a string or non-enumerable value becomes a
+        // one-element list.
         object[] values = filterValue != null ? [.. filterValue.Cast<object>().Select(v => valueConverter.Parse(filter.Field, Newtonsoft.Json.JsonConvert.DeserializeObject(Newtonsoft.Json.JsonConvert.SerializeObject(v))))] : [valueConverter.Parse(filter.Field, filter.Value)];
         return new InFilter(new PropertyFilter(filter.Field.ToString()), new ArrayFilter(values));
       }
