@@ -26,7 +26,14 @@ namespace RenvoVio.WorkflowServer.BackgoundTasks
 
         private async void OnGlobalCodeActionsCompiled(object sender, CodeActionsCompiledEventArgs e)
         {
-            await _metadataHubContext.Clients.All.SendAsync("UpdateCodeActionErrors", e.Errors).ConfigureAwait(false);
+            try
+            {
+                await _metadataHubContext.Clients.All.SendAsync("UpdateCodeActionErrors", e.Errors).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                _wfServer.LogException(ex);
+            }
         }
 
         public Task StartAsync(CancellationToken cancellationToken)
