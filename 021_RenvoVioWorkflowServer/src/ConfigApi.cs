@@ -775,7 +775,7 @@ namespace RenvoVio.WorkflowServer
                             SchemeCode = instance.SchemeCode,
                             SchemeId = instance.SchemeId,
                             ParentProcessId = instance.ParentProcessId,
-                            RootProcessId = instance.ParentProcessId,
+                            RootProcessId = instance.RootProcessId,
                             StateName = instance.CurrentState,
                             IsDeterminingParametersChanged = false,
                             ProcessParameters = processParams
