@@ -153,7 +153,7 @@ namespace RenvoVio.WorkflowServer
                 {
                     var entity = credentials.FirstOrDefault(c => c.AuthType == AuthTypes.Password);
                     if(entity != null)
-                        await DeleteCredentialAsync(provider, entity.Id);
+                        await provider.WorkflowServerUserCredential().DeleteAsync(connection, entity.Id, transaction).ConfigureAwait(false);
                 }
 
                 if (!string.IsNullOrEmpty(form.DomainLogin))
@@ -340,7 +340,7 @@ namespace RenvoVio.WorkflowServer
                 {
                     var entity = credentials.FirstOrDefault(c => c.AuthType == AuthTypes.Password);
                     if (entity != null)
-                        await DeleteCredentialAsync(provider, entity.Id);
+                        await provider.WorkflowServerUserCredential().DeleteAsync(connection, entity.Id, transaction).ConfigureAwait(false);
                 }
 
                 if (!string.IsNullOrEmpty(form.DomainLogin))
