@@ -105,6 +105,8 @@ namespace RenvoVio.WorkflowServer
                     Name = form.Name,
                     TenantId = form.TenantId,
                     Extensions = form.Extensions,
+                    IsLocked = form.IsLocked,
+                    ExternalId = form.ExternalId,
                     Id = form.Id ?? Guid.NewGuid(),
                     Lock = Guid.NewGuid(),
                     Roles = form.Roles
@@ -116,7 +118,7 @@ namespace RenvoVio.WorkflowServer
             else
             {
                 // A fresh entity is built from the merged values. Only these fields are written,
-                // so Phone, IsLocked and ExternalId set on user above are not part of the
+                // so every field set on user above must be listed here to reach the
                 // replacement document.
                 var userEntity = new WorkflowServerUser
                 {
@@ -125,6 +127,8 @@ namespace RenvoVio.WorkflowServer
                     Name = user.Name,
                     TenantId = user.TenantId,
                     Extensions = user.Extensions,
+                    IsLocked = user.IsLocked,
+                    ExternalId = user.ExternalId,
                     Id = user.Id,
                     Lock = user.Lock,
                     Roles = user.Roles
