@@ -186,10 +186,10 @@ namespace RenvoVio.WorkflowServer
             // Both deletes sit between StartTransaction and CommitTransaction, and users are
             // removed before their credentials.
             session.StartTransaction();
-            await userCollection.DeleteManyAsync(x=>ids.Contains(x.Id)).ConfigureAwait(false);
+            await userCollection.DeleteManyAsync(session, x=>ids.Contains(x.Id)).ConfigureAwait(false);
             // Credentials are matched on UserId against the same ids, so a user's credentials go
             // in the same call as the user.
-            await credentialCollection.DeleteManyAsync(x => ids.Contains(x.UserId)).ConfigureAwait(false);
+            await credentialCollection.DeleteManyAsync(session, x => ids.Contains(x.UserId)).ConfigureAwait(false);
             session.CommitTransaction();
         }
         internal static async Task<IEnumerable<User>> GetUsersAsync(MSSQLProvider provider)
