@@ -138,6 +138,8 @@ namespace RenvoVio.WorkflowServer
                     Extensions = user.Extensions,
                     Id = user.Id,
                     Lock = user.Lock,
+                    ExternalId = user.ExternalId,
+                    IsLocked = user.IsLocked,
                     Roles = user.Roles
                 };
 
@@ -145,7 +147,7 @@ namespace RenvoVio.WorkflowServer
                 // so a user changed elsewhere in the meantime matches no document.
                 var result =
                     await userCollection
-                        .ReplaceOneAsync(x => x.Id == user.Id && x.Lock == oldLock, userModel)
+                        .ReplaceOneAsync(session, x => x.Id == user.Id && x.Lock == oldLock, userModel)
                         .ConfigureAwait(false);
                 // No modified document means the Lock no longer matched or the user is gone. The
                 // transaction is aborted and the whole sync stops, so no later updates or inserts
@@ -161,7 +163,7 @@ namespace RenvoVio.WorkflowServer
             // fields stay as stored.
             foreach (var credential in userSync.CredentialsToUpdate)
             {
-                await credentialCollection.UpdateOneAsync(x => x.Id == credential.Id,
+                await credentialCollection.UpdateOneAsync(session, x => x.Id == credential.Id,
                         Builders<Model.MongoDB.WorkflowServerUserCredential>.Update.Set(static x => x.Login,
                             credential.Login))
                     .ConfigureAwait(false);
@@ -183,7 +185,7 @@ namespace RenvoVio.WorkflowServer
                     Roles = userModel.Roles
                 };
 
-                await userCollection.InsertOneAsync(user).ConfigureAwait(false);
+                await userCollection.InsertOneAsync(session, user).ConfigureAwait(false);
 
                 // New credentials take UserId and TenantId from the user built above rather than
                 // from the credential, so they always point at the inserted user.
@@ -205,7 +207,7 @@ namespace RenvoVio.WorkflowServer
                 // an empty list.
                 if (credentials.Any())
                 {
-                    await credentialCollection.InsertManyAsync(credentials).ConfigureAwait(false);
+                    await credentialCollection.InsertManyAsync(session, credentials).ConfigureAwait(false);
                 }
             }
 
