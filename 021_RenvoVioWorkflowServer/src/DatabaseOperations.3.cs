@@ -124,11 +124,12 @@ public static partial class DatabaseOperations
                             $"LEFT JOIN {provider.WorkflowProcessInstancePersistence.ObjectName} {GetInstancesPostrgesTableAlias(provider, columnName, sqlParameterIndex)} ON {GetInstancesPostrgesTableAlias(provider, columnName, sqlParameterIndex)}.\"ProcessId\" = {provider.WorkflowProcessInstance.ObjectName}.\"Id\" AND {GetInstancesPostrgesTableAlias(provider, columnName, sqlParameterIndex)}.\"ParameterName\" = '{columnName.Replace("'", "''")}'");
                     }
                     
+                    var tableIndex = options.Columns.Contains(columnName) ? 0 : sqlParameterIndex;
                     // Each custom filter adds a single WHERE condition, and the type of the value
                     // picks which form it takes.
                     if (value is string)
                     {
-                        wheres.Add($"{GetInstancesPostrgesTableAlias(provider, columnName, sqlParameterIndex)}.\"{EscapeInstancesIdentifier(GetInstancesColumn(columnName))}\" {term} @{GetInstancesPostrgesTableAlias(provider, columnName, sqlParameterIndex)}");
+                        wheres.Add($"{GetInstancesPostrgesTableAlias(provider, columnName, tableIndex)}.\"{EscapeInstancesIdentifier(GetInstancesColumn(columnName))}\" {term} @{GetInstancesPostrgesTableAlias(provider, columnName, sqlParameterIndex)}");
                         // Stored parameter values are compared in serialized form, so a string is
                         // wrapped in double quotes first, e.g. abc is matched as "abc".
                         parameters.Add(new NpgsqlParameter(GetInstancesPostrgesTableAlias(provider, columnName, sqlParameterIndex), NpgsqlTypes.NpgsqlDbType.Varchar)
@@ -138,7 +139,7 @@ public static partial class DatabaseOperations
                     {
                         // Numbers are compared after casting the stored text to bigint, so
                         // ordering works numerically rather than by string.
-                        wheres.Add($"{GetInstancesPostrgesTableAlias(provider, columnName, 0)}.\"{EscapeInstancesIdentifier(GetInstancesColumn(columnName))}\"::bigint {term} @{GetInstancesPostrgesTableAlias(provider, columnName, sqlParameterIndex)}");
+                        wheres.Add($"{GetInstancesPostrgesTableAlias(provider, columnName, tableIndex)}.\"{EscapeInstancesIdentifier(GetInstancesColumn(columnName))}\"::bigint {term} @{GetInstancesPostrgesTableAlias(provider, columnName, sqlParameterIndex)}");
                         parameters.Add(new NpgsqlParameter(GetInstancesPostrgesTableAlias(provider, columnName, sqlParameterIndex), NpgsqlTypes.NpgsqlDbType.Bigint)
                             {Value = value});
                     }
@@ -148,11 +149,11 @@ public static partial class DatabaseOperations
                         // and any other term tests for a present one.
                         if (term == "=")
                         {
-                            wheres.Add(GetInstancesPostrgesTableAlias(provider, columnName, sqlParameterIndex) + ".\"" + EscapeInstancesIdentifier(GetInstancesColumn(columnName)) + "\" is null");
+                            wheres.Add(GetInstancesPostrgesTableAlias(provider, columnName, tableIndex) + ".\"" + EscapeInstancesIdentifier(GetInstancesColumn(columnName)) + "\" is null");
                         }
                         else
                         {
-                            wheres.Add(GetInstancesPostrgesTableAlias(provider, columnName, sqlParameterIndex) + ".\"" + EscapeInstancesIdentifier(GetInstancesColumn(columnName)) + "\" is not null");
+                            wheres.Add(GetInstancesPostrgesTableAlias(provider, columnName, tableIndex) + ".\"" + EscapeInstancesIdentifier(GetInstancesColumn(columnName)) + "\" is not null");
                         }
                     }
                     else 
