@@ -5,6 +5,7 @@ using RenvoVio.Workflow.MongoDB;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace RenvoVio.WorkflowServer
@@ -237,7 +238,7 @@ namespace RenvoVio.WorkflowServer
                                         columnSearch,
                                         new BsonDocument
                                             {
-                                                { "$regex", options.Search },
+                                                { "$regex", Regex.Escape(options.Search) },
                                                 { "$options", "i" }
                                             }
                                     }
@@ -357,6 +358,7 @@ namespace RenvoVio.WorkflowServer
             }
 
             var sortingstage = new BsonDocument("$sort", new BsonDocument("_id", 1));
+            bool sortAfterProjection = false;
 
             if (!string.IsNullOrWhiteSpace(options.Sort))
             {
@@ -371,9 +373,22 @@ namespace RenvoVio.WorkflowServer
                 int direction = sortInfo.Length > 1 ? sortInfo[1].Trim().ToLower() == "asc" ? 1 : -1 : 1;
 
                 sortingstage = new BsonDocument("$sort", new BsonDocument(sorting, direction));
+
+                if (project.Contains(sortInfo[0]) && !DatabaseOperationsInstanceOptions.SystemColumns.Contains(sortInfo[0]))
+                {
+                    sortAfterProjection = true;
+                    sortingstage = new BsonDocument("$sort", new BsonDocument
+                    {
+                        { sortInfo[0] + ".NumericValue", direction },
+                        { sortInfo[0] + ".Value", direction }
+                    });
+                }
             }
 
-            aggregates.Add(sortingstage);
+            if (!sortAfterProjection)
+            {
+                aggregates.Add(sortingstage);
+            }
 
             aggregates.Add(new BsonDocument()
             {
@@ -384,6 +399,11 @@ namespace RenvoVio.WorkflowServer
             {
                 ["$match"] = match
             });
+
+            if (sortAfterProjection)
+            {
+                aggregates.Add(sortingstage);
+            }
 
             aggregates.Add(new BsonDocument
                     {
