@@ -110,7 +110,7 @@ namespace RenvoVio.WorkflowServer
 
                         if (DatabaseOperationsInstanceOptions.SystemColumns.Contains(filterColumn))
                         {
-                            var par = filterColumn + "_PF";
+                            var par = filterColumn + "_PF" + paramId;
 
                             whereConditions.Add($"{GetInstancesMsSQLTableAlias(provider, filterColumn, paramId)}.[{GetInstancesColumn(filterColumn)}] {filterTerm} @{par}");
                             // String values bind as NVarChar and every other value as
@@ -131,9 +131,10 @@ namespace RenvoVio.WorkflowServer
                                 parameters.Add(new Microsoft.Data.SqlClient.SqlParameter(filterNamePar, System.Data.SqlDbType.NVarChar) { Value = filterColumn });
                             }
 
+                            var tableId = options.Columns.Contains(filterColumn) ? 0 : paramId;
                             if (filterValue is string)
                             {
-                                whereConditions.Add($"CAST({GetInstancesMsSQLTableAlias(provider, filterColumn, paramId)}.[{GetInstancesColumn(filterColumn)}] as nvarchar(max)) {filterTerm} @{GetInstancesMsSQLTableAlias(provider, filterColumn, paramId)}");
+                                whereConditions.Add($"CAST({GetInstancesMsSQLTableAlias(provider, filterColumn, tableId)}.[{GetInstancesColumn(filterColumn)}] as nvarchar(max)) {filterTerm} @{GetInstancesMsSQLTableAlias(provider, filterColumn, paramId)}");
                                 // The bound text is wrapped in double quotes because persisted
                                 // values are read back as JSON (see ParseJson below). A string
                                 // parameter therefore compares against its quoted JSON form, so
@@ -145,7 +146,7 @@ namespace RenvoVio.WorkflowServer
                                 // TRY_CONVERT turns stored values that are not numeric into NULL.
                                 // Such rows never satisfy the comparison rather than failing the
                                 // whole query.
-                                whereConditions.Add($"TRY_CONVERT(INT, {GetInstancesMsSQLTableAlias(provider, filterColumn)}.[{GetInstancesColumn(filterColumn)}]) {filterTerm} @{GetInstancesMsSQLTableAlias(provider, filterColumn, paramId)}");
+                                whereConditions.Add($"TRY_CONVERT(INT, {GetInstancesMsSQLTableAlias(provider, filterColumn, tableId)}.[{GetInstancesColumn(filterColumn)}]) {filterTerm} @{GetInstancesMsSQLTableAlias(provider, filterColumn, paramId)}");
                                 parameters.Add(new Microsoft.Data.SqlClient.SqlParameter(GetInstancesMsSQLTableAlias(provider, filterColumn, paramId) ?? "", System.Data.SqlDbType.Int) { Value = filterValue });
                             }
                             else if (filterValue == null)
@@ -154,11 +155,11 @@ namespace RenvoVio.WorkflowServer
                                 // term becomes "is not null".
                                 if (filterTerm == "=")
                                 {
-                                    whereConditions.Add(GetInstancesMsSQLTableAlias(provider, filterColumn, paramId) + ".[" + GetInstancesColumn(filterColumn) + "] is null");
+                                    whereConditions.Add(GetInstancesMsSQLTableAlias(provider, filterColumn, tableId) + ".[" + GetInstancesColumn(filterColumn) + "] is null");
                                 }
                                 else
                                 {
-                                    whereConditions.Add(GetInstancesMsSQLTableAlias(provider, filterColumn, paramId) + ".[" + GetInstancesColumn(filterColumn) + "] is not null");
+                                    whereConditions.Add(GetInstancesMsSQLTableAlias(provider, filterColumn, tableId) + ".[" + GetInstancesColumn(filterColumn) + "] is not null");
                                 }
                             }
                             else
