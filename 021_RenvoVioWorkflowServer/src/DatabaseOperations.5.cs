@@ -118,10 +118,10 @@ namespace RenvoVio.WorkflowServer
 
                     if(DatabaseOperationsInstanceOptions.SystemColumns.Contains(column))
                     {
-                        // A system column filter uses the parameter name column + "_PF". Two
-                        // filters on the same system column would therefore produce the same
-                        // parameter name twice.
-                        string pname = column + "_PF";
+                        // A system column filter uses the parameter name column + "_PF" plus the
+                        // filter index, so two filters on the same system column get distinct
+                        // parameter names.
+                        string pname = column + "_PF" + parameterIndex;
                         sqlwhere.Add( $"{GetInstancesMySqlTableAlias(provider, column, parameterIndex)}.`{QuoteMySqlInstancesIdentifier(GetInstancesColumn(column))}` {term} @{pname}");
                         parameters.Add(new MySqlParameter(pname, value is string ? MySqlDbType.VarChar : MySqlDbType.Int32)
                         {
@@ -131,12 +131,12 @@ namespace RenvoVio.WorkflowServer
                     else
                     {
                         // A column that is already in Columns gets its join in the Columns loop
-                        // below, with index 0. Only filters on other parameters need an extra join
+                        // below, with index 0. Every filter with another index needs an extra join
                         // here.
-                        if (!options.Columns.Contains(column))
+                        if (!options.Columns.Contains(column) || parameterIndex != 0)
                         {
-                            // Each filter on a non-system column that is not also listed in
-                            // Columns gets its own persistence join. The join is aliased with
+                            // Each filter on a non-system column, other than a first filter on a
+                            // column listed in Columns, gets its own persistence join. The join is aliased with
                             // parameterIndex, so two filters on the same parameter do not share an
                             // alias.
                             sqlfrom.Add( $"LEFT JOIN {provider.WorkflowProcessInstancePersistence.DbTableName} {GetInstancesMySqlTableAlias(provider, column,parameterIndex)} ON {GetInstancesMySqlTableAlias(provider, column, parameterIndex)}.`ProcessId` = {provider.WorkflowProcessInstance.DbTableName}.`Id` AND {GetInstancesMySqlTableAlias(provider, column, parameterIndex)}.`ParameterName` = @pf{parameterIndex}_name");
