@@ -62,7 +62,7 @@ namespace RenvoVio.WorkflowServer
 
                 parameters.Add(new OracleParameter("processId", OracleDbType.Raw)
                 {
-                    Value = options.ProcessId.Value
+                    Value = options.ProcessId.Value.ToByteArray()
                 });
             }
 
@@ -164,9 +164,9 @@ namespace RenvoVio.WorkflowServer
 
                 if (DatabaseOperationsInstanceOptions.SystemColumns.Contains(column))
                 {
-                    // System-column parameters are named after the column. Two filters on the same
-                    // system column therefore create duplicate bind names.
-                    var paramName = column + "_PF";
+                    // System-column parameters are named after the column and the counter, so two
+                    // filters on the same system column get distinct bind names.
+                    var paramName = column + "_PF" + counter;
                     var paramType = value is int ? OracleDbType.Int32 : OracleDbType.Varchar2;
                     conditions.Add(
                         $"{GetInstancesOracleTableAlias(provider, column, counter)}.{GetInstancesColumn(column)} {term} :{paramName}");
@@ -186,19 +186,20 @@ namespace RenvoVio.WorkflowServer
                             $"LEFT JOIN {provider.WorkflowProcessInstancePersistence.ObjectName} {GetInstancesOracleTableAlias(provider, column, counter)} ON {GetInstancesOracleTableAlias(provider, column, counter)}.ProcessId = {provider.WorkflowProcessInstance.ObjectName}.Id AND {GetInstancesOracleTableAlias(provider, column, counter)}.ParameterName = '{column.Replace("'", "''")}'");
                     }
 
+                    var tableIndex = options.Columns.Contains(column) ? 0 : counter;
                     // Persisted parameter values are compared as text. A string value is wrapped
                     // in double quotes, so "abc" is matched against the stored text "\"abc\"".
                     if (value is string)
                     {
                         conditions.Add(
-                            $"TO_CHAR({GetInstancesOracleTableAlias(provider, column, counter)}.{GetInstancesColumn(column)}) {term} :{GetInstancesOracleTableAlias(provider, column, counter)}");
+                            $"TO_CHAR({GetInstancesOracleTableAlias(provider, column, tableIndex)}.{GetInstancesColumn(column)}) {term} :{GetInstancesOracleTableAlias(provider, column, counter)}");
                         parameters.Add(new OracleParameter(GetInstancesOracleTableAlias(provider, column, counter),
                             OracleDbType.Varchar2) { Value = $"\"{value}\"" });
                     }
                     else if (value is int || value is long)
                     {
                         conditions.Add(
-                            $"TO_CHAR({GetInstancesOracleTableAlias(provider, column, counter)}.{GetInstancesColumn(column)}) {term} :{GetInstancesOracleTableAlias(provider, column, counter)}");
+                            $"TO_CHAR({GetInstancesOracleTableAlias(provider, column, tableIndex)}.{GetInstancesColumn(column)}) {term} :{GetInstancesOracleTableAlias(provider, column, counter)}");
                         parameters.Add(new OracleParameter(GetInstancesOracleTableAlias(provider, column, counter),
                             value is long ? OracleDbType.Int64 : OracleDbType.Int32) { Value = value });
                     }
@@ -209,12 +210,12 @@ namespace RenvoVio.WorkflowServer
                         // NULL.
                         if (term == "=")
                         {
-                            conditions.Add(GetInstancesOracleTableAlias(provider, column, counter) + "." +
+                            conditions.Add(GetInstancesOracleTableAlias(provider, column, tableIndex) + "." +
                                            GetInstancesColumn(column) + " is null");
                         }
                         else
                         {
-                            conditions.Add(GetInstancesOracleTableAlias(provider, column, counter) + "." +
+                            conditions.Add(GetInstancesOracleTableAlias(provider, column, tableIndex) + "." +
                                            GetInstancesColumn(column) + " is not null");
                         }
                     }
@@ -319,7 +320,7 @@ namespace RenvoVio.WorkflowServer
                         // .NET's byte order. The first three groups are byte-reversed, so raw
                         // bytes 33221100 5544 7766 ... display as 00112233-4455-6677-.... That
                         // lets users search by the Guid they see.
-                        searchConditions.Add($"regexp_like(substr(RAWTOHEX({provider.WorkflowProcessInstance.ObjectName}.Id), 7, 2) || " +
+                        searchConditions.Add($"instr(lower(substr(RAWTOHEX({provider.WorkflowProcessInstance.ObjectName}.Id), 7, 2) || " +
                                              $"substr(RAWTOHEX({provider.WorkflowProcessInstance.ObjectName}.Id), 5, 2) || " +
                                              $"substr(RAWTOHEX({provider.WorkflowProcessInstance.ObjectName}.Id), 3, 2) ||" +
                                              $"substr(RAWTOHEX({provider.WorkflowProcessInstance.ObjectName}.Id), 1, 2) || '-' ||" +
@@ -328,11 +329,11 @@ namespace RenvoVio.WorkflowServer
                                              $"substr(RAWTOHEX({provider.WorkflowProcessInstance.ObjectName}.Id), 15, 2) ||" +
                                              $"substr(RAWTOHEX({provider.WorkflowProcessInstance.ObjectName}.Id), 13, 2) || '-' ||" +
                                              $"substr(RAWTOHEX({provider.WorkflowProcessInstance.ObjectName}.Id), 17, 4) || '-' ||" +
-                                             $"substr(RAWTOHEX({provider.WorkflowProcessInstance.ObjectName}.Id), 21), '*' || :search || '*', 'i')");
+                                             $"substr(RAWTOHEX({provider.WorkflowProcessInstance.ObjectName}.Id), 21)), lower(:search)) > 0");
                     }
                     else
                     {
-                        searchConditions.Add($"regexp_like({GetInstancesOracleTableAlias(provider, column)}.{GetInstancesColumn(column)}, '*' || :search || '*', 'i')");
+                        searchConditions.Add($"instr(lower({GetInstancesOracleTableAlias(provider, column)}.{GetInstancesColumn(column)}), lower(:search)) > 0");
                     }
                 }
             }
@@ -423,6 +424,7 @@ namespace RenvoVio.WorkflowServer
                                  $"SELECT COUNT({provider.WorkflowProcessInstance.ObjectName}.Id) FROM {query}",
                                  connection))
                 {
+                    command.BindByName = true;
                     // Parameters are copied into new objects. An OracleParameter generally cannot
                     // belong to more than one collection, and the list is kept unattached.
                     command.Parameters.AddRange(parameters.Select(c =>
