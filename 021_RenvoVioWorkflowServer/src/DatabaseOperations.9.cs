@@ -224,7 +224,7 @@ namespace RenvoVio.WorkflowServer
                 where.AppendFormat(CultureInfo.InvariantCulture, "\"PROCESSID\" = :processId");
                 // Oracle binds the Guid as Raw and uses the ":" parameter prefix instead of "@".
                 // The WHERE uses quoted upper-case column names while the SELECT list is unquoted.
-                OracleParameter processid = new OracleParameter("processId", OracleDbType.Raw) { Value = processId };
+                OracleParameter processid = new OracleParameter("processId", OracleDbType.Raw) { Value = processId.Value.ToByteArray() };
                 sqlParameters.Add(processid);
             }
 
