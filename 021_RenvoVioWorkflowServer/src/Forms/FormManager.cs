@@ -349,7 +349,7 @@ public class FormManager
                                 {
                                     if (!parameters.ContainsKey(keyValuePair.Key))
                                     {
-                                        parameters.Add(keyValuePair.Key, keyValuePair.Value.ToString());
+                                        parameters.Add(keyValuePair.Key, keyValuePair.Value?.ToString());
                                     }
                                 }
                             }
@@ -520,7 +520,8 @@ public class FormManager
                     else if (path.StartsWith(RenewUrl, StringComparison.OrdinalIgnoreCase) ||
                              path.StartsWith(MonitorUrl, StringComparison.OrdinalIgnoreCase))
                     {
-                        serverResponse = await GetOidcClientPageAsync(path, context.Request.Headers["Referer"].ToString()).ConfigureAwait(false);
+                        var oidcPage = path.StartsWith(RenewUrl, StringComparison.OrdinalIgnoreCase) ? RenewUrl : MonitorUrl;
+                        serverResponse = await GetOidcClientPageAsync(oidcPage, context.Request.Headers["Referer"].ToString()).ConfigureAwait(false);
                     }
                     else if (Path.GetFileName(path) == "logo.svg")
                     {
@@ -540,7 +541,7 @@ public class FormManager
                 {
                     _serverRuntime.LogException(ex);
                     context.Response.Clear();
-                    var error = $"Exception {ex.GetType()}:{ex.Message}:{ex.StackTrace}";
+                    var error = "Internal server error";
                     context.Response.StatusCode = StatusCodes.Status500InternalServerError;
                     await context.Response.WriteAsync(error, Encoding.UTF8).ConfigureAwait(false);
                 }
