@@ -120,6 +120,7 @@ namespace RenvoVio.WorkflowServer.Forms
                 }
 
                 lastTag.InsertAfter(element);
+                lastTag = element;
             });
 
             // Only the master is returned, so the page document can be released here.
