@@ -255,7 +255,7 @@ namespace RenvoVio.WorkflowServer.Forms
                     return new EmptyServerResponse(401);
                 }
 
-                await DeleteInstanceAsync(runtime.WorkflowRuntime, pi.ProcessId, options.UserId, formObj).ConfigureAwait(false);
+                result = await DeleteInstanceAsync(runtime.WorkflowRuntime, pi.ProcessId, options.UserId, formObj).ConfigureAwait(false);
             }
 
             return new JsonServerResponse(JsonConvert.SerializeObject(result), "application/json");
