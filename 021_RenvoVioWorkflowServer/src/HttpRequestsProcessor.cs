@@ -283,7 +283,7 @@ namespace RenvoVio.WorkflowServer
                     {
                         workflowServer.LogException(ex);
                         context.Response.Clear();
-                        string text = $"Exception {ex.GetType()}:{ex.Message}:{ex.StackTrace}";
+                        string text = "Internal server error";
                         context.Response.StatusCode = 500;
                         await context.Response.WriteAsync(text, System.Text.Encoding.UTF8).ConfigureAwait(false);
                     }
@@ -408,6 +408,10 @@ namespace RenvoVio.WorkflowServer
             if (redirectUri == null)
             {
                 redirectUri = context.Request.Query["post_logout_redirect_uri"].ToString();
+                if (!IsLocalUrl(redirectUri))
+                {
+                    redirectUri = null;
+                }
             }
             
             var redirectUrl = redirectUri;
@@ -417,6 +421,14 @@ namespace RenvoVio.WorkflowServer
             }
 
             return new RedirectServerResponse("/");
+        }
+
+        private static bool IsLocalUrl(string url)
+        {
+            return !string.IsNullOrEmpty(url)
+                   && url[0] == '/'
+                   && (url.Length == 1 || (url[1] != '/' && url[1] != '\\'))
+                   && !url.Any(char.IsControl);
         }
 
         internal static string ProccessErrorPage(string page, string errorHeader, string errorDescription)
