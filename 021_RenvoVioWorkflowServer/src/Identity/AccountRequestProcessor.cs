@@ -71,7 +71,8 @@ namespace RenvoVio.WorkflowServer.Identity
                     var logoutContext = await interaction.GetLogoutContextAsync(logoutId).ConfigureAwait(false);
                     var redirectLogoutUrl = logoutContext?.PostLogoutRedirectUri ?? workflowServer.ServerSettings.PathBase;
 
-                    await events.RaiseAsync(new IdentityServer4.Events.UserLogoutSuccessEvent(httpContext.User.GetSubjectId(), httpContext.User.GetDisplayName())).ConfigureAwait(false);
+                    if (httpContext.User?.Identity?.IsAuthenticated == true)
+                        await events.RaiseAsync(new IdentityServer4.Events.UserLogoutSuccessEvent(httpContext.User.GetSubjectId(), httpContext.User.GetDisplayName())).ConfigureAwait(false);
                     return new RedirectServerResponse(redirectLogoutUrl);
                 default:
                     return new EmptyServerResponse(404);
