@@ -52,8 +52,10 @@ namespace RenvoVio.WorkflowServer.Identity
             string email = normalizedClaims.FirstOrDefault(c => c.Type == "email")?.Value;
             string phone = normalizedClaims.FirstOrDefault(c => c.Type == "phone_number")?.Value;
 
+            bool emailVerified = string.Equals(normalizedClaims.FirstOrDefault(c => c.Type == "email_verified")?.Value, "true", StringComparison.OrdinalIgnoreCase);
+
             User user = null;
-            if (!string.IsNullOrWhiteSpace(email))
+            if (!string.IsNullOrWhiteSpace(email) && emailVerified)
                 user =
                     await
                         DatabaseOperations.GetUserByEmailAsync(_workflowServerRuntime.WorkflowRuntime, email, tenantId).ConfigureAwait(false);
