@@ -41,7 +41,8 @@ namespace RenvoVio.WorkflowServer.Identity.IdentityDataProvider
         /// UseDomainPrefixInLogin is left out of both.
         /// </summary>
         public override int GetHashCode()
-            => HashCode.Combine(Email, Uid, DomainLogin, Name, Domain, Groups);
+            => HashCode.Combine(Email, Uid, DomainLogin, Name, Domain,
+                Groups?.Aggregate(0, (hash, group) => HashCode.Combine(hash, group)) ?? 0);
 
         public static bool operator ==(User left, User right) 
             => Equals(left, right);
