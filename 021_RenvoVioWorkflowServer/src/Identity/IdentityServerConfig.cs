@@ -10,9 +10,9 @@ namespace RenvoVio.WorkflowServer.Identity
         public static IEnumerable<IdentityResource> GetIdentityResources()
         {
             var result = new List<IdentityResource>();
-            result.Add(new IdentityResources.OpenId());
-            result.Add(new IdentityResources.Profile());
-            result.Add(new IdentityResources.Email());
+            result.Add(new global::IdentityServer4.Models.IdentityResources.OpenId());
+            result.Add(new global::IdentityServer4.Models.IdentityResources.Profile());
+            result.Add(new global::IdentityServer4.Models.IdentityResources.Email());
             result.Add(new IdentityResource
             {
                 DisplayName = "Your roles",
@@ -109,7 +109,7 @@ namespace RenvoVio.WorkflowServer.Identity
                     ClientName = "Mobile",
                     RequireClientSecret = false,
                     RedirectUris = allowedRedirectsMobile,
-                    AllowedGrantTypes = new[] { "password", "client_credentials", "authorization_code" },
+                    AllowedGrantTypes = new[] { "password", "authorization_code" },
                     RequireConsent = false,
                     RequirePkce = true,
                     AllowedScopes = new List<string>
