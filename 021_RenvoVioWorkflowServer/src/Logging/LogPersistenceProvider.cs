@@ -41,9 +41,9 @@ public class LogPersistenceProvider(WorkflowRuntime runtime) : ILogPersistencePr
     {
         return logEventLevel switch
         {
-            LogEventLevel.Debug or LogEventLevel.Verbose => RenvoVio.Logging.LogLevels.Info,
+            LogEventLevel.Debug or LogEventLevel.Verbose or LogEventLevel.Information => RenvoVio.Logging.LogLevels.Info,
             LogEventLevel.Error or LogEventLevel.Fatal => RenvoVio.Logging.LogLevels.Exception,
-            LogEventLevel.Information or LogEventLevel.Warning => RenvoVio.Logging.LogLevels.Warn,
+            LogEventLevel.Warning => RenvoVio.Logging.LogLevels.Warn,
             _ => throw new Exception($"Unknown log level: {logEventLevel}")
         };
     }
