@@ -132,6 +132,9 @@ namespace RenvoVio.WorkflowServer.Model.MSSQL
         /// </summary>
         public async Task FillCredentialsAsync(SqlConnection connection, User[] usermodels)
         {
+            if (usermodels.Length == 0)
+                return;
+
             var credentials = await LoadCredentialsAsync(connection, usermodels.Select(x => x.Id)).ConfigureAwait(false);
 
             foreach (var userCredentials in credentials.GroupBy(c => c.UserId))
