@@ -131,15 +131,15 @@ public class WorkflowServerLogs : DbObject<WorkflowServerLogsEntity>
 
         if (!string.IsNullOrWhiteSpace(filter.MessageText))
         {
-            // The search text is bound rather than concatenated into the SQL. The 'i' flag makes
-            // the match case-insensitive.
-            filterCase.Append($" {GetKeyword()} regexp_like(MESSAGE, '*' || :message || '*', 'i')");
+            // The search text is bound rather than concatenated into the SQL. Upper-casing both
+            // sides makes the match case-insensitive.
+            filterCase.Append($" {GetKeyword()} instr(upper(MESSAGE), upper(:message)) > 0");
             parameters.Add(new OracleParameter("message", OracleDbType.NVarchar2){Value = filter.MessageText, Direction = ParameterDirection.Input});
         }
 
         if (!string.IsNullOrWhiteSpace(filter.ExceptionText))
         {
-            filterCase.Append($" {GetKeyword()} regexp_like(EXCEPTION, '*' || :exception || '*', 'i')");
+            filterCase.Append($" {GetKeyword()} instr(upper(EXCEPTION), upper(:exception)) > 0");
             parameters.Add(new OracleParameter("exception", OracleDbType.NVarchar2){Value = filter.ExceptionText, Direction = ParameterDirection.Input});
         }
 
