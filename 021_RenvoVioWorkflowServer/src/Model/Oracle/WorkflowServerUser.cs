@@ -26,7 +26,7 @@ namespace RenvoVio.WorkflowServer.Model.Oracle
         /// </summary>
         private static readonly HashSet<string> SortableColumns = new HashSet<string>
         {
-            "ID", "NAME", "EMAIL", "PHONE", "EXTERNALID", "TENANTID", "ROLES", "ISLOCKED"
+            "ID", "NAME", "EMAIL", "PHONE", "EXTERNALID", "TENANTID", "ISLOCKED"
         };
 
         public WorkflowServerUser(string schemaName, int commandTimeout) : base(schemaName, "WorkflowServerUser", commandTimeout)
