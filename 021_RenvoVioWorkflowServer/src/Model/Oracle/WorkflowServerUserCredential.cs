@@ -118,7 +118,11 @@ namespace RenvoVio.WorkflowServer.Model.Oracle
         /// </summary>
         public Task<WorkflowServerUserCredentialEntity[]> LoadCredentialsAsync(OracleConnection connection, IEnumerable<Guid> usersIds)
         {
-            var strids = usersIds.Select(x => $"HEXTORAW('{BitConverter.ToString(x.ToByteArray()).Replace("-", string.Empty)}')");
+            var strids = usersIds.Select(x => $"HEXTORAW('{BitConverter.ToString(x.ToByteArray()).Replace("-", string.Empty)}')").ToList();
+            if (strids.Count == 0)
+            {
+                return Task.FromResult(Array.Empty<WorkflowServerUserCredentialEntity>());
+            }
             var commandText = $"SELECT * FROM {ObjectName} WHERE USERID IN ({string.Join(",", strids)})";
             return SelectAsync(connection, commandText);
         }
