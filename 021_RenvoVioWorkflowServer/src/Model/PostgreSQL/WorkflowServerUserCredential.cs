@@ -190,8 +190,13 @@ namespace RenvoVio.WorkflowServer.Model.PostgreSQL
         public Task<WorkflowServerUserCredentialEntity[]> LoadCredentialsAsync(NpgsqlConnection connection, IEnumerable<Guid> usersIds)
         {
             // Ids are Guids, so quoting their text form gives valid literals. An empty sequence
-            // produces "IN ()", which PostgreSQL rejects.
-            var query = $"SELECT * FROM {ObjectName} WHERE \"UserId\" IN ({string.Join(",", usersIds.Select(x => $"'{x}'"))})";
+            // returns no credentials without a query, since PostgreSQL rejects "IN ()".
+            var ids = usersIds.ToList();
+            if (ids.Count == 0)
+            {
+                return Task.FromResult(Array.Empty<WorkflowServerUserCredentialEntity>());
+            }
+            var query = $"SELECT * FROM {ObjectName} WHERE \"UserId\" IN ({string.Join(",", ids.Select(x => $"'{x}'"))})";
             return SelectAsync(connection, query);
         }
 
