@@ -148,9 +148,9 @@ namespace RenvoVio.WorkflowServer.Model.SchemeModel
             hash.Add(To);
             hash.Add(Classifier);
             hash.Add(Trigger);
-            hash.Add(Conditions);
-            hash.Add(Annotations);
-            hash.Add(Restrictions);
+            foreach (var condition in Conditions) hash.Add(condition);
+            foreach (var annotation in Annotations) hash.Add(annotation);
+            foreach (var restriction in Restrictions) hash.Add(restriction);
             hash.Add(AllowConcatenationType);
             hash.Add(RestrictConcatenationType);
             hash.Add(ConditionsConcatenationType);
