@@ -64,10 +64,12 @@ public class ExternalCredentialsProcessor(WorkflowServerRuntime workflowServerRu
         var name = inClaims.FirstOrDefault(c => c.Type == global::OpenIddict.Abstractions.OpenIddictConstants.Claims.Name)?.Value;
         var email = inClaims.FirstOrDefault(c => c.Type == global::OpenIddict.Abstractions.OpenIddictConstants.Claims.Email)?.Value;
         var phone = inClaims.FirstOrDefault(c => c.Type == global::OpenIddict.Abstractions.OpenIddictConstants.Claims.PhoneNumber)?.Value;
+        var emailVerified = inClaims.Any(c => c.Type == global::OpenIddict.Abstractions.OpenIddictConstants.Claims.EmailVerified
+                                              && string.Equals(c.Value, "true", StringComparison.OrdinalIgnoreCase));
 
         Model.User? user = null;
 
-        if (!string.IsNullOrWhiteSpace(email))
+        if (!string.IsNullOrWhiteSpace(email) && emailVerified)
         {
             user = await DatabaseOperations.GetUserByEmailAsync(workflowServerRuntime.WorkflowRuntime, email!, tenantId).ConfigureAwait(false);
         }
