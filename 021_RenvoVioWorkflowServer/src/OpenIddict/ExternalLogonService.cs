@@ -52,7 +52,7 @@ namespace RenvoVio.WorkflowServer.OpenIddict
             var principal = new ClaimsPrincipal(identity);
             await httpContext.SignInAsync(principal, localSignInProps);
 
-            return result.Properties.Items["returnUrl"] ?? _workflowServerRuntime.ServerSettings.Url.Replace("://*", "://" + System.Net.Dns.GetHostName());
+            return (result.Properties.Items.TryGetValue("returnUrl", out var returnUrl) ? returnUrl : null) ?? _workflowServerRuntime.ServerSettings.Url.Replace("://*", "://" + System.Net.Dns.GetHostName());
         }
 
         public async Task<IEnumerable<ExternalLoginProviderInfo>> GetExternalProvidersAsync(HttpContext httpContext)
