@@ -159,8 +159,8 @@ public static class Configuration
 
         try
         {
-            // The archive is opened with leaveOpen set to true, but disposing it happens before
-            // the entry streams opened here are consumed by the updates.
+            // The archive is opened with leaveOpen set to true, and each entry is copied into its
+            // own memory stream here so the updates can read it after the archive is disposed.
             using (var zipArchive = new ZipArchive(stream, ZipArchiveMode.Read, true))
             {
                 foreach (var entry in zipArchive.Entries)
@@ -179,13 +179,13 @@ public static class Configuration
 
                             if (entry.Name == "metadata.json")
                             {
-                                metadata = new StreamEntry(entry.Name, entry.Open());
+                                metadata = new StreamEntry(entry.Name, ReadEntry(entry));
                                 break;
                             }
 
                             if (entry.Name == "users.json")
                             {
-                                users = new StreamEntry(entry.Name, entry.Open());
+                                users = new StreamEntry(entry.Name, ReadEntry(entry));
                                 break;
                             }
 
@@ -193,7 +193,7 @@ public static class Configuration
                             {
                                 // Keys are entry names without their directory, so workflow files
                                 // with the same name in different folders overwrite each other.
-                                workflows[entry.Name] = entry.Open();
+                                workflows[entry.Name] = ReadEntry(entry);
                                 break;
                             }
 
@@ -205,7 +205,7 @@ public static class Configuration
                         {
                             if (entry.FullName.StartsWith("Workflow"))
                             {
-                                workflows[entry.Name] = entry.Open();
+                                workflows[entry.Name] = ReadEntry(entry);
                                 break;
                             }
 
@@ -250,6 +250,18 @@ public static class Configuration
         wsRuntime.WorkflowRuntime.LogInfoIfLoggerExists("Configuration has been imported");
 
         return new SuccessResponse();
+    }
+
+    private static Stream ReadEntry(ZipArchiveEntry entry)
+    {
+        var memoryStream = new MemoryStream();
+        using (var entryStream = entry.Open())
+        {
+            entryStream.CopyTo(memoryStream);
+        }
+
+        memoryStream.Position = 0;
+        return memoryStream;
     }
 }
 
