@@ -239,9 +239,8 @@ namespace RenvoVio.WorkflowServer.Persistence
             // Blocks on the async load with .Result, because this method is synchronous.
             var storedNames = provider.LoadGlobalParametersAsync<Model.Form>("form").Result.ConvertAll(input => input.Name);
             deleteList = storedNames.Except(formNames).ToList();
-            // The delete tasks are not awaited, so the deletions may still be running when the
-            // method returns.
-            deleteList.ForEach(name => provider.DeleteGlobalParametersAsync("form", name));
+            // Each delete is waited for, so the deletions are done when the method returns.
+            deleteList.ForEach(name => provider.DeleteGlobalParametersAsync("form", name).GetAwaiter().GetResult());
         }
 
         private List<string> GetFileList(string searchPattern, bool withExtension = false)
@@ -257,8 +256,8 @@ namespace RenvoVio.WorkflowServer.Persistence
 
         private void SaveToDatabase(Model.Form form)
         {
-            // Not awaited. The save may finish after UpdateDatabase has returned its log.
-            provider.SaveGlobalParameterAsync("form", form.Name, form);
+            // Blocks until the save is done, because this method is synchronous.
+            provider.SaveGlobalParameterAsync("form", form.Name, form).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -270,7 +269,7 @@ namespace RenvoVio.WorkflowServer.Persistence
             return name =>
             {
                 var form = getFile(name);
-                provider.SaveGlobalParameterAsync("form", form.Name, form);
+                provider.SaveGlobalParameterAsync("form", form.Name, form).GetAwaiter().GetResult();
             };
         }
     }
