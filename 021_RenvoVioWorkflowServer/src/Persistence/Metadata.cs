@@ -215,7 +215,7 @@ public class Metadata : FilePersistence
             return;
         }
 
-        if (type == typeof(OpenIddictServerConfig))
+        if (type == typeof(OpenIddictServerSettings))
         {
             OpenIddictServerSettings = null;
         }
