@@ -40,9 +40,9 @@ namespace RenvoVio.Logging
             var cr4 = this.Logger.BindProperty("CreatedOn", entry.CreatedOn, false, out var createdOnProp);
 
             var props = new List<LogEventProperty>{processIdProp, propertiesProp, schemeCodeProp, tenantIdProp, createdOnProp};
-            // The template has no tokens, so the message is emitted as literal text and braces in
-            // it are never parsed as placeholders.
-            var template = new MessageTemplate(entry.Message, new List<MessageTemplateToken>());
+            // The template is one text token holding the whole message, so the message is emitted
+            // as literal text and braces in it are never parsed as placeholders.
+            var template = new MessageTemplate(entry.Message, new List<MessageTemplateToken>{ new TextToken(entry.Message) });
             // The offset comes from the Kind of entry.Timestamp, and an Unspecified value is taken
             // as local time. Every entry is logged at Information level.
             var evnt = new LogEvent(new DateTimeOffset(entry.Timestamp), LogEventLevel.Information, entry.Exception, template,  props);
