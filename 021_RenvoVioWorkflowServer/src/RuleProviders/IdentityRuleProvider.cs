@@ -91,7 +91,9 @@ public class IdentityRuleProvider : IWorkflowRuleProvider
             return false;
         }
 
-        return user.Roles.Contains(parameter);
+        // A process with a tenant accepts only users of that same tenant.
+        return user.Roles.Contains(parameter)
+               && (string.IsNullOrWhiteSpace(processInstance.TenantId) || user.TenantId == processInstance.TenantId);
     }
 
     private async Task<User> GetUserByEmailOrLoginAsync(ProcessInstance processInstance, WorkflowRuntime runtime, string parameter)
