@@ -5,6 +5,7 @@ using RenvoVio.WorkflowServer.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 
 namespace RenvoVio.WorkflowServer.Services.Cors
@@ -54,6 +55,10 @@ namespace RenvoVio.WorkflowServer.Services.Cors
             if (Settings == null)
             {
                 Settings = new CorsSettings();
+            }
+            else if (ReferenceEquals(Settings, _defaultSettings))
+            {
+                Settings = JsonSerializer.Deserialize<CorsSettings>(JsonSerializer.Serialize(Settings)) ?? new CorsSettings();
             }
 
             // The origins are copied into a new list, so later changes to the caller's collection
