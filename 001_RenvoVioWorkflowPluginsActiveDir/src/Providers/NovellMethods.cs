@@ -81,7 +81,10 @@ namespace RenvoVio.Workflow.Plugins.ActiveDirectoryPlugin.Providers
             var result = new List<ActiveDirectoryGroup>();
             var searchFilter = source.GroupSource.SearchFilter;
             var searchBaseDn = source.GroupSource.SearchBaseDn;
-            var entries = connection.Search(searchBaseDn, LdapConnection.ScopeSub, searchFilter, null, false);
+            // Read page by page, so a source holding more groups than the server's size limit is
+            // read in full.
+            var entries = connection.SearchUsingSimplePaging(entry => entry,
+                new SearchOptions(searchBaseDn, LdapConnection.ScopeSub, searchFilter, null), 1000);
             foreach (LdapEntry entry in entries)
             {
                 result.Add(ConvertLdapEntryToGroup(connection, entry, source));
