@@ -53,18 +53,14 @@ namespace RenvoVio.Workflow.RealTimeTrackingPlugin.Notifiers
             
             try
             {
-                var pair = _groups.FirstOrDefault(c => c.Value.Contains(connectionId));
-
-                if (pair.Value == null)
+                foreach (var pair in _groups.Where(c => c.Value.Contains(connectionId)).ToList())
                 {
-                    return;
-                }
+                    pair.Value.RemoveAll(c => c == connectionId);
 
-                pair.Value.Remove(connectionId);
-
-                if (pair.Value.Count == 0)
-                {
-                    _groups.TryRemove(pair.Key, out _);
+                    if (pair.Value.Count == 0)
+                    {
+                        _groups.TryRemove(pair.Key, out _);
+                    }
                 }
 
                 if (_groups.IsEmpty)
