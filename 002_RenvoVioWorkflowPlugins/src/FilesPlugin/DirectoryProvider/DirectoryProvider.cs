@@ -110,8 +110,8 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.DirectoryProvider
             // p1; C:\c => p2" gives two groups: group one has paths {C:\a, C:\b} and parameter
             // {p1}, and group two has path {C:\c} and parameter {p2}.
             var directories = HelperParser.Parse2xNxNList(GetParameter<ActionsDirectoryProvider>(parameters, ActionsDirectoryProvider.DirectoryGetFiles), ";", "=>", ",", "_");
-            // When this is false, each path is keyed by its parent folder rather than by itself.
-            // Two paths in one group with the same parent then produce the same key.
+            // When this is false, each path is keyed by its simple folder name rather than by
+            // itself. Two paths in one group with the same folder name then produce the same key.
             var identifyByFullName = bool.Parse(GetParameter<ParametersForDirectory>(parameters, ParametersForDirectory.IdentifyByFullName));
             // The designer dropdown offers every purpose except System.
             var setPurpose = HelperEnum.GetValue<ParameterPurpose>(GetParameter<ParametersForDirectory>(parameters, ParametersForDirectory.ParameterPurpose), true, true);
@@ -126,10 +126,9 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.DirectoryProvider
                 res = new Dictionary<string, List<string>>();
                 foreach (var path in dir.Item1)
                 {
-                    // Path.GetDirectoryName returns the parent, so "C:\data\in" is keyed as
-                    // "C:\data". For a root such as "C:\" it returns null, and the Add below then
-                    // throws ArgumentNullException.
-                    var key = identifyByFullName ? path : Path.GetDirectoryName(path);
+                    // Path.GetFileName returns the simple name, so "C:\data\in" is keyed as
+                    // "in". For a root such as "C:\" it returns an empty string.
+                    var key = identifyByFullName ? path : Path.GetFileName(path);
                     // Add throws ArgumentException on a duplicate key, for example when the same
                     // path appears twice in one group. The list holds full file names.
                     res.Add(key, HelperFiles.GetAllFiles(path, subDirectory, maskSubDirectories, maskFiles).Select(x => x.FullName).ToList());
@@ -160,9 +159,9 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.DirectoryProvider
                 res = new Dictionary<string, List<string>>();
                 foreach (var path in dir.Item1)
                 {
-                    // Parent-folder keys collide when two paths share a parent, and they are null
-                    // for a root, so Add below throws in either case.
-                    var key = identifyByFullName ? path : Path.GetDirectoryName(path);
+                    // Simple-name keys collide when two paths share a folder name, so Add below
+                    // throws then.
+                    var key = identifyByFullName ? path : Path.GetFileName(path);
                     res.Add(key, HelperFiles.GetAllDirectories(path, subDirectory, maskSubDirectories).Select(x => x.FullName).ToList());
                 }
                 foreach (var parameter in dir.Item2)
