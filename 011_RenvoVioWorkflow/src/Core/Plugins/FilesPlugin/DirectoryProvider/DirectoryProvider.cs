@@ -164,10 +164,9 @@ namespace RenvoVio.Workflow.Core.Plugins.FilesPlugin.DirectoryProvider
             string keyPath;
             foreach (var PnV in parsedListsParameters)
             {
-                // One dictionary instance is reused for every group and cleared here. Each group's
-                // variables are given this same instance, so whether values already set stay
-                // intact depends on SetParameter keeping its own copy.
-                viewPath.Clear();
+                // Each group gets a fresh dictionary, so values already set for earlier groups
+                // stay intact.
+                viewPath = new Dictionary<string, List<string>>();
 
                 foreach (var path in PnV.Item1)
                 {
@@ -212,10 +211,9 @@ namespace RenvoVio.Workflow.Core.Plugins.FilesPlugin.DirectoryProvider
             string keyPath;
             foreach (var PnV in parsedListsParameters)
             {
-                // One dictionary instance is reused for every group and cleared here. Each group's
-                // variables are given this same instance, so whether values already set stay
-                // intact depends on SetParameter keeping its own copy.
-                viewPath.Clear();
+                // Each group gets a fresh dictionary, so values already set for earlier groups
+                // stay intact.
+                viewPath = new Dictionary<string, List<string>>();
 
                 foreach (var path in PnV.Item1)
                 {
