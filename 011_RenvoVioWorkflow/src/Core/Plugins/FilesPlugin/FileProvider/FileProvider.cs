@@ -93,8 +93,7 @@ namespace RenvoVio.Workflow.Core.Plugins.FilesPlugin.FileProvider
             byte[] encodedText = System.Text.Encoding.UTF8.GetBytes(GetParameter<ParametersForFile>(parameters, ParametersForFile.Text));
 
             // The designer defaults are OpenOrCreate, Write and None. OpenOrCreate does not
-            // truncate, so when the new text is shorter than the existing file, the old bytes past
-            // the written length remain.
+            // truncate, so the file is cut to the written length after the write.
             System.IO.FileMode fm = HelperEnum.GetValue<System.IO.FileMode>(GetParameter<ParametersForFile>(parameters, ParametersForFile.FileMode), true, true);
             System.IO.FileAccess fa = HelperEnum.GetValue<System.IO.FileAccess>(GetParameter<ParametersForFile>(parameters, ParametersForFile.FileAccess), true, true);
             System.IO.FileShare fs = HelperEnum.GetValue<System.IO.FileShare>(GetParameter<ParametersForFile>(parameters, ParametersForFile.FileShare), true, true);
@@ -107,6 +106,8 @@ namespace RenvoVio.Workflow.Core.Plugins.FilesPlugin.FileProvider
                 // With empty text this writes nothing, but the file is still opened, and created
                 // if the mode allows.
                 await sourceStream.WriteAsync(encodedText, 0, encodedText.Length).ConfigureAwait(false);
+                if (sourceStream.CanSeek)
+                    sourceStream.SetLength(sourceStream.Position);
             }            
         }
         
