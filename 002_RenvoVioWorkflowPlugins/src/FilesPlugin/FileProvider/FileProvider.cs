@@ -138,9 +138,11 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.FileProvider
                 // array.
                 byte[] result = new byte[reader.Length];
 
-                // A single ReadAsync call may return fewer bytes than requested; the return value
-                // is not checked, so any unread tail stays zero in the result.
-                await reader.ReadAsync(result, 0, result.Length, token).ConfigureAwait(false);
+                // A single ReadAsync call may return fewer bytes than requested, so it is repeated
+                // until the array is full or the stream ends.
+                int offset = 0, read;
+                while (offset < result.Length && (read = await reader.ReadAsync(result, offset, result.Length - offset, token).ConfigureAwait(false)) > 0)
+                    offset += read;
 
                 // Only Byte and String store a value; any other parsed value, such as NotCorrect,
                 // falls through and the parameter is left unset without an error.
