@@ -142,9 +142,10 @@ namespace RenvoVio.Workflow.Plugins.FilesPlugin.CompressProvider
             var archiveType = HelperEnum.GetValue<HelperSharpZIPLib.ArchiveType>(GetParameter<ParametersForCompress>(parameters, ParametersForCompress.ArchiveType),
                 true, true);
 
-            // The archive path is renamed the same way as when packing, so the file to unpack must
-            // carry the extension for the selected type, whatever extension was typed.
-            archivePath = Path.ChangeExtension(HelperFiles.GetFilePathWithoutExtension(archivePath), HelperSharpZIPLib.FilesExtensions[archiveType]);
+            // The archive path is renamed the same way as when packing only when no file exists at
+            // the path that was typed.
+            if (!File.Exists(archivePath))
+                archivePath = Path.ChangeExtension(HelperFiles.GetFilePathWithoutExtension(archivePath), HelperSharpZIPLib.FilesExtensions[archiveType]);
 
             switch (archiveType)
             {
