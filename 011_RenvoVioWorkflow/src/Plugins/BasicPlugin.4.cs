@@ -200,11 +200,11 @@ namespace RenvoVio.Workflow.Plugins
                         else
                         {
                             // Process fields are merged only when requested. Then postParams must
-                            // be a JSON object, and an empty string makes JObject.Parse throw.
+                            // be a JSON object, and an empty string is treated as an empty object.
                             // Otherwise the body is sent exactly as given.
                             if (addProcessInstanceParameters)
                             {
-                                dynamic jsonPostParams = JObject.Parse(postParams);
+                                dynamic jsonPostParams = JObject.Parse(string.IsNullOrWhiteSpace(postParams) ? "{}" : postParams);
                                 jsonPostParams.processId = processInstance.ProcessId.ToString();
                                 jsonPostParams.scheme = processInstance.SchemeCode;
                                 postParams = JsonConvert.SerializeObject(jsonPostParams);
