@@ -245,9 +245,10 @@ namespace RenvoVio.Workflow.Core.Plugins
                     {
                         if (addProcessInstanceParameters)
                         {
-                            // The body must be a JSON object. Existing processId or scheme
-                            // properties are overwritten, not duplicated.
-                            dynamic jsonString = JObject.Parse(parametersString);
+                            // The body must be a JSON object; an empty body is treated as an
+                            // empty object. Existing processId or scheme properties are
+                            // overwritten, not duplicated.
+                            dynamic jsonString = JObject.Parse(string.IsNullOrWhiteSpace(parametersString) ? "{}" : parametersString);
                             jsonString.processId = processInstance.ProcessId.ToString();
                             jsonString.scheme = processInstance.SchemeCode;
                             parametersString = JsonConvert.SerializeObject(jsonString);
@@ -1001,8 +1002,8 @@ namespace RenvoVio.Workflow.Core.Plugins
                         if (addProcessInstanceParameters)
                         {
                             // As in the action, the body must be a JSON object when the process
-                            // fields are added.
-                            dynamic jsonString = JObject.Parse(parametersString);
+                            // fields are added; an empty body is treated as an empty object.
+                            dynamic jsonString = JObject.Parse(string.IsNullOrWhiteSpace(parametersString) ? "{}" : parametersString);
                             jsonString.processId = processInstance.ProcessId.ToString();
                             jsonString.scheme = processInstance.SchemeCode;
                             parametersString = JsonConvert.SerializeObject(jsonString);
