@@ -12,11 +12,12 @@ public class LoopForInt : LoopFor<int, int>
     {
         var value = int.Parse(Extensions.CastAs<String>(counter.Value));
 
-        if (stepType == StepsType.Increment)
+        // A step in the loop's own direction is the next one, whichever way the value moves.
+        if (stepType == StepType)
         {
             counter.NextStep(DoStepForValue(value, stepType).ToString());
         }
-        else //Decrement
+        else
         {
             counter.PrevStep(DoStepForValue(value, stepType).ToString());
         }
