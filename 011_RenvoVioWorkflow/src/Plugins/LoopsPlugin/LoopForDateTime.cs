@@ -15,7 +15,8 @@ public class LoopForDateTime : LoopFor<DateTime, String>
         // DateTime.Parse, so both must run under the same culture.
         var value = DateTime.Parse(Extensions.CastAs<String>(counter.Value));
 
-        if (stepType == StepsType.Increment)
+        // A step in the loop's own direction is the next one, whichever way the value moves.
+        if (stepType == StepType)
         {
             counter.NextStep(DoStepForValue(value, stepType).ToString());
         }
