@@ -165,7 +165,8 @@ namespace RenvoVio.WorkflowServer
                 var login = credentials.FirstOrDefault(c => c.AuthType == AuthTypes.Password);
                 if (login != null)
                 {
-                    await DeleteCredentialAsync(provider, login.Id);
+                    await provider.WorkflowServerUserCredential()
+                        .DeleteAsync(connection, login.Id, transaction).ConfigureAwait(false);
                 }
             }
 
@@ -351,7 +352,8 @@ namespace RenvoVio.WorkflowServer
                 var login = credentials.FirstOrDefault(c => c.AuthType == AuthTypes.Password);
                 if (login != null)
                 {
-                    await DeleteCredentialAsync(provider, login.Id);
+                    await provider.WorkflowServerUserCredential()
+                        .DeleteAsync(connection, login.Id, transaction).ConfigureAwait(false);
                 }
             }
 
