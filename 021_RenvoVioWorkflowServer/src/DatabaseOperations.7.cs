@@ -143,7 +143,7 @@ namespace RenvoVio.WorkflowServer
             try
             {
                 // Oracle receives the process id as a Raw parameter.
-                var parameter = new Oracle.ManagedDataAccess.Client.OracleParameter("processId", Oracle.ManagedDataAccess.Client.OracleDbType.Raw) { Value = processId };
+                var parameter = new Oracle.ManagedDataAccess.Client.OracleParameter("processId", Oracle.ManagedDataAccess.Client.OracleDbType.Raw) { Value = processId.ToByteArray() };
 
                 var result =
                     (await provider.WorkflowServerProcessHistory().SelectAsync(connection,
