@@ -263,7 +263,7 @@ namespace RenvoVio.WorkflowServer
                         new Oracle.ManagedDataAccess.Client.OracleParameter("processId",
                             Oracle.ManagedDataAccess.Client.OracleDbType.Raw)
                         {
-                            Value = processId
+                            Value = processId.Value.ToByteArray()
                         };
                     parameters.Add(param);
                 }
