@@ -45,9 +45,9 @@ namespace RenvoVio.WorkflowServer.OpenIddict.IdentityDataProvider
 
         public override int GetHashCode()
         {
-            // Groups is hashed by reference, while Equals compares its contents, so equal users
-            // with different group list instances can hash differently.
-            return HashCode.Combine(Email, Uid, DomainLogin, Name, Domain, Groups);
+            // Groups is hashed by its contents in order, as Equals compares them.
+            return HashCode.Combine(Email, Uid, DomainLogin, Name, Domain,
+                Groups?.Aggregate(0, (hash, group) => HashCode.Combine(hash, group)) ?? 0);
         }
 
         public static bool operator ==(User left, User right)
