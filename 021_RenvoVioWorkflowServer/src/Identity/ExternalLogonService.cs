@@ -56,7 +56,7 @@ namespace RenvoVio.WorkflowServer.Identity
 
             await httpContext.SignOutAsync(IdentityServerConstants.ExternalCookieAuthenticationScheme).ConfigureAwait(false);
 
-            string returnUrl = result.Properties.Items["returnUrl"] ?? _workflowServerRuntime.FormManager.GetDefaultRedirectUrl(httpContext);
+            string returnUrl = result.Properties.GetString("returnUrl") ?? _workflowServerRuntime.FormManager.GetDefaultRedirectUrl(httpContext);
 
             var interaction = httpContext.RequestServices.GetService<IIdentityServerInteractionService>();
             var events = httpContext.RequestServices.GetService<IEventService>();
