@@ -130,14 +130,16 @@ namespace RenvoVio.WorkflowServer.Plugins
                 return false;
             }
 
-            // Unlike the user lookups, this lookup passes no tenant id; a null user denies.
+            // Unlike the user lookups, this lookup passes no tenant id; a null user denies, and a
+            // process with a tenant accepts only users of that same tenant.
             var user = await DatabaseOperations.GetUserAsync(runtime, identityGuid, false).ConfigureAwait(false);
             if (user == null)
             {
                 return false;
             }
 
-            return user.Roles.Contains(parameter);
+            return user.Roles.Contains(parameter)
+                   && (string.IsNullOrWhiteSpace(processInstance.TenantId) || user.TenantId == processInstance.TenantId);
         }
     }
 }
