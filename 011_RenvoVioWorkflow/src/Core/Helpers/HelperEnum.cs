@@ -54,6 +54,11 @@ namespace RenvoVio.Workflow.Core.Helpers
 
         public static bool Contains(Type enumType, string value, bool Exeption = true)
         {
+            return Contains(enumType, value, Exeption, false);
+        }
+
+        private static bool Contains(Type enumType, string value, bool Exeption, bool ignoreCase)
+        {
             if (!Exeption && !IsEnumType(enumType))
             {
                 return false;
@@ -64,7 +69,9 @@ namespace RenvoVio.Workflow.Core.Helpers
                 return false;
             }
 
-            return Enum.IsDefined(enumType, value);
+            return ignoreCase
+                ? Enum.GetNames(enumType).Any(n => string.Equals(n, value, StringComparison.OrdinalIgnoreCase))
+                : Enum.IsDefined(enumType, value);
         }
 
         public static string GetName<TEnum>(TEnum value) where TEnum : struct
@@ -253,7 +260,7 @@ namespace RenvoVio.Workflow.Core.Helpers
 
             // The pre-check follows ignoreCase, so "open" matches the member "Open" only when
             // ignoreCase is set.
-            if (!(ignoreCase ? ContainsIgnoreCase(enumType, value, Exeption) : Contains<TEnum>(value, Exeption)))
+            if (!Contains(enumType, value, Exeption, ignoreCase))
             {
                 return default(TEnum);
             }
@@ -267,27 +274,12 @@ namespace RenvoVio.Workflow.Core.Helpers
             var enumType = typeof(TEnum);
             result = default(TEnum);
 
-            if (!(ignoreCase ? ContainsIgnoreCase(enumType, value, Exeption) : Contains(enumType, value, Exeption)))
+            if (!Contains(enumType, value, Exeption, ignoreCase))
             {
                 return false;
             }
 
             return Enum.TryParse<TEnum>(value, ignoreCase, out result);
-        }
-
-        private static bool ContainsIgnoreCase(Type enumType, string value, bool Exeption)
-        {
-            if (!Exeption && !IsEnumType(enumType))
-            {
-                return false;
-            }
-
-            if (string.IsNullOrEmpty(value))
-            {
-                return false;
-            }
-
-            return Enum.GetNames(enumType).Any(n => string.Equals(n, value, StringComparison.OrdinalIgnoreCase));
         }
 
         public static List<DropdownValue> ToDropdownList<TEnum>(bool withoutDefault, TEnum defaultValue = default)
