@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using RenvoVio.Workflow.Api.Exceptions;
 using RenvoVio.Workflow.PostgreSQL.Tests;
 using Xunit;
@@ -29,6 +30,20 @@ public class SecurityAndLicenseTests : IClassFixture<PostgresFixture>
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
         Assert.Equal(HttpStatusCode.OK, allowed.StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, withoutClaim.StatusCode);
+    }
+
+    [Fact]
+    public async Task InvalidTenantExceptionLeavesTheTenantPolicyAsItWas()
+    {
+        await using var host = await ApiHost.StartAsync(_fixture, secured: true);
+        var builder = host.Services.GetRequiredService<IWorkflowApiPermissions>().CreateBuilder();
+        var denyExceptT1 = builder.DenyAllTenantsExcept("t1").GetValue();
+        Assert.Throws<InvalidTenantIdException>(() => builder.AllowAllTenantsExcept(""));
+        Assert.Equal(denyExceptT1, builder.GetValue());
+
+        var allowAll = builder.AllowAllTenants().GetValue();
+        Assert.Throws<InvalidTenantIdException>(() => builder.DenyAllTenantsExcept("t2", ""));
+        Assert.Equal(allowAll, builder.GetValue());
     }
 
     [Fact]

@@ -73,8 +73,8 @@ internal sealed class WorkflowApiPermissionsBuilder : IWorkflowApiOperationPermi
     /// </summary>
     public IWorkflowApiPermissionsBuilder AllowAllTenantsExcept(IEnumerable<string> tenantIds)
     {
-        _tenantDefaultEffect = Effect.Allow;
         _tenantExceptions = _parser.NormalizeTenantIds(tenantIds);
+        _tenantDefaultEffect = Effect.Allow;
         return this;
     }
 
@@ -92,8 +92,8 @@ internal sealed class WorkflowApiPermissionsBuilder : IWorkflowApiOperationPermi
 
     public IWorkflowApiPermissionsBuilder DenyAllTenantsExcept(IEnumerable<string> tenantIds)
     {
-        _tenantDefaultEffect = Effect.Deny;
         _tenantExceptions = _parser.NormalizeTenantIds(tenantIds);
+        _tenantDefaultEffect = Effect.Deny;
         return this;
     }
 
