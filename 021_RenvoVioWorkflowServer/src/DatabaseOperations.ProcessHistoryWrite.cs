@@ -276,8 +276,8 @@ namespace RenvoVio.WorkflowServer
         }
 
         /// <summary>
-        /// PostgreSQL variant of the stamp. The state names here come only from localization, with
-        /// no fallback to the activity name.
+        /// PostgreSQL variant of the stamp. A blank state falls back to the activity name, as when
+        /// the pending row was written.
         /// </summary>
         private static async Task UpdateProcessHistoryAsync(WorkflowRuntime wfruntime, PostgreSQLProvider provider,
             Workflow.Core.Model.ProcessInstance processInstance)
@@ -288,8 +288,12 @@ namespace RenvoVio.WorkflowServer
                 return;
             }
 
-            var currentstate = await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.CurrentState).ConfigureAwait(false);
-            var nextState = await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.ExecutedActivityState).ConfigureAwait(false);
+            var currentstate = string.IsNullOrWhiteSpace(processInstance.CurrentState)
+                ? processInstance.CurrentActivityName
+                : await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.CurrentState).ConfigureAwait(false);
+            var nextState = string.IsNullOrWhiteSpace(processInstance.ExecutedActivityState)
+                ? processInstance.ExecutedActivity.Name
+                : await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.ExecutedActivityState).ConfigureAwait(false);
             var command = await wfruntime.GetLocalizedCommandNameAsync(processInstance.ProcessId, processInstance.CurrentCommand).ConfigureAwait(false);
             var isTimer = !string.IsNullOrEmpty(processInstance.ExecutedTimer);
 
@@ -337,7 +341,7 @@ namespace RenvoVio.WorkflowServer
         }
 
         /// <summary>
-        /// MySQL variant of the stamp. The state names come only from localization.
+        /// MySQL variant of the stamp, with the same state names as the PostgreSQL one.
         /// </summary>
         private static async Task UpdateProcessHistoryAsync(WorkflowRuntime wfruntime, MySQLProvider provider,
             Workflow.Core.Model.ProcessInstance processInstance)
@@ -348,8 +352,12 @@ namespace RenvoVio.WorkflowServer
                 return;
             }
 
-            var currentstate = await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.CurrentState).ConfigureAwait(false);
-            var nextState = await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.ExecutedActivityState).ConfigureAwait(false);
+            var currentstate = string.IsNullOrWhiteSpace(processInstance.CurrentState)
+                ? processInstance.CurrentActivityName
+                : await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.CurrentState).ConfigureAwait(false);
+            var nextState = string.IsNullOrWhiteSpace(processInstance.ExecutedActivityState)
+                ? processInstance.ExecutedActivity.Name
+                : await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.ExecutedActivityState).ConfigureAwait(false);
             var command = await wfruntime.GetLocalizedCommandNameAsync(processInstance.ProcessId, processInstance.CurrentCommand).ConfigureAwait(false);
             var isTimer = !string.IsNullOrEmpty(processInstance.ExecutedTimer);
 
@@ -398,7 +406,7 @@ namespace RenvoVio.WorkflowServer
         }
 
         /// <summary>
-        /// Oracle variant of the stamp. The state names come only from localization.
+        /// Oracle variant of the stamp, with the same state names as the PostgreSQL one.
         /// </summary>
         private static async Task UpdateProcessHistoryAsync(WorkflowRuntime wfruntime, OracleProvider provider,
             Workflow.Core.Model.ProcessInstance processInstance)
@@ -409,8 +417,12 @@ namespace RenvoVio.WorkflowServer
                 return;
             }
 
-            var currentstate = await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.CurrentState).ConfigureAwait(false);
-            var nextState = await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.ExecutedActivityState).ConfigureAwait(false);
+            var currentstate = string.IsNullOrWhiteSpace(processInstance.CurrentState)
+                ? processInstance.CurrentActivityName
+                : await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.CurrentState).ConfigureAwait(false);
+            var nextState = string.IsNullOrWhiteSpace(processInstance.ExecutedActivityState)
+                ? processInstance.ExecutedActivity.Name
+                : await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.ExecutedActivityState).ConfigureAwait(false);
             var command = await wfruntime.GetLocalizedCommandNameAsync(processInstance.ProcessId, processInstance.CurrentCommand).ConfigureAwait(false);
             var isTimer = !string.IsNullOrEmpty(processInstance.ExecutedTimer);
 
@@ -470,8 +482,12 @@ namespace RenvoVio.WorkflowServer
                 return;
             }
 
-            var currentstate = await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.CurrentState).ConfigureAwait(false);
-            var nextState = await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.ExecutedActivityState).ConfigureAwait(false);
+            var currentstate = string.IsNullOrWhiteSpace(processInstance.CurrentState)
+                ? processInstance.CurrentActivityName
+                : await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.CurrentState).ConfigureAwait(false);
+            var nextState = string.IsNullOrWhiteSpace(processInstance.ExecutedActivityState)
+                ? processInstance.ExecutedActivity.Name
+                : await wfruntime.GetLocalizedStateNameAsync(processInstance.ProcessId, processInstance.ExecutedActivityState).ConfigureAwait(false);
             var command = await wfruntime.GetLocalizedCommandNameAsync(processInstance.ProcessId, processInstance.CurrentCommand).ConfigureAwait(false);
             var isTimer = !string.IsNullOrEmpty(processInstance.ExecutedTimer);
             
