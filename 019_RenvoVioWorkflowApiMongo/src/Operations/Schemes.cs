@@ -177,6 +177,10 @@ internal class Schemes : ISchemes
 
             throw;
         }
+        finally
+        {
+            session?.Dispose();
+        }
     }
 
     public async Task<Results<Ok<DeleteResponse>, BadRequest<Error>>> DeleteAsync(string code, string? tenantId)
