@@ -34,7 +34,7 @@ namespace RenvoVio.Workflow.Api.Models
             Value = parameter.Value;
             DefaultValue = parameter.DefaultValue;
             TypeName = parameter.TypeName;
-            // The cast keeps the numeric value, so Persistence and Runtime must share underlying
+            // The cast keeps the numeric value, so Persistence and Temporary must share underlying
             // values in both enums.
             Purpose = (ParameterPurposeWithoutSystem)(parameter.IsPersistent ? ParameterPurpose.Persistence : ParameterPurpose.Temporary);
         }
