@@ -124,7 +124,9 @@ public class RuntimeLifecycleTests : IClassFixture<PostgresFixture>
         try
         {
             var watch = Stopwatch.StartNew();
-            while (await runtime.GetCurrentActivityNameAsync(processId) != "Done" && watch.Elapsed < TimeSpan.FromSeconds(10))
+            // The activity is stored before the status, so the wait is for both.
+            while ((await runtime.GetCurrentActivityNameAsync(processId) != "Done" || await runtime.GetProcessStatusAsync(processId) != ProcessStatus.Finalized)
+                   && watch.Elapsed < TimeSpan.FromSeconds(10))
                 await Task.Delay(200);
 
             Assert.Equal("Done", await runtime.GetCurrentActivityNameAsync(processId));
